@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum AfterDiarizationAction
+{
+  None,
+  QueueAutomatic,
+  QueueUser,
+  Offer,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum CallBadge
+{
+  None,
+  RecordingNow,
+  Diarizing,
+  AwaitingDiarization,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum CallGroupKind
+{
+  Today,
+  Yesterday,
+  ThisWeek,
+  Month,
+}

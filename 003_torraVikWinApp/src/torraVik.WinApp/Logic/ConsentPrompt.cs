@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Logic;
+
+public enum ConsentPrompt
+{
+  None,
+  FirstConfirmation,
+  Reminder,
+}

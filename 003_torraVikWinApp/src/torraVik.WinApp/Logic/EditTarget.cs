@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum EditTarget
+{
+  Utterance,
+  SpeakerName,
+  SessionTitle,
+  MeName,
+}

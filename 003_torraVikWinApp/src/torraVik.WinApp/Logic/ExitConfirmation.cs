@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Logic;
+
+public enum ExitConfirmation
+{
+  None,
+  StopRecording,
+  Diarization,
+}

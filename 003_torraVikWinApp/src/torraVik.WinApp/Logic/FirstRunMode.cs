@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum FirstRunMode
+{
+  Full,
+  Repeat,
+  ModelsOnly,
+  LicenseOnly,
+}

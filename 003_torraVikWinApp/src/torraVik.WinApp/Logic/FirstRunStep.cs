@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Logic;
+
+public enum FirstRunStep
+{
+  Privacy,
+  Model,
+  Sound,
+  Usage,
+  Ready,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum FirstRunStepMark
+{
+  Locked,
+  Available,
+  Current,
+  Done,
+}

@@ -1,0 +1,7 @@
+namespace torraVik.WinApp.Logic;
+
+public enum LineKind
+{
+  Utterance,
+  SecondVoice,
+}

@@ -1,0 +1,14 @@
+namespace torraVik.WinApp.Logic;
+
+public enum OverlapAction
+{
+  Listen,
+  Process,
+  Reprocess,
+  Skip,
+  Restore,
+  ListenVoice,
+  Reject,
+  RestoreVoice,
+  Retry,
+}

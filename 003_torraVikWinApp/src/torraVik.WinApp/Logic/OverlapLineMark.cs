@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Logic;
+
+public enum OverlapLineMark
+{
+  None,
+  Pending,
+  Processing,
+  Done,
+  Other,
+}

@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Logic;
+
+public enum PeriodChoice
+{
+  AllTime,
+  Today,
+  Week,
+  Month,
+  Year,
+}

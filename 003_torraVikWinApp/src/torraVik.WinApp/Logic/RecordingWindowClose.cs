@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Logic;
+
+public enum RecordingWindowClose
+{
+  Close,
+  CancelAndClose,
+  AskToStop,
+  WaitForSave,
+}

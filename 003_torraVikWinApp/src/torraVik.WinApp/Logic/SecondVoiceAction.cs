@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Logic;
+
+public enum SecondVoiceAction
+{
+  Edit,
+  Revert,
+  ChooseSpeaker,
+  ListenVoice,
+  Reject,
+}

@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Logic;
+
+public enum StartupScreen
+{
+  Calls,
+  FirstRunFull,
+  FirstRunLicense,
+}

@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Popups;
+
+public enum CardMenuChoice
+{
+  None,
+  Open,
+  Delete,
+}

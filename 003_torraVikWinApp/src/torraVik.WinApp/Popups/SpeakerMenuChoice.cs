@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Popups;
+
+public enum SpeakerMenuChoice
+{
+  None,
+  Rename,
+  ResetName,
+  Merge,
+}

@@ -1,0 +1,13 @@
+namespace torraVik.WinApp.Services;
+
+public enum ActivityKind
+{
+  Recording,
+  Diarization,
+  Overlaps,
+  Export,
+  Deletion,
+  Models,
+  FirstRun,
+  Exiting,
+}

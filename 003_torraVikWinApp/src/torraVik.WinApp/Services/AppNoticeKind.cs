@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Services;
+
+public enum AppNoticeKind
+{
+  SavedDiarized,
+  Saved,
+  SavedNotDiarized,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Services;
+
+public enum AppStoreStatus
+{
+  Opening,
+  Migrating,
+  Ready,
+  Failed,
+}

@@ -1,0 +1,7 @@
+namespace torraVik.WinApp.Services;
+
+public enum BackgroundHold
+{
+  Recording,
+  UserOverlaps,
+}

@@ -1,0 +1,11 @@
+namespace torraVik.WinApp.Services;
+
+public enum CallDeleteResult
+{
+  Deleted,
+  AlreadyGone,
+  Recording,
+  AudioInUse,
+  DiarizationRunning,
+  Failed,
+}

@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum DiarizationRequestKind
+{
+  AfterRecording,
+  Manual,
+  Background,
+  Redo,
+  Scan,
+}

@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum DiarizationRunKind
+{
+  Queued,
+  Running,
+  Finished,
+  Interrupted,
+  Failed,
+}

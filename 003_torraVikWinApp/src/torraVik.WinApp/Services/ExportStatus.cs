@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum ExportStatus
+{
+  Saved,
+  Cancelled,
+  SessionGone,
+  PickerFailed,
+  Failed,
+}

@@ -1,0 +1,8 @@
+namespace torraVik.WinApp.Services;
+
+internal enum HelperReadyState
+{
+  Appeared,
+  Exited,
+  TimedOut,
+}

@@ -1,0 +1,6 @@
+namespace torraVik.WinApp.Services;
+
+public interface IExternalPageOpener
+{
+  ExternalPageOpenResult Open(string address);
+}

@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public interface IMainWindowState
+{
+  bool IsForeground { get; }
+
+  long? ShownSessionId { get; }
+
+  void RequestAttention();
+}

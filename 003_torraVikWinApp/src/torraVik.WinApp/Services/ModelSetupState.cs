@@ -1,0 +1,12 @@
+namespace torraVik.WinApp.Services;
+
+public enum ModelSetupState
+{
+  Checking,
+  Missing,
+  Ready,
+  Downloading,
+  Importing,
+  Stopped,
+  Failed,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Services;
+
+public enum OverlapOfferDrop
+{
+  Shown,
+  NewDiarization,
+  Deleted,
+  Stale,
+}

@@ -1,0 +1,11 @@
+namespace torraVik.WinApp.Services;
+
+public enum OverlapQueueKind
+{
+  Queued,
+  Running,
+  Paused,
+  Finished,
+  Stopped,
+  Failed,
+}

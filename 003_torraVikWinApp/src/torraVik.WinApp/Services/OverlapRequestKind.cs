@@ -1,0 +1,7 @@
+namespace torraVik.WinApp.Services;
+
+public enum OverlapRequestKind
+{
+  User,
+  Automatic,
+}

@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum PreparationStatus
+{
+  Ready,
+  ModelsMissing,
+  StoreUnavailable,
+  Failed,
+  Cancelled,
+}

@@ -1,0 +1,11 @@
+namespace torraVik.WinApp.Services;
+
+public enum RecordingStartOutcome
+{
+  Started,
+  Cancelled,
+  ModelsMissing,
+  StoreUnavailable,
+  Failed,
+  FirstRunRequired,
+}

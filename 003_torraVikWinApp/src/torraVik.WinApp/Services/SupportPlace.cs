@@ -1,0 +1,7 @@
+namespace torraVik.WinApp.Services;
+
+public enum SupportPlace
+{
+  Settings,
+  Banner,
+}

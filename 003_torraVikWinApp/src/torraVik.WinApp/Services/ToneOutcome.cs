@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum ToneOutcome
+{
+  Heard,
+  NotHeard,
+  NoOutputDevice,
+  DeviceBusy,
+  Failed,
+}

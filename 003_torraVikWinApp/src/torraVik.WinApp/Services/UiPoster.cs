@@ -1,0 +1,3 @@
+namespace torraVik.WinApp.Services;
+
+public delegate void UiPoster(Action action);

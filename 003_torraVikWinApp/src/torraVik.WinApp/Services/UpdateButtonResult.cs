@@ -1,0 +1,10 @@
+namespace torraVik.WinApp.Services;
+
+public enum UpdateButtonResult
+{
+  Latest,
+  Available,
+  Offline,
+  Unavailable,
+  NotConfirmed,
+}

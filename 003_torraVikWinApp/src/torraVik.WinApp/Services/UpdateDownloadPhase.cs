@@ -1,0 +1,9 @@
+namespace torraVik.WinApp.Services;
+
+public enum UpdateDownloadPhase
+{
+  Running,
+  PausedRecording,
+  PausedOffline,
+  Failed,
+}

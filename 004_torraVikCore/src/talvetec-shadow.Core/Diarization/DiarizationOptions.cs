@@ -1,0 +1,9 @@
+namespace torraVik.Core.Diarization;
+
+public enum SpeakerNamePolicy
+{
+    // Имена, выбранные пользователем, сохраняются.
+    Safe,
+    // Все имена сбрасываются.
+    Reset
+}

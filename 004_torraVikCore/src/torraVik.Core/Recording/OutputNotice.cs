@@ -1,0 +1,3 @@
+namespace torraVik.Core.Recording;
+
+public sealed record OutputNotice(string Message) : RecordingNotice;

@@ -1,0 +1,7 @@
+namespace torraVik.Core.Storage;
+
+/// <summary>Фактическое состояние реплики после попытки изменения.</summary>
+public sealed record UtteranceEditOutcome(
+    long SessionId,
+    UtteranceEditStatus Status,
+    StoredUtterance Utterance);

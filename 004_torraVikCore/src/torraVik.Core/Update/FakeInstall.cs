@@ -1,0 +1,8 @@
+namespace torraVik.Core.Update;
+
+/// <summary>
+/// Учебный MSI для отработки установщика без настоящего пакета (install-plan.md §9).
+/// Имитирует результат установки заданным кодом выхода за заданное число секунд;
+/// <see cref="RelaunchVersion"/> — необязательная версия, с которой выполняется перезапуск.
+/// </summary>
+public sealed record FakeInstall(int ExitCode, int Seconds, ProductVersion? RelaunchVersion);

@@ -1,0 +1,18 @@
+namespace torraVik.Core.Update;
+
+/// <summary>
+/// Результат одной попытки установки — файл <c>install-result.json</c> (install-plan.md §8),
+/// по которому проверяется, что обновление действительно началось и чем завершилось.
+/// <see cref="MsiExitCode"/> равен <c>null</c>, когда кода выхода нет.
+/// </summary>
+public sealed record InstallResult(
+    ProductVersion TargetVersion,
+    InstallMode Mode,
+    UpdaterOutcome Outcome,
+    int? MsiExitCode,
+    DateTimeOffset StartedAt,
+    DateTimeOffset FinishedAt)
+{
+    /// <summary>Формат файла (install-plan.md §8).</summary>
+    public const int CurrentFormat = 1;
+}

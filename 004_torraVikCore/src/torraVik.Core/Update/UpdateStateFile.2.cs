@@ -1,0 +1,10 @@
+namespace torraVik.Core.Update;
+
+public enum UpdateStateLoadStatus
+{
+    Loaded,
+    Missing,
+    Reset,
+    Newer,
+    Unreadable
+}

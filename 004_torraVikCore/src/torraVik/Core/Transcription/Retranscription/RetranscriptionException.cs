@@ -1,0 +1,9 @@
+namespace torraVik.Core.Transcription.Retranscription;
+
+public sealed class RetranscriptionException(
+    RetranscriptionErrorCode errorCode,
+    string message,
+    Exception? innerException = null) : Exception(message, innerException)
+{
+    public RetranscriptionErrorCode ErrorCode { get; } = errorCode;
+}
