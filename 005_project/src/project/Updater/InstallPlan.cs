@@ -210,13 +210,15 @@ namespace torraVik.Updater
 
         internal static string EnsureTrailingSeparator(string folder)
         {
-            return folder.EndsWith(@"\", StringComparison.Ordinal) ? folder : folder + @"\";
+            string separator = Path.DirectorySeparatorChar.ToString();
+            return folder.EndsWith(separator, StringComparison.Ordinal) ? folder : folder + separator;
         }
 
-        // Абсолютный путь с буквой диска.
+        // Абсолютный путь с буквой диска (на Windows) или от корня (на других ОС).
         internal static bool IsAbsolute(string value)
         {
-            if (string.IsNullOrWhiteSpace(value) || value.Length < 4 || value[1] != ':' || value[2] != '\\')
+            if (string.IsNullOrWhiteSpace(value)
+                || (Path.DirectorySeparatorChar == '\\' && (value.Length < 4 || value[1] != ':' || value[2] != '\\')))
             {
                 return false;
             }
