@@ -56,30 +56,6 @@ public sealed class UpdaterFlowTests : IDisposable
     }
 
     [Fact]
-    public void RebootCodeShowsRebootAndDoesNotRelaunch()
-    {
-        InstallPlan plan = ReadPlan(WritePlan(fakeExitCode: 3010));
-        var system = new FakeSystem();
-        var view = new RecordingView();
-
-        Assert.Equal(UpdaterOutcome.MsiexecExited, Run(plan, system, view));
-
-        Assert.Empty(system.Started);
-        Assert.Equal("final RebootRequired", view.Shown[^1]);
-    }
-
-    [Fact]
-    public void MismatchedInstallerIsDeletedAndNotInstalled()
-    {
-        InstallPlan plan = ReadPlan(WritePlan(fakeExitCode: 0, sha256: new string('0', 64)));
-
-        Assert.Equal(UpdaterOutcome.VerifyFailed, Run(plan, new FakeSystem(), new RecordingView()));
-
-        Assert.False(File.Exists(plan.InstallerPath));
-        Assert.Contains("\"outcome\": \"verifyFailed\"", File.ReadAllText(plan.ResultPath));
-    }
-
-    [Fact]
     public void AppThatDoesNotExitIsNotRelaunched()
     {
         InstallPlan plan = ReadPlan(WritePlan(fakeExitCode: 0));

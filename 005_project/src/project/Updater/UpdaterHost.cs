@@ -19,7 +19,8 @@ namespace torraVik.Updater
         public static UpdaterHost CreateDefault()
         {
             return new UpdaterHost(
-                new UpdaterSystem(),
+                // Вне Windows хозяин — заглушка из stubs/UpdaterHost.
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? (IUpdaterSystem)new UpdaterSystem() : new LinuxUpdaterSystem(),
                 text => new UpdaterWindow(text, null));
         }
     }

@@ -35,7 +35,16 @@ namespace torraVik.Updater
         /// </summary>
         internal static string NormalizeFolder(string installFolder)
         {
-            return UpperInvariantBySystem(InstallPaths.ToLongForm(Path.GetFullPath(installFolder)).TrimEnd('\\'));
+            string full = Path.GetFullPath(installFolder);
+            try
+            {
+                return UpperInvariantBySystem(InstallPaths.ToLongForm(full).TrimEnd('\\'));
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                // Вне Windows функций kernel32 нет: путь как есть, верхний регистр — ToUpperInvariant.
+                return full.TrimEnd('\\').ToUpperInvariant();
+            }
         }
 
         /// <summary>
