@@ -125,7 +125,7 @@ public sealed class OverlapWorkerHost
     private async Task<OverlapWorkerExit> RunWithStoreAsync(SessionStore store, OverlapWorkerRequest request,
         CancellationToken token)
     {
-        var stored = await store.GetSessionAsync(request.SessionId, includeDeleted: false, token)
+        var stored = await store.GetSessionAsync(request.SessionId, includeEvents: false, token)
             .ConfigureAwait(false);
         if (stored is null)
         {
@@ -239,7 +239,7 @@ public sealed class OverlapWorkerHost
                 result.Moments.Count(item => item.State == OverlapMomentState.Failed),
                 result.Moments.Count(item => item.AutoMoved), result.Processing), 0),
             OverlapBatchOutcome.Interrupted => new Pending(new OverlapWorkerInterrupted(),
-                OverlapWorkerExitCodes.Cancelled),
+                OverlapWorkerExitCodes.Interrupted),
             OverlapBatchOutcome.OutOfMemory => Failed(OverlapWorkerError.OutOfMemory,
                 "Не хватило памяти для обработки спорных моментов."),
             OverlapBatchOutcome.SessionGone => Failed(OverlapWorkerError.SessionNotFound,
@@ -274,7 +274,7 @@ public sealed class OverlapWorkerHost
     private OverlapWorkerExit Interrupted(bool nativeAbandoned)
     {
         Write(new OverlapWorkerInterrupted(), final: true);
-        return new OverlapWorkerExit(OverlapWorkerExitCodes.Cancelled, nativeAbandoned || _nativeAbandoned);
+        return new OverlapWorkerExit(OverlapWorkerExitCodes.Interrupted, nativeAbandoned || _nativeAbandoned);
     }
 
     private OverlapWorkerExit FailStore(SessionStoreException error) =>

@@ -232,7 +232,7 @@ public sealed partial class OverlapController : IAsyncDisposable
     {
         var snapshot = await _store.ReadSessionAsync(sessionId, CancellationToken.None).ConfigureAwait(false);
         if (snapshot != null && snapshot.AudioUsable
-            && snapshot.Moments.Any(moment => !moment.Orphan && (moment.State == OverlapMomentState.Pending
+            && snapshot.Moments.Any(moment => !moment.Orphan && (moment.State == OverlapMomentState.New
                 || (moment.State == OverlapMomentState.Failed && moment.AutoAttempts < MaxAutoAttempts))))
             return;
         await _store.SetAutoPendingAsync(sessionId, false, CancellationToken.None).ConfigureAwait(false);
@@ -247,7 +247,7 @@ public sealed partial class OverlapController : IAsyncDisposable
             return;
         }
         bool? redoChoice = state.Request == DiarizationRequestKind.Redo ? Offers.TakeRedo(sessionId) : null;
-        var finished = state is { Kind: DiarizationRunKind.Finished, Result: { } result } && result.State == DiarizationState.Done;
+        var finished = state is { Kind: DiarizationRunKind.Finished, Result: { } result } && result.State == DiarizationState.Completed;
         if (finished && state.Request is DiarizationRequestKind.AfterRecording or DiarizationRequestKind.Manual or DiarizationRequestKind.Redo or DiarizationRequestKind.Import)
             _ = AfterDiarizationAsync(sessionId, state.Request, redoChoice);
     }
@@ -272,7 +272,7 @@ public sealed partial class OverlapController : IAsyncDisposable
                 _logger.LogInformation("Спорные моменты, созвон #{SessionId}: после разметки ({Kind}) — созвон не прочитан, решения нет", sessionId, kind);
                 return;
             }
-            var ids = snapshot.Moments.Where(moment => !moment.Orphan && moment.State == OverlapMomentState.Pending).Select(moment => moment.Id).ToArray();
+            var ids = snapshot.Moments.Where(moment => !moment.Orphan && moment.State == OverlapMomentState.New).Select(moment => moment.Id).ToArray();
             var modelReady = _model.IsReady;
             var decision = OverlapOfferPolicy.Decide(new AfterDiarizationInput(kind, true, redoChoice, _settings.Current.Overlaps.AutoProcess, modelReady, snapshot.AudioUsable, ids.Length));
             _logger.LogInformation("Спорные моменты, созвон #{SessionId}: после разметки ({Kind}) — {Action}, моментов {Moments}, модель {ModelReady}", sessionId, kind, decision.Action, ids.Length, modelReady ? "да" : "нет");
@@ -458,10 +458,10 @@ public sealed partial class OverlapController : IAsyncDisposable
             OverlapWorkerOutcomeKind.StartFailed => "Overlaps_Problem_StartFailed",
             OverlapWorkerOutcomeKind.WorkerFailed => outcome.Failure?.Error switch
             {
-                OverlapWorkerError.ModelMissing or OverlapWorkerError.ModelDamaged => "Overlaps_Problem_Models",
+                OverlapWorkerError.ModelsUnavailable or OverlapWorkerError.ModelsCorrupted => "Overlaps_Problem_Models",
                 OverlapWorkerError.OutOfMemory => "Overlaps_OutOfMemory",
                 OverlapWorkerError.AudioUnavailable => "Overlaps_Problem_Audio",
-                OverlapWorkerError.Busy or OverlapWorkerError.GraphVersionChanged => "Overlaps_Problem_Busy",
+                OverlapWorkerError.OverlapProcessingInProgress or OverlapWorkerError.DiarizationInProgress => "Overlaps_Problem_Busy",
                 _ => "Overlaps_Problem_Failed"
             },
             _ => "Overlaps_Problem_Failed"

@@ -198,7 +198,7 @@ public static class MauiProgram
                 // file has been authorised -- this predicate only decides whether to ask.
                 async cancellation => (await DiarizationPlan.PrepareAsync(
                     new DiarizationSettings(false, null), importedFile: true, modelsRoot, cancellation)
-                    .ConfigureAwait(false)).Mode == DiarizationMode.Voiceprint,
+                    .ConfigureAwait(false)).Mode == DiarizationMode.Capture,
                 provider.GetRequiredService<TimeProvider>(),
                 provider.GetRequiredService<ILogger<BackgroundDiarization>>());
         });

@@ -1,6 +1,5 @@
 using System.Buffers;
 using torraVik.Core.Audio;
-using torraVik.Core.Audio.Abstractions;
 using torraVik.Core.Storage;
 using Microsoft.Extensions.Logging;
 
@@ -52,9 +51,9 @@ internal static class OverlapScanMapping
         assignments.Sort((a, b) => a.Sequence.CompareTo(b.Sequence));
         return new SpeakerAssignmentResult(
             assignments,
-            SpeakerCount: clusters.Count,
-            LabelledBlocks: assignments.Count - skipped,
-            SkippedBlocks: skipped);
+            Speakers: clusters.Count,
+            Assigned: assignments.Count - skipped,
+            Unassigned: skipped);
     }
 }
 

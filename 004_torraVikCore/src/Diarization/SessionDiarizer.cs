@@ -1,7 +1,5 @@
 using System.Buffers;
 using torraVik.Core.Audio;
-using torraVik.Core.Audio.Abstractions;
-using torraVik.Core.Privacy;
 using torraVik.Core.Storage;
 using torraVik.Core.Transcription;
 using Microsoft.Extensions.Logging;

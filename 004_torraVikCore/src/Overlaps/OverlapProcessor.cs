@@ -26,7 +26,7 @@ public sealed partial class OverlapProcessor {
   internal Action<OverlapMomentResult>? MomentFinished { get; init; }
 
   public OverlapProcessor(OverlapEngines engines, ILoggerFactory loggerFactory)
-      : this(engines, loggerFactory, null, null, null) {
+      : this(engines, loggerFactory, openAudio: null, openVoiceStream: null, rules: null) {
   }
 
   // Тестовый шов: заменить поиск по путям фабрикой звука.
@@ -34,8 +34,8 @@ public sealed partial class OverlapProcessor {
       OverlapEngines engines,
       ILoggerFactory loggerFactory,
       Func<OverlapClaim, IOverlapAudio>? openAudio,
-      Func<string, Stream>? openVoiceStream,
-      OverlapRules? rules) {
+      Func<string, Stream>? openVoiceStream = null,
+      OverlapRules? rules = null) {
     ArgumentNullException.ThrowIfNull(engines);
     ArgumentNullException.ThrowIfNull(loggerFactory);
     _engines = engines;
@@ -213,8 +213,8 @@ public sealed partial class OverlapProcessor {
         return (null, OverlapFailure.AudioUnreadable);
       }
     }
-    var path = channel == AudioChannelKind.Mic ? claim.MicPath : claim.LoopbackPath;
-    var duration = channel == AudioChannelKind.Mic
+    var path = channel == AudioChannelKind.Microphone ? claim.MicPath : claim.LoopbackPath;
+    var duration = channel == AudioChannelKind.Microphone
         ? claim.MicDuration ?? TimeSpan.Zero
         : claim.LoopbackDuration;
     if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) {
@@ -396,25 +396,25 @@ public sealed partial class OverlapProcessor {
     return new(
           moment.MomentId,
           moment.Revision,
-          mainSpeakerIdAtStart: main.SpeakerId,
-          outcome: decision.Outcome,
-          failure: null,
-          secondText: decision.SecondText,
-          voiceStart: voice is not null ? computation.VoiceStart : null,
-          voiceEnd: voice is not null ? computation.VoiceEnd : null,
-          voiceSpeakerId: decision.SecondGroup,
-          transferSpeakerId: decision.TransferGroup,
-          ambiguousAuto: ambiguousAuto,
-          hintSpeakerId: decision.HintGroup,
-          sameVoiceHint: decision.SameVoiceHint,
-          voiceRelativePath: voice?.RelativePath,
-          voiceBytes: voice?.Bytes,
-          voiceDuration: voice?.Duration,
-          voiceGeneration: voice is null ? moment.VoiceGeneration : moment.VoiceGeneration + 1,
-          @auto: options.Automatic,
-          refinedMainText: computation.RefinedMainText,
-          refinementState: computation.RefinementState,
-          priorMainText: computation.RefinementState == OverlapRefinementState.None
+          MainSpeakerIdAtStart: main.SpeakerId,
+          State: decision.Outcome,
+          Failure: null,
+          Text: decision.SecondText,
+          VoiceStart: voice is not null ? computation.VoiceStart : null,
+          VoiceEnd: voice is not null ? computation.VoiceEnd : null,
+          SecondSpeakerId: decision.SecondGroup,
+          TransferSpeakerId: decision.TransferGroup,
+          RestoreFromAutoMove: ambiguousAuto,
+          HintSpeakerId: decision.HintGroup,
+          SameVoiceHint: decision.SameVoiceHint,
+          VoiceRelativePath: voice?.RelativePath,
+          VoiceBytes: voice?.Bytes,
+          VoiceDuration: voice?.Duration,
+          VoiceGeneration: voice is null ? moment.VoiceGeneration : moment.VoiceGeneration + 1,
+          Automatic: options.Automatic,
+          MainRefinedText: computation.RefinedMainText,
+          MainRefinedState: computation.RefinementState,
+          MainOriginalText: computation.RefinementState == OverlapRefinementState.None
               ? null
               : (main.Text ?? main.RecognizedText));
   }
@@ -427,25 +427,25 @@ public sealed partial class OverlapProcessor {
       new(
           moment.MomentId,
           moment.Revision,
-          mainSpeakerIdAtStart: main.SpeakerId,
-          outcome: OverlapMomentState.Failed,
-          failure: failure,
-          secondText: null,
-          voiceStart: null,
-          voiceEnd: null,
-          voiceSpeakerId: null,
-          transferSpeakerId: null,
-          ambiguousAuto: false,
-          hintSpeakerId: null,
-          sameVoiceHint: false,
-          voiceRelativePath: null,
-          voiceBytes: null,
-          voiceDuration: null,
-          voiceGeneration: moment.VoiceGeneration,
-          @auto: options.Automatic,
-          refinedMainText: null,
-          refinementState: OverlapRefinementState.None,
-          priorMainText: null);
+          MainSpeakerIdAtStart: main.SpeakerId,
+          State: OverlapMomentState.Failed,
+          Failure: failure,
+          Text: null,
+          VoiceStart: null,
+          VoiceEnd: null,
+          SecondSpeakerId: null,
+          TransferSpeakerId: null,
+          RestoreFromAutoMove: false,
+          HintSpeakerId: null,
+          SameVoiceHint: false,
+          VoiceRelativePath: null,
+          VoiceBytes: null,
+          VoiceDuration: null,
+          VoiceGeneration: moment.VoiceGeneration,
+          Automatic: options.Automatic,
+          MainRefinedText: null,
+          MainRefinedState: OverlapRefinementState.None,
+          MainOriginalText: null);
 
   private static OverlapMomentDiagnostics Diagnostics(OverlapMomentComputation computation, WrittenVoice? voice, OverlapResultRecord record) {
           var d = computation.Decision;

@@ -131,7 +131,7 @@ public sealed partial class CallAudioPlayer : IAsyncDisposable
     public Task OpenAsync(CallAudioInfo info, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(info);
-        if (info.Availability != CallAudioAvailability.Ready)
+        if (info.Availability != CallAudioAvailability.Available)
         {
             throw new InvalidOperationException("Звук сессии недоступен для воспроизведения.");
         }

@@ -48,7 +48,7 @@ public static class UpdateRules
         PendingUpdate? next = null;
         var filesToDelete = pending is null ? (IReadOnlyList<string>)Array.Empty<string>() : FilesOf(pending);
 
-        if (environment.Target == UpdateTarget.Application
+        if (environment.Target == UpdateTarget.Msi
             && selection is { Outcome: UpdateCheckOutcome.Available, Release: { } availableRelease, File: { } availableFile })
         {
             next = Merge(pending, availableRelease, availableFile, out filesToDelete);
@@ -83,7 +83,7 @@ public static class UpdateRules
         ArgumentNullException.ThrowIfNull(state);
         ArgumentNullException.ThrowIfNull(environment);
 
-        var pending = environment.Target == UpdateTarget.Application ? state.Pending : null;
+        var pending = environment.Target == UpdateTarget.Msi ? state.Pending : null;
         if (pending is not { Downloaded: true } || shuttingDown
             || environment.Installed >= pending.Version)
         {
@@ -430,7 +430,7 @@ public static class UpdateRules
     {
         ArgumentNullException.ThrowIfNull(state);
         ArgumentNullException.ThrowIfNull(environment);
-        var pending = environment.Target == UpdateTarget.Application ? state.Pending : null;
+        var pending = environment.Target == UpdateTarget.Msi ? state.Pending : null;
         if (pending is null)
         {
             return new StartupDecision(state, StartupAction.None, Array.Empty<string>());

@@ -129,7 +129,7 @@ internal sealed class OverlapMomentRunner(
 		var state = string.Equals(OverlapText.Normalize(fullRecognizedText), OverlapText.Normalize(currentText), StringComparison.Ordinal)
 			? OverlapRefinementState.None
 			: OverlapDecisions.CleanText(fullRecognizedText) is { Length: > 0 }
-			? context.HasManualEdits ? OverlapRefinementState.DeferredManualEdit : OverlapRefinementState.Applied
+			? context.HasManualEdits ? OverlapRefinementState.Suggested : OverlapRefinementState.Applied
 			: OverlapRefinementState.None;
 		var refinedText = state == OverlapRefinementState.None ? currentText : OverlapDecisions.CleanText(fullRecognizedText);
 		stopwatch.Stop();

@@ -449,7 +449,7 @@ public sealed class ModelDownloader : IDisposable
 
             var broken = result.Problems.Select(problem => problem.FullPath).ToHashSet();
             var missing = result.Spec.Files
-                .Where(file => result.Status == ModelCheckStatus.Empty
+                .Where(file => result.Status == ModelCheckStatus.RootNotFound
                     || broken.Contains(Path.GetFullPath(store.FinalPath(result.Spec, file))))
                 .ToList();
             var source = _sources(result.Spec)
@@ -544,7 +544,7 @@ public sealed class ModelDownloader : IDisposable
         }
 
         // Несовместимые данные на диске дают свой код; иначе — несошедшаяся проверка.
-        var error = report.Results.Any(r => r.Status == ModelCheckStatus.Mismatch)
+        var error = report.Results.Any(r => r.Status == ModelCheckStatus.Unreadable)
             ? ModelDownloadError.IoError
             : ModelDownloadError.HashMismatch;
         return Finish(run, ModelDownloadState.Failed, error);

@@ -79,7 +79,7 @@ public sealed partial class UpdateClient
     {
         if (failures.Any(f => f.Kind is SourceFailureKind.Corrupted or SourceFailureKind.TooLarge))
         {
-            return CheckFailure.Corrupted;
+            return CheckFailure.NotConfirmed;
         }
 
         if (failures.Count > 0 && failures.All(f => f.Kind is SourceFailureKind.DnsFailure or SourceFailureKind.Unreachable))
@@ -87,7 +87,7 @@ public sealed partial class UpdateClient
             return CheckFailure.Offline;
         }
 
-        return CheckFailure.NotVisible;
+        return CheckFailure.SourcesUnavailable;
     }
 
     /// <summary>

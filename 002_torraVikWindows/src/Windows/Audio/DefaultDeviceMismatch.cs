@@ -27,7 +27,7 @@ internal static class DefaultDeviceMismatch
         {
             return null;
         }
-        var message = channel == AudioChannelKind.System
+        var message = channel == AudioChannelKind.Loopback
             ? $"Устройства вывода по умолчанию различаются: основное — «{console.FriendlyName}», для связи — «{communications.FriendlyName}». "
                 + $"Системный звук захватывается с «{console.FriendlyName}»; если приложение созвона выводит звук на «{communications.FriendlyName}», "
                 + "собеседника не будет слышно: выберите для захвата устройство связи или используйте захват звука процесса."

@@ -123,7 +123,7 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
         CancellationToken cancellationToken)
     {
         WasapiCaptureOptions options = context.Options;
-        bool renderFlow = options.Channel == AudioChannelKind.System;
+        bool renderFlow = options.Channel == AudioChannelKind.Loopback;
         AudioDeviceFlow flow = renderFlow ? AudioDeviceFlow.Render : AudioDeviceFlow.Capture;
         DeviceSelector selector = options.Device
             ?? (renderFlow ? DeviceSelector.DefaultConsole : DeviceSelector.DefaultCommunications);
@@ -255,7 +255,7 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
         {
             LogSilenceRendererFailed(context.Logger, ex);
             context.Sink.ReportWarning(
-                PipelineWarningCode.SilenceRendererFailed,
+                PipelineWarningCode.SilenceRendererUnavailable,
                 $"Тихий рендер не запущен ({CaptureFailure.Describe(ex)}): " +
                 "пакеты loopback могут не приходить в тишине, пропуски заполнятся тишиной.");
             return null;
@@ -420,7 +420,7 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
             if (rung == CaptureFormatRung.DeviceSilent && !captureFormat.IsCanonicalRate)
             {
                 rc.Context.Sink.ReportWarning(
-                    PipelineWarningCode.CaptureResampled,
+                    PipelineWarningCode.FormatConversionFallback,
                     $"WASAPI не дал 16 кГц моно: захват в формате {captureFormat.Describe()}, ресемплинг в конвейере.");
             }
             return RungOutcome.Done(new OpenResult(OpenStatus.Capturing, displayName, DescribeFormat(rung, captureFormat, withAec), attempt));
@@ -556,7 +556,7 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
         }
 
         builder.WithDevice(device ?? throw new InvalidOperationException("Устройство захвата не выбрано."));
-        if (options.Channel == AudioChannelKind.System)
+        if (options.Channel == AudioChannelKind.Loopback)
         {
             builder.WithLoopbackCapture();
         }

@@ -13,11 +13,11 @@ internal sealed class CaptureDiagnostics
 {
     /// <summary>
     /// Создает диагностику поверх процессного <see cref="StuckThreadRegistry"/>. <paramref name="channel"/> задает
-    /// срез реестра, в который записываются залипания: транспортный захват (<c>Transport</c>) или микрофонная обработка (<c>Mic</c>).
+    /// срез реестра, в который записываются залипания: системный звук (<c>Loopback</c>) или микрофон (<c>Microphone</c>).
     /// </summary>
     /// <param name="registry">Процессный реестр залипших потоков.</param>
     /// <param name="channel">Срез реестра, в котором живут залипания (по умолчанию транспортный).</param>
-    public CaptureDiagnostics(StuckThreadRegistry registry, AudioChannelKind channel = AudioChannelKind.Transport)
+    public CaptureDiagnostics(StuckThreadRegistry registry, AudioChannelKind channel = AudioChannelKind.Loopback)
     {
         ArgumentNullException.ThrowIfNull(registry);
         Registry = registry;
@@ -30,8 +30,8 @@ internal sealed class CaptureDiagnostics
     public StuckThreadRegistry Registry { get; }
 
     /// <summary>
-    /// Срез реестра (канал аудио), который эта диагностика заполняет: <c>Transport</c> для транспортного
-    /// захвата, <c>Mic</c> для микрофонной обработки.
+    /// Срез реестра (канал аудио), который эта диагностика заполняет: <c>Loopback</c> для транспортного
+    /// захвата, <c>Microphone</c> для микрофонной обработки.
     /// </summary>
     public AudioChannelKind Channel { get; }
 

@@ -15,13 +15,13 @@ internal static class RestartPolicy
     /// <summary>Устройство канала для «по умолчанию»: вывод — console, остальные каналы — communications.</summary>
     public static DeviceSelector DefaultSelectorFor(AudioChannelKind channel) => channel switch
     {
-        AudioChannelKind.Output => DeviceSelector.DefaultConsole,
+        AudioChannelKind.Loopback => DeviceSelector.DefaultConsole,
         _ => DeviceSelector.DefaultCommunications
     };
 
     /// <summary>Поток устройства по умолчанию для канала.</summary>
     public static AudioDeviceFlow FlowOf(AudioChannelKind channel) =>
-        channel == AudioChannelKind.Output ? AudioDeviceFlow.Render : AudioDeviceFlow.Capture;
+        channel == AudioChannelKind.Loopback ? AudioDeviceFlow.Render : AudioDeviceFlow.Capture;
 
     /// <summary>Прямое каноническое «устройство по умолчанию» — отслеживается его id, а не его параметрами.</summary>
     public static bool IsDefaultSelector(DeviceSelector selector) =>
@@ -86,7 +86,7 @@ internal static class RestartPolicy
                 if (changed.Flow != AudioDeviceFlow.Render ||
                     changed.Role != DeviceRole.Console ||
                     !context.EchoCancellation ||
-                    context.Channel != AudioChannelKind.Input ||
+                    context.Channel != AudioChannelKind.Microphone ||
                     current is null)
                 {
                     return null;

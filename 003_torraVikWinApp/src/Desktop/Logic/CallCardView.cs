@@ -64,7 +64,7 @@ public static class CallCardText
         var key = summary.State switch
         {
             StoredSessionState.Faulted => "Calls_Meta_Faulted",
-            StoredSessionState.SupersededByDeath => "Calls_Meta_Interrupted",
+            StoredSessionState.Interrupted => "Calls_Meta_Interrupted",
             _ => "Calls_Meta",
         };
         return UiText.Format(key, culture, summary.StartedAt, duration);
@@ -104,7 +104,6 @@ public static class CallCardText
             { State: DiarizationState.Running, IsRunningNow: true } => CallBadge.Diarizing,
             {
                 EffectiveState: DiarizationState.Pending or DiarizationState.Running
-                    or DiarizationState.Interrupted
             } => CallBadge.AwaitingDiarization,
             _ => CallBadge.None,
         };

@@ -369,7 +369,7 @@ public partial class CallViewPage : ContentPage
         {
             _logger.LogWarning("Протокол сессии #{SessionId}: решение по спорному моменту не записано ({Code})",
                 _sessionId, error.Code);
-            if (error.Code == StoreErrorCode.AlreadyDeleted)
+            if (error.Code == StoreErrorCode.SessionNotFound)
             {
                 await LeaveAsync(CallDeleteResult.AlreadyGone);
                 return;

@@ -37,7 +37,7 @@ public partial class CallViewPage : ContentPage
             SetRenameEditing(false);
             Changed?.Invoke(_sessionId);
         }
-        catch (SessionStoreException ex) when (ex.Code == StoreErrorCode.NotFound)
+        catch (SessionStoreException ex) when (ex.Code == StoreErrorCode.SessionNotFound)
         {
             _logger.LogWarning("Протокол сессии #{SessionId}: название не сохранено ({Code})",
                 _sessionId, ex.Code);
@@ -52,7 +52,7 @@ public partial class CallViewPage : ContentPage
         catch (Exception ex)
         {
             _logger.LogError(ex, "Протокол сессии #{SessionId}: название не сохранено", _sessionId);
-            ShowRenameError(EditMessages.StoreError(StoreErrorCode.Database, culture));
+            ShowRenameError(EditMessages.StoreError(StoreErrorCode.Unexpected, culture));
         }
         finally
         {

@@ -248,13 +248,13 @@ public partial class CallViewPage : ContentPage
     {
         switch (code)
         {
-            case StoreErrorCode.Conflict:
+            case StoreErrorCode.SessionNotFound:
                 _edit = null;
                 _editSequence = null;
                 await LeaveAsync(CallDeleteResult.AlreadyGone);
                 return true;
 
-            case StoreErrorCode.Stale:
+            case StoreErrorCode.Conflict:
                 CloseEditor();
                 await ReloadAsync(force: false);
                 ShowNotice(EditMessages.StoreError(code, culture));
@@ -298,7 +298,7 @@ public partial class CallViewPage : ContentPage
         catch (SessionStoreException exception)
         {
             _logger.LogWarning("Протокол сессии #{SessionId}: возврат реплики не выполнен ({Code})", _sessionId, exception.Code);
-            if (exception.Code == StoreErrorCode.Conflict)
+            if (exception.Code == StoreErrorCode.SessionNotFound)
             {
                 _edit = null;
                 _editSequence = null;

@@ -12,7 +12,7 @@ public sealed record RedoDiarizationRequest(
     int? SpeakerCountHint,
     DiarizationApplyScope Scope,
     string? ExternalAudioFilePath = null,
-    DiarizationChannelTarget ChannelTarget = DiarizationChannelTarget.All,
+    DiarizationChannelTarget ChannelTarget = DiarizationChannelTarget.Both,
     string? ExternalMicAudioFilePath = null);
 
 /// <summary>

@@ -98,7 +98,7 @@ internal static class WorkerEntry
         try
         {
             output ??= CreateOutput(ports);
-            output.Write(DiarizationWorkerMessage.Serialize(new WorkerFailed(DiarizationWorkerError.InternalFault, $"Непредвиденная ошибка: {error.GetType().Name}.")) + "\n");
+            output.Write(DiarizationWorkerMessage.Serialize(new WorkerFailed(DiarizationWorkerError.Unexpected, $"Непредвиденная ошибка: {error.GetType().Name}.")) + "\n");
         }
         catch (Exception formatFailure) when (formatFailure is IOException or ObjectDisposedException or UnauthorizedAccessException)
         {

@@ -60,7 +60,7 @@ public sealed class FeedModel
 
     /// <summary>
     /// Whether several people sit at the microphone, so a microphone sentence is
-    /// <see cref="SpeakerRole.OtherMic"/> rather than <see cref="SpeakerRole.Me"/>. The
+    /// <see cref="SpeakerRole.Microphone"/> rather than <see cref="SpeakerRole.Me"/>. The
     /// host decides this. Not part of a reset's <see cref="Reset"/> call, so it can change
     /// between two sentences: the next sentence may then be a different person.
     /// </summary>
@@ -84,7 +84,7 @@ public sealed class FeedModel
         {
             if (MultipleMicSpeakers)
             {
-                role = SpeakerRole.OtherMic; speaker = UiText.Get("Common_SpeakerAtMic", _culture); colorSlot = 17;
+                role = SpeakerRole.Microphone; speaker = UiText.Get("Common_SpeakerAtMic", _culture); colorSlot = 17;
             }
             else
             {
@@ -93,7 +93,7 @@ public sealed class FeedModel
         }
         else
         {
-            role = SpeakerRole.RemoteCluster; speaker = _othersName; colorSlot = -1;
+            role = SpeakerRole.Remote; speaker = _othersName; colorSlot = -1;
         }
         return AddLine(role, cluster, speaker, colorSlot,
                        new FeedLine(utterance.Sequence, TimeText.Timecode(utterance.Start), utterance.Text));
@@ -108,7 +108,7 @@ public sealed class FeedModel
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         _othersName = name;
         var changes = new List<FeedChange>();
-        foreach (var group in _groups.Where(g => g.Role == SpeakerRole.RemoteCluster
+        foreach (var group in _groups.Where(g => g.Role == SpeakerRole.Remote
                                                  && g.Cluster is null))
         {
             group.Speaker = name;
@@ -141,7 +141,7 @@ public sealed class FeedModel
             var name = !string.IsNullOrWhiteSpace(speaker?.DisplayName) ? speaker.DisplayName
                        : role switch
                        {
-                           SpeakerRole.OtherMic => cluster is null
+                           SpeakerRole.Microphone => cluster is null
                                ? UiText.Get("Common_SpeakerAtMic", _culture)
                                : SpeakerNames.For(role, cluster, null, _culture),
                            SpeakerRole.Me => _meName,

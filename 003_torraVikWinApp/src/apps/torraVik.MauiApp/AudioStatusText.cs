@@ -43,11 +43,11 @@ public static class AudioStatusText
         var unavailable = info.Availability switch
         {
             // Decided rather than waiting to be discovered.
-            CallAudioAvailability.UnsupportedFormat => UiText.Get("CallView_AudioUnsupported", culture),
+            CallAudioAvailability.Failed => UiText.Get("CallView_AudioUnsupported", culture),
             CallAudioAvailability.Deleted => Deleted(info.DeletedAt ?? session.AudioDeletedAt, culture, timeProvider ?? TimeProvider.System),
-            CallAudioAvailability.Unknown => UiText.Get("CallView_AudioRecording", culture),
-            CallAudioAvailability.MissingFile => UiText.Get("CallView_AudioMissing", culture),
-            CallAudioAvailability.NotStored => UiText.Get("CallView_AudioNotStored", culture),
+            CallAudioAvailability.Recording => UiText.Get("CallView_AudioRecording", culture),
+            CallAudioAvailability.Missing => UiText.Get("CallView_AudioMissing", culture),
+            CallAudioAvailability.NoAudio => UiText.Get("CallView_AudioNotStored", culture),
             _ => UiText.Get("CallView_AudioUnreadable", culture),
         };
 

@@ -17,7 +17,7 @@ public sealed record OverlapRowView(
     IReadOnlyList<OverlapAction> Actions,
     string Description,
     string? RefinedText = null,
-    torraVik.Core.Overlaps.OverlapRefinementState RefinedState = torraVik.Core.Overlaps.OverlapRefinementState.NotStarted,
+    torraVik.Core.Overlaps.OverlapRefinementState RefinedState = torraVik.Core.Overlaps.OverlapRefinementState.None,
     string? RefinedPrompt = null);
 
 public sealed record OverlapPanel(

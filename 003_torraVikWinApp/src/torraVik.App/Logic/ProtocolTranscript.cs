@@ -35,8 +35,8 @@ public sealed class ProtocolTranscript
 
     private static OverlapLineMark MarkOf(OverlapMomentState state) => state switch
     {
-        OverlapMomentState.ReadyForML => OverlapLineMark.Pending,
-        OverlapMomentState.Resolved => OverlapLineMark.Done,
+        OverlapMomentState.New => OverlapLineMark.Pending,
+        OverlapMomentState.Done => OverlapLineMark.Done,
         _ => OverlapLineMark.Other,
     };
 
@@ -47,7 +47,7 @@ public sealed class ProtocolTranscript
     private static string PreviousSpeaker(StoredAutoMove moved, Dictionary<long, StoredSpeaker> speakers,
         CultureInfo culture) => speakers.TryGetValue(moved.FromSpeakerId, out var from)
         ? SpeakerNames.For(from.Role, from.Cluster, from.DisplayName, culture)
-        : SpeakerNames.For(SpeakerRole.Participant, moved.FromCluster, null, culture);
+        : SpeakerNames.For(SpeakerRole.Remote, moved.FromCluster, null, culture);
 
     /// <summary>
     /// Подсказка переноса для строки наложения. Подсказанная реплика может принадлежать другому

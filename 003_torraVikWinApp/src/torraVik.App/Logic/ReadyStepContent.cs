@@ -15,7 +15,7 @@ public static class ReadyStepContent
         System.Globalization.CultureInfo? culture = null) => ConsentPolicy.Content(
             ConsentPrompt.FirstConfirmation,
             audio,
-            diarizationModelsReady ? DiarizationMode.Available : DiarizationMode.Unavailable,
+            diarizationModelsReady ? DiarizationMode.Capture : DiarizationMode.ModelsUnavailable,
             voiceOverlapDetectionEnabled: true,
             transcriptionModelsReady: true,
             culture);

@@ -27,7 +27,7 @@ public sealed record RedoDialogView(
 	RedoScopeView All,
 	bool ProcessOverlaps = true,
 	string? ProcessOverlapsNote = null,
-	DiarizationChannelTarget ChannelTarget = DiarizationChannelTarget.Remote,
+	DiarizationChannelTarget ChannelTarget = DiarizationChannelTarget.Loopback,
 	bool HasMicAudio = true,
 	bool HasLoopbackAudio = true,
 	string? MicAudioInfo = null,
@@ -53,7 +53,7 @@ public static class RedoDiarization
 		ArgumentNullException.ThrowIfNull(session);
 		ArgumentNullException.ThrowIfNull(options);
 		bool needsMic = options.ChannelTarget is DiarizationChannelTarget.Microphone or DiarizationChannelTarget.Both;
-		bool needsRemote = options.ChannelTarget is DiarizationChannelTarget.Remote or DiarizationChannelTarget.Both;
+		bool needsRemote = options.ChannelTarget is DiarizationChannelTarget.Loopback or DiarizationChannelTarget.Both;
 		bool micPresent = HasChannelAudio(audio, AudioChannelKind.Microphone);
 		bool remotePresent = HasChannelAudio(audio, AudioChannelKind.Loopback);
 		bool missingMic = needsMic && !micPresent && string.IsNullOrWhiteSpace(options.MicAudioFilePath);
@@ -98,7 +98,7 @@ public static class RedoDiarization
 		CallAudioInfo? audio,
 		DiarizationRunState? appRun)
 	{
-		return CanRedo(session, audio, appRun, DiarizationChannelTarget.Remote)
+		return CanRedo(session, audio, appRun, DiarizationChannelTarget.Loopback)
 			|| ((session.MicDiarization || session.MicDiarizationState is not null)
 				&& CanRedo(session, audio, appRun, DiarizationChannelTarget.Microphone));
 	}
@@ -122,7 +122,7 @@ public static class RedoDiarization
 			return false;
 		}
 
-		bool targetsRemote = channelTarget is DiarizationChannelTarget.Remote or DiarizationChannelTarget.Both;
+		bool targetsRemote = channelTarget is DiarizationChannelTarget.Loopback or DiarizationChannelTarget.Both;
 		bool targetsMic = channelTarget is DiarizationChannelTarget.Microphone or DiarizationChannelTarget.Both;
 		if (targetsRemote)
 		{
@@ -134,10 +134,9 @@ public static class RedoDiarization
 			}
 			bool needsRun = diarization.EffectiveState switch
 			{
-				DiarizationState.Diarized => true,
+				DiarizationState.Completed => true,
 				DiarizationState.Skipped => diarization.EffectiveReason
-					is DiarizationReason.TooFewSpeakers or DiarizationReason.TooLittleTalk
-					or DiarizationReason.SingleParticipant or DiarizationReason.NoSpeech or DiarizationReason.AudioTooShort,
+					is DiarizationReason.SingleSpeaker or DiarizationReason.NoSpeakers,
 				_ => false,
 			};
 			if (!needsRun || !HasChannelAudio(audio, AudioChannelKind.Loopback))
@@ -175,7 +174,7 @@ public static class RedoDiarization
 	public static int FreeUtterances(StoredSession session, SpeakerNamePolicy names)
 	{
 		ArgumentNullException.ThrowIfNull(session);
-		if (names != SpeakerNamePolicy.ResetKnownNames)
+		if (names != SpeakerNamePolicy.Reset)
 		{
 			return FreeUtterances(session);
 		}
@@ -189,11 +188,11 @@ public static class RedoDiarization
 		ArgumentNullException.ThrowIfNull(session);
 		return target switch
 		{
-			DiarizationChannelTarget.Microphone => names == SpeakerNamePolicy.ResetKnownNames
+			DiarizationChannelTarget.Microphone => names == SpeakerNamePolicy.Reset
 				? session.Utterances.Count(utterance => utterance.Channel == AudioChannelKind.Microphone)
 				: session.Utterances.Count(utterance => utterance.Channel == AudioChannelKind.Microphone
 					&& utterance.SpeakerSource != UtteranceSpeakerSource.Manual),
-			DiarizationChannelTarget.Both => names == SpeakerNamePolicy.ResetKnownNames
+			DiarizationChannelTarget.Both => names == SpeakerNamePolicy.Reset
 				? session.Utterances.Count
 				: session.Utterances.Count(utterance => utterance.SpeakerSource != UtteranceSpeakerSource.Manual),
 			_ => FreeUtterances(session, names),
@@ -219,22 +218,22 @@ public static class RedoDiarization
 		// redo; with a microphone analysis and both channels' audio, both channels; otherwise remote.
 		bool hasMic = HasChannelAudio(audio, AudioChannelKind.Microphone);
 		bool hasRemote = HasChannelAudio(audio, AudioChannelKind.Loopback);
-		int remoteFree = FreeUtterances(session, SpeakerNamePolicy.ResetKnownNames, DiarizationChannelTarget.Remote);
+		int remoteFree = FreeUtterances(session, SpeakerNamePolicy.Reset, DiarizationChannelTarget.Loopback);
 		DiarizationChannelTarget defaultTarget = (!hasRemote || remoteFree == 0) && hasMic
 			? DiarizationChannelTarget.Microphone
 			: session.MicDiarization && hasMic && hasRemote
 				? DiarizationChannelTarget.Both
-				: DiarizationChannelTarget.Remote;
+				: DiarizationChannelTarget.Loopback;
 		string overlaps = UiText.Get("Redo_OverlapsWarning", culture);
 		string overlapsReset = overlaps + " " + UiText.Get("Redo_OverlapsWarningReset", culture);
 		(RedoScopeView Unnamed, RedoScopeView All, bool ScopeVisible) Scope(DiarizationChannelTarget target)
 		{
 			// The free counts vary per channel target; the wording stays the same for every one.
-			int scopeCount = FreeUtterances(session, SpeakerNamePolicy.PreserveManualNames, target);
-			int resetCount = FreeUtterances(session, SpeakerNamePolicy.ResetKnownNames, target);
-			RedoScopeView unnamedScope = new(SpeakerNamePolicy.PreserveManualNames, UiText.Get("Redo_Text", culture), null,
+			int scopeCount = FreeUtterances(session, SpeakerNamePolicy.Keep, target);
+			int resetCount = FreeUtterances(session, SpeakerNamePolicy.Reset, target);
+			RedoScopeView unnamedScope = new(SpeakerNamePolicy.Keep, UiText.Get("Redo_Text", culture), null,
 				SpeakerChoices(scopeCount, culture), Free(scopeCount), scopeCount > 0, overlaps);
-			RedoScopeView allScope = new(SpeakerNamePolicy.ResetKnownNames, UiText.Get("Redo_TextResetNames", culture),
+			RedoScopeView allScope = new(SpeakerNamePolicy.Reset, UiText.Get("Redo_TextResetNames", culture),
 				UiText.Get("Redo_ResetNamesWarning", culture), SpeakerChoices(resetCount, culture), Free(resetCount), resetCount > 0, overlapsReset);
 			return (unnamedScope, allScope, resetCount > scopeCount);
 
@@ -276,12 +275,12 @@ public static class RedoDiarization
 		{
 			return null;
 		}
-		bool namesReset = run.SpeakerNames == SpeakerNamePolicy.ResetKnownNames;
+		bool namesReset = run.SpeakerNames == SpeakerNamePolicy.Reset;
 		string outcome;
 		switch (run.Kind)
 		{
 			case DiarizationRunKind.Finished when run.Result is { } finished:
-				if (finished.State == DiarizationState.Diarized)
+				if (finished.State == DiarizationState.Completed)
 				{
 					var lines = new List<string>
 					{
@@ -308,7 +307,7 @@ public static class RedoDiarization
 				break;
 			case DiarizationRunKind.Failed:
 				string problem = string.IsNullOrWhiteSpace(run.Problem)
-					? DiarizationStatusText.Reason(DiarizationReason.ProcessFailed, culture)
+					? DiarizationStatusText.Reason(DiarizationReason.EngineError, culture)
 					: run.Problem;
 				outcome = UiText.Format(run.NotStarted ? "Redo_NotStarted" : "Redo_Failed", culture, problem);
 				break;

@@ -63,10 +63,10 @@ public sealed class CallDeletion
             _logger.LogWarning("Созвон #{SessionId} не удалён: {Code}", sessionId, exception.Code);
             return exception.Code switch
             {
-                StoreErrorCode.NotFound => CallDeleteResult.AlreadyGone,
-                StoreErrorCode.AudioRecording => CallDeleteResult.Recording,
-                StoreErrorCode.AudioFileInUse => CallDeleteResult.AudioInUse,
-                StoreErrorCode.DiarizationRunning => CallDeleteResult.DiarizationRunning,
+                StoreErrorCode.SessionNotFound => CallDeleteResult.AlreadyGone,
+                StoreErrorCode.SessionInUse => CallDeleteResult.Recording,
+                StoreErrorCode.AudioInUse => CallDeleteResult.AudioInUse,
+                StoreErrorCode.DiarizationInProgress => CallDeleteResult.DiarizationRunning,
                 _ => CallDeleteResult.Failed
             };
         }

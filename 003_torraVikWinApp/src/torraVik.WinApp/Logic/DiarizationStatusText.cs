@@ -103,7 +103,7 @@ public static class DiarizationStatusText
         return stored.EffectiveState switch
         {
             DiarizationState.Pending =>
-                stored.EffectiveReason == DiarizationReason.NotStarted
+                stored.EffectiveReason == DiarizationReason.Interrupted
                     ? UiText.Get("CallView_Diarization_Interrupted", culture)
                     : UiText.Get("CallView_Diarization_Awaiting", culture),
             DiarizationState.Running => stored.IsRunningNow

@@ -42,13 +42,13 @@ public static class EditMessages
         {
             StoreErrorCode.Conflict => "Edit_Conflict",
             StoreErrorCode.NameTaken => "Feed_RenameTaken",
-            StoreErrorCode.SpeakerRecording => "Speakers_ReasonRecording",
-            StoreErrorCode.SpeakerDiarizing => "Speakers_ReasonDiarizing",
-            StoreErrorCode.SpeakerProcessing => "Overlaps_Reason_Processing",
-            StoreErrorCode.SessionGone => "Calls_Notice_Deleted",
+            StoreErrorCode.SessionInUse => "Speakers_ReasonRecording",
+            StoreErrorCode.DiarizationInProgress => "Speakers_ReasonDiarizing",
+            StoreErrorCode.OverlapProcessingInProgress => "Overlaps_Reason_Processing",
+            StoreErrorCode.SessionNotFound => "Calls_Notice_Deleted",
             StoreErrorCode.Busy => "Edit_Busy",
-            StoreErrorCode.ReadOnlyStore => "Edit_ReadOnly",
-            StoreErrorCode.StorageFull => "Edit_Full",
+            StoreErrorCode.ReadOnly => "Edit_ReadOnly",
+            StoreErrorCode.Full => "Edit_Full",
             _ => "Edit_Failed",
         };
         return UiText.Get(key, culture);

@@ -60,7 +60,7 @@ public static class OverlapPanelView
 			_Status = ActiveStatus(input, culture);
 		else if(QueueStatus(input.Queue, culture) is string _QueueStatus)
 			_Status = _QueueStatus;
-		else if(input.Audio is { Availability: Core.Playback.CallAudioAvailability.None })
+		else if(input.Audio is { Availability: Core.Playback.CallAudioAvailability.NoAudio })
 			_Status = UiText.Get("Overlaps_NotStored", culture);
 		bool _ModelNeeded		= _AudioUsable == true && _Rows.Count > 0 && input.ModelReady == false;
 
@@ -143,7 +143,7 @@ public static class OverlapPanelView
 		int _Resolved = 0, _Orphan = 0, _Unintelligible = 0, _Failed = 0, _Moved = 0;
 		foreach(StoredOverlapMoment _Moment in _Moments)
 		{
-			if(_Moment.State == OverlapMomentState.Done || _Moment.State == OverlapMomentState.Moved)
+			if(_Moment.State == OverlapMomentState.Done)
 			{
 				++_Resolved;
 				_Orphan += _Moment.SecondVoice?.SpeakerSequence == null ? 1 : 0;
@@ -210,13 +210,13 @@ public static class OverlapPanelView
 	/// <param name="culture">The display language.</param>
 	static OverlapButton FindButton(OverlapPanelInput input, CultureInfo culture)
 	{
-		if(input.Session is { Diarization.EffectiveState: Core.Storage.DiarizationState.Done, Overlaps.Listed: true })
+		if(input.Session is { Diarization.EffectiveState: Core.Storage.DiarizationState.Completed, Overlaps.Listed: true })
 			return OverlapButton.Hidden;
 		if(OverlapActions.DiarizationActive(input) == true)
 			return new OverlapButton(true, false, ActiveStatus(input, culture));
 		if(input.Audio == null)
 			return new OverlapButton(true, false);
-		if(input.Audio.Availability == Core.Playback.CallAudioAvailability.None)
+		if(input.Audio.Availability == Core.Playback.CallAudioAvailability.NoAudio)
 			return new OverlapButton(true, false, UiText.Get("Overlaps_NotStored", culture));
 		string? _Reason = OverlapActions.UnavailableReason(input, culture);
 		return new OverlapButton(true, _Reason == null && OverlapActions.RecordingNow(input) == false, _Reason);
@@ -236,10 +236,10 @@ public static class OverlapPanelView
 		StoredSession _Session = input.Session;
 		if(OverlapScanText.IsActive(input.Diarization))
 			return UiText.Get("Overlaps_Finding", culture);
-		if(_Session.Diarization is not { EffectiveState: Core.Storage.DiarizationState.Done } || OverlapActions.DiarizationActive(input) == true)
+		if(_Session.Diarization is not { EffectiveState: Core.Storage.DiarizationState.Completed } || OverlapActions.DiarizationActive(input) == true)
 		{
 			string? _Status = DiarizationStatusText.For(_Session.Diarization, input.Diarization, culture)
-				?? DiarizationStatusText.Reason(Core.Storage.DiarizationReason.Failed, culture);
+				?? DiarizationStatusText.Reason(Core.Storage.DiarizationReason.EngineError, culture);
 			return UiText.Format("Overlaps_Empty_NotDiarized", culture, _Status);
 		}
 
@@ -266,9 +266,9 @@ public static class OverlapPanelView
 		int _SpeakerSlot = _Heard == null ? SpeakerNames.ColorSlot(_Role, null) : SpeakerNames.ColorSlot(_Heard.Role, _Heard.Cluster);
 		StoredUtterance? _Interrupted = _Session.Utterances.FirstOrDefault(_Utterance => _Utterance.Sequence == moment.Sequence);
 		TimeSpan _SpeakerEnd = _Interrupted?.End ?? moment.OverlapStart + moment.OverlapDuration;
-		string? _Why = moment.Channel == AudioChannelKind.Mixed ? unavailable : OverlapActions.UnavailableReason(input, moment.Channel, culture);
+		string? _Why = OverlapActions.UnavailableReason(input, moment.Channel, culture);
 		// A moment that gave up for missing audio says so even when the call's audio looks usable.
-		if(moment.Failure == global::torraVik.Core.Overlaps.OverlapFailure.MissingAudio && _Why == null)
+		if(moment.Failure == global::torraVik.Core.Overlaps.OverlapFailure.AudioNotRetained && _Why == null)
 			_Why = UiText.Get("Overlaps_NotStored", culture);
 		bool _AudioUsable = OverlapActions.AudioUsable(input, _Why);
 		OverlapMomentDisplay _Display = DisplayOf(moment, input.Queue, _Why);
@@ -284,7 +284,7 @@ public static class OverlapPanelView
 		if(moment.AutoMove != null)
 			_Badges.Add(UiText.Get("Overlaps_Row_AutoMoved", culture));
 
-		string? _Refinement = moment.MainRefinedState == Core.Overlaps.OverlapRefinementState.Manual && string.IsNullOrWhiteSpace(moment.MainRefinedText) == false
+		string? _Refinement = moment.MainRefinedState == Core.Overlaps.OverlapRefinementState.Suggested && string.IsNullOrWhiteSpace(moment.MainRefinedText) == false
 			? UiText.Format("OverlapRefinement_ManualNotice", culture, moment.MainRefinedText)
 			: null;
 		return new OverlapRowView(
@@ -321,7 +321,7 @@ public static class OverlapPanelView
 			if(queue.Pending.Contains(moment.Id))
 				return OverlapMomentDisplay.Queued;
 		}
-		if(moment.Failure == global::torraVik.Core.Overlaps.OverlapFailure.MissingAudio)
+		if(moment.Failure == global::torraVik.Core.Overlaps.OverlapFailure.AudioNotRetained)
 			return OverlapMomentDisplay.Unavailable;
 
 		return moment.State switch

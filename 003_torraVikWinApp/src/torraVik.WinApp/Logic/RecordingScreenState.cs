@@ -203,7 +203,7 @@ public sealed class RecordingScreenState
         // The microphone channel follows the speaker rule - one speaker, or several under the
         // microphone setting - independently of how many channels are capturing (Chapter 7.15).
         var role = utterance.Channel == AudioChannelKind.Microphone
-            ? MultipleMicSpeakers ? SpeakerRole.Room : SpeakerRole.Operator
+            ? MultipleMicSpeakers ? SpeakerRole.Microphone : SpeakerRole.Me
             : utterance.Role;
         Shares.Add(role, utterance.End - utterance.Start);
 

@@ -40,12 +40,12 @@ public static class RetranscribeDialogLogic
         var canSelectMicrophone = !isExternal && availability.IsMicrophoneAvailable;
 
         var defaultTargetChannel = canSelectBoth
-            ? RetranscriptionTargetChannel.BothChannels
+            ? RetranscriptionTargetChannel.Both
             : canSelectLoopback
-                ? RetranscriptionTargetChannel.LoopbackOnly
+                ? RetranscriptionTargetChannel.Loopback
                 : canSelectMicrophone
-                    ? RetranscriptionTargetChannel.MicrophoneOnly
-                    : RetranscriptionTargetChannel.BothChannels; // external mode default
+                    ? RetranscriptionTargetChannel.Microphone
+                    : RetranscriptionTargetChannel.Both; // external mode default
 
         var warningText = UiText.Get("Retranscribe_Warning", culture);
         var missingAudioNoticeText = isExternal ? UiText.Get("Retranscribe_MissingAudioNotice", culture) : null;
@@ -75,9 +75,9 @@ public static class RetranscribeDialogLogic
 
         return targetChannel switch
         {
-            RetranscriptionTargetChannel.BothChannels => availability.IsLoopbackAvailable && availability.IsMicrophoneAvailable,
-            RetranscriptionTargetChannel.LoopbackOnly => availability.IsLoopbackAvailable,
-            RetranscriptionTargetChannel.MicrophoneOnly => availability.IsMicrophoneAvailable,
+            RetranscriptionTargetChannel.Both => availability.IsLoopbackAvailable && availability.IsMicrophoneAvailable,
+            RetranscriptionTargetChannel.Loopback => availability.IsLoopbackAvailable,
+            RetranscriptionTargetChannel.Microphone => availability.IsMicrophoneAvailable,
             _ => false,
         };
     }

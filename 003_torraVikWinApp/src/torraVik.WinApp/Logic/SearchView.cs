@@ -67,7 +67,7 @@ public static class SearchView
     private static string Speaker(SearchHit hit, CultureInfo culture)
     {
         // Неразобранный второй голос — «Голос из наложения» (как он подписан в карточке), а не «Микрофон».
-        var name = hit.OverlapMomentId is not null && hit.Role == SpeakerRole.LocalUser
+        var name = hit.OverlapMomentId is not null && hit.Role == SpeakerRole.Microphone
                    && hit.SpeakerCluster is null && string.IsNullOrWhiteSpace(hit.SpeakerDisplayName)
             ? UiText.Get("SecondVoice_Undetermined", culture)
             : SpeakerNames.For(hit.Role, hit.SpeakerCluster, hit.SpeakerDisplayName, culture);

@@ -24,7 +24,7 @@ public static class SecondVoiceActions
 {
     public static IReadOnlyList<VoiceSpeakerChoice> BuildSpeakerChoices(
         IReadOnlyList<StoredSpeaker> speakers,
-        AudioChannelKind channel = AudioChannelKind.Mixed,
+        AudioChannelKind channel = AudioChannelKind.Loopback,
         CultureInfo? culture = null,
         long? currentSpeakerId = null,
         bool includeNewSpeaker = true)
@@ -84,7 +84,7 @@ public static class SecondVoiceActions
             actions.Add(SecondVoiceAction.ListenVoice);
         }
 
-        if (!moment.Orphan && moment.State == OverlapMomentState.Croscheck)
+        if (!moment.Orphan && moment.State == OverlapMomentState.Done)
             actions.Add(SecondVoiceAction.Reject);
 
         string? reason = null;

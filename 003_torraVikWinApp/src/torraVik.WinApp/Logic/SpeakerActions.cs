@@ -115,30 +115,30 @@ public static class SpeakerActions
         {
             return new HashSet<long>();
         }
-        var isRemoteRun = appRun!.Channel is DiarizationChannelTarget.Remote or DiarizationChannelTarget.Both;
+        var isRemoteRun = appRun!.Channel is DiarizationChannelTarget.Loopback or DiarizationChannelTarget.Both;
         var isMicRun = appRun.Channel is DiarizationChannelTarget.Microphone or DiarizationChannelTarget.Both;
         var ids = new HashSet<long>();
         if (isRemoteRun)
         {
-            if (appRun.SpeakerNames == SpeakerNamePolicy.Auto)
+            if (appRun.SpeakerNames == SpeakerNamePolicy.Reset)
             {
                 // flat per-batch labels ("Sprecher 1"/"Sprecher 2" …), not per-voice cluster numbers
-                ids.UnionWith(session.Speakers.Where(s => s.Channel == AudioChannelKind.Remote).Select(s => s.Id));
+                ids.UnionWith(session.Speakers.Where(s => s.Channel == AudioChannelKind.Loopback).Select(s => s.Id));
             }
             else
             {
                 var adopted = new HashSet<long>(session.Utterances
-                    .Where(utterance => utterance.Channel == AudioChannelKind.Remote
-                        && utterance.SpeakerSource != UtteranceSpeakerSource.UserOverride)
+                    .Where(utterance => utterance.Channel == AudioChannelKind.Loopback
+                        && utterance.SpeakerSource != UtteranceSpeakerSource.Manual)
                     .Select(utterance => utterance.SpeakerId));
                 ids.UnionWith(session.Speakers
-                    .Where(s => s.Channel == AudioChannelKind.Remote && adopted.Contains(s.Id))
+                    .Where(s => s.Channel == AudioChannelKind.Loopback && adopted.Contains(s.Id))
                     .Select(s => s.Id));
             }
         }
         if (isMicRun)
         {
-            if (appRun.SpeakerNames == SpeakerNamePolicy.Auto)
+            if (appRun.SpeakerNames == SpeakerNamePolicy.Reset)
             {
                 // flat per-batch labels ("Sprecher 1"/"Sprecher 2" …), not per-voice cluster numbers
                 ids.UnionWith(session.Speakers.Where(s => s.Channel == AudioChannelKind.Microphone).Select(s => s.Id));
@@ -147,7 +147,7 @@ public static class SpeakerActions
             {
                 var adopted = new HashSet<long>(session.Utterances
                     .Where(utterance => utterance.Channel == AudioChannelKind.Microphone
-                        && utterance.SpeakerSource != UtteranceSpeakerSource.UserOverride)
+                        && utterance.SpeakerSource != UtteranceSpeakerSource.Manual)
                     .Select(utterance => utterance.SpeakerId));
                 ids.UnionWith(session.Speakers
                     .Where(s => s.Channel == AudioChannelKind.Microphone && adopted.Contains(s.Id) && string.IsNullOrWhiteSpace(s.DisplayName) && s.Role != SpeakerRole.Me)
@@ -167,7 +167,7 @@ public static class SpeakerActions
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(culture);
-        if (session.Diarization is not { EffectiveState: DiarizationState.Succeeded })
+        if (session.Diarization is not { EffectiveState: DiarizationState.Completed })
         {
             return Array.Empty<NewVoiceCard>();
         }
@@ -292,7 +292,7 @@ public static class SpeakerActions
     {
         var speakers = Participants(session, culture);
         var current = speakers.FirstOrDefault(view => view.SpeakerId == currentSpeakerId);
-        var targetChannel = current?.Channel ?? AudioChannelKind.Remote;
+        var targetChannel = current?.Channel ?? AudioChannelKind.Loopback;
         var list = new List<SpeakerView>();
         list.AddRange(speakers.Where(view => view.Channel == targetChannel && view.SpeakerId != currentSpeakerId));
         return list;

@@ -91,7 +91,7 @@ namespace torraVik.WinApp.Logic
                 return new UpdateBarModel(
                     UpdateBarMode.Notice, UpdateText.NoticeText(notice, culture),
                     UpdateText.NoticeSecondLine(notice, culture), false, false, false, false,
-                    ShowClose: true, ShowPageButtons: notice.Kind is UpdateNoticeKind.AttemptsExhausted, null);
+                    ShowClose: true, ShowPageButtons: notice.Kind is UpdateNoticeKind.NoMoreAttempts, null);
             }
             if (snapshot.BarVisible && snapshot.Offer is { } offer)
             {
@@ -214,9 +214,9 @@ namespace torraVik.WinApp.Logic
             return notice.Kind switch
             {
                 UpdateNoticeKind.Updated => UiText.Format("Update_Updated", culture, notice.Version),
-                UpdateNoticeKind.FailedInstall => UiText.Format("Update_InstallFailed",
+                UpdateNoticeKind.Failed => UiText.Format("Update_InstallFailed",
                     culture, notice.Version, notice.MsiExitCode?.ToString(CultureInfo.InvariantCulture) ?? NoCode, notice.RunningVersion),
-                UpdateNoticeKind.InterruptedInstall => UiText.Format("Update_InstallInterrupted", culture, notice.Version, notice.RunningVersion),
+                UpdateNoticeKind.Interrupted => UiText.Format("Update_InstallInterrupted", culture, notice.Version, notice.RunningVersion),
                 UpdateNoticeKind.RebootRequired => UiText.Format("Update_RebootRequired", culture, notice.Version),
                 UpdateNoticeKind.Corrupted => UiText.Get("Update_Corrupted", culture),
                 // Kinds without a dedicated line show the failed line rather than nothing.
@@ -234,9 +234,9 @@ namespace torraVik.WinApp.Logic
             ArgumentNullException.ThrowIfNull(notice);
             return notice.Kind switch
             {
-                UpdateNoticeKind.FailedInstall or UpdateNoticeKind.InterruptedInstall when notice.RetryAtClose
+                UpdateNoticeKind.Failed or UpdateNoticeKind.Interrupted when notice.RetryAtClose
                     => UiText.Get("Update_RetryAtClose", culture),
-                UpdateNoticeKind.AttemptsExhausted => UiText.Get("Update_NoMoreAttempts", culture),
+                UpdateNoticeKind.NoMoreAttempts => UiText.Get("Update_NoMoreAttempts", culture),
                 _ => null
             };
         }
@@ -283,7 +283,7 @@ namespace torraVik.WinApp.Logic
             if (snapshot.Target is null) return false;
             return (snapshot.Target == UpdateTarget.Portable && snapshot.Offer is not null)
                 || snapshot.AttemptsExhausted
-                || snapshot.Notice is { Kind: UpdateNoticeKind.AttemptsExhausted }
+                || snapshot.Notice is { Kind: UpdateNoticeKind.NoMoreAttempts }
                 || snapshot.ButtonResult == UpdateButtonResult.Unavailable;
         }
 

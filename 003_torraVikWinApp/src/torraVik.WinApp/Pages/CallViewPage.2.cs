@@ -131,18 +131,18 @@ public partial class CallViewPage : ContentPage
                     _sessionId, ex.Code);
                 switch (ex.Code)
                 {
-                    case StoreErrorCode.SessionGone:
+                    case StoreErrorCode.SessionNotFound:
                         _edit = null;
                         _editVoiceMoment = null;
                         await LeaveAsync(CallDeleteResult.AlreadyGone);
                         return true;
-                    case StoreErrorCode.SecondVoiceChanged:
+                    case StoreErrorCode.OverlapInvalidState:
                         CloseEditor();
                         await ReloadAsync(keepScroll: false);
                         ShowNotice(EditMessages.StoreError(ex.Code, culture), error: false);
                         return true;
-                    case StoreErrorCode.SecondVoiceMissing:
-                    case StoreErrorCode.SpeakerGone:
+                    case StoreErrorCode.OverlapNotFound:
+                    case StoreErrorCode.SpeakerNotFound:
                         CloseEditor();
                         await ReloadAsync(keepScroll: false);
                         return true;
@@ -187,7 +187,7 @@ public partial class CallViewPage : ContentPage
         catch (SessionStoreException ex)
         {
             _logger.LogWarning("Протокол сессии #{SessionId}: имя не записано ({Code})", _sessionId, ex.Code);
-            if (ex.Code == StoreErrorCode.SessionGone)
+            if (ex.Code == StoreErrorCode.SessionNotFound)
             {
                 _sessionGone = true;
             }

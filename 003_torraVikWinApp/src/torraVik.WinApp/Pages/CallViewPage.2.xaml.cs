@@ -178,7 +178,7 @@ public partial class CallViewPage : ContentPage
         {
             var store = _store.Store;
             if (store is null)
-                return EditMessages.StoreError(StoreErrorCode.DatabaseFailure, culture);
+                return EditMessages.StoreError(StoreErrorCode.Unexpected, culture);
 
             try
             {
@@ -190,7 +190,7 @@ public partial class CallViewPage : ContentPage
                 _logger.LogWarning(
                     "Протокол сессии #{SessionId}: слияние не выполнено ({Code})", _sessionId, ex.Code);
 
-                _sessionGone |= ex.Code == StoreErrorCode.SessionMissing;
+                _sessionGone |= ex.Code == StoreErrorCode.SessionNotFound;
                 return EditMessages.StoreError(ex.Code, culture);
             }
         }
@@ -231,7 +231,7 @@ public partial class CallViewPage : ContentPage
             {
                 var store = _store.Store;
                 if (store is null)
-                    return EditMessages.StoreError(StoreErrorCode.DatabaseFailure, culture);
+                    return EditMessages.StoreError(StoreErrorCode.Unexpected, culture);
 
                 try
                 {
@@ -248,7 +248,7 @@ public partial class CallViewPage : ContentPage
                     _logger.LogWarning(
                         "Протокол сессии #{SessionId}: перенос не выполнен ({Code})", _sessionId, ex.Code);
 
-                    _sessionGone |= ex.Code == StoreErrorCode.SessionMissing;
+                    _sessionGone |= ex.Code == StoreErrorCode.SessionNotFound;
                     return EditMessages.StoreError(ex.Code, culture);
                 }
             },
@@ -394,8 +394,7 @@ public partial class CallViewPage : ContentPage
         WaveformView.Invalidate();
 
         // Подсветка и прокрутка — только когда звонок звучит или стоит на паузе; иначе подсветка снимается.
-        var showHighlight = player.State is PlaybackState.Playing or PlaybackState.Paused
-            or PlaybackState.PlayingRange;
+        var showHighlight = player.State is PlaybackState.Playing or PlaybackState.Paused;
 
         UpdateHighlight(showHighlight ? position : null);
     }

@@ -231,7 +231,7 @@ public partial class CallViewPage : ContentPage
         TitleLabel.Text = state.Title;
         MetaLabel.Text = state.Meta;
         var player = _player;
-        if (player is { State: PlaybackState.Playing or PlaybackState.Paused or PlaybackState.Finished })
+        if (player is { State: PlaybackState.Playing or PlaybackState.Paused or PlaybackState.Ended })
         {
             transcript.SetPosition(player.Position);
         }

@@ -26,12 +26,12 @@ public partial class CallViewPage : ContentPage
         var stage = progress.Stage switch
         {
             RetranscriptionStage.Validating => AppResources.Retranscribe_StageValidating,
-            RetranscriptionStage.Decoding => AppResources.Retranscribe_StageDecoding,
-            RetranscriptionStage.Recognizing => AppResources.Retranscribe_StageRecognizing,
-            RetranscriptionStage.Clustering => AppResources.Retranscribe_StageClustering,
-            RetranscriptionStage.Matching => AppResources.Retranscribe_StageMatching,
-            RetranscriptionStage.Saving => AppResources.Retranscribe_StageSaving,
-            RetranscriptionStage.Overlaps => AppResources.Retranscribe_StageOverlaps,
+            RetranscriptionStage.DecodingAudio => AppResources.Retranscribe_StageDecoding,
+            RetranscriptionStage.RecognizingSpeech => AppResources.Retranscribe_StageRecognizing,
+            RetranscriptionStage.ClusteringSpeakers => AppResources.Retranscribe_StageClustering,
+            RetranscriptionStage.MatchingSpeakers => AppResources.Retranscribe_StageMatching,
+            RetranscriptionStage.ReplacingDatabaseRecords => AppResources.Retranscribe_StageSaving,
+            RetranscriptionStage.InvalidatingOverlaps => AppResources.Retranscribe_StageOverlaps,
             RetranscriptionStage.Completed => AppResources.Retranscribe_SuccessNotice,
             _ => progress.Stage.ToString(),
         };
@@ -345,7 +345,7 @@ public partial class CallViewPage : ContentPage
     private void OnVoiceStateChanged(CallAudioPlayer player)
     {
         if (!ReferenceEquals(player, _voicePlayer)
-            || player.State is not (PlaybackState.Completed or PlaybackState.Error or PlaybackState.Lost))
+            || player.State is not (PlaybackState.Ended or PlaybackState.Failed))
         {
             return;
         }

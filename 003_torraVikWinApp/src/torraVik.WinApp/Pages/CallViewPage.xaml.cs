@@ -136,7 +136,7 @@ namespace torraVik.WinApp.Pages
                 foreach (var channel in info.Tracks)
                 {
                     var wave = WaveformTrack.Start(channel, cancel.Token);
-                    if (channel.Channel == AudioChannelKind.Me)
+                    if (channel.Channel == AudioChannelKind.Microphone)
                         _waveMe = wave;
                     else
                         _waveThem = wave;
@@ -290,7 +290,7 @@ namespace torraVik.WinApp.Pages
                 if (phase is RecordingPhase.Idle or RecordingPhase.Saved or RecordingPhase.Completed)
                 {
                     var wave = _audio;
-                    if (wave is not null && wave.Availability == CallAudioAvailability.Ready)
+                    if (wave is not null && wave.Availability == CallAudioAvailability.Available)
                         await ReloadAsync(true);
                 }
                 if (phase is RecordingPhase.Idle or RecordingPhase.Saved or RecordingPhase.Completed)

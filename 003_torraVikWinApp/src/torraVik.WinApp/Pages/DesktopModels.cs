@@ -24,7 +24,7 @@ public sealed record ParticipantItem(SpeakerView View, string MenuDescription, b
     public string Name => View.Name;
     public string Initials => View.Initials;
     public int ColorSlot => View.ColorSlot;
-    public bool CanAssignMe => View.Channel == Core.Audio.AudioChannelKind.Input
+    public bool CanAssignMe => View.Channel == Core.Audio.AudioChannelKind.Microphone
                                && View.Role != SpeakerViewRole.Unrecognized;
 
     public static ParticipantItem From(SpeakerView view, System.Globalization.CultureInfo culture, bool canListen = false)

@@ -69,7 +69,7 @@ public partial class FeedPage : ContentPage, IRecordingPageView
         MessageLabel.Text = view.Message ?? string.Empty;
         OpenCallButton.IsVisible = view.CanOpenCall;
         RenameButton.IsEnabled = _recording.Phase is RecordingPhase.Recording or RecordingPhase.Paused
-            && _recording.Recording?.SpeakerIds.ContainsKey(Core.Audio.AudioChannelKind.Mic) == true;
+            && _recording.Recording?.SpeakerIds.ContainsKey(Core.Audio.AudioChannelKind.Microphone) == true;
     }
 
     public void ShowTimer(string timer) => TimerLabel.Text = timer;
@@ -142,7 +142,7 @@ public partial class FeedPage : ContentPage, IRecordingPageView
         var store = _store.Store;
         var recording = _recording.Recording;
         if (store is null || recording?.SessionId is not { } sessionId ||
-            !recording.SpeakerIds.TryGetValue(Core.Audio.AudioChannelKind.Mic, out var speakerId))
+            !recording.SpeakerIds.TryGetValue(Core.Audio.AudioChannelKind.Microphone, out var speakerId))
         {
             ShowRenameError(AppResources.Feed_RenameFailed);
             return;

@@ -146,7 +146,7 @@ public sealed class AppStoreHost : IAsyncDisposable
     }
 
     /// <summary>Повторное открытие после сбоя с кодом
-    /// <see cref="StoreErrorCode.InterruptedMigration"/>: снова тот же
+    /// <see cref="StoreErrorCode.MigrationFailed"/>: снова тот же
     /// путь проверки и переноса (перенос, начатый повторно,
     /// продолжается с места стоп-точки без разрушительных действий —
     /// §7.5 п.9).</summary>

@@ -29,7 +29,7 @@ public sealed class DiarizationController : IAsyncDisposable
     private DiarizationRequestKind _currentRequest;
     private int? _currentSpeakers;
     private SpeakerNamePolicy _currentSpeakerNames;
-    private DiarizationChannelTarget _currentChannel = DiarizationChannelTarget.Join;
+    private DiarizationChannelTarget _currentChannel = DiarizationChannelTarget.Loopback;
     private bool _currentRequeue;
     private int _holds;
     private readonly HeavyWorkGate _slot;
@@ -141,7 +141,7 @@ public sealed class DiarizationController : IAsyncDisposable
 
     public void Enqueue(long sessionId, DiarizationRequestKind kind = DiarizationRequestKind.AfterRecording,
         int? speakers = null, SpeakerNamePolicy speakerNames = SpeakerNamePolicy.Keep,
-        DiarizationChannelTarget channel = DiarizationChannelTarget.Join)
+        DiarizationChannelTarget channel = DiarizationChannelTarget.Loopback)
     {
         if (speakers is not null && kind != DiarizationRequestKind.Redo)
             throw new ArgumentException("Число собеседников задаётся только для разметки заново.", nameof(speakers));
@@ -208,7 +208,7 @@ public sealed class DiarizationController : IAsyncDisposable
         var namesTail = speakerNames == SpeakerNamePolicy.Reset
             ? ", имена сбрасываются"
             : string.Empty;
-        var channelTail = channel == DiarizationChannelTarget.Join
+        var channelTail = channel == DiarizationChannelTarget.Loopback
             ? string.Empty
             : $", канал {channel}";
         if (speakers is not null)
@@ -306,7 +306,7 @@ public sealed class DiarizationController : IAsyncDisposable
     private DiarizationRequestKind RequestOf(long sessionId) => _states.TryGetValue(sessionId, out var state) ? state.Request : DiarizationRequestKind.AfterRecording;
     private int? SpeakersOf(long sessionId) => _states.TryGetValue(sessionId, out var state) ? state.Speakers : null;
     private SpeakerNamePolicy SpeakerNamesOf(long sessionId) => _states.TryGetValue(sessionId, out var state) ? state.SpeakerNames : SpeakerNamePolicy.Keep;
-    private DiarizationChannelTarget ChannelOf(long sessionId) => _states.TryGetValue(sessionId, out var state) ? state.Channel : DiarizationChannelTarget.Join;
+    private DiarizationChannelTarget ChannelOf(long sessionId) => _states.TryGetValue(sessionId, out var state) ? state.Channel : DiarizationChannelTarget.Loopback;
 
     private bool TryTakeNextLocked(out long sessionId)
     {
@@ -416,10 +416,10 @@ public sealed class DiarizationController : IAsyncDisposable
     {
         // Разметка после записи берёт признак mic_diarization сессии.
         if (kind == DiarizationRequestKind.AfterRecording
-            && channel == DiarizationChannelTarget.Join
+            && channel == DiarizationChannelTarget.Loopback
             && IsSessionMicDiarizationEnabled(sessionId))
         {
-            channel = DiarizationChannelTarget.Mic;
+            channel = DiarizationChannelTarget.Microphone;
         }
         var request = new DiarizationWorkerRequest(
             _storeRoot,
@@ -494,18 +494,17 @@ public sealed class DiarizationController : IAsyncDisposable
     private static string FailureKey(WorkerFailed? failure)
         => failure?.Error switch
         {
-            DiarizationWorkerError.ModelsNotFound or DiarizationWorkerError.ModelsDirty
-                or DiarizationWorkerError.ModelNotFound => "CallView_Diarization_Reason_ModelsUnavailable",
-            DiarizationWorkerError.StreamMissing => "CallView_Diarization_Reason_AudioMissing",
-            DiarizationWorkerError.PcmUnreadable => "CallView_Diarization_Reason_AudioUnreadable",
-            DiarizationWorkerError.EngineFailure => "CallView_Diarization_Reason_EngineError",
+            DiarizationWorkerError.ModelsUnavailable or DiarizationWorkerError.ModelsCorrupted => "CallView_Diarization_Reason_ModelsUnavailable",
+            DiarizationWorkerError.AudioMissing => "CallView_Diarization_Reason_AudioMissing",
+            DiarizationWorkerError.AudioUnreadable => "CallView_Diarization_Reason_AudioUnreadable",
+            DiarizationWorkerError.EngineFailed => "CallView_Diarization_Reason_EngineError",
             _ => "CallView_Diarization_Reason_WorkerFailed"
         };
 
     private void OnMessage(long sessionId, DiarizationWorkerMessage message)
     {
         if (message is not WorkerProgress progress) return;
-        var percent = progress.Phase == DiarizationPhase.Denoising && progress.Total > 0
+        var percent = progress.Phase == DiarizationPhase.Embeddings && progress.Total > 0
             ? (int)Math.Clamp(progress.Processed * 100 / progress.Total, 0, 100) : (int?)null;
         using (EnterGate())
         {

@@ -32,7 +32,7 @@ public sealed class DiarizationRequests
         int? speakers,
         SpeakerNamePolicy speakerNames,
         bool? processOverlaps = null,
-        DiarizationChannelTarget channelTarget = DiarizationChannelTarget.System)
+        DiarizationChannelTarget channelTarget = DiarizationChannelTarget.Loopback)
     {
         // Отменить ТОЛЬКО обработку этого созвона: обработки других созвонов не трогать.
         await CancelProcessingAsync(sessionId).ConfigureAwait(true);         // затем — перезапуск; если обработки нет, отменять оказалось нечего
@@ -55,16 +55,16 @@ public sealed class DiarizationRequests
         bool? processOverlaps = null)
     {
         ArgumentNullException.ThrowIfNull(request);
-        var speakerNames = request.Scope == DiarizationApplyScope.CurrentMeetingOnly
-            ? SpeakerNamePolicy.Rebuild
-            : SpeakerNamePolicy.Preserve;
+        var speakerNames = request.Scope == DiarizationApplyScope.AllResetNames
+            ? SpeakerNamePolicy.Reset
+            : SpeakerNamePolicy.Keep;
         return RedoAsync(request.SessionId, request.SpeakerCountHint, speakerNames, processOverlaps, request.ChannelTarget);
     }
 
     public async Task ScanAsync(long sessionId)
     {
         await CancelProcessingAsync(sessionId).ConfigureAwait(true);
-        _diarization.Enqueue(sessionId, DiarizationRequestKind.Scan, speakers: null, SpeakerNamePolicy.Preserve);
+        _diarization.Enqueue(sessionId, DiarizationRequestKind.Scan, speakers: null, SpeakerNamePolicy.Keep);
     }
 
     /// <summary>Отмена обработки этого созвона, только если она действительно идёт.</summary>

@@ -31,11 +31,11 @@ public sealed record DiarizationRunState(
     public DiarizationWorkerError? Error { get; init; }
 
     /// <summary>Канал, который размечается.</summary>
-    public DiarizationChannelTarget Channel { get; init; } = DiarizationChannelTarget.System;
+    public DiarizationChannelTarget Channel { get; init; } = DiarizationChannelTarget.Loopback;
 
     /// <summary>Подсказка числа людей для обработки — null, когда запрос был без подсказки.</summary>
     public int? Speakers { get; init; }
 
     /// <summary>Политика имён, с которой выполняется обработка.</summary>
-    public SpeakerNamePolicy SpeakerNames { get; init; } = SpeakerNamePolicy.Preserve;
+    public SpeakerNamePolicy SpeakerNames { get; init; } = SpeakerNamePolicy.Keep;
 }

@@ -176,7 +176,7 @@ public sealed class RecordingController : IAsyncDisposable
             if (_store.State.Status != AppStoreStatus.Ready || _store.Store is not { } store)
             {
                 return Finish(new PreparationResult(PreparationStatus.StoreUnavailable,
-                    AudioRetention.Stored, DiarizationMode.Off, microphone, loopback, null,
+                    AudioRetention.Stored, DiarizationMode.None, microphone, loopback, null,
                     _store.State.Problem, []), RecordingPhase.Failed);
             }
             var settings = await store.GetSettingsAsync(cancel.Token).ConfigureAwait(false);
@@ -190,21 +190,21 @@ public sealed class RecordingController : IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
-            return Finish(new PreparationResult(PreparationStatus.Cancelled, _audio, DiarizationMode.Off,
+            return Finish(new PreparationResult(PreparationStatus.Cancelled, _audio, DiarizationMode.None,
                 microphone, loopback, null, null, []),
                 RecordingPhase.Idle);
         }
         catch (SessionStoreException e)
         {
             _logger.LogWarning("Подготовка записи: хранилище недоступно ({Code})", e.Code);
-            return Finish(new PreparationResult(PreparationStatus.StoreUnavailable, _audio, DiarizationMode.Off,
+            return Finish(new PreparationResult(PreparationStatus.StoreUnavailable, _audio, DiarizationMode.None,
                 microphone, loopback,
                 null, e.Message, []), RecordingPhase.Failed);
         }
         catch (Exception error)
         {
             _logger.LogError("Подготовка записи: непредвиденный сбой быстрой части ({ErrorType})", error.GetType().Name);
-            return Finish(new PreparationResult(PreparationStatus.Failed, _audio, DiarizationMode.Off,
+            return Finish(new PreparationResult(PreparationStatus.Failed, _audio, DiarizationMode.None,
                 microphone, loopback, null,
                 error.Message, []), RecordingPhase.Failed);
         }
@@ -435,7 +435,7 @@ public sealed class RecordingController : IAsyncDisposable
         if (recording is not null) await recording.DisposeAsync().ConfigureAwait(false);
 
         bool failed = outcome is null || outcome.StartFailed
-            || outcome.FinalState == SessionState.FinishedWithErrors;
+            || outcome.FinalState == SessionState.Faulted;
         if (outcome is not null)
         {
             _logger.LogInformation(
@@ -443,11 +443,11 @@ public sealed class RecordingController : IAsyncDisposable
                 outcome.SessionId, outcome.FinalState, outcome.MeUtterances + outcome.RemoteUtterances,
                 (long)(outcome.Metrics.LatencyP95?.TotalMilliseconds ?? 0),
                 (long)(outcome.Metrics.LatencyMax?.TotalMilliseconds ?? 0));
-            if (outcome.CanDiarize && _plan?.Mode == DiarizationMode.Batch
+            if (outcome.CanDiarize && _plan?.Mode == DiarizationMode.Capture
                 && outcome.SessionId is { } sessionId)
             {
                 var target = MultipleMicSpeakers
-                    ? DiarizationChannelTarget.Loopback | DiarizationChannelTarget.Microphone
+                    ? DiarizationChannelTarget.Both
                     : DiarizationChannelTarget.Loopback;
                 _diarization.Enqueue(sessionId, target: target);
             }
@@ -630,11 +630,11 @@ public sealed class RecordingController : IAsyncDisposable
     }
 
     private PreparationResult CancelledResult()
-        => new(PreparationStatus.Cancelled, _audio, _plan?.Mode ?? DiarizationMode.Off,
+        => new(PreparationStatus.Cancelled, _audio, _plan?.Mode ?? DiarizationMode.None,
             _backend.Channels.MicrophoneReady, _backend.Channels.LoopbackReady, null, null, []);
 
     private PreparationResult FailedFallback()
-        => new(PreparationStatus.Failed, _audio, _plan?.Mode ?? DiarizationMode.Off,
+        => new(PreparationStatus.Failed, _audio, _plan?.Mode ?? DiarizationMode.None,
             _backend.Channels.MicrophoneReady, _backend.Channels.LoopbackReady, null, null, []);
 
     private async Task ReleaseResourcesAsync()
@@ -742,7 +742,7 @@ public sealed class RecordingController : IAsyncDisposable
     {
         public void OnNotice(RecordingNotice notice)
         {
-            if (notice is TranscriptNotice { Event: SessionStateChanged { State: SessionState.RunningDual } })
+            if (notice is TranscriptNotice { Event: SessionStateChanged { State: SessionState.Running } })
                 owner.OnRunning();
         }
 

@@ -55,17 +55,17 @@ public static class OverlapActions
             && !DiarizationActive(input);
         var state = moment.State;
 
-        if (canProcess && (state == OverlapMomentState.Pending || state == OverlapMomentState.Deferred))
+        if (canProcess && (state == OverlapMomentState.New || state == OverlapMomentState.Failed))
         {
             actions.Add(OverlapAction.Process);
         }
 
-        if (canProcess && state is OverlapMomentState.Noise or OverlapMomentState.Answered or OverlapMomentState.Done)
+        if (canProcess && state is OverlapMomentState.NoSecondVoice or OverlapMomentState.Unintelligible or OverlapMomentState.Done)
         {
             actions.Add(OverlapAction.Reprocess);
         }
 
-        if (state == OverlapMomentState.Pending)
+        if (state == OverlapMomentState.New)
         {
             actions.Add(OverlapAction.Skip);
         }
@@ -76,7 +76,7 @@ public static class OverlapActions
 
         var file = moment.SecondVoice?.File;
         if (file is { Exists: true }
-            && state is OverlapMomentState.Answered or OverlapMomentState.Done or OverlapMomentState.Rejected)
+            && state is OverlapMomentState.Unintelligible or OverlapMomentState.Done or OverlapMomentState.Rejected)
         {
             if (!RecordingNow(input))
             {
@@ -93,7 +93,7 @@ public static class OverlapActions
             actions.Add(OverlapAction.RestoreVoice);
         }
 
-        if (canProcess && state == OverlapMomentState.Deferred)
+        if (canProcess && state == OverlapMomentState.Failed)
         {
             actions.Add(OverlapAction.Retry);
         }
@@ -123,7 +123,7 @@ public static class OverlapActions
         var ids = new List<long>();
         ids.AddRange(overlaps.Moments
             .Where(moment => !moment.Orphan
-                && moment.State is OverlapMomentState.Pending or OverlapMomentState.Deferred
+                && moment.State is OverlapMomentState.New or OverlapMomentState.Failed
                 && moment.Failure != OverlapFailure.Abandoned)
             .OrderBy(moment => moment.OverlapStart)
             .Select(moment => moment.Id));
@@ -143,7 +143,7 @@ public static class OverlapActions
             return true;
         }
         var diarization = input.Session.Diarization;
-        return diarization is { State: DiarizationState.InProgress, IsRunningNow: true };
+        return diarization is { State: DiarizationState.Running, IsRunningNow: true };
     }
 
     internal static bool RecordingNow(OverlapPanelInput input)
@@ -160,7 +160,7 @@ public static class OverlapActions
     }
 
     internal static string? UnavailableReason(OverlapPanelInput input, CultureInfo culture)
-        => UnavailableReason(input, AudioChannelKind.Remote, culture);
+        => UnavailableReason(input, AudioChannelKind.Loopback, culture);
 
     internal static string? UnavailableReason(
         OverlapPanelInput input,
@@ -168,7 +168,7 @@ public static class OverlapActions
         CultureInfo culture)
     {
         var audio = input.Audio;
-        if (audio is null || audio.Availability == CallAudioAvailability.Loading)
+        if (audio is null || audio.Availability == CallAudioAvailability.Processing)
         {
             return null;
         }

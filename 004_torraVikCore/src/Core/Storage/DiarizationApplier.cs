@@ -790,7 +790,7 @@ public static class DiarizationApplier
         update.CommandText = "UPDATE utterances SET speaker_id = $speaker, speaker_source = $source WHERE id = $id";
         var idParameter = update.Parameters.Add("$id", SqliteType.Integer);
         update.Parameters.AddWithValue("$speaker", target.Id);
-        update.Parameters.AddWithValue("$source", (int)UtteranceSpeakerSource.Unknown);
+        update.Parameters.AddWithValue("$source", (int)UtteranceSpeakerSource.Channel);
         foreach (var row in rows)
         {
             idParameter.Value = row.Id;

@@ -76,7 +76,7 @@ internal static class StoredAudioSelection
                 ? Missing(
                     "звук созвона не хранился (запись с --no-save-audio), а звук для разметки стёрт "
                     + "или не записывался")
-                : Missing(channel == AudioChannelKind.Mic ? NoMicAudioReason : NoAudioReason);
+                : Missing(channel == AudioChannelKind.Microphone ? NoMicAudioReason : NoAudioReason);
         }
 
         if (format != "ogg/opus/16000/1")

@@ -338,9 +338,9 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
             stt?.UtterancesPublished ?? 0,
             stt?.EmptyResults ?? 0,
             stt?.DroppedSegments ?? 0,
-            latency?.Queue,
-            latency?.Recognition,
-            latency?.Total);
+            latency?.P50,
+            latency?.P95,
+            latency?.Max);
     }
 
     bool ISessionHost.AcceptsAudio

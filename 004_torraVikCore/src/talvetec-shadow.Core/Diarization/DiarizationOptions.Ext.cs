@@ -34,7 +34,7 @@ public sealed record DiarizationOptions
 
     public SpeakerNamePolicy SpeakerNames { get; init; }
 
-    // Safe соответствует UnnamedOnly, Reset — AllResetNames.
+    // Keep соответствует UnnamedOnly, Reset — AllResetNames.
     public DiarizationApplyScope ApplyScope
     {
         get => SpeakerNames == SpeakerNamePolicy.Reset
@@ -42,7 +42,7 @@ public sealed record DiarizationOptions
             : DiarizationApplyScope.UnnamedOnly;
         init => SpeakerNames = value == DiarizationApplyScope.AllResetNames
             ? SpeakerNamePolicy.Reset
-            : SpeakerNamePolicy.Safe;
+            : SpeakerNamePolicy.Keep;
     }
 
     internal void Validate()

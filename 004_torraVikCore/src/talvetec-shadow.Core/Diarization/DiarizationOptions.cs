@@ -3,7 +3,7 @@ namespace torraVik.Core.Diarization;
 public enum SpeakerNamePolicy
 {
     // Имена, выбранные пользователем, сохраняются.
-    Safe,
+    Keep,
     // Все имена сбрасываются.
     Reset
 }

@@ -44,7 +44,7 @@ public static class DiarizationRunner
 
         progress?.Report(new DiarizationProgress(DiarizationPhase.Reading, 0, 0));
 
-        var load = await DiarizationInput.LoadAsync(audioPath, options.MaxInput, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var load = await DiarizationInput.LoadAsync(audioPath, options.MaxInput, sessionId: null, cancellationToken).ConfigureAwait(false);
         DiarizationInput? input = load.Input;
         if (input is null)
         {

@@ -153,7 +153,7 @@ public static class TranscriptExport
         var microphones = session.Speakers
             .Where(s => s.Channel == Audio.AudioChannelKind.Microphone
                         && counts.GetValueOrDefault(s.Id) > 0)
-            .OrderBy(s => s.Role != SpeakerRole.Local)
+            .OrderBy(s => s.Role != SpeakerRole.Me)
             .ThenBy(s => s.Cluster ?? int.MaxValue)
             .ThenBy(s => s.Id)
             .ToList();

@@ -14,7 +14,7 @@ public static class ModelCatalog
             new ModelFileSpec("joiner.onnx", 2_712_896L, "602ff7017a93311aad34df1437c8d7f49911353c13d6eae7a6ee7b041339465c"),
             new ModelFileSpec("tokens.txt", 13_354L, "39abae20e692998290c574e606f11a9edef2902a1995463fcff63d1490cf22b7"),
         ],
-        Source: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/sherpa-onnx-nemo-transducer-punct-giga-am-v3-russian-2025-12-16.tar.bz2"),
+        DownloadUrl: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/sherpa-onnx-nemo-transducer-punct-giga-am-v3-russian-2025-12-16.tar.bz2"),
         License: "MIT (GigaChat Team)");
 
     /// <summary>Silero VAD v4 из архива моделей sherpa-onnx.</summary>
@@ -25,7 +25,7 @@ public static class ModelCatalog
         [
             new ModelFileSpec("silero_vad.onnx", 643_854L, "9e2449e1087496d8d4caba907f23e0bd3f78d91fa552479bb9c23ac09cbb1fd6"),
         ],
-        Source: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/silero_vad.onnx"),
+        DownloadUrl: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/silero_vad.onnx"),
         License: "MIT (Silero Team)");
 
     /// <summary>Модели, без которых сессия с VAD не стартует.</summary>
@@ -39,7 +39,7 @@ public static class ModelCatalog
         [
             new ModelFileSpec("model.onnx", 5_992_913L, "220ad67ca923bef2fa91f2390c786097bf305bceb5e261d4af67b38e938e1079"),
         ],
-        Source: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-segmentation-models/sherpa-onnx-pyannote-segmentation-3-0.tar.bz2"),
+        DownloadUrl: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-segmentation-models/sherpa-onnx-pyannote-segmentation-3-0.tar.bz2"),
         License: "MIT (CNRS, pyannote)");
 
     /// <summary>Голоса говорящих CAM++ 3D-Speaker zh_en advanced из каталога embedding-моделей sherpa-onnx.</summary>
@@ -50,7 +50,7 @@ public static class ModelCatalog
         [
             new ModelFileSpec("3dspeaker_speech_campplus_sv_zh_en_16k-common_advanced.onnx", 28_281_164L, "aa3cfc16963a10586a9393f5035d6d6b57e98d358b347f80c2a30bf4f00ceba2"),
         ],
-        Source: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-recongition-models/3dspeaker_speech_campplus_sv_zh_en_16k-common_advanced.onnx"),
+        DownloadUrl: new Uri("https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-recongition-models/3dspeaker_speech_campplus_sv_zh_en_16k-common_advanced.onnx"),
         License: "Apache-2.0 (3D-Speaker)");
 
     /// <summary>Модели, без которых диаризация системного аудио недоступна.</summary>
@@ -64,7 +64,7 @@ public static class ModelCatalog
         [
             new ModelFileSpec("mossformer2_ss_16k.onnx", 228_294_331L, "4eee2e8b4bbff1f2af598755a9743b177f5852743abf3b7c0e807948df59e7ff"),
         ],
-        Source: new Uri("https://github.com/torravik-placeholder/models/releases/download/models-sep-v1/mossformer2_ss_16k.onnx"),
+        DownloadUrl: new Uri("https://github.com/torravik-placeholder/models/releases/download/models-sep-v1/mossformer2_ss_16k.onnx"),
         License: "Apache-2.0 (Alibaba / ClearerVoice-Studio)");
 
     /// <summary>Модели разделения наложений: без них транскрипция системного аудио идет без разделения сведенных голосов.</summary>

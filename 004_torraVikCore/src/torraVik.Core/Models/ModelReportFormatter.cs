@@ -70,7 +70,7 @@ internal static class ModelReportFormatter
 
     private static string DescribeProblem(ModelFileProblem problem)
     {
-        return problem.Kind == ModelFileProblemKind.Missing
+        return problem.Kind == ModelFileProblemKind.NotFound
             ? "нет " + problem.FullPath
             : string.IsNullOrEmpty(problem.Message) ? $"{problem.FullPath}: {problem.Kind}" : problem.FullPath + ": " + problem.Message;
     }

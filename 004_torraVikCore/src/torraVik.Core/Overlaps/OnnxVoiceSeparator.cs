@@ -299,6 +299,30 @@ public sealed partial class OnnxVoiceSeparator : IVoiceSeparator
     /// <summary>Версия управляемой привязки onnxruntime.</summary>
     private static Version ManagedVersion() => typeof(OrtEnv).Assembly.GetName().Version ?? new Version(0, 0);
 
+    /// <summary>
+    /// Версия загружаемой библиотеки onnxruntime до создания окружения: <c>OrtGetApiBase()->GetVersionString()</c>.
+    /// Сбой загрузки библиотеки переводится в <see cref="SpeechEngineException"/>.
+    /// </summary>
+    private static string ProbeNativeVersion()
+    {
+        try
+        {
+            // OrtApiBase: { GetApi, GetVersionString } — второй указатель на функцию.
+            var apiBase = OrtApiProbe.OrtGetApiBase();
+            if (apiBase == 0)
+            {
+                throw new SpeechEngineException("Библиотека onnxruntime не вернула OrtApiBase.", null);
+            }
+
+            var getVersion = Marshal.GetDelegateForFunctionPointer<GetVersionStringDelegate>(Marshal.ReadIntPtr(apiBase, IntPtr.Size));
+            return Marshal.PtrToStringUTF8(getVersion()) ?? string.Empty;
+        }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+        {
+            throw new SpeechEngineException($"Не удалось загрузить onnxruntime: {error.Message}", error);
+        }
+    }
+
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate nint GetVersionStringDelegate();
 

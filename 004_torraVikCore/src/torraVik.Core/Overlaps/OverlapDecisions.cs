@@ -36,7 +36,7 @@ internal static class OverlapDecisions
 				main1, main2, null, candidate, transfer, input);
 
 		string? text = OverlapDecisions.CleanText(secondText);
-		OverlapMomentState outcome = text == null ? OverlapMomentState.SecondTextUnrecognized : OverlapMomentState.Kept;
+		OverlapMomentState outcome = text == null ? OverlapMomentState.Unintelligible : OverlapMomentState.Done;
 
 		// 3. к какому голосу относится текст второй реплики
 		var (secondBest, group) = BestGroup(second, groups, _ => true); // всем, в том числе своему

@@ -30,16 +30,7 @@ public enum CallAudioAvailability
     Failed,
 }
 
-/// <summary>
-/// A readable opus-sealed audio track known to a session registration.
-/// </summary>
-public sealed record CallAudioTrack(
-    AudioChannelKind Channel,
-    string FullPath,
-    TimeSpan Duration,
-    long Bytes,
-    bool IsComplete,
-    TimeSpan? FailedAt);
+// Запись CallAudioTrack объявлена в CallAudioTrack.cs.
 
 /// <summary>
 /// Registration-derived audio state for one saved call.

@@ -109,7 +109,7 @@ public static class CallAudioInspector
         try
         {
             long bytes = new FileInfo(file.FullPath).Length;
-            if (file.State == StoredAudioFileState.Complete
+            if (file.State == StoredAudioState.Complete
                 && file.Duration is { } registeredDuration)
             {
                 OggOpusInspection inspection = OggOpusFileInfo.Inspect(file.FullPath);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
 using torraVik.Core.Models;
 using torraVik.Core.Speech;
@@ -89,7 +90,7 @@ public sealed class DiarizationStep
         ArgumentNullException.ThrowIfNull(engineOptions);
         ArgumentNullException.ThrowIfNull(runOptions);
         // Для микрофона порог по умолчанию 0.9 заменяется на 0.8; явно заданный порог не трогается.
-        if (job.Channel == DiarizedChannel.Microphone && runOptions.Threshold == 0.9f)
+        if (job.Channel == AudioChannelKind.Microphone && runOptions.Threshold == 0.9f)
             runOptions = runOptions with { Threshold = 0.8f };
 
         if (job.Store is null && job.FilePath is null)
@@ -99,7 +100,7 @@ public sealed class DiarizationStep
 
         // Движок нужен, если есть реплики собеседников или передан готовый движок.
         // Без реплик рабочий файл пропускается, а сессия хранилища обрабатывается без движка.
-        var hasRemoteSpeech = job.Channel == DiarizedChannel.Microphone
+        var hasRemoteSpeech = job.Channel == AudioChannelKind.Microphone
             ? job.HasMicSpeech
             : job.HasRemoteSpeech;
         if (hasRemoteSpeech && models is null && externalDiarizer is null)
@@ -107,11 +108,11 @@ public sealed class DiarizationStep
         if (!hasRemoteSpeech && job.Store is null)
             return new DiarizationStepOutcome(new DiarizationResult(
                 null, DiarizationState.Skipped,
-                DiarizationReason.NoRemoteSpeech, Turns: 0, Replies: 0, Changed: 0,
-                Failed: 0, Elapsed: TimeSpan.Zero, EngineLoadTime: TimeSpan.Zero,
-                Assignments: Array.Empty<DiarizationAssignment>(), WasCancelled: false),
-                EngineUnloaded: false, Failure: null, WasCancelled: false,
-                EngineLoadTime: null, Overlaps: null);
+                DiarizationReason.NoRemoteSpeech, Speakers: 0, Assigned: 0, Kept: 0,
+                Unassigned: 0, Input: TimeSpan.Zero, Processing: TimeSpan.Zero,
+                Assignments: Array.Empty<DiarizationAssignment>(), AudioErased: false),
+                Interrupted: false, Failure: null, EngineAbandoned: false,
+                EngineLoadDuration: null, Scan: null);
 
         _lowerPriority?.Invoke();
         ISpeakerDiarizer? engine = null;
@@ -146,8 +147,8 @@ public sealed class DiarizationStep
                     .ScanOverlapsAsync(job.SessionId, runOptions, progress, cancellationToken)
                     .ConfigureAwait(false);
                 return new DiarizationStepOutcome(Result: null,
-                    EngineUnloaded: false, Failure: null, false,
-                    EngineLoadTime: engineLoadTime, Overlaps: overlaps);
+                    Interrupted: false, Failure: null, false,
+                    EngineLoadDuration: engineLoadTime, Scan: overlaps);
             }
 
             var result = job.Store is not null
@@ -157,20 +158,20 @@ public sealed class DiarizationStep
                 : await DiarizationRunner.RunAsync(job.FilePath!, engine, embedder, runOptions,
                     progress, cancellationToken).ConfigureAwait(false);
             return new DiarizationStepOutcome(result,
-                EngineUnloaded: false, Failure: null, false,
-                EngineLoadTime: engineLoadTime, Overlaps: null);
+                Interrupted: false, Failure: null, false,
+                EngineLoadDuration: engineLoadTime, Scan: null);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             cancelled = true;
-            return new DiarizationStepOutcome(Result: null, EngineUnloaded: true, Failure: null, true,
-                EngineLoadTime: engineLoadTime, Overlaps: null);
+            return new DiarizationStepOutcome(Result: null, Interrupted: true, Failure: null, true,
+                EngineLoadDuration: engineLoadTime, Scan: null);
         }
         catch (Exception ex) when (ex is ModelPathEncodingException or DiarizationException
                                    or SpeechEngineException or SessionStoreException)
         {
-            return new DiarizationStepOutcome(Result: null, EngineUnloaded: false, Failure: ex, false,
-                EngineLoadTime: engineLoadTime, Overlaps: null);
+            return new DiarizationStepOutcome(Result: null, Interrupted: false, Failure: ex, false,
+                EngineLoadDuration: engineLoadTime, Scan: null);
         }
         finally
         {

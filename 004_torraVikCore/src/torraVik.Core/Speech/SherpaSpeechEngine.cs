@@ -61,7 +61,7 @@ public sealed partial class SherpaSpeechEngine : ISpeechEngine
         ArgumentNullException.ThrowIfNull(models);
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(loggerFactory);
-        if (options.SttThreads is < 1 or > SpeechEngineOptions.MaxSttThreads)
+        if (options.SttThreads < 1 || options.SttThreads > SpeechEngineOptions.MaxSttThreads)
             throw new ArgumentOutOfRangeException(
                 nameof(options), options.SttThreads, $"SttThreads должен быть в диапазоне 1…{SpeechEngineOptions.MaxSttThreads}.");
         return Task.Run(() => Load(

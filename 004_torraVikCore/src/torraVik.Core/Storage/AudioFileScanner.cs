@@ -69,7 +69,7 @@ internal static class AudioFileScanner
             "ogg/opus/16000/1",
             bytes,
             inspection.IsComplete ? inspection.Duration : null,
-            inspection.IsComplete ? StoredAudioState.Complete : StoredAudioState.Truncated);
+            inspection.IsComplete ? StoredAudioState.Complete : StoredAudioState.Incomplete);
     }
 
     private static ScannedAudioFile Describe(AudioChannelKind channel, string relativePath, string path)

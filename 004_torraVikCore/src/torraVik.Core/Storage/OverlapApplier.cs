@@ -498,7 +498,7 @@ internal static class OverlapApplier
         /// Решение зрителя, которое детекция не сбрасывает: принятый результат целиком,
         /// а прочие обработанные моменты — при правке текста или ручном выборе спикера.
         /// </summary>
-        public bool IsDecision => State is OverlapMomentState.Result or OverlapMomentState.Failed
-            || (State is OverlapMomentState.Done or OverlapMomentState.Processing && (Edited || ManualSpeaker));
+        public bool IsDecision => State is OverlapMomentState.Rejected or OverlapMomentState.Failed
+            || (State is OverlapMomentState.Done or OverlapMomentState.Unintelligible && (Edited || ManualSpeaker));
     }
 }

@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+
 namespace torraVik.Core.Storage;
 
 /// <summary>

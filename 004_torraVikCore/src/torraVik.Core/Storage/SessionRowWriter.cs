@@ -39,7 +39,7 @@ sealed class SessionRowWriter
             command.ExecuteNonQuery();
         }
 
-        var role = channel == AudioChannelKind.Loopback ? micDiarization ? SpeakerRole.Diarized : SpeakerRole.System : SpeakerRole.Me;
+        var role = channel == AudioChannelKind.Loopback ? SpeakerRole.Remote : SpeakerRole.Me;
         using var speaker = connection.CreateCommand();
         speaker.Transaction = transaction;
         speaker.CommandText = """

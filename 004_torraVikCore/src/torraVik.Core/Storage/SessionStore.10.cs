@@ -11,7 +11,7 @@ namespace torraVik.Core.Storage;
 
 public sealed partial class SessionStore : IAsyncDisposable
 {
-    private readonly partial struct SearchRow : IEquatable<SearchRow>
+    private readonly partial record struct SearchRow
     {
         public void Deconstruct(out SearchHit Hit, out long SessionId, out long StartedAtMs, out long StartMs, out long Channel, out long Sequence, out int Kind)
         {

@@ -731,7 +731,7 @@ public sealed partial class SessionStore : IAsyncDisposable
         long sessionId,
         AudioChannelKind channel,
         CancellationToken cancellationToken)
-        => RunAsync(() => ClaimDiarization(sessionId, channel, cancellationToken, broken: false), cancellationToken);
+        => RunAsync(() => ClaimDiarization(sessionId, channel, cancellationToken, scan: false), cancellationToken);
 
     internal Task<DiarizationApplyOutcome> ApplyDiarizationAsync(
         DiarizationClaim claim,

@@ -4,9 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using torraVik.Core.Audio;
-using torraVik.Core.Collection;
 using torraVik.Core.Output;
-using torraVik.Core.State;
 using Microsoft.Extensions.Logging;
 using NAudio.Wave;
 

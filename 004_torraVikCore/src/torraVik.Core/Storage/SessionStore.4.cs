@@ -4,10 +4,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
-using torraVik.Core.Session;
 using torraVik.Core.Overlaps;
-using torraVik.Core.Recognition;
-using torraVik.Core.Vad;
 
 namespace torraVik.Core.Storage;
 

@@ -99,7 +99,7 @@ public sealed partial class SessionStore : IAsyncDisposable
             insert.Parameters.AddWithValue("$pid", Environment.ProcessId);
             insert.Parameters.AddWithValue("$pidStarted", ProcessStartMs.Value);
             insert.Parameters.AddWithValue("$audioMode", StoredAudioColumns.ToColumn(
-                options.SaveAudio ? SessionAudioMode.FullRecording : SessionAudioMode.TranscriptOnly));
+                options.SaveAudio ? SessionAudioMode.Stored : SessionAudioMode.NotStored));
             insert.Parameters.AddWithValue("$micDiarization", options.MicDiarization ? 1 : 0);
             sessionId = (long)insert.ExecuteScalar()!;
         }
@@ -161,7 +161,7 @@ public sealed partial class SessionStore : IAsyncDisposable
                 UPDATE speakers SET role = $role
                 WHERE session_id = $session AND channel = $channel AND cluster IS NULL AND role = $me
                 """,
-                ("$role", (int)SpeakerRole.Other), ("$session", sessionId),
+                ("$role", (int)SpeakerRole.Microphone), ("$session", sessionId),
                 ("$channel", (int)AudioChannelKind.Microphone), ("$me", (int)SpeakerRole.Me));
             string? uid;
             using (var command = connection.CreateCommand())
@@ -198,7 +198,7 @@ public sealed partial class SessionStore : IAsyncDisposable
                 WHERE session_id = $session AND channel = $channel AND cluster IS NULL AND role = $role
                 """,
                 ("$me", (int)SpeakerRole.Me), ("$session", sessionId),
-                ("$channel", (int)AudioChannelKind.Microphone), ("$role", (int)SpeakerRole.Other));
+                ("$channel", (int)AudioChannelKind.Microphone), ("$role", (int)SpeakerRole.Microphone));
         transaction.Commit();
     }
 

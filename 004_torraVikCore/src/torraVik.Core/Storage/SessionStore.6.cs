@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using torraVik.Core.Audio;
 using torraVik.Core.Overlaps;
+using torraVik.Core.Transcription;
 using torraVik.Core.Transcription.Retranscription;
 namespace torraVik.Core.Storage;
 
@@ -161,13 +162,13 @@ public sealed partial class SessionStore : IAsyncDisposable
 	                    }
 
 	                    var role = mapping.Role;
-	                    if (role == (int)SpeakerRole.System)
+	                    if (role == (int)SpeakerRole.Me)
 	                    {
-	                        // Говорящий с системной ролью в сессии может быть только один;
-	                        // остальные получают роль внешнего говорящего.
+	                        // Говорящий «Я» (role = 0) в сессии может быть только один;
+	                        // остальные получают роль говорящего у микрофона.
 	                        if (systemSpeakerUsed)
 	                        {
-	                            role = (int)SpeakerRole.External;
+	                            role = (int)SpeakerRole.Microphone;
 	                        }
 	                        else
 	                        {
@@ -199,9 +200,9 @@ public sealed partial class SessionStore : IAsyncDisposable
                     if (!channelDefaultSpeakerId.ContainsKey(targetChannelKind))
                     {
 	                    var role = targetChannelKind == AudioChannelKind.Loopback
-	                        ? (systemSpeakerUsed ? (int)SpeakerRole.External : (int)SpeakerRole.System)
-	                        : (int)SpeakerRole.Self;
-	                    if (role == (int)SpeakerRole.System)
+	                        ? (int)SpeakerRole.Remote
+	                        : (int)SpeakerRole.Me;
+	                    if (role == (int)SpeakerRole.Me)
 	                    {
 	                        systemSpeakerUsed = true;
 	                    }
@@ -271,13 +272,15 @@ public sealed partial class SessionStore : IAsyncDisposable
                         update.Transaction = transaction;
                         update.CommandText = "UPDATE utterances SET seq = $seq WHERE id = $id";
                         update.Parameters.AddWithValue("$seq", seq);
-                        update.Parameters.AddWithValue("$id", item.ExistingId!.Value);
+                        update.Parameters.AddWithValue("$id", item.ExistingId);
                         update.ExecuteNonQuery();
                         continue;
                     }
 
 	                    var utterance = item.NewUtterance!;
-		                    var speakerId = clusterToSpeakerId[(utterance.Channel, utterance.Cluster)];
+		                    var speakerId = utterance.Cluster is { } cluster && clusterToSpeakerId.TryGetValue((utterance.Channel, cluster), out var mapped)
+		                        ? mapped
+		                        : channelDefaultSpeakerId[utterance.Channel];
 	                    using var insert = connection.CreateCommand();
 	                    insert.Transaction = transaction;
 	                    insert.CommandText = """
@@ -475,7 +478,7 @@ public sealed partial class SessionStore : IAsyncDisposable
         ArgumentOutOfRangeException.ThrowIfLessThan(request.Limit, 1);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(request.Limit, MaxSearchLimit);
         StartedPeriod.Validate(request.StartedFrom, request.StartedBefore, nameof(request));
-        SpeakerNameFilter.Validate(request.SpeakerNames);
+        SpeakerNameFilter.Validate(request.SpeakerNames, "request.SpeakerNames");
         var expression = SearchExpression.Parse(request.Text);
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
 	        if (expression.IsEmpty)

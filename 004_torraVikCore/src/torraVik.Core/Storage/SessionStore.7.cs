@@ -87,11 +87,11 @@ LIMIT $limit
                 Sequence: reader.GetInt64(5),
                 Channel: (AudioChannelKind)reader.GetInt64(6),
                 Role: role,
-                Speaker: label,
+                SpeakerLabel: label,
                 Start: start,
                 End: TimeSpan.FromMilliseconds(reader.GetInt64(11)),
                 Text: text,
-                Snippet: expression.Highlight(text),
+                Highlights: expression.Highlight(text),
                 SpeakerCluster: cluster,
                 SpeakerDisplayName: displayName);
             rows.Add(new SearchRow(
@@ -147,7 +147,7 @@ LIMIT $limit
         {
             var text = reader.GetString(10);
             var determined = !reader.IsDBNull(11);
-            var role = determined ? (SpeakerRole)reader.GetInt64(11) : SpeakerRole.Guest;
+            var role = determined ? (SpeakerRole)reader.GetInt64(11) : SpeakerRole.Microphone;
             int? cluster = reader.IsDBNull(12) ? null : (int)reader.GetInt64(12);
             string? displayName = reader.IsDBNull(13) ? null : reader.GetString(13);
             var label = determined ? SpeakerLabels.For(role, cluster, displayName) : UndeterminedVoiceLabel;
@@ -161,11 +161,11 @@ LIMIT $limit
                 Sequence: reader.GetInt64(6),
                 Channel: (AudioChannelKind)reader.GetInt64(7),
                 Role: role,
-                Speaker: label,
+                SpeakerLabel: label,
                 Start: start,
                 End: TimeSpan.FromMilliseconds(reader.GetInt64(9)),
                 Text: text,
-                Snippet: expression.Highlight(text),
+                Highlights: expression.Highlight(text),
                 SpeakerCluster: cluster,
                 SpeakerDisplayName: displayName,
                 OverlapMomentId: reader.GetInt64(0));
@@ -316,7 +316,7 @@ LIMIT $limit
             transaction,
             "UPDATE utterances SET speaker_id = $target, speaker_source = $manual WHERE session_id = $session AND speaker_id = $source",
             ("$target", targetId),
-            ("$manual", (int)SpeakerSource.Manual),
+            ("$manual", (int)UtteranceSpeakerSource.Manual),
             ("$session", sessionId),
             ("$source", sourceId));
         Execute(
@@ -403,14 +403,14 @@ LIMIT $limit
         foreach (var utterance in selected.Where(utterance => utterance.SpeakerId != target.Id))
         {
             // Явная правка перекрывает авто-следы: перенос фиксируется как ручной.
-            ClearAutoMoveTraces(connection, transaction, "id = $utterance", sessionId, ("$utterance", utterance.UtteranceId));
+            ClearAutoMoveTraces(connection, transaction, "id = $utterance", sessionId, ("$utterance", utterance.Id));
             Execute(
                 connection,
                 transaction,
                 "UPDATE utterances SET speaker_id = $target, speaker_source = $manual WHERE id = $id",
                 ("$target", target.Id),
-                ("$manual", (int)SpeakerSource.Manual),
-                ("$id", utterance.UtteranceId));
+                ("$manual", (int)UtteranceSpeakerSource.Manual),
+                ("$id", utterance.Id));
             moved++;
         }
 
@@ -456,7 +456,7 @@ LIMIT $limit
             connection,
             transaction,
             "UPDATE utterances SET speaker_source = $manual WHERE session_id = $session AND speaker_id = $speaker",
-            ("$manual", (int)SpeakerSource.Manual),
+            ("$manual", (int)UtteranceSpeakerSource.Manual),
             ("$session", sessionId),
             ("$speaker", target.Id));
 

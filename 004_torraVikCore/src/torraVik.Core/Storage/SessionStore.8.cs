@@ -76,7 +76,7 @@ RETURNING id
         var moved = Execute(connection, transaction,
             "UPDATE utterances SET speaker_id = $target, speaker_source = $source WHERE session_id = $session AND channel = $channel",
             ("$target", target.Id),
-            ("$source", (long)SpeakerSource.Manual),
+            ("$source", (long)UtteranceSpeakerSource.Manual),
             ("$session", sessionId),
             ("$channel", (long)AudioChannelKind.Microphone));
 
@@ -200,7 +200,7 @@ RETURNING id
         Execute(connection, transaction,
             "UPDATE utterances SET speaker_id = $target, speaker_source = $source WHERE session_id = $session AND channel = $channel",
             ("$target", target.Id),
-            ("$source", (long)SpeakerSource.Manual),
+            ("$source", (long)UtteranceSpeakerSource.Manual),
             ("$session", sessionId),
             ("$channel", (long)AudioChannelKind.Microphone));
 
@@ -254,9 +254,9 @@ RETURNING id
 
         var speaker = channel == AudioChannelKind.Microphone
             ? SpeakerRows.InsertMicrophone(connection, transaction, sessionId,
-                SpeakerRows.NextFreeMicNumber(speakers, []) - 1)
+                SpeakerRows.NextFreeMicNumber(speakers, new HashSet<int>()) - 1)
             : SpeakerRows.InsertRemote(connection, transaction, sessionId,
-                SpeakerRows.NextFreeNumber(speakers, []) - 1);
+                SpeakerRows.NextFreeNumber(speakers, new HashSet<int>()) - 1);
         transaction.Commit();
 
         _logger.LogInformation(
@@ -427,7 +427,7 @@ RETURNING id
     /// ещё не делалась).
     /// </para>
     /// </summary>
-    private sealed record SessionGuard(
+    private sealed partial record SessionGuard(
         string Uid,
         StoredSessionState State,
         int? OwnerPid,

@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using torraVik.Core.Audio;
-using torraVik.Core.Audio.Diarization;
-using torraVik.Core.Domain;
 using Microsoft.Data.Sqlite;
 
 namespace torraVik.Core.Storage;

@@ -91,7 +91,7 @@ public sealed partial class SessionStore
             transaction.Rollback();
             return new DiarizationClaim(sessionId, guard.Uid, AudioPath: null,
                 Environment.ProcessId, ProcessStartMs.Value, utterances,
-                DiarizationSource.WorkingAudio, (string?)null, null, AlreadyDone: true,
+                DiarizationSource.WorkingAudio, (string?)null, null, NothingToRun: true,
                 (IReadOnlyList<ClaimedSpeakerName>?)null, (IReadOnlyDictionary<long, long>?)null, channel);
         }
         // Сохранённый звук записи берётся, когда прогон уже завершён или рабочего файла нет.
@@ -141,7 +141,7 @@ public sealed partial class SessionStore
             sessionId, channel, utterances.Count, source, scan ? ", поиск спорных моментов" : string.Empty);
         return new DiarizationClaim(sessionId, guard.Uid, audioPath, Environment.ProcessId, ownerStartedMs,
             utterances, source, storedAudio.Path, storedAudio.Duration,
-            AlreadyDone: false, names, remoteNames, channel);
+            NothingToRun: false, names, remoteNames, channel);
     }
 
     /// <summary>Названные собеседники канала.</summary>

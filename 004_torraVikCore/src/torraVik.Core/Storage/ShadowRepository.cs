@@ -1,7 +1,4 @@
 using torraVik.Core.Audio;
-using torraVik.Core.Overlap;
-using torraVik.Core.Render;
-using torraVik.Core.Summary;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 

@@ -158,7 +158,7 @@ internal sealed class ChannelTimeline
         _sink.Discontinuity(newIndex);
         WriteIndex = newIndex;
         Discontinuities++;
-        _onWarning?.Invoke(PipelineWarningCode.Discontinuity,
+        _onWarning?.Invoke(PipelineWarningCode.TimelineDiscontinuity,
             $"Разрыв шкалы: пропущено {AudioTimestamp.ToTime(skipped).TotalSeconds:F1} с");
     }
 

@@ -61,7 +61,7 @@ internal sealed class ChannelWorker : IAudioSink, ITimelineSink, IDisposable
         _stored = storedAudio;
         _lastArrival100ns = origin100ns;
         _buffers = new PacketBufferPool(options.Queues.CaptureQueueCapacity + 8);
-        _queue = Channel.CreateBounded<CaptureQueueItem>(new BoundedChannelOptions(options.Queues.CaptureQueueCapacity)
+        _queue = System.Threading.Channels.Channel.CreateBounded<CaptureQueueItem>(new BoundedChannelOptions(options.Queues.CaptureQueueCapacity)
         {
             SingleReader = true,
             SingleWriter = false,
@@ -180,7 +180,7 @@ internal sealed class ChannelWorker : IAudioSink, ITimelineSink, IDisposable
 
         if (error is not null)
         {
-            ReportStatus(new AudioSourceStatus(AudioSourceState.Failed, Message: error.Message));
+            ReportStatus(new AudioSourceStatus(AudioSourceState.Failed, Detail: error.Message));
         }
 
         _host.OnChannelCompleted(Channel, error);

@@ -12,7 +12,7 @@ public static class SpeakerRoles
 {
     public static SpeakerRole ForChannel(AudioChannelKind channel, bool multipleMicSpeakers = false) => channel switch
     {
-        AudioChannelKind.Microphone => multipleMicSpeakers ? SpeakerRole.Unknown : SpeakerRole.LocalUser,
+        AudioChannelKind.Microphone => multipleMicSpeakers ? SpeakerRole.Microphone : SpeakerRole.Me,
         AudioChannelKind.Loopback => SpeakerRole.Remote,
         _ => throw new ArgumentOutOfRangeException(nameof(channel), channel, "Неизвестный канал.")
     };

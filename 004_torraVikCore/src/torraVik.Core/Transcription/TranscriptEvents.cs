@@ -38,7 +38,7 @@ public sealed record ChannelStatusChanged(
 public sealed record SessionStateChanged(
     TimeSpan At,
     SessionState State,
-    string? Reason)
+    string? Reason = null)
     : TranscriptEvent(At);
 
 /// <summary>

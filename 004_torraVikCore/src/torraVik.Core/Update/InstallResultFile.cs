@@ -129,7 +129,7 @@ public static class InstallResultFile
         code = null;
         if (!root.TryGetProperty("msiExitCode", out var element) || element.ValueKind == JsonValueKind.Null)
         {
-            return outcome != UpdaterOutcome.Succeeded;
+            return outcome != UpdaterOutcome.MsiexecExited;
         }
 
         if (element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var value))

@@ -1,19 +1,31 @@
 namespace torraVik.Core.Update;
 
-/// <summary>
-/// Чем обернулась проблема одного источника при поиске лучшего среди проверенных: сетевым сбоем,
-/// ошибкой доставки (статус HTTP) либо манифестом с названным отказом.
-/// </summary>
+/// <summary>Чем закончилась проверка одного источника обновлений.</summary>
 public enum SourceFailureKind
 {
-    /// <summary>Сетевой сбой.</summary>
-    Network = 1,
-
-    /// <summary>Доставка отвергнута — например, по статусу HTTP.</summary>
-    Delivery = 2,
-
     /// <summary>Манифест получен, но отвергнут — с названным <see cref="ManifestRejection"/>.</summary>
-    InvalidManifest = 3,
+    Corrupted,
+
+    /// <summary>Имя сервера не разрешилось.</summary>
+    DnsFailure,
+
+    /// <summary>Сервер недоступен: соединение не установлено.</summary>
+    Unreachable,
+
+    /// <summary>Сервер ответил ошибкой HTTP.</summary>
+    HttpError,
+
+    /// <summary>Прокси требует входа (HTTP 407).</summary>
+    ProxyAuth,
+
+    /// <summary>Истекло время ожидания.</summary>
+    Timeout,
+
+    /// <summary>Сбой защищённого соединения.</summary>
+    Tls,
+
+    /// <summary>Ответ больше допустимого размера.</summary>
+    TooLarge,
 }
 
 /// <summary>

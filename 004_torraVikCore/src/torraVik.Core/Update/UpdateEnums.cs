@@ -33,23 +33,9 @@ public enum UpdateNoticeKind
 public enum ExitIntent { Normal, Now }
 public enum InstallMode { Now, Close, Startup }
 
-public enum StartupAction { None, InstallAtStartup }
+public enum StartupAction { None, Launch }
 
 public enum CheckFailure { None, Offline, SourcesUnavailable, NotConfirmed }
-
-public enum SourceFailureKind
-{
-    NameResolution,
-    Connect,
-    Timeout,
-    Http,
-    Tls,
-    ProxyAuth,
-    TooLarge,
-    NotConfirmed
-}
-
-public enum MsiExitClass { Success, RebootRequired, Busy, Failed }
 
 public enum InstallerFileState { Missing, Present, SizeMismatch }
 

@@ -563,7 +563,7 @@ internal sealed partial class DeviceSupervisor
 			var missing = _selector.ToString();
 			Volatile.Write(ref _selector, RestartPolicy.DefaultSelectorFor(_options.Channel));
 			Warn(
-				PipelineWarningCode.InputFallback,
+				PipelineWarningCode.DeviceFallback,
 				$"Выбранное устройство «{missing}» недоступно: захват переходит на устройство по умолчанию ({_selector}).");
 			result = await OpenOnceAsync(_selector, cancellationToken).ConfigureAwait(false);
 		}
@@ -666,7 +666,7 @@ internal sealed partial class DeviceSupervisor
 			if (key != _lastMismatchKey)
 			{
 				_lastMismatchKey = key;
-				Warn(PipelineWarningCode.LoopbackMismatch, diagnosis);
+				Warn(PipelineWarningCode.DefaultDeviceMismatch, diagnosis);
 			}
 		}
 		catch (OperationCanceledException)
@@ -803,10 +803,10 @@ internal sealed partial class DeviceSupervisor
 		await DisposeAttemptAsync().ConfigureAwait(false);
 		var processName = _options.ProcessId is uint pid ? $"PID {pid}" : "?";
 		Warn(
-			PipelineWarningCode.CaptureTargetEnded,
+			PipelineWarningCode.ProcessLoopbackTargetExited,
 			$"Целевой процесс ({processName}) завершился: звук процесса больше не захватывается, канал остановлен.");
 
-		Report(AudioSourceState.GaveUp, _deviceName, "Целевой процесс завершился.");
+		Report(AudioSourceState.ProcessExited, _deviceName, "Целевой процесс завершился.");
 		try
 		{
 			_sink.ReportCompleted(null);

@@ -87,7 +87,7 @@ public partial class CallViewPage : ContentPage
             ? moment?.SecondVoice?.File?.FirstVoice
             : moment?.SecondVoice?.File;
 
-        if (file is null || !PlayerControls.CanPlay(PlaybackState.Loaded, _recording.Phase))
+        if (file is null || !PlayerControls.CanPlay(PlaybackState.Ready, _recording.Phase))
         {
             // нет отделённого файла или запись сейчас пишется — плеер разделённого голоса недоступен (11.3, 11.19)
             return;
@@ -98,7 +98,7 @@ public partial class CallViewPage : ContentPage
 
         CallAudioInfo info = await Task.Run(() => CallAudioFile.Inspect(file.Path, file.StartOffset));
 
-        if (info.Availability != CallAudioAvailability.Single)
+        if (info.Availability != CallAudioAvailability.Available)
         {
             ShowNotice(UiText.Get("CallView_AudioUnreadable"), autoHide: false);
             return; // недоступные/несколько файлов — корректное отсутствие (11.19)
@@ -120,7 +120,7 @@ public partial class CallViewPage : ContentPage
         {
             await Task.Run(() => player2.LoadAsync(info, playbackSpeed: 1.0f));
             // загрузка не удалась, переключение или закрытие отменили её — запускать нечего
-            if (player2.State != PlaybackState.Problem && _voicePlayer == player2)
+            if (player2.State != PlaybackState.Failed && _voicePlayer == player2)
             {
                 await Task.Run(() => player2.PlayAsync());
             }
@@ -139,7 +139,7 @@ public partial class CallViewPage : ContentPage
         PlaybackProblem problem = player2.Problem;
         string? readyStatus = PlayerControls.StatusText(stateNow, problem, null, _recording.Phase,
             null, CultureInfo.CurrentUICulture);
-        bool failed = player2.State is PlaybackState.Empty or PlaybackState.Problem;
+        bool failed = player2.State is PlaybackState.NoSession or PlaybackState.Failed;
         if (failed || readyStatus is not null)
         {
             // неудачная загрузка не должна нести прошлый уровень, таймер и пустую командную панель

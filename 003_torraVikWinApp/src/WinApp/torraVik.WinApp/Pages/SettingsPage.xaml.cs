@@ -387,7 +387,7 @@ public partial class SettingsPage : ContentPage
         {
             _logger.LogWarning("«Настройки»: настройка хранилища не прочитана ({ErrorType})", ex.GetType().Name);
             _saveAudio = true;
-            ShowSaveAudioError(ex is SessionStoreException storeError ? storeError.Code : StoreErrorCode.Unknown);
+            ShowSaveAudioError(ex is SessionStoreException storeError ? storeError.Code : StoreErrorCode.Unexpected);
         }
         RenderSaveAudio();
     }

@@ -56,7 +56,7 @@ public partial class RedoDialogPopup : Popup<bool>
     }
 
     public DiarizationChannelTarget SelectedChannelTarget { get; private set; }
-        = DiarizationChannelTarget.Remote;
+        = DiarizationChannelTarget.Loopback;
 
     public string? MicAudioFilePath { get; private set; }
 
@@ -124,7 +124,7 @@ public partial class RedoDialogPopup : Popup<bool>
             ? DiarizationChannelTarget.Microphone
             : both
                 ? DiarizationChannelTarget.Both
-                : DiarizationChannelTarget.Remote;
+                : DiarizationChannelTarget.Loopback;
 
         if (_view.ScopeProvider is not null)
         {

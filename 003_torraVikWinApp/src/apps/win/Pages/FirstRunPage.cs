@@ -680,7 +680,7 @@ public partial class FirstRunPage : ContentPage
         _speakerSelector = selection.Selector;
         // Прежняя колонка проигрывала тон: её итог теперь о другом устройстве.
         _lastTone = null;
-        await ChangeSoundDeviceAsync(AudioChannelKind.Speaker, _speakerSelector);
+        await ChangeSoundDeviceAsync(AudioChannelKind.Loopback, _speakerSelector);
     }
 
     private async Task ChangeSoundDeviceAsync(AudioChannelKind channel, string selector)

@@ -107,7 +107,7 @@ public sealed class UpdateService : IAsyncDisposable {
         _logger = logger;
 
         _installed = InstalledVersion(dev);
-        _channel = AppVersionInfo.Current.IsBeta ? UpdateChannel.Beta : UpdateChannel.Release;
+        _channel = AppVersionInfo.Current.IsBeta ? UpdateChannel.Beta : UpdateChannel.Stable;
         (_target, _msiCulture) = ResolveTarget(install, dev);
         _installSupported = IsInstallSupported(install, dev, _target);
         _transport = _target is null ? null : transport;
@@ -200,7 +200,7 @@ public sealed class UpdateService : IAsyncDisposable {
             return;
         } catch (Exception ex) {
             _logger.LogWarning("Обновление: проверка завершилась сбоем ({ErrorType})", ex.GetType().Name);
-            result = new UpdateCheckResult(null, CheckFailure.Transient, null, Array.Empty<SourceFailure>());
+            result = new UpdateCheckResult(null, CheckFailure.SourcesUnavailable, null, Array.Empty<SourceFailure>());
         }
         ApplyCheck(result, byButton);
     }
@@ -216,13 +216,13 @@ public sealed class UpdateService : IAsyncDisposable {
             if (byButton) _buttonResult = buttonResult;
 
             if (_target == UpdateTarget.Portable) {
-                _portableOffer = applied.Offer is { Outcome: UpdateCheckOutcome.UpdateAvailable } offer && offer.Release is { } r
+                _portableOffer = applied.Offer is { Outcome: UpdateCheckOutcome.Available } offer && offer.Release is { } r
                     ? new UpdateOfferView(r.Version, 0, NotesOf(r.NotesRu, r.NotesEn, CultureInfo.CurrentUICulture), IsNewEula(r.EulaVersion), false)
                     : applied.Failure != CheckFailure.None ? _portableOffer : null;
             }
 
             if (_state.Pending is not { } pending) _barVersion = null;
-            else if (!byButton && !pending.Answered && applied.Offer is { Outcome: UpdateCheckOutcome.UpdateAvailable })
+            else if (!byButton && !pending.Answered && applied.Offer is { Outcome: UpdateCheckOutcome.Available })
                 _barVersion = pending.Version;
         }
 
@@ -237,12 +237,12 @@ public sealed class UpdateService : IAsyncDisposable {
     }
 
     private static UpdateButtonResult ButtonOutcome(CheckApplied applied) {
-        if (applied.Failure == CheckFailure.NoNetwork) return UpdateButtonResult.Offline;
-        if (applied.Failure == CheckFailure.Transient) return UpdateButtonResult.Unavailable;
-        if (applied.Failure == CheckFailure.Unconfirmed) return UpdateButtonResult.NotConfirmed;
+        if (applied.Failure == CheckFailure.Offline) return UpdateButtonResult.Offline;
+        if (applied.Failure == CheckFailure.SourcesUnavailable) return UpdateButtonResult.Unavailable;
+        if (applied.Failure == CheckFailure.NotConfirmed) return UpdateButtonResult.NotConfirmed;
         return applied.Offer?.Outcome switch {
-            UpdateCheckOutcome.UpdateAvailable => UpdateButtonResult.Available,
-            UpdateCheckOutcome.UpdateNotConfirmed => UpdateButtonResult.NotConfirmed,
+            UpdateCheckOutcome.Available => UpdateButtonResult.Available,
+            UpdateCheckOutcome.NotConfirmed => UpdateButtonResult.NotConfirmed,
             _ => UpdateButtonResult.Latest
         };
     }
@@ -281,7 +281,7 @@ public sealed class UpdateService : IAsyncDisposable {
     }
 
     public void OnExitCancelled() {
-        lock (_gate) _exitIntent = ExitIntent.None;
+        lock (_gate) _exitIntent = ExitIntent.Normal;
         Publish();
     }
 
@@ -377,7 +377,7 @@ public sealed class UpdateService : IAsyncDisposable {
         var barVisible = _target == UpdateTarget.Msi && pending is not null && _barVersion == pending.Version
             && !pending.Answered && reason is null && !_exiting;
         var panelVisible = _installSupported && pending is not null && !pending.RebootRequired && reason is null
-            && _noSpace is null && !_exiting && _exitIntent == ExitIntent.None
+            && _noSpace is null && !_exiting && _exitIntent == ExitIntent.Normal
             && _download is not { Foreground: true, Phase: UpdateDownloadPhase.Running };
 
         return new UpdateSnapshot(
@@ -443,7 +443,7 @@ public sealed class UpdateService : IAsyncDisposable {
     }
 
     private async Task ExitNowAsync(Func<Task> requestExit) {
-        lock (_gate) _exitIntent = ExitIntent.Install;
+        lock (_gate) _exitIntent = ExitIntent.Now;
         Publish();
         try { await RunOnUiAsync(requestExit).ConfigureAwait(false); }
         catch (Exception ex) {
@@ -513,7 +513,7 @@ public sealed class UpdateService : IAsyncDisposable {
     }
 
     private async Task DownloadAsync(PendingUpdate pending, CancellationTokenSource cts) {
-        var file = new UpdateFile(UpdateFileKind.Installer, pending.Culture, pending.FileName, pending.Size, pending.Sha256, pending.InstalledSize);
+        var file = new UpdateFile(UpdateFileKind.Msi, pending.Culture, pending.FileName, pending.Size, pending.Sha256, pending.InstalledSize);
         InstallerDownloadResult result;
         try {
             result = await _transport!.DownloadInstallerAsync(
@@ -733,7 +733,7 @@ public sealed class UpdateService : IAsyncDisposable {
         return new InstallPlan(
             mode, language, Environment.ProcessId, torraVik.WinApp.WinUI.NativeProcess.CurrentProcessStartTimeUtcTicks(), relaunch,
             install.InstallFolder, Path.Combine(updates, pending.FileName), pending.Size, pending.Sha256, installed, pending.Version,
-            mode != InstallMode.Update, mode == InstallMode.Relaunch ? StartupSkipSeconds : 0,
+            mode != InstallMode.Close, mode == InstallMode.Startup ? StartupSkipSeconds : 0,
             Path.Combine(updates, FormattableString.Invariant($"install-{pending.Version}.log")),
             Path.Combine(updates, "install-result.json"),
             Path.Combine(updates, "updater.log"))
@@ -757,7 +757,7 @@ public sealed class UpdateService : IAsyncDisposable {
         var loaded = file.Load();
         var (target, msiCulture) = ResolveTarget(install, dev);
 
-        if (target != UpdateTarget.Msi || loaded.Status == UpdateStateLoadStatus.FutureVersion)
+        if (target != UpdateTarget.Msi || loaded.Status == UpdateStateLoadStatus.Newer)
             return new StartupOutcome(false, loaded.State, loaded.Status); // чужой экземпляр нового выпуска свой счёт не ведёт
 
         var updates = Path.Combine(paths.AppDataDirectory, UpdatesFolderName);
@@ -766,22 +766,22 @@ public sealed class UpdateService : IAsyncDisposable {
 
         var installed = InstalledVersion(dev);
         var env = new UpdateEnvironment(
-            installed, AppVersionInfo.Current.IsBeta ? UpdateChannel.Beta : UpdateChannel.Release, UpdateTarget.Msi,
+            installed, AppVersionInfo.Current.IsBeta ? UpdateChannel.Beta : UpdateChannel.Stable, UpdateTarget.Msi,
             msiCulture, "2026.10-beta1", timeProvider.GetUtcNow());
 
         // Файл решения проверяется до решения, чтобы его отсутствие и переименованный не открывий путь уже не походили на перепрыг на предшествующем.
         var pending0 = loaded.State.Pending;
         var fileState = pending0 is null ? InstallerFileState.Missing
-            : InstallerFileMatches(updates, pending0) ? InstallerFileState.Matches
-            : File.Exists(Path.Combine(updates, pending0.FileName)) ? InstallerFileState.DifferentSize : InstallerFileState.Missing;
+            : InstallerFileMatches(updates, pending0) ? InstallerFileState.Present
+            : File.Exists(Path.Combine(updates, pending0.FileName)) ? InstallerFileState.SizeMismatch : InstallerFileState.Missing;
 
         var decision = UpdateRules.AtStartup(loaded.State, result, fileState, skipRequested, env);
         var state = decision.State;
         var action = decision.Action;
 
         // Решение ожидало — запуск не состоялся, обновление не исчезло из вида, и продукт идёт своим путём.
-        if (action == StartupAction.Relaunch && !IsInstallSupported(install, dev, target)) {
-            action = StartupAction.Continue;
+        if (action == StartupAction.Launch && !IsInstallSupported(install, dev, target)) {
+            action = StartupAction.None;
             state = ClearLaunch(state);
         }
 
@@ -789,10 +789,10 @@ public sealed class UpdateService : IAsyncDisposable {
         if (File.Exists(resultPath)) TryDelete(resultPath, logger);
 
         var launched = false;
-        if (action == StartupAction.Relaunch && state.Pending is { } installing) {
+        if (action == StartupAction.Launch && state.Pending is { } installing) {
             Save(file, state, logger); // учёт попытки записывается до запуска, на ходу он неважен
-            launched = TryLaunch(launcher, () => BuildPlan(paths, install, dev, installing, InstallMode.Relaunch, installed), logger);
-            if (!launched) state = UpdateRules.OnLaunchFailed(state, InstallMode.Relaunch, env);
+            launched = TryLaunch(launcher, () => BuildPlan(paths, install, dev, installing, InstallMode.Startup, installed), logger);
+            if (!launched) state = UpdateRules.OnLaunchFailed(state, InstallMode.Startup, env);
         }
 
         if (!launched && !Equals(state, loaded.State)) Save(file, state, logger);
@@ -810,7 +810,7 @@ public sealed class UpdateService : IAsyncDisposable {
             if (name.Length > 0 && !name.Contains('\\') && !name.Contains('/')) TryDelete(Path.Combine(updates, name), logger);
         }
         TryDelete(Path.Combine(updates, "install-plan.json"), logger);
-        if (before.Pending is not null && after.Pending is null && after.Notice is { Kind: UpdateNoticeKind.Completed }
+        if (before.Pending is not null && after.Pending is null && after.Notice is { Kind: UpdateNoticeKind.Updated }
             && result is not null)
             TryDelete(Path.Combine(updates, FormattableString.Invariant($"install-{result.TargetVersion}.log")), logger);
     }

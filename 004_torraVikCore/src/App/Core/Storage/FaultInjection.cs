@@ -3,13 +3,9 @@ namespace torraVik.Core.Storage;
 /// <summary>Точки обрыва миграции (SPEC-v02 §11/§18/§21/B26, SPEC-v02-TESTS TDD-54).</summary>
 public enum MigrationPoint
 {
-    AfterBackupBeforeRename,
-    AfterCandidateBeforeExchange,
-    AfterExchangeBeforeSynchronousOff,
-    AfterStepCheckpointBeforeSchemaVersion,
-    AfterFinalBackupBeforeTargetCheckpoint,
-    AfterTargetCheckpointBeforeBackfill,
-    AfterBatchBeforeProgress,
+    AfterCopy,
+    AfterSteps,
+    BetweenRenames,
 }
 
 /// <summary>Швы для принудительного брошенного исключения и нехватки места (SPEC-v02 §11/§24); рабочая сборка — нулевые.</summary>
@@ -21,5 +17,11 @@ internal sealed record MigrationFaults(
 /// <summary>И2R2-18 и B26: брошенное процессом исключение после записи состояния миграции.</summary>
 internal sealed class MigrationAbandonedException : Exception
 {
+    public MigrationAbandonedException(MigrationPoint point)
+        : base($"Перенос хранилища прерван в точке {point}.")
+    {
+        Point = point;
+    }
+
     public MigrationPoint Point { get; }
 }

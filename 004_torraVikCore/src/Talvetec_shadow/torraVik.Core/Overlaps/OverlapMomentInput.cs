@@ -12,7 +12,7 @@ internal sealed record OverlapMomentInput(
     string MainText,
     long OwnGroup,
     long MainSamples,
-    float[] MainUtteranceVector,
+    float[]? MainUtteranceVector,
     bool MainMovedManually,
     IReadOnlyDictionary<long, OverlapCentroid> Centroids,
     bool HasManualEdits = false);

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
-using torraVik.Core.Overlap;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
@@ -112,7 +111,7 @@ internal static class StoreErrors
     public static SessionStoreException CreateRequest(StoreErrorCode code, string databasePath, string message)
         => new(code, databasePath, message, null);
 
-    public static SessionStoreException Create(StoreErrorCode code, string databasePath, string reason, string? advice, Exception? inner = null, bool unchanged = false)
+    public static SessionStoreException Create(StoreErrorCode code, string databasePath, string reason, string? advice = null, Exception? inner = null, bool unchanged = false)
     {
         var file = unchanged ? databasePath + " (не изменён)." : databasePath;
         var message = $"Хранилище недоступно: {reason}.{Environment.NewLine}Файл: {file}";
@@ -135,7 +134,7 @@ internal static class StoreIndex
         // Проверка и перестройка в одной транзакции: отдельно читающий соединение их не видит и между ними
         // может сохранить сессию со словами, выбранными по старым правилам, — пометка стала бы ложной.
         using var transaction = connection.BeginTransaction();
-        if (StoreMeta.Get(connection, "search_text") == "ru-snowball-2.2/1") { transaction.Rollback(); return false; }
+        if (StoreMeta.Get(connection, "search_text", transaction) == "ru-snowball-2.2/1") { transaction.Rollback(); return false; }
         logger.LogInformation("Правила поиска изменились ({Version}): индекс перестраивается", "ru-snowball-2.2/1");
         var rows = Rebuild(connection, transaction, cancellationToken);
         transaction.Commit();

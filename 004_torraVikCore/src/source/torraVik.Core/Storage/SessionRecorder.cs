@@ -138,7 +138,7 @@ public sealed class SessionRecorder : IAsyncDisposable
         try
         {
             WriteBatch([item], _settings.BusyTimeout);
-            return new RecorderWriteResult(RecorderWriteState.Saved, 0, failureMessage: null);
+            return new RecorderWriteResult(RecorderWriteState.Saved, 0, Message: null);
         }
         catch (SessionStoreException error)
         {
@@ -160,7 +160,7 @@ public sealed class SessionRecorder : IAsyncDisposable
         _pending.Add(item);
         if (_time.GetElapsedTime(_lastAttempt) < _settings.RetryInterval)
         {
-            return new RecorderWriteResult(RecorderWriteState.Deferred, _pending.Count, failureMessage: null);
+            return new RecorderWriteResult(RecorderWriteState.Deferred, _pending.Count, Message: null);
         }
 
         try
@@ -174,7 +174,7 @@ public sealed class SessionRecorder : IAsyncDisposable
         catch (SessionStoreException)
         {
             _lastAttempt = _time.GetTimestamp();
-            return new RecorderWriteResult(RecorderWriteState.Deferred, _pending.Count, failureMessage: null);
+            return new RecorderWriteResult(RecorderWriteState.Deferred, _pending.Count, Message: null);
         }
     }
 

@@ -170,8 +170,8 @@ public sealed class DiarizationWorkerHost
                 return Fail(
                 verification.Results.Any(
                 result => result.Status is ModelCheckStatus.Corrupted)
-                ? DiarizationWorkerError.ModelCorrupted
-                : DiarizationWorkerError.ModelUnavailable,
+                ? DiarizationWorkerError.ModelsCorrupted
+                : DiarizationWorkerError.ModelsUnavailable,
                 verification.ToUserMessage());
             }
 

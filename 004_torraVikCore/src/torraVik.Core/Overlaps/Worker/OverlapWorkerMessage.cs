@@ -1,29 +1,6 @@
 namespace torraVik.Core.Overlaps.Worker;
 
-public sealed record OverlapWorkerMomentFinished(
-    long MomentId,
-    Storage.OverlapMomentState State,
-    OverlapFailure? Failure,
-    bool AutoMoved,
-    bool KeptUserEdit,
-    TimeSpan Audio,
-    TimeSpan Processing)
-    : OverlapWorkerMessage;
-
-public sealed record OverlapWorkerFinished(
-    int Processed,
-    int Failed,
-    int AutoMoved,
-    TimeSpan Processing)
-    : OverlapWorkerMessage;
-
-public sealed record OverlapWorkerInterrupted()
-    : OverlapWorkerMessage;
-
-public sealed record OverlapWorkerFailed(
-    OverlapWorkerError Error,
-    string Message)
-    : OverlapWorkerMessage;
+// Записи сообщений исполнителя наложений объявлены в OverlapWorkerProtocol.cs.
 
 public static class OverlapWorkerExitCodes
 {

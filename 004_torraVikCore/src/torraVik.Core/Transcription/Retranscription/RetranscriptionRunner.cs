@@ -58,7 +58,7 @@ public sealed class RetranscriptionRunner : IRetranscriptionRunner
             throw new RetranscriptionException(RetranscriptionErrorCode.SessionNotFound, $"Сессия #{sessionId} не найдена в хранилище.");
         }
 
-        if (session.Summary.State is SessionState.Active || session.Summary.IsRecordingNow)
+        if (session.Summary.State is StoredSessionState.Recording || session.Summary.IsRecordingNow)
         {
             _logger.LogWarning("Сессия #{SessionId} сейчас записывается (активна)", sessionId);
             throw new RetranscriptionException(RetranscriptionErrorCode.SessionIsActive, $"Сессия #{sessionId} находится в активном состоянии записи. Повторная транскрибация возможна только для завершённых созвонов.");
@@ -226,10 +226,10 @@ public sealed class RetranscriptionRunner : IRetranscriptionRunner
                         int samples = u.AudioSamples?.Length ?? (int)((u.EndMs - u.StartMs) * 16000L / 1000L);
 
                         allBlocks.Add(new Diarization.DiarizationAudioBlock(
-                            BlockIndex: i,
-                            StartSampleOffset: cumulativeSampleOffset,
+                            Sequence: i,
+                            StartSample: cumulativeSampleOffset,
                             Samples: samples,
-                            OriginalCaptureMs: 0));
+                            DataOffset: 0));
 
                         cumulativeSampleOffset += samples;
                     }

@@ -1,5 +1,6 @@
 using System;
 using torraVik.Core.Audio;
+using torraVik.Core.Transcription;
 using torraVik.Core.Transcription.Retranscription;
 
 namespace torraVik.Core.Storage;

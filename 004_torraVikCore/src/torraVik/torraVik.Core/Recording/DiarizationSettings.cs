@@ -50,7 +50,7 @@ public sealed record DiarizationSettings(
             return $"{speakersName} должен быть в диапазоне 1…{MaxSpeakers}.";
         }
 
-        if (Threads is < 1 or > SpeakerDiarizerOptions.MaxThreads)
+        if (Threads < 1 || Threads > SpeakerDiarizerOptions.MaxThreads)
         {
             return $"{threadsName} должен быть в диапазоне 1…{SpeakerDiarizerOptions.MaxThreads}.";
         }

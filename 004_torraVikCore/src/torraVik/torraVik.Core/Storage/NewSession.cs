@@ -27,12 +27,12 @@ public sealed record NewSession(
     bool MicDiarization = false)
 {
     public static readonly SessionInfo DefaultInfo = new(
-        CapturedAt: DateTimeOffset.UtcNow,
+        StartedAt: DateTimeOffset.UtcNow,
+        AppVersion: "1.0.0",
         Mode: "live",
-        ShadowVersion: "1.0.0",
-        AsrPreset: "gigaam",
-        VadPreset: "silero",
-        InputFormats: new Dictionary<AudioChannelKind, string>
+        RecognizerModelId: "gigaam",
+        VadModelId: "silero",
+        Inputs: new Dictionary<AudioChannelKind, string>
         {
             [AudioChannelKind.Microphone] = "Default Microphone",
             [AudioChannelKind.Loopback] = "Default Speaker",

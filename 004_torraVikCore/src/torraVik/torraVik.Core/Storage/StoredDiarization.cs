@@ -41,6 +41,12 @@ public sealed partial record StoredDiarization(
     // survive the DB round trip rather than being inferred from list shape.
     AudioChannelKind Channel = AudioChannelKind.Loopback)
 {
+    /// <summary>
+    /// Запись всё ещё помечена как идущая, но прогон никто не ведёт, а у того же источника есть
+    /// завершённый прежний прогон: его итог и показывается.
+    /// </summary>
+    public bool IsAbandonedStoredRun => State == DiarizationState.Running && !IsRunningNow && PriorState is not null;
+
     /// <summary>Effective state: the marker-stored state, except taken from
     /// <see cref="PriorState"/> when <see cref="IsAbandonedStoredRun"/> says the run was never finished.</summary>
     public DiarizationState EffectiveState => IsAbandonedStoredRun ? PriorState!.Value : State;

@@ -36,10 +36,10 @@ internal static class PlaybackErrors
                 NotFound => PlaybackProblem.DeviceUnavailable,
                 DeviceInvalidated => PlaybackProblem.DeviceChanged,
                 DeviceInUse => PlaybackProblem.DeviceBusy,
-                _ => PlaybackProblem.Unknown,
+                _ => PlaybackProblem.OutputFailed,
             };
         }
 
-        return PlaybackProblem.Unknown;
+        return PlaybackProblem.OutputFailed;
     }
 }

@@ -14,7 +14,7 @@ public static class CallView
 
 		 FeedModel model = new(
 			 SpeakerNames.For(SpeakerRole.Microphone, null, null, culture),
-			 SpeakerNames.For(SpeakerRole.Other, null, null, culture));
+			 SpeakerNames.For(SpeakerRole.Remote, null, null, culture));
 		 IReadOnlyList<FeedGroup> transcript = model.Reset(session.Utterances, session.Speakers).Groups;
 		 Dictionary<long, int> counts = session.Utterances.GroupBy(u => u.SpeakerId)
 			 .ToDictionary(g => g.Key, g => g.Count());
@@ -57,8 +57,8 @@ public static class CallView
 		 {
 			 Kind: DiarizationRunKind.Finished,
 			 Request: DiarizationRequestKind.Redo,
-			 SpeakerNames: Core.Diarization.SpeakerNamePolicy.AlwaysPrompt,
-			 Result.State: DiarizationState.Detected
+			 SpeakerNames: Core.Diarization.SpeakerNamePolicy.Reset,
+			 Result.State: DiarizationState.Completed
 		 };
 	 }
 

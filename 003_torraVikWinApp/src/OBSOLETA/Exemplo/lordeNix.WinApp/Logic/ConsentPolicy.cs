@@ -88,7 +88,7 @@ public static class ConsentPolicy
 		 }
 		 else
 		 {
-			 first = diarization == DiarizationMode.LocalModel
+			 first = diarization == DiarizationMode.Capture
 				 ? UiText.Get("Consent_StorageNotStored", culture)
 				 : UiText.Get("Consent_StorageNotStoredNoDiarization", culture);
 		 }

@@ -46,7 +46,7 @@ internal sealed class StoreOverlapAccess : IOverlapStoreAccess
                 return null!;
             }
 
-            bool listenable = session.AudioMode != SessionAudioMode.TextFromDevice
+            bool listenable = session.AudioMode != SessionAudioMode.NotStored
                 && session.AudioDeletedAt is null
                 && session.Audio.Any(static file =>
                     file.Channel == torraVik.Core.Audio.AudioChannelKind.Loopback

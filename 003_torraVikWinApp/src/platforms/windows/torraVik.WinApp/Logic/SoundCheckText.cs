@@ -51,8 +51,8 @@ public static class SoundCheckText
         var resourceCulture = culture ?? CultureInfo.CurrentUICulture;
 
         var microphoneState = levels.MicrophoneStatus?.State;
-        var microphoneDenied = microphoneState == AudioSourceState.Denied;
-        var microphoneBlocked = microphoneState is AudioSourceState.Unavailable or AudioSourceState.Busy or AudioSourceState.Failed or AudioSourceState.Denied;
+        var microphoneDenied = microphoneState == AudioSourceState.MicrophoneAccessDenied;
+        var microphoneBlocked = microphoneState is AudioSourceState.NoDevice or AudioSourceState.DeviceBusy or AudioSourceState.Failed or AudioSourceState.MicrophoneAccessDenied;
         var silence = !microphoneBlocked && levels.MicrophoneSilentFor >= SilenceHintAfter;
 
         var hints = new List<string>();
@@ -85,9 +85,9 @@ public static class SoundCheckText
         // Подпись только для состояний с известной причиной; прочие остаются без подписи.
         return status?.State switch
         {
-            AudioSourceState.Unavailable => UiText.Get("FirstRun_Sound_NoDevice", culture),
-            AudioSourceState.Busy => UiText.Get("FirstRun_Sound_Busy", culture),
-            AudioSourceState.Denied => UiText.Get("FirstRun_Sound_Denied", culture),
+            AudioSourceState.NoDevice => UiText.Get("FirstRun_Sound_NoDevice", culture),
+            AudioSourceState.DeviceBusy => UiText.Get("FirstRun_Sound_Busy", culture),
+            AudioSourceState.MicrophoneAccessDenied => UiText.Get("FirstRun_Sound_Denied", culture),
             _ => null
         };
     }

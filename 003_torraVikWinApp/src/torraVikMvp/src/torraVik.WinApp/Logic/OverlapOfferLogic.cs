@@ -84,7 +84,7 @@ public static class OverlapOfferPolicy
         var audioUsable = OverlapActions.AudioUsable(input, reason);
         List<long> ids = [];
         ids.AddRange(overlaps.Moments
-            .Where(moment => !moment.Orphan && moment.State == OverlapMomentState.Ready
+            .Where(moment => !moment.Orphan && moment.State == OverlapMomentState.New
                 && OverlapActions.For(moment, input, audioUsable).Contains(OverlapAction.Process))
             .OrderBy(moment => moment.OverlapStart)
             .Select(moment => moment.Id));

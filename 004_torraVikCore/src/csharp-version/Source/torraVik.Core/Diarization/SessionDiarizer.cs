@@ -41,7 +41,7 @@ public sealed class SessionDiarizer
     {
         ArgumentNullException.ThrowIfNull(options);
         var effectiveOptions = options;
-        if (channel is AudioChannelKind.LocalMicrophone && effectiveOptions.Threshold == 0.9f)
+        if (channel is AudioChannelKind.Microphone && effectiveOptions.Threshold == 0.9f)
         {
             effectiveOptions = options with { Threshold = 0.8f };
         }
@@ -52,7 +52,7 @@ public sealed class SessionDiarizer
         var started = Stopwatch.GetTimestamp();
         if (claim.NothingToRun)
         {
-            if (channel is AudioChannelKind.LocalMicrophone)
+            if (channel is AudioChannelKind.Microphone)
                 await _store.CollapseMicrophoneToMeAsync(sessionId, cancellationToken).ConfigureAwait(false);
             return new DiarizationResult(
                 claim.SessionId, DiarizationState.Skipped, DiarizationReason.NoRemoteSpeech,
@@ -80,7 +80,7 @@ public sealed class SessionDiarizer
     {
         var options = new DiarizationOptions
         {
-            Threshold = channel is AudioChannelKind.LocalMicrophone ? 0.8f : 0.9f,
+            Threshold = channel is AudioChannelKind.Microphone ? 0.8f : 0.9f,
             SpeakerCount = speakerCountHint,
             ApplyScope = scope,
         };
@@ -89,7 +89,7 @@ public sealed class SessionDiarizer
             var result = await DiarizeAsync(sessionId, channel, options, progress: null, ct).ConfigureAwait(false);
             return new SessionDiarizerOutcome(
                 sessionId, channel, result.State, result.Reason, result.Speakers, result.Input, result.Processing,
-                result.AudioErased, Detail: result);
+                result.AudioErased, Result: result);
         }
         catch (Exception ex) when (ex is DiarizationException or InvalidDataException)
         {
@@ -140,7 +140,7 @@ public sealed class SessionDiarizer
     {
         ArgumentNullException.ThrowIfNull(options);
         var effectiveOptions = options;
-        if (channel is AudioChannelKind.LocalMicrophone && effectiveOptions.Threshold == 0.9f)
+        if (channel is AudioChannelKind.Microphone && effectiveOptions.Threshold == 0.9f)
         {
             effectiveOptions = options with { Threshold = 0.8f };
         }
@@ -211,7 +211,7 @@ public sealed class SessionDiarizer
         {
             var empty = await FinishSkippedAsync(claim, DiarizationReason.NoRemoteSpeech, TimeSpan.Zero, started)
                 .ConfigureAwait(false);
-            if (claim.Channel is AudioChannelKind.LocalMicrophone)
+            if (claim.Channel is AudioChannelKind.Microphone)
                 await _store.CollapseMicrophoneSpeakerToMeAsync(claim.SessionId, cancellationToken).ConfigureAwait(false);
             return empty;
         }
@@ -223,14 +223,14 @@ public sealed class SessionDiarizer
                 "Звука собеседников для разметки нет: он стёрт, не записывался или удалён.");
 
         var computed = await ComputeAsync(claim, options, progress, cancellationToken).ConfigureAwait(false);
-        var channelTooShort = claim.Channel is AudioChannelKind.LocalMicrophone && computed.Speech.TotalSeconds < 3;
+        var channelTooShort = claim.Channel is AudioChannelKind.Microphone && computed.Speech.TotalSeconds < 3;
         if (computed.Assignment is null || channelTooShort)
         {
             var skipReason = channelTooShort
                 ? DiarizationReason.SingleSpeaker
                 : computed.Assignment is null ? computed.SkipReason : DiarizationReason.None;
             var skipped = await FinishSkippedAsync(claim, skipReason, computed.Speech, started).ConfigureAwait(false);
-            if (claim.Channel is AudioChannelKind.LocalMicrophone)
+            if (claim.Channel is AudioChannelKind.Microphone)
                 await _store.CollapseMicrophoneSpeakerToMeAsync(claim.SessionId, cancellationToken).ConfigureAwait(false);
             return skipped;
         }
@@ -310,7 +310,7 @@ public sealed class SessionDiarizer
 
         var timingStart = Stopwatch.GetTimestamp();
         IReadOnlyList<OverlapDetection> overlaps = OverlapDetector.Detect(input, segments, assignment, OverlapRules.Default);
-        if (claim.Channel is AudioChannelKind.LocalMicrophone && assignment.Speakers < 2)
+        if (claim.Channel is AudioChannelKind.Microphone && assignment.Speakers < 2)
             overlaps = Array.Empty<OverlapDetection>();
         var overlapTime = WholeMilliseconds(Stopwatch.GetElapsedTime(timingStart));
         _logger.LogInformation(
@@ -354,7 +354,7 @@ public sealed class SessionDiarizer
         var timingStart = Stopwatch.GetTimestamp();
         var mapping = OverlapScanMapping.FromCurrentSpeakers(input, speakerOfSequence);
         IReadOnlyList<OverlapDetection> overlaps = OverlapDetector.Detect(input, segments, mapping, OverlapRules.Default);
-        if (claim.Channel is AudioChannelKind.LocalMicrophone && mapping.Speakers < 2)
+        if (claim.Channel is AudioChannelKind.Microphone && mapping.Speakers < 2)
             overlaps = Array.Empty<OverlapDetection>();
         var overlapTime = WholeMilliseconds(
             Stopwatch.GetElapsedTime(timingStart));

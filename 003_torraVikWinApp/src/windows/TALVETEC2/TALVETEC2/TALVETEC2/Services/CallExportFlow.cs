@@ -40,7 +40,7 @@ public sealed class CallExportFlow
         SessionStore? store = _store.Store;
         if (store is null)
         {
-            return Fail(sessionId, ExportFileError.InvalidData, "хранилище не открыто");
+            return Fail(sessionId, ExportFileError.IoError, "хранилище не открыто");
         }
 
         // Сначала оформляем, и только потом выбираем, куда писать: имя файла предлагается по документу.
@@ -68,7 +68,7 @@ public sealed class CallExportFlow
         {
             return error.Code == StoreErrorCode.SessionNotFound
                 ? Gone(sessionId)
-                : Fail(sessionId, ExportFileError.InvalidData, error.Code.ToString());
+                : Fail(sessionId, ExportFileError.IoError, error.Code.ToString());
         }
 
         string? path;
@@ -106,7 +106,7 @@ public sealed class CallExportFlow
 
             long started = _timeProvider.GetTimestamp();
             ExportFileResult result = await ExportFile.WriteAsync(document, format, path,
-                ExportFileMode.KeepOriginalStartOver, cancellationToken).ConfigureAwait(false);
+                ExportFileMode.UniqueName, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation("Экспорт сессии #{SessionId}: {Format}, {Bytes} Б, {ElapsedMs} мс",
                 sessionId, format, result.Bytes, (long)_timeProvider.GetElapsedTime(started).TotalMilliseconds);
             return new ExportOutcome(ExportStatus.Saved, result.Path, null, result.Bytes);
@@ -119,7 +119,7 @@ public sealed class CallExportFlow
         {
             return error.Code == StoreErrorCode.SessionNotFound
                 ? Gone(sessionId)
-                : Fail(sessionId, ExportFileError.InvalidData, error.Code.ToString());
+                : Fail(sessionId, ExportFileError.IoError, error.Code.ToString());
         }
         catch (ExportFileException error)
         {
@@ -128,7 +128,7 @@ public sealed class CallExportFlow
         catch (System.Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException
             or System.NotSupportedException)
         {
-            return Fail(sessionId, ExportFileError.InvalidData, error.GetType().Name);
+            return Fail(sessionId, ExportFileError.IoError, error.GetType().Name);
         }
     }
 

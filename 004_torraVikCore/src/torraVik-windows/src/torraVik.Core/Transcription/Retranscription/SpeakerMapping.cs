@@ -23,12 +23,12 @@ public sealed record SpeakerMappingResult(
     /// Nome de exibição efetivo (ou designação padrão).
     /// </summary>
     public string EffectiveDisplayName
-        => string.IsNullOrEmpty(DisplayName) ? SpeakerLabels.For((SpeakerRole)Role, NewCluster >= 0 ? NewCluster : null) : DisplayName;
+        => string.IsNullOrEmpty(DisplayName) ? Output.SpeakerLabels.For((SpeakerRole)Role, NewCluster >= 0 ? NewCluster : null) : DisplayName;
 
     /// <summary>
     /// Designação padrão ("Me", "Outro 1", etc.).
     /// </summary>
-    public string DefaultDesignation => SpeakerLabels.For((SpeakerRole)Role, NewCluster >= 0 ? NewCluster : null);
+    public string DefaultDesignation => Output.SpeakerLabels.For((SpeakerRole)Role, NewCluster >= 0 ? NewCluster : null);
 }
 
 /// <summary>
@@ -176,11 +176,11 @@ public static class SpeakerMapping
             int role;
             if (channel == AudioChannelKind.Loopback)
             {
-                role = (int)SpeakerRole.Other;
+                role = (int)SpeakerRole.Remote;
             }
             else
             {
-                role = (c == meCluster) ? (int)SpeakerRole.Me : (int)SpeakerRole.LocalOther;
+                role = (c == meCluster) ? (int)SpeakerRole.Me : (int)SpeakerRole.Microphone;
             }
 
             string? displayName = null;
@@ -292,7 +292,7 @@ public static class SpeakerMapping
                     -1,
                     oldOther?.Id,
                     oldOther?.DisplayName,
-                    (int)SpeakerRole.Other,
+                    (int)SpeakerRole.Remote,
                     totalSpeechDurationMs,
                     totalSpeechDurationMs)
             ];

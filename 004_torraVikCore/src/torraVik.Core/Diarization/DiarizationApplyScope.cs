@@ -1,0 +1,8 @@
+namespace torraVik.Core.Diarization;
+
+/// <summary>Какие имена говорящих сбрасывает применение разметки.</summary>
+public enum DiarizationApplyScope
+{
+    UnnamedOnly,
+    AllResetNames,
+}

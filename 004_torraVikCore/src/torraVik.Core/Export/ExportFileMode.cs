@@ -1,0 +1,9 @@
+namespace torraVik.Core.Export;
+
+/// <summary>Как писать файл экспорта, если он уже есть.</summary>
+public enum ExportFileMode
+{
+    FailIfExists,
+    Overwrite,
+    UniqueName,
+}

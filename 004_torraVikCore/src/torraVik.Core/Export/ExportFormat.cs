@@ -1,0 +1,8 @@
+namespace torraVik.Core.Export;
+
+/// <summary>Формат экспорта протокола.</summary>
+public enum ExportFormat
+{
+    Markdown,
+    Docx,
+}

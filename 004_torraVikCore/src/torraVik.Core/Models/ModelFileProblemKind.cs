@@ -1,0 +1,11 @@
+namespace torraVik.Core.Models;
+
+/// <summary>Вид проблемы файла модели.</summary>
+public enum ModelFileProblemKind
+{
+    NotFound,
+    SizeMismatch,
+    HashMismatch,
+    AccessDenied,
+    Unreadable,
+}

@@ -1,0 +1,8 @@
+namespace torraVik.Core.Models;
+
+/// <summary>Почему архив модели не импортирован.</summary>
+public enum ModelImportRejection
+{
+    NotEnoughSpace,
+    CannotAccessFolder,
+}

@@ -1,0 +1,9 @@
+namespace torraVik.Core.Overlaps.Worker;
+
+/// <summary>Чем закончился исполнитель наложений со стороны родителя.</summary>
+public enum OverlapWorkerOutcomeKind
+{
+    Cancelled,
+    StartFailed,
+    WorkerFailed,
+}

@@ -1,0 +1,8 @@
+namespace torraVik.Core.Settings;
+
+/// <summary>
+/// Настройки записи.
+/// </summary>
+public sealed record RecordingSettings
+{
+}

@@ -1,0 +1,8 @@
+namespace torraVik.Core.Settings;
+
+/// <summary>
+/// Настройки поддержки.
+/// </summary>
+public sealed record SupportSettings
+{
+}

@@ -1,0 +1,8 @@
+namespace torraVik.Core.Settings;
+
+/// <summary>
+/// Настройки окон.
+/// </summary>
+public sealed record WindowSettings
+{
+}

@@ -1,0 +1,8 @@
+namespace torraVik.Core.Storage;
+
+/// <summary>Откуда взят звук разметки; в колонке — working, stored.</summary>
+public enum DiarizationSource
+{
+    WorkingAudio,
+    StoredAudio,
+}

@@ -1,0 +1,6 @@
+namespace torraVik.Core.Storage;
+
+/// <summary>Итог импорта сессии.</summary>
+public enum ImportStatus
+{
+}

@@ -1,0 +1,9 @@
+namespace torraVik.Core.Storage;
+
+/// <summary>Итог поиска процесса-владельца.</summary>
+public enum ProcessLookupKind
+{
+    Found,
+    NotFound,
+    AccessDenied,
+}

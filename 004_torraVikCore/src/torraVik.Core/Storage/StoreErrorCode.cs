@@ -1,0 +1,38 @@
+namespace torraVik.Core.Storage;
+
+/// <summary>Код ошибки хранилища.</summary>
+public enum StoreErrorCode
+{
+    NotFound,
+    NotADatabase,
+    NotAStore,
+    CannotOpen,
+    Busy,
+    ReadOnly,
+    IoError,
+    Corrupted,
+    Full,
+    NetworkPathUnsupported,
+    NewerSchema,
+    OlderSchema,
+    MigrationFailed,
+    SessionNotFound,
+    SessionInUse,
+    AudioInUse,
+    DiarizationInProgress,
+    SpeakerNotFound,
+    SpeakerChannelMismatch,
+    UtteranceNotFound,
+    OverlapNotFound,
+    OverlapListExists,
+    OverlapInvalidState,
+    OverlapAudioUnavailable,
+    OverlapProcessingInProgress,
+    Conflict,
+    NameTaken,
+    EmptyText,
+    SummaryTooLong,
+    EmptyUtteranceList,
+    InvalidMerge,
+    Unexpected,
+}
