@@ -66,10 +66,8 @@ RETURNING id
         }
         else
         {
-            Execute(connection, transaction,
-                "UPDATE speakers SET role = $role, cluster = NULL, display_name = NULL WHERE id = $id",
-                ("$role", (long)SpeakerRole.Me),
-                ("$id", me.Id));
+            // Роль и кластер снимаются после удаления остальных говорящих канала: у одного из них может
+            // не быть кластера, а ключ (канал, кластер) в сессии уникален.
             target = me with { Role = SpeakerRole.Me, Cluster = null, DisplayName = null };
         }
 
@@ -122,6 +120,10 @@ WHERE id IN (
             ("$session", sessionId),
             ("$channel", (long)AudioChannelKind.Microphone),
             ("$meId", target.Id));
+        Execute(connection, transaction,
+            "UPDATE speakers SET role = $role, cluster = NULL, display_name = NULL WHERE id = $id",
+            ("$role", (long)SpeakerRole.Me),
+            ("$id", target.Id));
 
         Execute(connection, transaction,
             "DELETE FROM session_diarization WHERE session_id = $session AND channel = $channel",
@@ -190,10 +192,8 @@ RETURNING id
         }
         else
         {
-            Execute(connection, transaction,
-                "UPDATE speakers SET role = $role, cluster = NULL, display_name = NULL WHERE id = $id",
-                ("$role", (long)SpeakerRole.Me),
-                ("$id", me.Id));
+            // Роль и кластер снимаются после удаления остальных говорящих канала: у одного из них может
+            // не быть кластера, а ключ (канал, кластер) в сессии уникален.
             target = me with { Role = SpeakerRole.Me, Cluster = null, DisplayName = null };
         }
 
@@ -209,6 +209,10 @@ RETURNING id
             ("$session", sessionId),
             ("$channel", (long)AudioChannelKind.Microphone),
             ("$meId", target.Id));
+        Execute(connection, transaction,
+            "UPDATE speakers SET role = $role, cluster = NULL, display_name = NULL WHERE id = $id",
+            ("$role", (long)SpeakerRole.Me),
+            ("$id", target.Id));
 
         transaction.Commit();
     }
