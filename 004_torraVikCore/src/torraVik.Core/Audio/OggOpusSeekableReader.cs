@@ -1,5 +1,5 @@
-using System.Buffers.Binary;
 using Concentus;
+using Concentus.Oggfile;
 using Concentus.Structs;
 
 namespace torraVik.Core.Audio;
@@ -20,12 +20,6 @@ internal sealed class OggOpusSeekableReader : IDisposable
 
     /// <summary>Предкрутка декодера перед целью перехода: 80 мс при 16 кГц (RFC 7845 §4.6).</summary>
     private const int PreRollSamples = 1280;
-
-    /// <summary>Флаг страницы: первый пакет продолжает пакет прошлой страницы.</summary>
-    private const byte FlagContinued = 0x1;
-
-    /// <summary>Пакеты OpusHead и OpusTags перед звуком.</summary>
-    private const int HeaderPackets = 2;
 
     private readonly IOpusDecoder _decoder;
     private readonly ReadOnlyMemory<byte>[] _packets;
@@ -219,7 +213,8 @@ internal sealed class OggOpusSeekableReader : IDisposable
     }
 
     /// <summary>
-    /// Разбирает страницы до первой повреждённой: звуковые пакеты и номера их первых сэмплов (16 кГц).
+    /// Разбирает страницы читателем пакетов Ogg до первой повреждённой: звуковые пакеты и номера их
+    /// первых сэмплов (16 кГц).
     /// </summary>
     /// <returns><see langword="true"/>, если страницы прочитаны до конца данных без повреждений.</returns>
     private static bool ReadPackets(
@@ -231,76 +226,42 @@ internal sealed class OggOpusSeekableReader : IDisposable
         packets = [];
         starts = [];
         decodedSamples = 0;
-        var pending = new List<byte>();
-        var packetIndex = 0;
-        var offset = 0;
-        while (offset < data.Length)
+        OpusOggReadStream stream;
+        try
         {
-            ReadOnlySpan<byte> rest = data.AsSpan(offset);
-            if (!OggFormat.TryParsePage(rest, out byte flags, out _, out int pageSize)
-                || pageSize > rest.Length
-                || OggFormat.PageCrc(rest[..pageSize]) != BinaryPrimitives.ReadUInt32LittleEndian(rest[22..]))
-            {
-                return false;
-            }
-
-            int segments = rest[26];
-            int body = offset + OggFormat.PageHeaderSize + segments;
-            if ((flags & FlagContinued) == 0)
-            {
-                // Пакет, не продолженный новой страницей, оборван
-                pending.Clear();
-            }
-
-            int packetStart = body;
-            int packetLength = 0;
-            for (int segment = 0; segment < segments; segment++)
-            {
-                int lacing = rest[OggFormat.PageHeaderSize + segment];
-                packetLength += lacing;
-                if (lacing == 255)
-                {
-                    continue;
-                }
-
-                ReadOnlyMemory<byte> packet;
-                if (pending.Count > 0)
-                {
-                    pending.AddRange(data.AsSpan(packetStart, packetLength));
-                    packet = pending.ToArray();
-                    pending.Clear();
-                }
-                else
-                {
-                    packet = data.AsMemory(packetStart, packetLength);
-                }
-
-                if (packetIndex++ >= HeaderPackets)
-                {
-                    int samples = PacketSamples(packet.Span);
-                    if (samples <= 0)
-                    {
-                        return false;
-                    }
-
-                    packets.Add(packet);
-                    starts.Add(decodedSamples);
-                    decodedSamples += samples;
-                }
-
-                packetStart += packetLength;
-                packetLength = 0;
-            }
-
-            if (packetLength > 0)
-            {
-                pending.AddRange(data.AsSpan(packetStart, packetLength));
-            }
-
-            offset += pageSize;
+            stream = new OpusOggReadStream(null, new MemoryStream(data, false));
+        }
+        catch (InvalidDataException)
+        {
+            return false;
         }
 
-        return true;
+        try
+        {
+            while (stream.ReadNextRawPacket() is { } packet)
+            {
+                int samples = PacketSamples(packet);
+                if (samples <= 0)
+                {
+                    return false;
+                }
+
+                packets.Add(packet);
+                starts.Add(decodedSamples);
+                decodedSamples += samples;
+            }
+
+            return true;
+        }
+        catch (InvalidDataException)
+        {
+            // Страница с неверной контрольной суммой: звук кончается на ней
+            return false;
+        }
+        finally
+        {
+            stream.Close();
+        }
     }
 
     /// <summary>Число сэмплов пакета при 16 кГц; не больше нуля — пакет испорчен.</summary>
