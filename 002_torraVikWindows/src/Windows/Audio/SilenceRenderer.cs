@@ -143,7 +143,7 @@ internal sealed class SilenceRenderer : IAsyncDisposable
         catch (Exception)
         {
         }
-        diagnostics.CountLateStoppedRenderThread(deviceId, gaveUp: false);
+        diagnostics.CountLateStoppedRenderThread(deviceId, wasGaveUp: false);
     }
 
     // Counts the late stop of a dispose that finished after the give-up.
@@ -157,6 +157,6 @@ internal sealed class SilenceRenderer : IAsyncDisposable
         {
             // Dispose failed after the give-up
         }
-        diagnostics.CountLateStoppedRenderThread(deviceId, gaveUp: true);
+        diagnostics.CountLateStoppedRenderThread(deviceId, wasGaveUp: true);
     }
 }

@@ -669,7 +669,7 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
             try
             {
                 stop = await RecorderStateWaiter.StopRecorderAsync(
-                        initiate: true,
+                        threadStarted: true,
                         recorder.GetState,
                         recorder.Stop,
                         stopSignal,

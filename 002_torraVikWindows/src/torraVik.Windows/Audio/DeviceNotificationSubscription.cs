@@ -85,7 +85,7 @@ internal sealed class DeviceNotificationSubscription : IDisposable
 
     private void OnDefaultDeviceChanged(object? sender, DefaultDeviceChangedEventArgs e) =>
         Forward(() => new DeviceNotification.DefaultChanged(
-            e.Flow == DataFlow.Capture ? AudioDeviceFlow.Microphone : AudioDeviceFlow.Loopback,
+            e.Flow == DataFlow.Capture ? AudioDeviceFlow.Capture : AudioDeviceFlow.Render,
             MapRole(e.Role),
             e.DeviceId));
 

@@ -42,7 +42,7 @@ internal static class RecorderStateWaiter
 
         return await StopUntilExitedAsync(getState, stop, stopSignal, timeout, pollInterval, onFault).ConfigureAwait(false)
             ? RecorderStop.Stopped
-            : RecorderStop.TimedOut;
+            : RecorderStop.NotExited;
     }
 
     public static async Task<bool> StopUntilExitedAsync(

@@ -352,7 +352,7 @@ internal sealed partial class DeviceSupervisor
 			return;
 		}
 
-		var kind = change.Kind == StuckChangeKind.ThreadEnded
+		var kind = change.Kind == StuckChangeKind.Released
 			? "Зависший поток предыдущей попытки завершился."
 			: "Сторож отказался от зависшего потока.";
 		LogStuckChange(_logger, _options.Channel, kind);
