@@ -55,7 +55,7 @@ internal sealed partial class DownloadFailure : Exception
         {
             UnauthorizedAccessException => new DownloadFailure(ModelDownloadError.AccessDenied, null, retryable: false, fatal: true),
             IOException io when IsDiskFull(io) => new DownloadFailure(ModelDownloadError.DiskFull, null, retryable: false, fatal: true, requiredFreeBytes: requiredFreeBytes),
-            _ => new DownloadFailure(ModelDownloadError.IoError, null, retryable: false, fatal: true)
+            _ => new DownloadFailure(ModelDownloadError.DiskWrite, null, retryable: false, fatal: true)
         };
 
     /// <summary>ENOSPC/DISK_FULL на любой ОС (Windows 0x80070070/0x80070027, POSIX 28).</summary>

@@ -11,5 +11,6 @@ public enum ModelDownloadError
     AccessDenied = 6,
     ProxyAuth = 7,
     TlsError = 8,
-    IoError = 9,
+    DiskWrite = 9,
+    ConnectionReset = 10,
 }

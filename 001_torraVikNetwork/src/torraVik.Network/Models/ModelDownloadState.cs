@@ -9,4 +9,5 @@ public enum ModelDownloadState
     Completed = 4,
     Stopped = 5,
     Failed = 6,
+    Queued = 7,
 }

@@ -111,7 +111,7 @@ public sealed class ModelDownloader : IDisposable
         ArgumentNullException.ThrowIfNull(timeProvider);
 
         var handler = new DirectorySourceHandler(directory, bytesPerSecond, timeProvider, false);
-        return new ModelDownloader(options, timeProvider, loggerFactory, handler, DirectorySource);
+        return new ModelDownloader(options, timeProvider, loggerFactory, handler, (Func<ModelSpec, ModelSource>)DirectorySource, null);
     }
 
     /// <summary>
@@ -324,7 +324,7 @@ public sealed class ModelDownloader : IDisposable
         // недостающие файлы — несошедшаяся проверка.
         if (archiveResult.Rejected.Any(r => r.Reason == ModelImportRejection.NotEnoughSpace))
         {
-            throw new DownloadFailure(ModelDownloadError.NoFreeSpace, fatal: true,
+            throw new DownloadFailure(ModelDownloadError.DiskFull, fatal: true,
                 requiredFreeBytes: missingBytes);
         }
         if (archiveResult.Rejected.Any(r => r.Reason == ModelImportRejection.CannotAccessFolder))
@@ -352,7 +352,7 @@ public sealed class ModelDownloader : IDisposable
         var required = (long)Math.Ceiling(archiveBytes * (1 + _options.FreeSpaceMargin));
         if (_seams.FreeBytes(run.Store.ModelsRoot) is { } free && free < required)
         {
-            throw new DownloadFailure(ModelDownloadError.NoFreeSpace, fatal: true, requiredFreeBytes: required - free);
+            throw new DownloadFailure(ModelDownloadError.DiskFull, fatal: true, requiredFreeBytes: required - free);
         }
     }
 
@@ -408,7 +408,7 @@ public sealed class ModelDownloader : IDisposable
         catch (Exception ex) when (ex is not ArgumentException and not InvalidOperationException)
         {
             _logger.LogError("Загрузка моделей: непредвиденный сбой ({ErrorType})", ex.GetType().Name);
-            result = Finish(run, ModelDownloadState.Failed, ModelDownloadError.IoError);
+            result = Finish(run, ModelDownloadState.Failed, ModelDownloadError.DiskWrite);
         }
 
         reporter.Enter(result.State);
@@ -500,7 +500,7 @@ public sealed class ModelDownloader : IDisposable
         required = (long)Math.Ceiling(required * (1 + _options.FreeSpaceMargin));
         if (_seams.FreeBytes(run.Store.ModelsRoot) is { } free && free < required)
         {
-            throw new DownloadFailure(ModelDownloadError.NoFreeSpace, fatal: true, requiredFreeBytes: required - free);
+            throw new DownloadFailure(ModelDownloadError.DiskFull, fatal: true, requiredFreeBytes: required - free);
         }
     }
 
@@ -545,7 +545,7 @@ public sealed class ModelDownloader : IDisposable
 
         // Несовместимые данные на диске дают свой код; иначе — несошедшаяся проверка.
         var error = report.Results.Any(r => r.Status == ModelCheckStatus.Unreadable)
-            ? ModelDownloadError.IoError
+            ? ModelDownloadError.DiskWrite
             : ModelDownloadError.HashMismatch;
         return Finish(run, ModelDownloadState.Failed, error);
     }

@@ -3,7 +3,7 @@ namespace torraVik.Network.Updates;
 public enum InstallerDownloadError
 {
     None = 0,
-    Offline = 1,
+    NetworkUnavailable = 1,
     HttpError = 2,
     Timeout = 3,
     HashMismatch = 4,
@@ -12,4 +12,5 @@ public enum InstallerDownloadError
     ProxyAuth = 7,
     TlsError = 8,
     IoError = 9,
+    EmbeddedOperationFailed = 10,
 }

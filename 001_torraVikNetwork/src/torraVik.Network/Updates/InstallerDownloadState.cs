@@ -2,7 +2,7 @@ namespace torraVik.Network.Updates;
 
 public enum InstallerDownloadState
 {
-    Completed = 0,
-    Stopped = 1,
+    Success = 0,
+    Cancelled = 1,
     Failed = 2,
 }

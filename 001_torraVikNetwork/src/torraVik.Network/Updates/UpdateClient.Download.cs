@@ -13,7 +13,7 @@ public sealed partial class UpdateClient
     /// Длина и отпечаток сверяются с <see cref="UpdateFile.Size"/> и
     /// <see cref="UpdateFile.Sha256"/> до того, как файл получит окончательное имя.
     /// </summary>
-    /// <returns><see cref="InstallerDownloadState.Completed"/> с точным путём на диске.</returns>
+    /// <returns><see cref="InstallerDownloadState.Success"/> с точным путём на диске.</returns>
     /// <exception cref="ArgumentException">
     /// <paramref name="updatesDirectory"/> пуст или у файла нет допустимого имени,
     /// отпечатка или положительной длины.
@@ -72,8 +72,8 @@ public sealed partial class UpdateClient
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
-            // Остановка — результат с <c>Stopped</c>, а не исключение.
-            result = new(InstallerDownloadState.Stopped, InstallerDownloadError.None, null, null, 0L);
+            // Остановка — результат с <c>Cancelled</c>, а не исключение.
+            result = new(InstallerDownloadState.Cancelled, InstallerDownloadError.None, null, null, 0L);
         }
         catch (DownloadFailure failure)
         {
@@ -118,7 +118,7 @@ public sealed partial class UpdateClient
                 null,
                 file.Name,
                 _sources.FirstOrDefault()?.Name);
-            return new(InstallerDownloadState.Completed, InstallerDownloadError.None, null, finalPath, 0L);
+            return new(InstallerDownloadState.Success, InstallerDownloadError.None, null, finalPath, 0L);
         }
 
         CheckFreeSpace(file, directory, partPath);
@@ -157,7 +157,7 @@ public sealed partial class UpdateClient
                 _logger.LogInformation(
                     "Скачивание обновления: источник {Source}: {Bytes} Б проверены, докачка с {ResumeFrom}",
                     source.Name, transfer.Bytes, transfer.ResumeFrom);
-                return new(InstallerDownloadState.Completed, InstallerDownloadError.None, null, finalPath, 0L);
+                return new(InstallerDownloadState.Success, InstallerDownloadError.None, null, finalPath, 0L);
             }
             catch (DownloadFailure failure) when (!failure.Fatal)
             {
@@ -331,7 +331,8 @@ public sealed partial class UpdateClient
     private static InstallerDownloadError Map(torraVik.Network.Models.ModelDownloadError error) => error switch
     {
         torraVik.Network.Models.ModelDownloadError.None => InstallerDownloadError.None,
-        torraVik.Network.Models.ModelDownloadError.Offline => InstallerDownloadError.Offline,
+        torraVik.Network.Models.ModelDownloadError.Offline => InstallerDownloadError.NetworkUnavailable,
+        torraVik.Network.Models.ModelDownloadError.ConnectionReset => InstallerDownloadError.NetworkUnavailable,
         torraVik.Network.Models.ModelDownloadError.HttpError => InstallerDownloadError.HttpError,
         torraVik.Network.Models.ModelDownloadError.Timeout => InstallerDownloadError.Timeout,
         torraVik.Network.Models.ModelDownloadError.HashMismatch => InstallerDownloadError.HashMismatch,

@@ -28,12 +28,12 @@ public sealed partial class UpdateClient : IDisposable
                 "directory-site",
                 new Uri(DirectoryBase, "site/torravik-update.json"),
                 new Uri(DirectoryBase, "site/"),
-                ReportDownloadCounts: false),
+                VersionedFiles: false),
             new UpdateSource(
                 "directory-github",
                 new Uri(DirectoryBase, "github/latest/torravik-update.json"),
                 new Uri(DirectoryBase, DirectoryDownloadSegment),
-                ReportDownloadCounts: true),
+                VersionedFiles: true),
         ];
 
     private static readonly TimeSpan CommitPause = TimeSpan.FromMilliseconds(200);

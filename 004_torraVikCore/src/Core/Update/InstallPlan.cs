@@ -48,5 +48,5 @@ public sealed record InstallPlan(
     /// <summary>
     /// Gets optional developer-only fake install flags.
     /// </summary>
-    public FakeInstall Fake { get; init; }
+    public FakeInstall? Fake { get; init; }
 }

@@ -51,6 +51,33 @@ public sealed class ModelFileStore
         return path[..^suffixLength] + StateSuffix;
     }
 
+    /// <summary>
+    /// Переносит проверенную докачку на финальное место одним переименованием (прежний файл заменяется)
+    /// и удаляет ее состояние. Занятый файл (антивирус, индексатор) повторяется несколько раз с паузой.
+    /// </summary>
+    public void Commit(ModelSpec model, ModelFileSpec file)
+    {
+        var partial = PartialFilePath(model, file);
+        var final = FinalPath(model, file);
+        Directory.CreateDirectory(Path.GetDirectoryName(final)!);
+
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                File.Move(partial, final, overwrite: true);
+                break;
+            }
+            catch (IOException) when (attempt < CommitRetries && File.Exists(partial))
+            {
+                Thread.Sleep(CommitRetryDelay);
+            }
+        }
+
+        DeleteQuietly(PartialStatePath(model, file));
+        RemoveEmptyPartialDirectories(Path.GetDirectoryName(partial));
+    }
+
     /// <summary>Удаляет докачку и ее состояние вместе с опустевшими каталогами.</summary>
     public void DiscardPartial(ModelSpec model, ModelFileSpec file)
     {

@@ -5,4 +5,6 @@ namespace torraVik.Core.Settings;
 /// </summary>
 public sealed record WindowSettings
 {
+    /// <summary>Вид окна записи, выбранный последним.</summary>
+    public RecordingView RecordingView { get; init; } = RecordingView.Feed;
 }

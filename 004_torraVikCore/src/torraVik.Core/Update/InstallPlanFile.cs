@@ -21,7 +21,7 @@ public static class InstallPlanFile
         using (var writer = new Utf8JsonWriter(buffer, UpdateJson.WriteOptions))
         {
             writer.WriteStartObject();
-            writer.WriteNumber("format", InstallResult.CurrentFormat);
+            writer.WriteNumber("format", InstallPlan.CurrentFormat);
             writer.WriteString("mode", UpdateNames.Of(plan.Mode));
             writer.WriteString("language", plan.Language);
 

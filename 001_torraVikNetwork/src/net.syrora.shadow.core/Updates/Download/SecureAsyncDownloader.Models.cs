@@ -13,5 +13,5 @@ public sealed record InstallerDownloadResult(
     InstallerDownloadState State,
     InstallerDownloadError Error,
     int? HttpStatus,
-    string FilePath,
+    string? FilePath,
     long RequiredFreeBytes = 0);

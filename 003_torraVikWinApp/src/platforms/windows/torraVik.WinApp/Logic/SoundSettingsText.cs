@@ -1,5 +1,4 @@
 using System.Globalization;
-using torraVik.App.Services;
 using torraVik.Core.Audio;
 using torraVik.Core.Settings;
 using torraVik.Windows.Audio;
@@ -70,7 +69,7 @@ public static class SettingsOptions
         return [
             new ChoiceOption<ThemeChoice>(ThemeChoice.Follow, UiText.Get("Settings_AsWindows", culture)),
             new ChoiceOption<ThemeChoice>(ThemeChoice.Light, UiText.Get("Settings_Theme_Light", culture)),
-            new ChoiceOption<ThemeChoice>(ThemeChoice.DarkColors, UiText.Get("Settings_Theme_Dark", culture))];
+            new ChoiceOption<ThemeChoice>(ThemeChoice.Dark, UiText.Get("Settings_Theme_Dark", culture))];
     }
 
     /// <summary>
@@ -144,21 +143,21 @@ public static class SettingsOptions
         ArgumentNullException.ThrowIfNull(devices);
         ArgumentNullException.ThrowIfNull(culture);
 
-        var common = new DeviceOption("communications", communicationsTitle, Available: true);
-        var console = new DeviceOption("console", consoleTitle, Available: true);
+        var common = new DeviceOption("communications", communicationsTitle, Connected: true);
+        var console = new DeviceOption("console", consoleTitle, Connected: true);
 
         var options = communicationsFirst ? new List<DeviceOption> { common, console } : new List<DeviceOption> { console, common };
         foreach (var device in devices.Where(d => d.Flow == flow))
         {
-            options.Add(new DeviceOption($"id:{device.Id}", device.FriendlyName, Available: true));
+            options.Add(new DeviceOption($"id:{device.Id}", device.FriendlyName, Connected: true));
         }
 
         var selected = Normalize(currentSelector);
         if (selected.Length > 0 && options.All(option => !string.Equals(option.Selector, selected, StringComparison.Ordinal)))
         {
             options.Add(selected.StartsWith("id:", StringComparison.Ordinal) ?
-                new DeviceOption(selected, UiText.Format("Settings_Device_NotConnected", culture, selected["id:".Length..]), Available: false) :
-                new DeviceOption(selected, UiText.Format("Settings_Device_ByName", culture, selected), Available: true));
+                new DeviceOption(selected, UiText.Format("Settings_Device_NotConnected", culture, selected["id:".Length..]), Connected: false) :
+                new DeviceOption(selected, UiText.Format("Settings_Device_ByName", culture, selected), Connected: true));
         }
 
         return options;
