@@ -68,7 +68,8 @@ internal static class AssignmentRefinement
         {
             vectors = await embedder.EmbedAsync(
                     input.Samples,
-                    [.. candidates.Select(item => new InputSpan(input.Offsets[item.Index], input.Blocks[item.Index].Samples))],
+                    // Реплика длиннее предела отпечатка (25 с) отпечатывается по началу: в основу она не идёт, но перенести её можно.
+                    [.. candidates.Select(item => new InputSpan(input.Offsets[item.Index], Math.Min(input.Blocks[item.Index].Samples, rules.MaxUtteranceSamples)))],
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -92,7 +93,8 @@ internal static class AssignmentRefinement
         var items = new List<RefinementItem>(candidates.Count);
         for (var i = 0; i < candidates.Count; i++)
         {
-            if (Normalized(vectors[i]) is { } vector)
+            // Отпечатка нет, если признаков реплики не хватило: такая реплика остаётся на месте.
+            if (vectors[i] is { } raw && Normalized(raw) is { } vector)
                 items.Add(new RefinementItem(candidates[i].Sequence, candidates[i].Cluster, input.Blocks[candidates[i].Index].Samples, vector));
         }
 

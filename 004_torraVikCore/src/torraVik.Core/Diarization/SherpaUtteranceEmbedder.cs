@@ -73,11 +73,11 @@ public sealed partial class SherpaUtteranceEmbedder : IUtteranceEmbedder, IAsync
         ArgumentNullException.ThrowIfNull(loggerFactory);
         options.Validate();
 
-        var spec = ModelCatalog.CamPlusPlusZhEnAdvanced;
+        var spec = models.VerifiedSpec(ModelCatalog.CamPlusPlusZhEnAdvanced);
         var path = models.GetFilePath(spec, spec.Files[0].RelativePath);
         var root = models.ModelsRoot;
         return Create(path, options.Threads, loggerFactory.CreateLogger<SherpaUtteranceEmbedder>(),
-            ct => ReverifyAsync(root, ct));
+            ct => ReverifyAsync(root, spec, ct));
     }
 
     /// <summary>Без хеширования повторно: проверить целостность — дело фасада до создания фабрики.</summary>
@@ -181,12 +181,12 @@ public sealed partial class SherpaUtteranceEmbedder : IUtteranceEmbedder, IAsync
     }
 
     /// <summary>
-    /// Полная проверка файлов модели CAM++; null, если всё в порядке.
+    /// Полная проверка файлов модели CAM++ по той же спецификации, что при загрузке; null, если всё в порядке.
     /// </summary>
-    private static async Task<string?> ReverifyAsync(string modelsRoot, CancellationToken ct)
+    private static async Task<string?> ReverifyAsync(string modelsRoot, ModelSpec spec, CancellationToken ct)
     {
         var verifier = new ModelVerifier();
-        var report = await verifier.VerifyAsync(modelsRoot, [ModelCatalog.CamPlusPlusZhEnAdvanced], ct).ConfigureAwait(false);
+        var report = await verifier.VerifyAsync(modelsRoot, [spec], ct).ConfigureAwait(false);
         return report.IsOk ? null : report.ToUserMessage();
     }
 

@@ -19,7 +19,7 @@ public sealed class VerifiedModelSet
                 f => f.RelativePath,
                 f => Path.GetFullPath(Path.Combine(result.FullDirectory, ToNativeSeparators(f.RelativePath))),
                 StringComparer.Ordinal);
-            _models[result.Spec.Id] = new VerifiedModel(files);
+            _models[result.Spec.Id] = new VerifiedModel(result.Spec, files);
         }
     }
 
@@ -49,6 +49,19 @@ public sealed class VerifiedModelSet
     }
 
     /// <summary>
+    /// Спецификация, по которой проверялась модель <paramref name="model"/> (тот же идентификатор):
+    /// по ней же файлы перепроверяются перед загрузкой.
+    /// </summary>
+    /// <exception cref="KeyNotFoundException"><paramref name="model"/> не проходила проверку.</exception>
+    internal ModelSpec VerifiedSpec(ModelSpec model)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        return _models.TryGetValue(model.Id, out var verified)
+            ? verified.Spec
+            : throw new KeyNotFoundException($"Модель '{model.Id}' не проходила проверку.");
+    }
+
+    /// <summary>
     /// Перевод пути из внутренней записи с <c>'/'</c> в запись с системным разделителем.
     /// </summary>
     internal static string ToNativeSeparators(string relativePath)
@@ -56,5 +69,5 @@ public sealed class VerifiedModelSet
         return relativePath.Replace('/', Path.DirectorySeparatorChar);
     }
 
-    private sealed record VerifiedModel(Dictionary<string, string> Files);
+    private sealed record VerifiedModel(ModelSpec Spec, Dictionary<string, string> Files);
 }

@@ -26,6 +26,7 @@ public sealed class DiarizationWorkerHost
     private readonly Func<VerifiedModelSet, SpeakerDiarizerOptions, ILoggerFactory, CancellationToken, Task<LoadedDiarizer>>
     _loadEngine;
     private readonly TimeProvider _timeProvider;
+    private readonly IReadOnlyList<ModelSpec> _models;
     private readonly object _writeGate = new();
     private bool _finalWritten;
 
@@ -34,6 +35,7 @@ public sealed class DiarizationWorkerHost
     /// весь процесс (ADR-0040).
     /// </param>
     /// <param name="loadEngine">Подмена загрузки движков; по умолчанию — Sherpa.</param>
+    /// <param name="models">Модели разметки, чьи файлы проверяются перед загрузкой; по умолчанию — каталог.</param>
     public DiarizationWorkerHost(
         TextReader input,
         TextWriter output,
@@ -42,7 +44,8 @@ public sealed class DiarizationWorkerHost
         Func<VerifiedModelSet, SpeakerDiarizerOptions, ILoggerFactory, CancellationToken,
             Task<LoadedDiarizer>>?
             loadEngine = null,
-        TimeProvider? timeProvider = null)
+        TimeProvider? timeProvider = null,
+        IReadOnlyList<ModelSpec>? models = null)
     {
         ArgumentNullException.ThrowIfNull(input);
         ArgumentNullException.ThrowIfNull(output);
@@ -54,6 +57,7 @@ public sealed class DiarizationWorkerHost
         _lowerPriority = lowerPriority;
         _loadEngine = loadEngine ?? DiarizationStep.LoadSherpaAsync;
         _timeProvider = timeProvider ?? TimeProvider.System;
+        _models = models ?? ModelCatalog.RequiredForDiarization;
     }
 
     /// <summary>
@@ -163,7 +167,7 @@ public sealed class DiarizationWorkerHost
         {
             var verification = await new ModelVerifier()
                                      .VerifyAsync(
-                                     request.ModelsRoot, ModelCatalog.RequiredForDiarization, token)
+                                     request.ModelsRoot, _models, token)
                                      .ConfigureAwait(false);
             if (!verification.IsOk)
             {
