@@ -15,7 +15,7 @@ public sealed partial class OverlapProcessor {
   /// Обрабатывает один момент записанного разговора и сохраняет его итог.
   /// Второе значение — исход, на котором запуск останавливается (<see langword="null"/> — идти дальше).
   /// </summary>
-  private Task<(OverlapMomentResult? Result, OverlapBatchOutcome? Stop)> ProcessMomentAsync(
+  private async Task<(OverlapMomentResult? Result, OverlapBatchOutcome? Stop)> ProcessMomentAsync(
       SessionStore store,
       OverlapClaim claim,
       OverlapClaimMoment moment,
@@ -25,9 +25,54 @@ public sealed partial class OverlapProcessor {
       OverlapRunOptions options,
       OverlapFailure? failure,
       CancellationToken cancellationToken) {
-    // Итог момента записывается в хранилище сверкой ревизии и основного говорящего, а такой записи
-    // в SessionStore ещё нет.
-    throw new NotImplementedException("Сохранение итога спорного момента в хранилище ещё не написано.");
+    var started = Stopwatch.GetTimestamp();
+    OverlapMomentComputation? computation = null;
+    WrittenVoice? voice = null;
+    if (failure is null && audio is not null) {
+      try {
+        (computation, failure) = await ComputeAsync(
+                claim, moment, main, audio, centroids, options.DiagnosticsDirectory, cancellationToken)
+            .ConfigureAwait(false);
+      } catch (Exception e) when (OverlapMomentRunner.IsOutOfMemory(e)) {
+        _logger.LogError(e, "Момент #{MomentId} сессии #{SessionId}: нехватка памяти", moment.MomentId, claim.SessionId);
+        return (null, OverlapBatchOutcome.OutOfMemory);
+      }
+      // Файл голоса пишется, когда во втором потоке есть речь.
+      if (computation is { Decision.Outcome: OverlapMomentState.Done or OverlapMomentState.Unintelligible }) {
+        (voice, failure) = WriteVoice(store, claim, moment, computation.SecondStream, computation.MainStream);
+      }
+    }
+    var record = computation is not null && failure is null
+        ? SuccessRecord(moment, main, computation.Decision, voice, computation, options)
+        : FailedRecord(moment, main, failure ?? OverlapFailure.AudioUnreadable, options);
+    bool saved;
+    try {
+      saved = await store.SaveOverlapResultAsync(claim, record, cancellationToken).ConfigureAwait(false);
+    } catch (SessionStoreException e) when (e.Code == StoreErrorCode.SessionNotFound) {
+      EraseWritten(store, claim, voice?.RelativePath);
+      _logger.LogWarning("Сессия #{SessionId} удалена во время обработки спорных моментов", claim.SessionId);
+      return (null, OverlapBatchOutcome.SessionGone);
+    } catch {
+      EraseWritten(store, claim, voice?.RelativePath);
+      throw;
+    }
+    if (!saved) {
+      // Момент изменили, пока он обрабатывался: итог устарел, его файл не нужен.
+      EraseWritten(store, claim, voice?.RelativePath);
+      return (null, null);
+    }
+    return (Finished(new OverlapMomentResult(
+        moment.MomentId,
+        moment.Sequence,
+        record.State,
+        record.Failure,
+        AutoMoved: record.TransferSpeakerId is not null,
+        Hint: record.HintSpeakerId is not null,
+        SameVoiceHint: record.SameVoiceHint,
+        KeptUserEdit: record.MainRefinedState == OverlapRefinementState.Suggested,
+        computation?.Audio ?? TimeSpan.Zero,
+        WholeMilliseconds(Stopwatch.GetElapsedTime(started)),
+        options.CollectDiagnostics && computation is not null ? Diagnostics(computation, voice, record) : null)), null);
   }
 
   /// <summary>

@@ -83,7 +83,7 @@ public sealed partial class OnnxVoiceSeparator : IVoiceSeparator
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(loggerFactory);
 
-        var spec = ModelCatalog.MossFormer2Ss16k;
+        var spec = models.VerifiedSpec(ModelCatalog.MossFormer2Ss16k);
         var file = spec.Files[0];
         var path = models.GetFilePath(spec, file.RelativePath);
         byte[] model;

@@ -82,6 +82,141 @@ public sealed partial class SessionStore : IAsyncDisposable
             reader.IsDBNull(12) ? null : reader.GetString(12));
     }
 
+    // ---------- итог обработки момента ----------
+
+    /// <summary>
+    /// Записать итог обработки момента. Итог ложится, только если момент не изменился с захвата:
+    /// та же ревизия и тот же говорящий основной реплики; иначе ничего не пишется и возвращается
+    /// <see langword="false"/> (вызывающий стирает записанный файл голоса). Сессии нет —
+    /// <see cref="StoreErrorCode.SessionNotFound"/>.
+    /// </summary>
+    internal Task<bool> SaveOverlapResultAsync(
+        OverlapClaim claim, OverlapResultRecord record, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(claim);
+        ArgumentNullException.ThrowIfNull(record);
+        return RunAsync(() => SaveOverlapResult(claim.SessionId, record, cancellationToken), cancellationToken);
+    }
+
+    private bool SaveOverlapResult(long sessionId, OverlapResultRecord record, CancellationToken cancellationToken)
+    {
+        using var connection = OpenConnection();
+        cancellationToken.ThrowIfCancellationRequested();
+        using var transaction = connection.BeginTransaction(deferred: false);
+        if (!SessionExists(connection, transaction, sessionId))
+        {
+            throw StoreErrors.CreateRequest(
+                StoreErrorCode.SessionNotFound, DatabasePath, $"Сессии #{sessionId} нет в хранилище.");
+        }
+        var moment = ReadMomentForSave(connection, transaction, sessionId, record.MomentId);
+        if (moment is null || moment.Revision != record.ExpectedRevision || moment.SpeakerId != record.MainSpeakerIdAtStart)
+        {
+            _logger.LogInformation(
+                "Момент #{MomentId} сессии #{SessionId} изменился во время обработки: итог не записан",
+                record.MomentId, sessionId);
+            return false;
+        }
+
+        // Перенос основной реплики: возврат прошлого автопереноса или новый автоперенос.
+        long? movedFrom = moment.MovedFromSpeakerId;
+        int? movedFromCluster = moment.MovedFromCluster;
+        if (record.RestoreFromAutoMove && movedFrom is { } original)
+        {
+            SetUtteranceSpeaker(connection, transaction, moment.UtteranceId, original, UtteranceSpeakerSource.Diarization);
+            (movedFrom, movedFromCluster) = (null, null);
+        }
+        if (record.TransferSpeakerId is { } target)
+        {
+            movedFrom ??= moment.SpeakerId;
+            movedFromCluster ??= SpeakerCluster(connection, transaction, movedFrom.Value);
+            SetUtteranceSpeaker(connection, transaction, moment.UtteranceId, target, UtteranceSpeakerSource.OverlapAuto);
+        }
+
+        // Уточнённый текст основной реплики меняет её текст сразу только в состоянии applied.
+        if (record.MainRefinedState == OverlapRefinementState.Applied && record.MainRefinedText is { } refined)
+            WriteUtteranceText(connection, transaction, moment.UtteranceId, refined);
+
+        Execute(connection, transaction,
+            """
+            UPDATE overlap_moments SET state = $state, failure = $failure, revision = revision + 1, processed_at_ms = $now,
+                voice_text = $text, voice_recognized_text = $text, voice_edited_at_ms = NULL,
+                voice_start_ms = $voiceStart, voice_end_ms = $voiceEnd,
+                voice_auto_speaker_utterance_id = $autoSpeaker, voice_manual_speaker = 0, voice_manual_speaker_utterance_id = NULL,
+                voice_path = $path, voice_bytes = $bytes, voice_duration_ms = $duration, voice_generation = $generation,
+                moved_from_speaker_id = $movedFrom, moved_from_cluster = $movedFromCluster,
+                move_hint_utterance_id = $hint, same_voice_hint = $sameVoice,
+                main_refined_text = $refinedText, main_refined_state = $refinedState, main_original_text = $originalText
+            WHERE id = $id
+            """,
+            ("$state", OverlapRows.StateToColumn(record.State)),
+            ("$failure", record.Failure is { } failure ? OverlapRows.FailureToColumn(failure) : null),
+            ("$now", TimeProvider.GetUtcNow().ToUnixTimeMilliseconds()),
+            ("$text", record.Text),
+            ("$voiceStart", record.VoiceStart is { } start ? (long)start.TotalMilliseconds : null),
+            ("$voiceEnd", record.VoiceEnd is { } end ? (long)end.TotalMilliseconds : null),
+            ("$autoSpeaker", UtteranceOfSpeaker(connection, transaction, record.SecondSpeakerId, moment.UtteranceId)),
+            ("$path", record.VoiceRelativePath),
+            ("$bytes", record.VoiceBytes),
+            ("$duration", record.VoiceDuration is { } length ? (long)length.TotalMilliseconds : null),
+            ("$generation", record.VoiceGeneration),
+            ("$movedFrom", movedFrom),
+            ("$movedFromCluster", movedFromCluster),
+            ("$hint", UtteranceOfSpeaker(connection, transaction, record.HintSpeakerId, moment.UtteranceId)),
+            ("$sameVoice", record.SameVoiceHint ? 1 : 0),
+            ("$refinedText", record.MainRefinedText),
+            ("$refinedState", OverlapRows.RefinedStateToColumn(record.MainRefinedState)),
+            ("$originalText", record.MainOriginalText),
+            ("$id", record.MomentId));
+        WriteSearchRow(connection, transaction, record.MomentId,
+            record.State == OverlapMomentState.Done ? record.Text : null);
+        _beforeOverlapResultCommit?.Invoke(record.MomentId);
+        transaction.Commit();
+
+        // Прежний файл голоса заменён новым поколением или снят ошибкой.
+        if (moment.VoicePath is { } previous && previous != record.VoiceRelativePath)
+            EraseOverlapFiles(sessionId, [previous]);
+        _logger.LogInformation(
+            "Момент #{MomentId} сессии #{SessionId}: итог {State}, перенос {Transfer}, автоматически {Automatic}",
+            record.MomentId, sessionId, OverlapRows.StateToColumn(record.State), record.TransferSpeakerId is not null, record.Automatic);
+        return true;
+    }
+
+    private static int? SpeakerCluster(SqliteConnection connection, SqliteTransaction transaction, long speakerId)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT cluster FROM speakers WHERE id = $id";
+        command.Parameters.AddWithValue("$id", speakerId);
+        return command.ExecuteScalar() is long cluster ? (int)cluster : null;
+    }
+
+    /// <summary>
+    /// Говорящий в строке момента хранится репликой, по которой его находит протокол:
+    /// первая реплика говорящего, кроме самой основной.
+    /// </summary>
+    private static long? UtteranceOfSpeaker(
+        SqliteConnection connection, SqliteTransaction transaction, long? speakerId, long exceptUtteranceId)
+    {
+        if (speakerId is null)
+            return null;
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT id FROM utterances WHERE speaker_id = $speaker AND id <> $except ORDER BY seq LIMIT 1";
+        command.Parameters.AddWithValue("$speaker", speakerId.Value);
+        command.Parameters.AddWithValue("$except", exceptUtteranceId);
+        return command.ExecuteScalar() as long?;
+    }
+
+    /// <summary>Текст основной реплики и её строка поиска.</summary>
+    private static void WriteUtteranceText(
+        SqliteConnection connection, SqliteTransaction transaction, long utteranceId, string text)
+    {
+        Execute(connection, transaction, "UPDATE utterances SET text = $text WHERE id = $id", ("$text", text), ("$id", utteranceId));
+        Execute(connection, transaction, "DELETE FROM utterance_search WHERE rowid = $id", ("$id", utteranceId));
+        Execute(connection, transaction, "INSERT INTO utterance_search (rowid, terms) VALUES ($id, $terms)",
+            ("$id", utteranceId), ("$terms", SearchText.Normalize(text)));
+    }
+
     // ---------- действия над моментами и голос второго ----------
 
     /// <summary>
