@@ -90,9 +90,10 @@ public sealed partial class SessionStore : IAsyncDisposable
 	                var preserved = new List<PreservedUtterance>();
 	                if (targetChannel != RetranscriptionTargetChannel.Both)
 	                {
-	                    var targetChannelKind = targetChannel == RetranscriptionTargetChannel.Loopback
-	                        ? AudioChannelKind.Loopback
-	                        : AudioChannelKind.Microphone;
+	                    // Сохраняются реплики другого канала: его не распознают заново.
+	                    var keptChannel = targetChannel == RetranscriptionTargetChannel.Loopback
+	                        ? AudioChannelKind.Microphone
+	                        : AudioChannelKind.Loopback;
 		                    using var select = connection.CreateCommand();
 		                    select.Transaction = transaction;
 		                    select.CommandText = """
@@ -102,7 +103,7 @@ public sealed partial class SessionStore : IAsyncDisposable
 		                        ORDER BY start_ms, seq
 		                        """;
 		                    select.Parameters.AddWithValue("$session", sessionId);
-		                    select.Parameters.AddWithValue("$channel", (int)targetChannelKind);
+		                    select.Parameters.AddWithValue("$channel", (int)keptChannel);
 		                    using var reader = select.ExecuteReader();
 		                    while (reader.Read())
 		                    {
@@ -114,7 +115,7 @@ public sealed partial class SessionStore : IAsyncDisposable
 		                            reader.IsDBNull(8) ? null : reader.GetString(8),
 		                            reader.IsDBNull(9) ? null : reader.GetInt64(9),
 		                            reader.GetInt32(10),
-		                            targetChannelKind));
+		                            keptChannel));
 		                    }
 	                }
 
