@@ -48,7 +48,9 @@ public static class Program
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static int RunWindow(string[] args)
     {
+#if WINDOWS
         WinUiAotRoots.Keep();
+#endif
 
         // Обработчики ставятся до журнала: сбой до его создания пишется в запасной след
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
@@ -104,6 +106,7 @@ public static class Program
             return 0;
         }
 
+        var exitCode = 0;
         using (instanceGate)
         {
             Log.Information("torraVik запущен: PID {ProcessId}, хранилище {Store}",
@@ -144,6 +147,7 @@ public static class Program
 
             StartupContext.Initialize(paths, instanceGate, journal, settingsStore, loadedSettings, install, updateDev, startup);
 
+#if WINDOWS
             global::WinRT.ComWrappersSupport.InitializeComWrappers();
             global::Microsoft.UI.Xaml.Application.Start(static callbackParams =>
             {
@@ -152,11 +156,17 @@ public static class Program
                 System.Threading.SynchronizationContext.SetSynchronizationContext(context);
                 new App();
             });
+#else
+            // Окно — WinUI: вне Windows его нет, работают только режимы очистки данных и рабочих процессов
+            Log.Error("Окно приложения требует Windows (WinUI); на этой ОС доступны только {Erase} и режимы рабочих процессов", EraseUserDataMode.Switch);
+            Console.Error.WriteLine("torraVik: окно приложения требует Windows (WinUI).");
+            exitCode = WindowNeedsWindowsExitCode;
+#endif
         }
 
         Log.Information("torraVik завершён");
         Log.CloseAndFlush();
-        return 0;
+        return exitCode;
     }
 
     /// <summary>
@@ -187,4 +197,7 @@ public static class Program
 
     /// <summary>Аргумент запуска: не применять отложенное обновление при старте.</summary>
     public const string SkipPendingUpdateArgument = "--skip-pending-update";
+
+    /// <summary>Код выхода режима окна вне Windows: окно WinUI здесь не открывается.</summary>
+    public const int WindowNeedsWindowsExitCode = 6;
 }

@@ -43,7 +43,7 @@ public sealed record ProtocolRow(ProtocolLine Line, string Description, RowEdit?
 
     public string OverlapGlyph => OverlapMarkText.Glyph(Line.Mark);
 
-    public bool HasOverlapMark => Line.Mark != OverlapMark.None;
+    public bool HasOverlapMark => Line.Mark != OverlapLineMark.None;
 
     public bool IsSelectedOverlap => Line.IsSelectedOverlap;
 

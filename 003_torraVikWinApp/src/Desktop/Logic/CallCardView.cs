@@ -1,4 +1,3 @@
-using torraVik.Core.Analysis;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Services;
 using System.Globalization;

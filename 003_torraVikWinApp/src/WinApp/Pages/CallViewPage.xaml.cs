@@ -29,7 +29,7 @@ public partial class CallViewPage : ContentPage
             var playerCanPlay = _player is null
                 ? (bool?)null
                 : PlayerControls.CanPlay(_player.State, _recording.Phase);
-            var isOverlapLine = row.Line is { Kind: LineKind.Actual, AutoMovedFrom: not null }
+            var isOverlapLine = row.Line is { Kind: LineKind.Utterance, AutoMovedFrom: not null }
                                 && row.Line.OverlapMomentId is not null;
 
             var result = await this.ShowPopupAsync<int>(new LineMenuPopup(

@@ -1,4 +1,3 @@
-using torraVik.Core.Bindings;
 using torraVik.Core.Settings;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Logic;

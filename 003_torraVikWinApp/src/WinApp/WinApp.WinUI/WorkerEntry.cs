@@ -55,7 +55,7 @@ internal static class WorkerEntry
         try
         {
             AppPaths paths = AppPaths.Resolve(ports.BaseDirectory, ports.GetEnvironmentVariable);
-            Serilog.ILogger fileLog = AppLogging.Create(paths, stage: "diarize", ports.GetEnvironmentVariable);
+            Serilog.ILogger fileLog = AppLogging.Create(paths, filePrefix: "diarize", ports.GetEnvironmentVariable);
             Log.Logger = fileLog;
             foreach (string diagnostic in paths.Notes)
             {

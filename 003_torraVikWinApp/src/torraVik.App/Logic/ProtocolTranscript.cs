@@ -72,6 +72,112 @@ public sealed class ProtocolTranscript
         return null;
     }
 
+    /// <summary>
+    /// Строки протокола сохранённого разговора: реплики по порядку, имя говорящего — у первой реплики
+    /// подряд, пометки наложения, подсказки переноса и автопереноса; после реплики с обработанным
+    /// наложением — строка второго голоса.
+    /// </summary>
+    /// <param name="session">Разговор из хранилища.</param>
+    /// <param name="culture">Язык подписей.</param>
+    /// <param name="processingMomentId">Наложение, которое сейчас обрабатывается; null — никакое.</param>
+    public ProtocolTranscript(StoredSession session, CultureInfo culture, long? processingMomentId = null)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(culture);
+
+        var speakers = session.Speakers.ToDictionary(speaker => speaker.Id);
+        var speakerOfSequence = session.Utterances.ToDictionary(utterance => utterance.Sequence, utterance => utterance.SpeakerId);
+        var moments = (session.Overlaps?.Moments ?? [])
+            .Where(moment => !moment.Orphan)
+            .GroupBy(moment => moment.Sequence)
+            .ToDictionary(group => group.Key, group => group.OrderBy(moment => moment.OverlapStart).First());
+
+        var lines = new List<ProtocolLine>(session.Utterances.Count);
+        long? previousSpeakerId = null;
+        foreach (var utterance in session.Utterances)
+        {
+            speakers.TryGetValue(utterance.SpeakerId, out var speaker);
+            var role = speaker?.Role ?? SpeakerRoles.ForChannel(utterance.Channel, false);
+            moments.TryGetValue(utterance.Sequence, out var moment);
+            var mark = moment is null ? OverlapLineMark.None : MarkOf(moment.State);
+            long? hintSpeakerId = null;
+            var moveHint = moment is null ? null
+                : MoveHintOf(moment, speakers, speakerOfSequence, utterance.SpeakerId, culture, out hintSpeakerId);
+            var refined = moment?.MainRefinedState == Core.Overlaps.OverlapRefinementState.Applied;
+
+            var index = lines.Count;
+            _indexBySequence[utterance.Sequence] = index;
+            if (moment is not null)
+            {
+                _mainIndexByMoment[moment.Id] = index;
+                _baseMarks[index] = mark;
+            }
+
+            lines.Add(new ProtocolLine(
+                utterance.Sequence,
+                utterance.SpeakerId,
+                utterance.Channel,
+                role,
+                SpeakerNames.For(role, speaker?.Cluster, speaker?.DisplayName, culture),
+                SpeakerNames.ColorSlot(role, speaker?.Cluster),
+                ShowSpeaker: previousSpeakerId != utterance.SpeakerId,
+                utterance.Start,
+                utterance.End,
+                TimeText.Timecode(utterance.Start),
+                utterance.Text,
+                Edited: utterance.EditedAt is not null,
+                CanRevert: utterance.EditedAt is not null,
+                CanMove: SpeakerActions.MoveTargets(session.Speakers, utterance.SpeakerId).Count > 0,
+                IsCurrent: false,
+                LineKind.Utterance,
+                moment?.Id,
+                mark,
+                AutoMovedFrom: moment?.AutoMove is { } moved ? PreviousSpeaker(moved, speakers, culture) : null,
+                MoveHint: moveHint,
+                MoveHintSpeakerId: hintSpeakerId,
+                CheckHint: moment?.SameVoiceHint == true ? UiText.Get("Line_CheckSpeaker", culture) : null,
+                CanRevertRefinement: refined && moment!.MainOriginalText is not null,
+                IsRefined: refined));
+            previousSpeakerId = utterance.SpeakerId;
+
+            if (moment is { State: OverlapMomentState.Done, SecondVoice: { Text: { Length: > 0 } voiceText } voice })
+            {
+                var voiceSpeaker = voice.SpeakerSequence is { } sequence
+                                   && speakerOfSequence.TryGetValue(sequence, out var voiceSpeakerId)
+                                   && speakers.TryGetValue(voiceSpeakerId, out var found)
+                    ? found
+                    : null;
+                var voiceRole = voiceSpeaker?.Role ?? SpeakerRoles.ForChannel(moment.Channel, false);
+                _voiceIndexByMoment[moment.Id] = lines.Count;
+                lines.Add(new ProtocolLine(
+                    utterance.Sequence,
+                    voiceSpeaker?.Id ?? 0,
+                    moment.Channel,
+                    voiceRole,
+                    voiceSpeaker is null
+                        ? UiText.Get("SecondVoice_Undetermined", culture)
+                        : SpeakerNames.For(voiceSpeaker.Role, voiceSpeaker.Cluster, voiceSpeaker.DisplayName, culture),
+                    SpeakerNames.ColorSlot(voiceRole, voiceSpeaker?.Cluster),
+                    ShowSpeaker: true,
+                    voice.Start,
+                    voice.End,
+                    TimeText.Timecode(voice.Start),
+                    voiceText,
+                    Edited: voice.EditedAt is not null,
+                    CanRevert: voice.EditedAt is not null,
+                    CanMove: false,
+                    IsCurrent: false,
+                    LineKind.SecondVoice,
+                    moment.Id,
+                    OverlapLineMark.Other));
+            }
+        }
+
+        _lines = [.. lines];
+        EmptyText = UiText.Get("CallView_NoUtterances", culture);
+        SetProcessingOverlap(processingMomentId);
+    }
+
     public IReadOnlyList<ProtocolLine> Lines => _lines;
 
     public string EmptyText { get; }

@@ -16,8 +16,8 @@ public static class ReadyStepContent
             ConsentPrompt.FirstConfirmation,
             audio,
             diarizationModelsReady ? DiarizationMode.Capture : DiarizationMode.ModelsUnavailable,
-            voiceOverlapDetectionEnabled: true,
-            transcriptionModelsReady: true,
+            microphone: true,
+            loopback: true,
             culture);
 
     /// <summary>

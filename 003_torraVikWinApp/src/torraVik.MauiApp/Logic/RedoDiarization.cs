@@ -1,6 +1,7 @@
 using System.Globalization;
 using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
+using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Playback;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Services;

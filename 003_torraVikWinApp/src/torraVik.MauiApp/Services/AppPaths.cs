@@ -72,15 +72,15 @@ public sealed record AppPaths(
         }
 
         var storeRoot = StoreRootResolver.Resolve(
-            requestedDirectory: null,
+            commandLineValue: null,
             getEnvironmentVariable,
-            installedFallbackDirectory: repository is null
+            defaultRoot: repository is null
                 ? Path.Combine(installedData, "store")
                 : Path.Combine(repository, "temp", "store"));
         var modelsRoot = ModelsRootResolver.Resolve(
-            requestedDirectory: null,
+            commandLineValue: null,
             getEnvironmentVariable,
-            installedFallbackDirectory: repository is null
+            defaultRoot: repository is null
                 ? Path.Combine(installedData, BundledModelsDirectoryName)
                 : Path.Combine(repository, BundledModelsDirectoryName));
 

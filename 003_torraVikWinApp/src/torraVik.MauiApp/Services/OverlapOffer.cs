@@ -1,4 +1,3 @@
-using torraVik.Database;
 using Microsoft.Extensions.Logging;
 
 namespace torraVik.WinApp.Services;

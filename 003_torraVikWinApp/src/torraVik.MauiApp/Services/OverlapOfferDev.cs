@@ -1,4 +1,3 @@
-using torraVik.Core.Paths;
 using System.Globalization;
 
 namespace torraVik.WinApp.Services;

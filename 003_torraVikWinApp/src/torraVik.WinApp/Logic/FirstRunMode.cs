@@ -6,4 +6,5 @@ public enum FirstRunMode
   Repeat,
   ModelsOnly,
   LicenseOnly,
+  Update,
 }

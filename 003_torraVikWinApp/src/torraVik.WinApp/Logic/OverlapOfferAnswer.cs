@@ -5,4 +5,5 @@ public enum OverlapOfferAnswer
   NotNow,
   Process,
   GetModel,
+  Decline,
 }

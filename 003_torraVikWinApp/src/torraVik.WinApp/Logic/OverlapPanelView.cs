@@ -65,16 +65,16 @@ public static class OverlapPanelView
 		bool _ModelNeeded		= _AudioUsable == true && _Rows.Count > 0 && input.ModelReady == false;
 
 		return new OverlapPanel(
-			HeaderText: _DiarizationActive ? UiText.Get("CallView_TabOverlapsUpdating", culture) : UiText.Format("CallView_TabOverlaps", culture, _Rows.Count),
+			TabTitle: _DiarizationActive ? UiText.Get("CallView_TabOverlapsUpdating", culture) : UiText.Format("CallView_TabOverlaps", culture, _Rows.Count),
 			Status: _Status,
-			Privacy: UiText.Get("Overlaps_Privacy", culture),
+			PrivacyNote: UiText.Get("Overlaps_Privacy", culture),
 			Summary: SummaryText(input, _DiarizationActive, culture),
 			EmptyReason: _Rows.Count == 0 ? EmptyReason(input, culture) : null,
 			Find: FindButton(input, culture),
 			ProcessAll: ProcessAllButton(input, _Rows.Count, _AudioUsable, _DiarizationActive, culture),
 			Stop: StopButton(input.Queue),
-			ModelAction: _ModelNeeded ? new OverlapButton(true, true) : OverlapButton.Hidden,
-			ModelHint: _ModelNeeded ? UiText.Format("Overlaps_ModelNeeded", culture, ModelStepText.SizeText(input.ModelBytes, culture), input.ModelSourceHost) : null,
+			GetModel: _ModelNeeded ? new OverlapButton(true, true) : OverlapButton.Hidden,
+			ModelNote: _ModelNeeded ? UiText.Format("Overlaps_ModelNeeded", culture, ModelStepText.SizeText(input.ModelBytes, culture), input.ModelSourceHost) : null,
 			Rows: _Rows);
 	}
 
@@ -288,24 +288,24 @@ public static class OverlapPanelView
 			? UiText.Format("OverlapRefinement_ManualNotice", culture, moment.MainRefinedText)
 			: null;
 		return new OverlapRowView(
-			Id: moment.Id,
+			MomentId: moment.Id,
 			Sequence: moment.Sequence,
-			AtText: _At,
-			PatternsStart: Max(moment.OverlapStart - ListenLeadIn, TimeSpan.Zero),
-			PatternsEnd: _SpeakerEnd + ListenTail,
-			LengthText: _Length,
-			SpeakerName: _SpeakerName,
-			SpeakerColorSlot: _SpeakerSlot,
-			InterrupterText: _Who,
+			Timecode: _At,
+			SeekTo: Max(moment.OverlapStart - ListenLeadIn, TimeSpan.Zero),
+			ListenEnd: _SpeakerEnd + ListenTail,
+			Duration: _Length,
+			MainSpeaker: _SpeakerName,
+			MainColorSlot: _SpeakerSlot,
+			Interrupters: _Who,
 			StateText: _State,
 			Display: _Display,
-			More: moment.MoreVoices,
-			WasAutoMoved: moment.AutoMove != null,
+			MoreVoices: moment.MoreVoices,
+			AutoMoved: moment.AutoMove != null,
 			Actions: OverlapActions.For(moment, input, _AudioUsable),
-			SearchableText: string.Join(", ", _Badges),
-			EditableText: moment.MainRefinedText,
-			RefinementState: moment.MainRefinedState,
-			NoticeText: _Refinement);
+			Description: string.Join(", ", _Badges),
+			RefinedText: moment.MainRefinedText,
+			RefinedState: moment.MainRefinedState,
+			RefinedPrompt: _Refinement);
 	}
 
 	/// <summary>The display state a moment is in, from its durable state and the queue.</summary>

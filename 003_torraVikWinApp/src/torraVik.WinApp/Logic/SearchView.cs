@@ -4,15 +4,6 @@ using torraVik.Core.Transcription;
 
 namespace torraVik.WinApp.Logic;
 
-/// <summary>Одна реплика строки результата.</summary>
-public sealed record SearchHitView(long SessionId, long Sequence, string Speaker, int SpeakerColor, string Time, string Text, IReadOnlyList<(int Start, int Length)> Highlights);
-
-/// <summary>Группа результатов одного разговора — заголовок «разговора» в списке.</summary>
-public sealed record SearchSessionView(long SessionId, string Title, string Meta, IReadOnlyList<SearchHitView> Hits);
-
-/// <summary>Состояние области выдачи: строка итога, группы, либо — вместо них — причина почему выдачи нет.</summary>
-public sealed record SearchViewState(IReadOnlyList<SearchSessionView> Sessions, string? Summary, string? Truncated, string? EmptyMessage);
-
 /// <summary>
 /// Превращает сырую выдачу поиска в то, что показывает страница «Разговоры»: группирует по разговору,
 /// подрезает до <see cref="Limit"/> строк, подбирает подпись спикера. Статическая и без состояния.

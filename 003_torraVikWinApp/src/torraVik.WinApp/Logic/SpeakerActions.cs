@@ -1,5 +1,6 @@
 using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
+using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Storage;
 using torraVik.Core.Transcription;
 using torraVik.WinApp.Services;

@@ -1,4 +1,3 @@
-using torraVik.Core.Enums;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.Popups;
 using System.Runtime.InteropServices.WindowsRuntime;

@@ -2,22 +2,6 @@ using torraVik.WinApp.Logic;
 
 namespace torraVik.WinApp.Pages;
 
-/// <summary>Шаблон строки протокола для WinUI.</summary>
-public sealed class ProtocolRowTemplateSelector : DataTemplateSelector
-{
-    public DataTemplate? Normal { get; set; }
-    public DataTemplate? Editing { get; set; }
-    public DataTemplate? SecondVoice { get; set; }
-
-    protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
-    {
-        return (item is ProtocolRow row)
-            ? (row.IsEditing ? Editing : row.IsSecondVoice ? SecondVoice : Normal)
-             ?? throw new InvalidOperationException("Шаблоны строки не заданы.")
-            : (Normal ?? throw new InvalidOperationException("Шаблоны строки не заданы."));
-    }
-}
-
 /// <summary>Пункт списка участников.</summary>
 public sealed record ParticipantItem(SpeakerView View, string MenuDescription, bool CanListen = false)
 {
@@ -25,7 +9,7 @@ public sealed record ParticipantItem(SpeakerView View, string MenuDescription, b
     public string Initials => View.Initials;
     public int ColorSlot => View.ColorSlot;
     public bool CanAssignMe => View.Channel == Core.Audio.AudioChannelKind.Microphone
-                               && View.Role != SpeakerViewRole.Unrecognized;
+                               && View.Role != Core.Transcription.SpeakerRole.Me;
 
     public static ParticipantItem From(SpeakerView view, System.Globalization.CultureInfo culture, bool canListen = false)
         => new(view, UiText.Format("A11y_SpeakerActions", culture, view.Name), canListen);

@@ -5,4 +5,5 @@ public enum UnsavedEditChoice
   Cancel,
   Save,
   Discard,
+  None,
 }

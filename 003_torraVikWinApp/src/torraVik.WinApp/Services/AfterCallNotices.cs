@@ -2,6 +2,7 @@ using System.Globalization;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.WinUI;
+using Microsoft.Extensions.Logging;
 using Serilog;
 
 namespace torraVik.WinApp.Services;

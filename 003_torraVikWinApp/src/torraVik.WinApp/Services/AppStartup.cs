@@ -70,7 +70,7 @@ public sealed class AppStartup
 
         try
         {
-            await _settings.LoadAsync().ConfigureAwait(false);
+            await _settings.LoadAsync(CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception fault)
         {
@@ -144,7 +144,7 @@ public sealed class AppStartup
 
     private void StartPass()
     {
-        _ = _background.RunPassAsync().ContinueWith(
+        _ = _background.RunPassAsync(CancellationToken.None).ContinueWith(
             task => _logger.LogError(
                 "Фоновая разметка: проход завершился сбоем ({ErrorType})",
                 task.Exception?.GetBaseException().GetType().Name),
@@ -160,7 +160,7 @@ public sealed class AppStartup
         if (_overlaps is not null)
         {
             StartOfferDev(_overlaps);
-            _ = Task.Run(() => _overlaps.ResumeAutoAsync()).ContinueWith(
+            _ = Task.Run(() => _overlaps.ResumeAutoAsync(CancellationToken.None)).ContinueWith(
                 task => _logger.LogError(
                     "Автообработка спорных моментов: продолжение завершилось сбоем ({ErrorType})",
                     task.Exception?.GetBaseException().GetType().Name),

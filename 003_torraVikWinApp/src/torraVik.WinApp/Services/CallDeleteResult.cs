@@ -8,4 +8,5 @@ public enum CallDeleteResult
   AudioInUse,
   DiarizationRunning,
   Failed,
+  NotFound,
 }

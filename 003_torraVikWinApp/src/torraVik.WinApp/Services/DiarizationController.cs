@@ -362,7 +362,7 @@ public sealed class DiarizationController : IAsyncDisposable
                 catch (Exception e)
                 {
                     _logger.LogError(e, "Сбой запуска разметки сессии #{SessionId}", sessionId);
-                    result = new DiarizationRunState(DiarizationRunKind.Failed, Reason: UiText.Get("CallView_Diarization_Reason_WorkerFailed"))
+                    result = new DiarizationRunState(DiarizationRunKind.Failed, Problem: UiText.Get("CallView_Diarization_Reason_WorkerFailed"))
                     {
                         Outcome = DiarizationWorkerOutcomeKind.Failed,
                         Error = DiarizationWorkerError.StartFailed
@@ -427,7 +427,7 @@ public sealed class DiarizationController : IAsyncDisposable
             _modelsRoot,
             Speakers: speakers,
             SpeakerNames: speakerNames,
-            Scan: kind == DiarizationRequestKind.Scan,
+            ScanOverlaps: kind == DiarizationRequestKind.Scan,
             Channel: channel);
         var progress = new DirectProgress(message => OnMessage(sessionId, message));
         _logger.LogInformation(
@@ -448,7 +448,7 @@ public sealed class DiarizationController : IAsyncDisposable
             outcome.ExitCode);
         var finished = outcome.Kind == DiarizationWorkerOutcomeKind.Completed
             ? new DiarizationRunState(
-                DiarizationRunKind.Completed,
+                DiarizationRunKind.Finished,
                 Result: outcome.Result)
             : outcome.Kind == DiarizationWorkerOutcomeKind.Interrupted
             ? new DiarizationRunState(DiarizationRunKind.Interrupted)
@@ -486,7 +486,7 @@ public sealed class DiarizationController : IAsyncDisposable
     }
 
     private static DiarizationRunState Failed(string reasonKey, bool notStarted = false)
-        => new(DiarizationRunKind.Failed, Reason: UiText.Get(reasonKey))
+        => new(DiarizationRunKind.Failed, Problem: UiText.Get(reasonKey))
         {
             NotStarted = notStarted
         };

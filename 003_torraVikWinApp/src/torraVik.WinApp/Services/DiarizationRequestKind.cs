@@ -7,4 +7,7 @@ public enum DiarizationRequestKind
   Background,
   Redo,
   Scan,
+  Import,
+  Repair,
+  RepairAll,
 }

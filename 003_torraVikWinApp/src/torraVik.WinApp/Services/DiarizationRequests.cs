@@ -1,4 +1,5 @@
 using torraVik.Core.Diarization;
+using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Logic;
 using Microsoft.Extensions.Logging;

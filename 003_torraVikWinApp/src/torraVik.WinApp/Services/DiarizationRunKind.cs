@@ -7,4 +7,10 @@ public enum DiarizationRunKind
   Finished,
   Interrupted,
   Failed,
+  Status,
+  Progress,
+  Preparing,
+  Starting,
+  Started,
+  External,
 }

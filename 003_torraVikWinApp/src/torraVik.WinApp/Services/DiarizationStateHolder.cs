@@ -13,10 +13,10 @@ namespace torraVik.WinApp.Services;
 /// </summary>
 public sealed record DiarizationRunState(
     DiarizationRunKind Kind,                  // Что именно идёт: разбор аудио или полная разметка
-    DiarizationPhase? Phase,                  // Текущий этап; null — этапа нет
-    int? Percent,                             // Прогресс текущего этапа, 0..100
-    WorkerFinished? Result,                   // Итог при завершении; null — разбор не дошёл до конца
-    string? Problem)                          // Текст проблемы, когда Result несёт причину
+    DiarizationPhase? Phase = null,           // Текущий этап; null — этапа нет
+    int? Percent = null,                      // Прогресс текущего этапа, 0..100
+    WorkerFinished? Result = null,            // Итог при завершении; null — разбор не дошёл до конца
+    string? Problem = null)                   // Текст проблемы, когда Result несёт причину
 {
     /// <summary>Обработка не запущена.</summary>
     public bool NotStarted { get; init; }

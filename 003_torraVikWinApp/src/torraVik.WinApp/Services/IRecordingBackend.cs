@@ -11,7 +11,7 @@ public interface IRecordingBackend
 
   IRecordingSources CreateSources(RecordingSettings settings, TimeProvider timeProvider, ILoggerFactory loggerFactory);
 
-  (bool, bool) Channels { get; }
+  (bool MicrophoneReady, bool LoopbackReady) Channels { get; }
 
   long TotalAvailableMemoryBytes { get; }
 

@@ -9,4 +9,6 @@ public enum ModelSetupState
   Importing,
   Stopped,
   Failed,
+  Installing,
+  Verifying,
 }

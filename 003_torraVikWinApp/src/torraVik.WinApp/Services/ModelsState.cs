@@ -78,7 +78,7 @@ public sealed class ModelsState
 
     private void Publish(ModelVerificationReport report)
     {
-        var status = report.IsOk ? ModelsStatus.Ready : ModelsStatus.NotConfigured;
+        var status = report.IsOk ? ModelsStatus.Ready : ModelsStatus.Missing;
         Volatile.Write(ref _report, report);
         _status = status;
         _logger.LogInformation(

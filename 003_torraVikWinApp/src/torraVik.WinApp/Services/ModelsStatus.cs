@@ -5,4 +5,5 @@ public enum ModelsStatus
   Checking,
   Ready,
   Missing,
+  Unknown,
 }

@@ -8,4 +8,13 @@ public enum OverlapQueueKind
   Finished,
   Stopped,
   Failed,
+  Working,
+  Preparing,
+  Listing,
+  Processing,
+  Finishing,
+  Interrupted,
+  CancelledUser,
+  CancelledRecord,
+  CancelledProcessShutdown,
 }

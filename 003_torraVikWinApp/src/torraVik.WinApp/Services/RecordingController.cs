@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using System.Reflection;
 using torraVik.Core.Audio;
 using torraVik.Core.Diarization;
+using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Storage;
 using torraVik.Core.Models;
 using torraVik.Core.Output;

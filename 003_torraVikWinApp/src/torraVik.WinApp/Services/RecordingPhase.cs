@@ -9,4 +9,13 @@ public enum RecordingPhase
   Stopping,
   Saved,
   Failed,
+  Running,
+  Paused,
+  Pausing,
+  Resuming,
+  Recovering,
+  Closing,
+  ClosingForRestart,
+  Completed,
+  StoppedInWork,
 }

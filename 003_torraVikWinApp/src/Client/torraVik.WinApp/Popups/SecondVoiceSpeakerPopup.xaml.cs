@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Maui.Views;
-using torraVik.WinApp.Helpers;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.Resources.Strings;
 

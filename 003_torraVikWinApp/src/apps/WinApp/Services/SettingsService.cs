@@ -11,7 +11,7 @@ namespace torraVik.WinApp.Services;
 public sealed class SettingsService
 {
     private readonly AppSettingsFile _file;
-    private readonly ThemeService _theme;
+    private readonly IThemeApplier _theme;
     private readonly UiPoster _post;
     private readonly ILogger<SettingsService> _logger;
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -28,7 +28,7 @@ public sealed class SettingsService
     /// </summary>
     public SettingsService(
         AppSettingsFile file,
-        ThemeService theme,
+        IThemeApplier theme,
         UiPoster post,
         ILogger<SettingsService> logger,
         AppSettingsLoadResult? preloaded = null)

@@ -18,7 +18,7 @@ internal interface IThemeHost
 }
 
 /// <summary>Применяет выбранную тему к приложению после привязки через Attach.</summary>
-public sealed class ThemeService
+public sealed class ThemeService : IThemeApplier
 {
     private IThemeHost? _host;
     private ThemeChoice _choice;

@@ -1,8 +1,6 @@
-using torraVik.Core.Db;
 using torraVik.WinApp.Controls;
 using torraVik.WinApp.Resources.Strings;
 using torraVik.WinApp.Services;
-using torraVik.WinApp.ViewModels;
 using CommunityToolkit.Maui.Markup;
 using Grid = Microsoft.Maui.Controls.Grid;
 using Border = Microsoft.Maui.Controls.Border;

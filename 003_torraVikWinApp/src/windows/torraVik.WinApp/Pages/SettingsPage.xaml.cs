@@ -1,12 +1,5 @@
 using System.Text.Json;
-using torraVik.Core.Security;
-using torraVik.Core.Assistant;
 using torraVik.Core.Audio;
-using torraVik.Core.Devices;
-using torraVik.Core.Environments;
-using torraVik.Core.Fingerprint;
-using torraVik.Core.Logging;
-using torraVik.Core.Pipeline;
 using torraVik.Core.Settings;
 using torraVik.WinApp.Controls;
 using torraVik.WinApp.Resources.Strings;

@@ -21,7 +21,7 @@ public sealed class SystemRecordingBackend : IRecordingBackend
     }
 
     /// <inheritdoc />
-    public (bool Microphone, bool Loopback) Channels => _fake is null
+    public (bool MicrophoneReady, bool LoopbackReady) Channels => _fake is null
         ? (true, true)
         : (_fake.MicrophoneWav is not null, _fake.LoopbackWav is not null);
 

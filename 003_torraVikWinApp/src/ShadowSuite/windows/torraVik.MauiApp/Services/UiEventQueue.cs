@@ -114,20 +114,8 @@ internal static class CancellationSourceExtensions
     }
 }
 
-/// <summary>Механизмы отправки обработчиков: немедленный вызов и отправка на главный поток.</summary>
-public static class UiPosters
+/// <summary>Механизмы отправки обработчиков: немедленный вызов и отправка на главный поток (MainThread — в UiPosters.MainThread.cs, только MAUI).</summary>
+public static partial class UiPosters
 {
     public static readonly UiPoster Immediate = action => action();
-
-    public static readonly UiPoster MainThread = static action =>
-    {
-        if (Microsoft.Maui.ApplicationModel.MainThread.IsMainThread)
-        {
-            action();
-        }
-        else
-        {
-            Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(action);
-        }
-    };
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using torraVik.App.Services;
 using torraVik.Core.Audio;
 using torraVik.WinApp.Services;
 

@@ -3866,5 +3866,41 @@ namespace torraVik.WinApp.Resources.Strings {
                 return ResourceManager.GetString("Update_Updated", resourceCulture);
             }
         }
+        
+        public static string App_Confirm_Title {
+            get {
+                return ResourceManager.GetString("App_Confirm_Title", resourceCulture);
+            }
+        }
+        
+        public static string Overlaps_EditText {
+            get {
+                return ResourceManager.GetString("Overlaps_EditText", resourceCulture);
+            }
+        }
+        
+        public static string Overlaps_RemoveSecond {
+            get {
+                return ResourceManager.GetString("Overlaps_RemoveSecond", resourceCulture);
+            }
+        }
+        
+        public static string Overlaps_RevertChoice_Body {
+            get {
+                return ResourceManager.GetString("Overlaps_RevertChoice_Body", resourceCulture);
+            }
+        }
+        
+        public static string Overlaps_SecondVoiceMenu {
+            get {
+                return ResourceManager.GetString("Overlaps_SecondVoiceMenu", resourceCulture);
+            }
+        }
+        
+        public static string Overlaps_VoiceMissing {
+            get {
+                return ResourceManager.GetString("Overlaps_VoiceMissing", resourceCulture);
+            }
+        }
     }
 }

@@ -144,7 +144,7 @@ public static class OverlapOfferPolicy
     }
 }
 
-public sealed record OverlapButton(bool Visible, bool Enabled, string? Reason)
+public sealed record OverlapButton(bool Visible, bool Enabled, string? Reason = null)
 {
     public static OverlapButton Hidden { get; } = new(false, false, null);
 }

@@ -50,7 +50,7 @@ public sealed class CallExportFlow
             // Загрузка и оформление уходят с потока интерфейса.
             document = await System.Threading.Tasks.Task.Run(async () =>
             {
-                StoredSession? session = await store.GetSessionAsync(sessionId, includeData: false, cancellationToken)
+                StoredSession? session = await store.GetSessionAsync(sessionId, includeEvents: false, cancellationToken)
                     .ConfigureAwait(false);
                 return session is null ? null : TranscriptExport.CreateDocument(session, new ExportOptions());
             }, System.Threading.CancellationToken.None).ConfigureAwait(true);
