@@ -21,7 +21,7 @@ public partial class CallViewPage : ContentPage
         var raw = RenameBox.Text;
         if (!TranscriptEditRules.TryNormalizeSessionTitle(raw, out var title, out _, out var problem))
         {
-            ShowRenameError(EditMessages.Validation(problem, EditTarget.SessionTitle, isLive: false, culture)
+            ShowRenameError(EditMessages.Validation(problem, EditTarget.SessionTitle, canRevert: false, culture)
                             ?? string.Empty);
             return;
         }

@@ -256,7 +256,7 @@ public partial class CallViewPage : ContentPage
 
             case StoreErrorCode.Conflict:
                 CloseEditor();
-                await ReloadAsync(force: false);
+                await ReloadAsync(openAudio: false);
                 ShowNotice(EditMessages.StoreError(code, culture));
                 return true;
 
@@ -356,7 +356,7 @@ public partial class CallViewPage : ContentPage
         try
         {
             await store.RevertOverlapRefinementAsync(_sessionId, momentId, CancellationToken.None);
-            await ReloadAsync(force: false);
+            await ReloadAsync(openAudio: false);
             Changed?.Invoke(_sessionId);
         }
         catch (SessionStoreException exception)
@@ -517,7 +517,7 @@ public partial class CallViewPage : ContentPage
 
             if (_session?.Overlaps is not { Listed: true } snapshot || snapshot.DetectedAt != offer.DetectedAt)
             {
-                await ReloadAsync(force: false);
+                await ReloadAsync(openAudio: false);
                 if (_offers.Peek(_sessionId) is null || !OverlapOfferPolicy.CanShow(OfferContext()))
                 {
                     return;

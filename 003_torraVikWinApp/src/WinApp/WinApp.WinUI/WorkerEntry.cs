@@ -171,14 +171,21 @@ internal static class WorkerEntry
             .RunAsync(args, CancellationToken.None);
     }
 
-    /// <summary>Загружает движок разметки с собственной копией ONNX Runtime.</summary>
+    /// <summary>
+    /// Загружает движок разметки с собственной копией ONNX Runtime (onnxruntime.dll проверяется на Windows;
+    /// вне Windows её нет, движок обходится без неё).
+    /// </summary>
     internal static Task<LoadedDiarizer> LoadEngineAsync(
         VerifiedModelSet models,
         SpeakerDiarizerOptions options,
         ILoggerFactory loggerFactory,
         CancellationToken cancellationToken)
     {
-        OnnxRuntimeGuard.EnsureOwnLoaded(AppContext.BaseDirectory);
+        if (OperatingSystem.IsWindows())
+        {
+            OnnxRuntimeGuard.EnsureOwnLoaded(AppContext.BaseDirectory);
+        }
+
         return DiarizationStep.LoadSherpaAsync(models, options, loggerFactory, cancellationToken);
     }
 

@@ -161,7 +161,7 @@ public sealed partial class BackgroundDiarization
                 _uidBySession[item.SessionId] = item.SessionUid;
             }
             // Оба канала.
-            _diarization.Enqueue(item.SessionId, DiarizationRequestKind.Background, channelTarget: DiarizationChannelTarget.Both);
+            _diarization.Enqueue(item.SessionId, DiarizationRequestKind.Background, channel: DiarizationChannelTarget.Both);
             queued++;
         }
 
@@ -241,6 +241,16 @@ public sealed partial class BackgroundDiarization
                 sessionId, exception.GetType().Name);
         }
     }
+
+    // Попыткой считается неудача самой сессии: исполнитель запустился и упал, снят или сообщил об ошибке её звука
+    // или движка. Нет моделей, хранилище недоступно или занято, исполнитель не запустился — дело не в сессии.
+    private static bool CountsAsFailure(DiarizationRunState state)
+        => state.Kind == DiarizationRunKind.Failed
+           && !state.NotStarted
+           && state.Error is not (DiarizationWorkerError.ModelsUnavailable or DiarizationWorkerError.ModelsCorrupted
+               or DiarizationWorkerError.ModelPathEncoding or DiarizationWorkerError.StoreUnavailable
+               or DiarizationWorkerError.SessionInUse or DiarizationWorkerError.DiarizationInProgress
+               or DiarizationWorkerError.StartFailed);
 
     private void Replace(string uid, int attempts)
     {

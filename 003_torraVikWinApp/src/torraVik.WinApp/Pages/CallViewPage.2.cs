@@ -122,7 +122,7 @@ public partial class CallViewPage : ContentPage
                 await store.EditSecondVoiceAsync(
                     _sessionId, momentId, edit.Text, original.Text, CancellationToken.None);
                 CloseEditor();
-                await ReloadAsync(keepScroll: false);
+                await ReloadAsync(openAudio: false);
                 return true;
             }
             catch (SessionStoreException ex)
@@ -138,13 +138,13 @@ public partial class CallViewPage : ContentPage
                         return true;
                     case StoreErrorCode.OverlapInvalidState:
                         CloseEditor();
-                        await ReloadAsync(keepScroll: false);
-                        ShowNotice(EditMessages.StoreError(ex.Code, culture), error: false);
+                        await ReloadAsync(openAudio: false);
+                        ShowNotice(EditMessages.StoreError(ex.Code, culture), info: false);
                         return true;
                     case StoreErrorCode.OverlapNotFound:
                     case StoreErrorCode.SpeakerNotFound:
                         CloseEditor();
-                        await ReloadAsync(keepScroll: false);
+                        await ReloadAsync(openAudio: false);
                         return true;
                     default:
                         ShowEditError(index, original, edit, EditMessages.StoreError(ex.Code, culture));

@@ -140,7 +140,7 @@ public partial class CallViewPage : ContentPage
         if (_speakerErrorShown)
             ShowNotice(null);
 
-        await ReloadAsync(keepPosition: false);
+        await ReloadAsync(openAudio: false);
         Changed?.Invoke(_sessionId);
     }
 
@@ -199,7 +199,7 @@ public partial class CallViewPage : ContentPage
             UiText.Format("Speakers_MergeHint", culture, view.Name),
             targets,
             MergeAsync,
-            maxListHeight: DialogBody.MaxHeightFor(Height));
+            maxHeight: DialogBody.MaxHeightFor(Height));
 
         var result = await this.ShowPopupAsync<bool>(popup);
 
@@ -252,7 +252,7 @@ public partial class CallViewPage : ContentPage
                     return EditMessages.StoreError(ex.Code, culture);
                 }
             },
-            maxListHeight: DialogBody.MaxHeightFor(Height));
+            maxHeight: DialogBody.MaxHeightFor(Height));
 
         var result = await this.ShowPopupAsync<bool>(popup);
 

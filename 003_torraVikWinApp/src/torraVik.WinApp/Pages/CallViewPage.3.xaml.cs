@@ -171,7 +171,7 @@ public partial class CallViewPage : ContentPage
         CloseAudioQuietlyAsync();
     }
 
-    private async Task ReloadAsync(bool openAudio)
+    private async Task ReloadAsync(bool openAudio = false)
     {
         await _reloadLock.WaitAsync().ConfigureAwait(true);
         try
@@ -244,7 +244,7 @@ public partial class CallViewPage : ContentPage
             var processedIndex = transcript.IndexOfMoment(processedMomentId);
             if (processedIndex >= 0)
             {
-                ScrollToLine(processedIndex, animated: true);
+                ScrollToLine(processedIndex);
             }
         }
 
@@ -319,7 +319,7 @@ public partial class CallViewPage : ContentPage
 
     private async Task LeaveAsync(CallDeleteResult outcome)
     {
-        await CloseAudioAsync(encourageCollection: false);
+        await CloseAudioAsync();
         await Navigation.PopAsync();
         Deleted?.Invoke(outcome);
     }

@@ -105,46 +105,7 @@ public partial class CallViewPage : ContentPage
         _rows[index] = ProtocolRow.From(line, CultureInfo.CurrentUICulture, _edit);
     }
 
-    private async Task<bool> SaveVoiceEditAsync(long momentId)
-    {
-        if (_edit is not { } edit || _lineBusy)
-        {
-            return true;
-        }
-        if (edit.DraftMatchesBaseline)
-        {
-            CloseEditor();
-            return true;
-        }
-        var store = _store.Store;
-        if (store is null)
-        {
-            return false;
-        }
-        _lineBusy = true;
-        try
-        {
-            await store.ReviseSecondVoiceAsync(_sessionId, momentId, edit.SavedValue, CancellationToken.None);
-            await ReloadAsync();
-            return true;
-        }
-        catch (SessionStoreException error)
-        {
-            _logger.LogWarning("Протокол сессии #{SessionId}: ответ «в другое место» не записан ({Code})",
-                _sessionId, error.Code);
-            ShowNotice(EditMessages.StoreError(error.Code, CultureInfo.CurrentUICulture), false);
-            RefreshRowsPreservingState();
-            return false;
-        }
-        catch (Exception error)
-        {
-            return await HandleLineWriteExceptionAsync(error);
-        }
-        finally
-        {
-            _lineBusy = false;
-        }
-    }
+    // SaveVoiceEditAsync(long) — повтор: собирается полная версия в CallViewPage.2.cs.
 
     private async Task RevertVoiceAsync(long momentId)
     {
@@ -264,48 +225,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>Играет звук перекрытия (§1.5): второй голос или первый актёр.</summary>
-    private async Task PlayVoiceAsync(long momentId, bool firstVoice = false)
-    {
-        var media = _session is null ? StoredVoice.Missing : StoredSessionWriter.LoadOverlapMedia(
-            _session, momentId, firstVoice ? OverlapMediaKind.FirstSpeaker : OverlapMediaKind.Second);
-        if (media.State != StoredAudioChannelState.Present || media.FilePath is null)
-        {
-            ShowNotice(AppResources.Overlaps_VoiceMissing, info: false);
-            return;
-        }
-        CallAudioPlayer player;
-        try
-        {
-            player = await Task.Run(() => CallAudioPlayer.OpenAsync(media.FilePath));
-        }
-        catch (PlaybackException error)
-        {
-            _logger.LogWarning("Протокол сессии #{SessionId}: голос перекрытия не открылся ({Code})",
-                _sessionId, error.Code);
-            ShowNotice(error.Message, info: false);
-            return;
-        }
-        await CloseVoiceAsync();
-        _voicePlayer = player;
-        _playingFirstVoice = firstVoice;
-        VoicePlayerPanel.IsVisible = true;
-        UpdateVoiceStatus();
-        _voiceHandler = state => Dispatcher.Dispatch(() =>
-        {
-            if (ReferenceEquals(_voicePlayer, player))
-            {
-                OnVoiceStateChanged(player);
-            }
-        });
-        player.StateChanged += _voiceHandler;
-        _voiceTimer = Dispatcher.CreateTimer();
-        _voiceTimer.Interval = TimeSpan.FromSeconds(1);
-        _voiceTimer.Tick += (_, _) => UpdateVoiceStatus();
-        _voiceTimer.Start();
-        await player.PlayOrReplayFromStartAsync();
-        ScrollToVoiceLine(momentId, firstVoice);
-    }
+    // PlayVoiceAsync(long, bool) — повтор: собирается полная версия в File/App/Pages/CallViewPage.Voice.cs.
 
     private void UpdateVoiceStatus()
     {
@@ -406,13 +326,14 @@ public partial class CallViewPage : ContentPage
         var diarization = _diarization.GetState(_sessionId);
         var canListen = CanListenNow();
         var participants = SpeakerActions.ListedParticipants(session, culture, diarization)
-            .Select(speaker => new ParticipantItem(speaker, culture, canListen))
+            .Select(speaker => ParticipantItem.From(speaker, culture, canListen))
             .ToList();
+        // Недописанное имя нового голоса переживает перерисовку списка.
         var drafts = _shownVoices
-            .Where(item => item.View.Draft.HasValue)
-            .ToDictionary(item => item.View.Moment.Id, item => item.ReactivationDraft);
+            .Where(item => item.Name.Length > 0)
+            .ToDictionary(item => item.Card.SpeakerId, item => item.Name);
         var cards = SpeakerActions.NewVoices(session, culture, diarization)
-            .Select(card => new NewVoiceItem(card, culture, drafts.GetValueOrDefault(card.Moment.Id)))
+            .Select(card => new NewVoiceItem(card, canListen) { Name = drafts.GetValueOrDefault(card.SpeakerId) ?? string.Empty })
             .ToList();
 
         // Список участников перестраивается только при реальном изменении — иначе открытое выпадающее меню закрывалось бы

@@ -1,4 +1,5 @@
 using System;
+using torraVik.Core.Storage;
 using torraVik.WinApp.Controls;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.Services;
@@ -28,6 +29,41 @@ public partial class CallsPage
       UpdateBarControl, SettingsResetBorder, ModelsBorder, StoreErrorBorder, NoticeBorder, SupportFailed,
     })
       bar.PropertyChanged += (_, args) => { if (args.PropertyName == nameof(IsVisible)) RenderSupportBanner(); };
+  }
+
+  /// <summary>
+  /// Перечитывает то, от чего зависит плашка поддержки: есть ли сохранённые созвоны и, при
+  /// <paramref name="recheckPeriod"/>, не кончился ли срок скрытия (эта проверка может записать настройки).
+  /// Запоздавший ответ (после крестика или новой проверки) не применяется.
+  /// </summary>
+  private async Task RefreshSupportAsync(bool recheckPeriod)
+  {
+    var support = _support;
+    var store = _store.Store;
+    if (support is null || store is null || _store.State.Status != AppStoreStatus.Ready)
+    {
+      RenderSupportBanner();
+      return;
+    }
+
+    var generation = ++_supportGeneration;
+    try
+    {
+      var hasSaved = await store.HasSavedSessionsAsync(CancellationToken.None);
+      var hidden = recheckPeriod ? await support.IsBannerHiddenAsync(CancellationToken.None) : _supportHidden;
+      if (generation != _supportGeneration)
+      {
+        return;
+      }
+
+      _hasSavedSessions = hasSaved;
+      _supportHidden = hidden;
+      RenderSupportBanner();
+    }
+    catch (Exception ex) when (ex is SessionStoreException or ObjectDisposedException or IOException)
+    {
+      _logger.LogWarning("Окно «Созвоны»: состояние плашки поддержки не прочитано ({ErrorType})", ex.GetType().Name);
+    }
   }
 
   private bool OtherBarVisible() =>

@@ -450,7 +450,7 @@ public sealed class RecordingController : IAsyncDisposable
                 var target = MultipleMicSpeakers
                     ? DiarizationChannelTarget.Both
                     : DiarizationChannelTarget.Loopback;
-                _diarization.Enqueue(sessionId, target: target);
+                _diarization.Enqueue(sessionId, channel: target);
             }
         }
 

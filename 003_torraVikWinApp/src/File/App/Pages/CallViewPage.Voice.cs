@@ -22,7 +22,7 @@ public partial class CallViewPage : ContentPage
 
         try
         {
-            StoredOverlapMoment? moment = session.Overlaps?.Moments.FirstOrDefault(m => m.MomentId == momentId);
+            StoredOverlapMoment? moment = session.Overlaps?.Moments.FirstOrDefault(m => m.Id == momentId);
             if (moment is null)
             {
                 return;
@@ -69,7 +69,7 @@ public partial class CallViewPage : ContentPage
     private async Task ListenOverlapAsync(OverlapRowItem item)
     {
         StoredOverlapVoiceFile? firstVoiceFile = _session?.Overlaps?.Moments
-            .FirstOrDefault(m => m.MomentId == item.MomentId)?.SecondVoice?.File?.FirstVoice;
+            .FirstOrDefault(m => m.Id == item.MomentId)?.SecondVoice?.File?.FirstVoice;
 
         if (firstVoiceFile is { Exists: true })
         {
@@ -82,7 +82,7 @@ public partial class CallViewPage : ContentPage
 
     private async Task PlayVoiceAsync(long momentId, bool firstVoice)
     {
-        StoredOverlapMoment? moment = _session?.Overlaps?.Moments.FirstOrDefault(m => m.MomentId == momentId);
+        StoredOverlapMoment? moment = _session?.Overlaps?.Moments.FirstOrDefault(m => m.Id == momentId);
         StoredOverlapVoiceFile? file = firstVoice
             ? moment?.SecondVoice?.File?.FirstVoice
             : moment?.SecondVoice?.File;
@@ -96,11 +96,11 @@ public partial class CallViewPage : ContentPage
         await CloseVoiceAsync();
         _playingFirstVoice = firstVoice;
 
-        CallAudioInfo info = await Task.Run(() => CallAudioFile.Inspect(file.Path, file.StartOffset));
+        CallAudioInfo info = await Task.Run(() => CallAudioFile.Inspect(file.FullPath, moment!.OverlapStart));
 
         if (info.Availability != CallAudioAvailability.Available)
         {
-            ShowNotice(UiText.Get("CallView_AudioUnreadable"), autoHide: false);
+            ShowNotice(UiText.Get("CallView_AudioUnreadable"), info: false);
             return; // недоступные/несколько файлов — корректное отсутствие (11.19)
         }
 
@@ -118,7 +118,7 @@ public partial class CallViewPage : ContentPage
 
         try
         {
-            await Task.Run(() => player2.LoadAsync(info, playbackSpeed: 1.0f));
+            await Task.Run(() => player2.OpenAsync(info, CancellationToken.None));
             // загрузка не удалась, переключение или закрытие отменили её — запускать нечего
             if (player2.State != PlaybackState.Failed && _voicePlayer == player2)
             {
@@ -144,11 +144,11 @@ public partial class CallViewPage : ContentPage
         {
             // неудачная загрузка не должна нести прошлый уровень, таймер и пустую командную панель
             await CloseVoiceAsync();
-            ShowNotice(readyStatus ?? UiText.Get("CallView_AudioUnreadable"), autoHide: false);
+            ShowNotice(readyStatus ?? UiText.Get("CallView_AudioUnreadable"), info: false);
             return;
         }
 
-        ShowNotice(null, autoHide: false);
+        ShowNotice(null, info: false);
         VoicePlayerPanel.IsVisible = true;
         UpdateVoiceStatus();
         _voiceTimer ??= CreateTimer(VoiceTickInterval, (_, _) => UpdateVoiceTick());
@@ -158,7 +158,7 @@ public partial class CallViewPage : ContentPage
     // Повторная обработка момента перекрытия; где нужно, сначала спрашивается подтверждение.
     private async Task ReprocessMomentAsync(long momentId)
     {
-        StoredOverlapMoment? moment = _session?.Overlaps?.Moments.FirstOrDefault(m => m.MomentId == momentId);
+        StoredOverlapMoment? moment = _session?.Overlaps?.Moments.FirstOrDefault(m => m.Id == momentId);
         if (moment is null)
         {
             return;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using torraVik.Core.Storage;
 using torraVik.Core.Settings;
+using torraVik.Core.Update;
 using torraVik.WinApp.Controls;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.Resources.Strings;
@@ -109,6 +110,49 @@ public partial class SettingsPage : ContentPage
 
     void OnUpdateChanged(UpdateSnapshot snapshot)
         => RenderUpdate(snapshot);
+
+    /// <summary>Раздел «Обновление» по снимку службы обновлений: строка состояния, ход загрузки,
+    /// последняя проверка, предложение (заметки, новое соглашение), кнопки и страница загрузки.</summary>
+    void RenderUpdate(UpdateSnapshot snapshot)
+    {
+        var culture = CultureInfo.CurrentUICulture;
+        var enabled = snapshot.Target is not null;
+        CheckUpdatesButton.IsEnabled = enabled && !snapshot.Checking;
+        UpdateAutoLabel.IsVisible = enabled;
+
+        var status = UpdateText.Status(snapshot, culture);
+        if (_cancelHint && snapshot.Download is { Foreground: false })
+            status = status is null ? UpdateText.CancelledHint(culture) : status + " " + UpdateText.CancelledHint(culture);
+        SetText(UpdateStatusLabel, status);
+
+        var download = snapshot.Download;
+        var downloading = download is { Phase: UpdateDownloadPhase.Running, Foreground: true };
+        UpdateProgressBar.IsVisible = downloading;
+        if (downloading && download!.TotalBytes > 0)
+            UpdateProgressBar.Progress = Math.Clamp((double)download.ReceivedBytes / download.TotalBytes, 0d, 1d);
+
+        SetText(UpdateLastCheckLabel, snapshot.LastSuccessfulCheck is { } checkedAt
+            ? UpdateText.LastCheck(checkedAt, culture)
+            : null);
+
+        var offer = snapshot.Offer;
+        SetText(UpdateNotesLabel, offer is null ? null : UpdateText.NotesText(offer, culture));
+        UpdateEulaLabel.IsVisible = offer is { NewEula: true };
+
+        var installable = offer is not null && snapshot.InstallSupported && snapshot.Target != UpdateTarget.Portable;
+        var failed = download is { Phase: UpdateDownloadPhase.Failed } || snapshot.Notice is { RetryAtClose: true };
+        UpdateInstallButton.IsVisible = installable && !failed && !downloading;
+        UpdateInstallButton.IsEnabled = snapshot.CanInstallNow;
+        UpdateRetryButton.IsVisible = installable && failed && !downloading;
+        UpdateRetryButton.IsEnabled = snapshot.CanInstallNow;
+        UpdateCancelButton.IsVisible = downloading;
+        SetText(UpdateInstallNoteLabel, UpdateText.InstallNote(snapshot, culture));
+
+        var page = UpdateText.ShowDownloadPage(snapshot);
+        SetText(UpdatePageLabel, page ? UpdateText.PageLine(culture) : null);
+        UpdatePageButtons.IsVisible = page;
+        SetText(UpdateSourcesLabel, enabled ? UpdateText.Sources(snapshot.SourceHosts, culture) : null);
+    }
 
     static void SetText(Label label, string? text)
     {

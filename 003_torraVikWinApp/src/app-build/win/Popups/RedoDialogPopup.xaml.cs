@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Layouts;
 using torraVik.Core.Diarization;
+using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Storage;
 using torraVik.WinApp.Logic;
 using torraVik.WinApp.Services;

@@ -37,7 +37,12 @@ public sealed class SystemRecordingBackend : IRecordingBackend
         ILoggerFactory loggerFactory,
         CancellationToken cancellationToken)
     {
-        OnnxRuntimeGuard.EnsureOwnLoaded(AppContext.BaseDirectory);
+        // onnxruntime.dll из каталога приложения — условие Windows-сборки; вне Windows движок не грузит его.
+        if (OperatingSystem.IsWindows())
+        {
+            OnnxRuntimeGuard.EnsureOwnLoaded(AppContext.BaseDirectory);
+        }
+
         return await SherpaSpeechEngine.LoadAsync(models, new SpeechEngineOptions(), loggerFactory, cancellationToken)
             .ConfigureAwait(false);
     }

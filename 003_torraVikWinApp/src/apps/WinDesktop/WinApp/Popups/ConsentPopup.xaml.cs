@@ -34,7 +34,7 @@ public partial class ConsentPopup : CommunityToolkit.Maui.Views.Popup<ConsentAns
 		StartButton.IsEnabled = false;
 		try
 		{
-			await CloseAsync(new ConsentAnswer(Agreed: true,
+			await CloseAsync(new ConsentAnswer(Confirmed: true,
 				DontShowAgain: DontShowRow.IsVisible && DontShowCheck.IsChecked));
 		}
 		catch (Exception ex)
