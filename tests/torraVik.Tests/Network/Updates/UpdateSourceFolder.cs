@@ -24,6 +24,9 @@ internal sealed class UpdateSourceFolder : IDisposable
     /// <summary>Папка скачанных обновлений (вне каталогов источников).</summary>
     public string Updates => Path.Combine(Root, ".updates");
 
+    /// <summary>Значение TALVETEC_DEV_UPDATE_TEST_KEY для ключа теста: <c>&lt;идентификатор&gt;:&lt;SPKI в base64&gt;</c>.</summary>
+    public string TestKeyVariable => KeyId + ":" + Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
+
     public UpdateTrustedKeys Keys =>
         UpdateTrustedKeys.Product.With(KeyId, Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()));
 

@@ -6,4 +6,7 @@ public enum OverlapWorkerOutcomeKind
     Cancelled,
     StartFailed,
     WorkerFailed,
+
+    /// <summary>Исполнитель прислал итог обработки и вышел с кодом успеха.</summary>
+    Finished,
 }

@@ -35,7 +35,7 @@ public sealed record CallRecordingOptions
     /// <summary>
     /// Имя говорящего для микрофонного канала.
     /// </summary>
-    public string MicrophoneSpeakerName { get; init; }
+    public string? MicrophoneSpeakerName { get; init; }
 
     /// <summary>
     /// Каталог записей.
@@ -60,5 +60,5 @@ public sealed record CallRecordingOptions
     /// <summary>
     /// Обёртка на время работы с рабочим аудио.
     /// </summary>
-    public Func<string?, Action?, IDisposable> GuardWorkAudio { get; init; }
+    public Func<string?, Action?, IDisposable>? GuardWorkAudio { get; init; }
 }
