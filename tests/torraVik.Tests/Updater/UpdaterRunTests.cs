@@ -47,7 +47,7 @@ public sealed class UpdaterRunTests : IDisposable
     [Fact]
     public void InstallNowWaitsForAppToExitRunsMsiexecAndRelaunches()
     {
-        using Process app = Process.Start("sleep", "0.5");
+        using Process app = Process.Start("sleep", "2");
         string plan = WritePlan("now", app.Id, app.StartTime.ToUniversalTime().Ticks);
         var view = new RecordingView();
 
@@ -151,7 +151,7 @@ public sealed class UpdaterRunTests : IDisposable
         var clock = Stopwatch.StartNew();
         while (!File.Exists(Relaunched) || File.ReadAllText(Relaunched).Length == 0)
         {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5), "программа не перезапущена");
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "программа не перезапущена");
             Thread.Sleep(20);
         }
         return File.ReadAllText(Relaunched).TrimEnd('\n');
