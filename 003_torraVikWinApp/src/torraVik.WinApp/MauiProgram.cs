@@ -46,12 +46,10 @@ public static class MauiProgram
         // per session by TranscriptService.
         builder.Logging.ClearProviders();
         _ = builder.Logging.AddSerilog(StartupContext.Journal, dispose: true);
-        // Платформенные части композиции: главный поток MAUI, тема, состояние главного окна.
+        // Платформенные части композиции: главный поток MAUI и тема.
         builder.Services.AddSingleton(UiPosters.MainThread);
         builder.Services.AddSingleton<ThemeService>();
         builder.Services.AddSingleton<IThemeApplier>(provider => provider.GetRequiredService<ThemeService>());
-        builder.Services.AddSingleton<MainWindowState>();
-        builder.Services.AddSingleton<IMainWindowState>(provider => provider.GetRequiredService<MainWindowState>());
 
         // Остальные службы — обычная композиция (WinAppServices), та же вне окна. Диалоги файлов платформы
         // принадлежат главному окну этого процесса.

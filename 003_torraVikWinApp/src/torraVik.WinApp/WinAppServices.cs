@@ -18,8 +18,9 @@ namespace torraVik.WinApp;
 /// <summary>
 /// Службы приложения без MAUI: то, что регистрирует <c>MauiProgram.CreateMauiApp</c>, собранное в одном обычном
 /// методе, чтобы та же композиция работала и вне окна (тесты, Linux). Платформенные части регистрирует
-/// вызывающий до вызова: <see cref="UiPoster"/>, <see cref="IThemeApplier"/>, <see cref="IMainWindowState"/> и
-/// поставщика журналов (<see cref="ILoggerFactory"/>); диалоги файлов платформы — параметр.
+/// вызывающий до вызова: <see cref="UiPoster"/>, <see cref="IThemeApplier"/> и поставщика журналов
+/// (<see cref="ILoggerFactory"/>); диалоги файлов платформы — параметр; окно подключает себя к
+/// <see cref="MainWindowState"/>.
 /// </summary>
 public static class WinAppServices
 {
@@ -213,6 +214,8 @@ public static class WinAppServices
             provider.GetRequiredService<OverlapController>(),
             provider.GetRequiredService<OverlapOfferDevOptions>()));
         services.AddSingleton<AppNotices>();
+        services.AddSingleton<MainWindowState>();
+        services.AddSingleton<IMainWindowState>(provider => provider.GetRequiredService<MainWindowState>());
         services.AddSingleton(provider => new AfterCallNotices(
             provider.GetRequiredService<DiarizationController>(),
             provider.GetRequiredService<AppNotices>(),
