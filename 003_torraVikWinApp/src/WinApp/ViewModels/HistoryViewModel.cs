@@ -132,6 +132,14 @@ public sealed class CardGroup : ObservableCollection<CallCardItem>
 // One Session's hits in a Search: the Session identity plus its snippets.
 public sealed class SearchGroup : List<SearchHitView>
 {
+    public SearchGroup(SearchSessionView session)
+        : base(session.Hits)
+    {
+        SessionId = session.SessionId;
+        Title = session.Title;
+        Meta = session.Meta;
+    }
+
     public long SessionId { get; }
     public string Title { get; }
     public string Meta { get; }

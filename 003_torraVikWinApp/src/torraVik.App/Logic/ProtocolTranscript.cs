@@ -25,6 +25,8 @@ public sealed class ProtocolTranscript
     // Строка основной речи и строка второго голоса по моменту наложения.
     private readonly Dictionary<long, int> _mainIndexByMoment = new();
     private readonly Dictionary<long, int> _voiceIndexByMoment = new();
+    // Моменты наложения со строкой второго голоса.
+    private readonly Dictionary<long, StoredOverlapMoment> _voiceMoments = new();
     // Исходная пометка строки наложения: к ней строка возвращается после обработки.
     private readonly Dictionary<int, OverlapLineMark> _baseMarks = new();
     private readonly List<int> _current = new();
@@ -149,6 +151,7 @@ public sealed class ProtocolTranscript
                     : null;
                 var voiceRole = voiceSpeaker?.Role ?? SpeakerRoles.ForChannel(moment.Channel, false);
                 _voiceIndexByMoment[moment.Id] = lines.Count;
+                _voiceMoments[moment.Id] = moment;
                 lines.Add(new ProtocolLine(
                     utterance.Sequence,
                     voiceSpeaker?.Id ?? 0,
@@ -265,6 +268,45 @@ public sealed class ProtocolTranscript
     /// </summary>
     public int IndexOfVoice(long momentId, bool firstVoice)
         => firstVoice ? IndexOfMoment(momentId) : IndexOfSecondVoice(momentId) is var voice and >= 0 ? voice : IndexOfMoment(momentId);
+
+    /// <summary>
+    /// Второй голос выбранного наложения (<see cref="SelectOverlap"/>): момент и индекс строки второго голоса;
+    /// null — наложение не выбрано или у него нет строки второго голоса.
+    /// </summary>
+    public (StoredOverlapMoment Moment, int Index)? SecondVoice
+    {
+        get
+        {
+            if (_selectedIndex < 0 || _lines[_selectedIndex].OverlapMomentId is not { } momentId
+                || !_voiceMoments.TryGetValue(momentId, out var moment))
+            {
+                return null;
+            }
+
+            return (moment, _voiceIndexByMoment[momentId]);
+        }
+    }
+
+    /// <summary>
+    /// Переносит в строку реплики исправленный или возвращённый текст из хранилища; остальные пометки строки
+    /// остаются. Возвращает индекс строки или -1, если реплики с таким секвенсом в протоколе нет.
+    /// </summary>
+    public int Replace(StoredUtterance utterance)
+    {
+        ArgumentNullException.ThrowIfNull(utterance);
+        var index = IndexOf(utterance.Sequence);
+        if (index >= 0)
+        {
+            _lines[index] = _lines[index] with
+            {
+                Text = utterance.Text,
+                Edited = utterance.EditedAt is not null,
+                CanRevert = utterance.EditedAt is not null,
+            };
+        }
+
+        return index;
+    }
 
     public int? ProcessingIndex => _processingIndex >= 0 ? _processingIndex : null;
 

@@ -79,6 +79,13 @@ public sealed class WaveformTrack : IDisposable
     /// <summary>Сколько баров окна уже посчитано — фоновый поток растит это значение с каждым баром.</summary>
     public int Filled => Volatile.Read(ref this._filled);
 
+    /// <summary>Сколько пакетов прочитает построение: по бару окна (100 мс звука) на пакет.</summary>
+    /// <value>То же, что <see cref="BucketCount"/>.</value>
+    public long TotalPackets => this.BucketCount;
+
+    /// <summary>Сколько пакетов уже пройдено: посчитанные бары, а после сбоя или отмены — все, читать больше нечего.</summary>
+    public long PacketsRead => Volatile.Read(ref this._outcome) is Failed or Cancelled ? this.BucketCount : this.Filled;
+
     /// <summary>Построение завершено полностью.</summary>
     public bool IsComplete => Volatile.Read(ref this._outcome) == Complete;
 

@@ -96,7 +96,7 @@ public partial class CallViewPage : ContentPage
         await CloseVoiceAsync();
         _playingFirstVoice = firstVoice;
 
-        CallAudioInfo info = await Task.Run(() => CallAudioFile.Inspect(file.FullPath, moment!.OverlapStart));
+        CallAudioInfo info = await Task.Run(() => CallAudioInfo.ForSecondVoice(_sessionId, file));
 
         if (info.Availability != CallAudioAvailability.Available)
         {
