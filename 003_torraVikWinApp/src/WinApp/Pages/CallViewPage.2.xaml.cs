@@ -11,13 +11,13 @@ namespace torraVik.WinApp.Pages {
         private void InitializeComponent() {
             NavigationPage.SetHasNavigationBar(this, false);
 
-            var normalRow = new DataTemplate(() => this.Normal());
+            var normalRow = new DataTemplate(() => this.CreateNormalRow());
             this.Resources["NormalRow"] = normalRow;
-            var editingRow = new DataTemplate(() => this.Editing());
+            var editingRow = new DataTemplate(() => this.CreateEditRow());
             this.Resources["EditingRow"] = editingRow;
-            var secondVoiceRow = new DataTemplate(() => this.SecondVoice());
+            var secondVoiceRow = new DataTemplate(() => this.CreateSecondVoiceRow());
             this.Resources["SecondVoiceRow"] = secondVoiceRow;
-            var overlapRow = new DataTemplate(() => this.Overlap());
+            var overlapRow = new DataTemplate(() => this.CreateOverlapRowView());
             this.Resources["OverlapRow"] = overlapRow;
             var rowSelector = new ProtocolRowTemplateSelector {
                 Normal = normalRow,
@@ -650,7 +650,7 @@ namespace torraVik.WinApp.Pages {
             ParticipantsLayout = new VerticalStackLayout {
                 AutomationId = "CallView.Participants",
             };
-            BindableLayout.SetItemTemplate(ParticipantsLayout, new DataTemplate(() => this.ParticipantRow()));
+            BindableLayout.SetItemTemplate(ParticipantsLayout, new DataTemplate(() => this.CreateParticipantRow()));
             participantsStack.Children.Add(ParticipantsLayout);
             NewVoicesHeader = new Label {
                 Style = LookupStyle("SectionLabel"),
@@ -662,7 +662,7 @@ namespace torraVik.WinApp.Pages {
                 AutomationId = "CallView.NewVoices",
                 IsVisible = false,
             };
-            BindableLayout.SetItemTemplate(NewVoicesLayout, new DataTemplate(() => this.NewVoiceRow()));
+            BindableLayout.SetItemTemplate(NewVoicesLayout, new DataTemplate(() => this.CreateNewVoiceRow()));
             participantsStack.Children.Add(NewVoicesLayout);
             speakersStack.Children.Add(participantsStack);
             SpeakersScroll.Content = speakersStack;

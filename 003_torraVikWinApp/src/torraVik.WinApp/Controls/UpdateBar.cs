@@ -129,6 +129,49 @@ public sealed partial class UpdateBar : ContentView
 
     private void OnChanged(UpdateSnapshot snapshot) => Show(snapshot);
 
+    /// <summary>Рисует карточку по снимку службы (таблица решений UpdateBarModel). Локальная подсказка
+    /// (после «Отмена») держится до «Закрыть»; закрытая портативная карточка больше не показывается.</summary>
+    private void Show(UpdateSnapshot snapshot)
+    {
+        if (_localText is not null)
+        {
+            ApplyLocalMessage(_localText);
+            return;
+        }
+
+        var model = UpdateBarModel.From(snapshot);
+        if (model.Mode == UpdateBarMode.Portable && s_portableClosed)
+            model = UpdateBarModel.Hidden;
+
+        _mode = model.Mode;
+        // Кнопка «Установить» не нажимается второй раз, пока предложение на экране.
+        if (model.Mode != UpdateBarMode.Offer)
+            _installClicked = false;
+
+        if (model.Mode == UpdateBarMode.Hidden)
+        {
+            _root.IsVisible = false;
+            IsVisible = false;
+            return;
+        }
+
+        _text.Text = model.Text;
+        SemanticProperties.SetDescription(_text, model.Text);
+        SetOptional(_secondLine, model.SecondLine);
+        _progress.IsVisible = model.Progress is not null;
+        _progress.Progress = model.Progress ?? 0;
+        _install.IsVisible = model.ShowInstall;
+        _install.IsEnabled = !_installClicked;
+        _later.IsVisible = model.ShowLater;
+        _details.IsVisible = model.ShowDetails;
+        _cancel.IsVisible = model.ShowCancel;
+        _close.IsVisible = model.ShowClose;
+        _copyPage.IsVisible = model.ShowPageButtons;
+        _openPage.IsVisible = model.ShowPageButtons;
+        _root.IsVisible = true;
+        IsVisible = true;
+    }
+
     /// <summary>Локальная подсказка: заменяет карточку целиком, оставляя только кнопку закрытия.</summary>
     private void ApplyLocalMessage(string text)
     {

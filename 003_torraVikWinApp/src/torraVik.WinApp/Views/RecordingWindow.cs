@@ -1,4 +1,5 @@
 using System.Globalization;
+using Microsoft.Extensions.Logging;
 using torraVik.Core.Settings;
 using torraVik.WinApp.Controls;
 using torraVik.WinApp.Logic;
