@@ -5,8 +5,10 @@ using torraVik.Core.Settings;
 using torraVik.Core.Storage;
 using torraVik.Core.Transcription;
 using torraVik.Core.Update;
+using torraVik.Network.Updates;
 using torraVik.WinApp;
 using torraVik.WinApp.Services;
+using torraVik.WinApp.WinUI;
 
 namespace torraVik.Tests.WinApp.Background;
 
@@ -36,8 +38,9 @@ internal sealed class BackgroundApp : IAsyncDisposable
 
     /// <param name="environment">Переменные разработки по корню клона.</param>
     /// <param name="replace">Замена служб после композиции приложения.</param>
-    public static async Task<BackgroundApp> StartAsync(Func<string, Dictionary<string, string>>? environment = null,
-        Action<IServiceCollection>? replace = null)
+    /// <param name="startUpdater">Запуск помощника обновления вместо процесса (запуск помощника у UpdaterLauncher).</param>
+    internal static async Task<BackgroundApp> StartAsync(Func<string, Dictionary<string, string>>? environment = null,
+        Action<IServiceCollection>? replace = null, HelperStarter? startUpdater = null)
     {
         string root = Directory.CreateTempSubdirectory("torraVik-background-").FullName;
         File.WriteAllText(Path.Combine(root, AppPaths.SolutionFileName), "<Solution />");
@@ -50,16 +53,38 @@ internal sealed class BackgroundApp : IAsyncDisposable
         services.AddSingleton<UiPoster>(UiPosters.Immediate);
         services.AddSingleton<IThemeApplier, NoTheme>();
         services.AddSingleton<IMainWindowState, MainWindowState>();
-        WinAppServices.Add(services, paths, settingsFile, settingsFile.Load(),
-            new InstallInfo(AppInstallKind.Development, "ru-RU", root),
-            UpdateDevOptions.Resolve(paths, Env, testModeBuild: false), new UpdateState(),
+        var install = new InstallInfo(AppInstallKind.Development, "ru-RU", root);
+        var updateDev = UpdateDevOptions.Resolve(paths, Env, testModeBuild: false);
+        WinAppServices.Add(services, paths, settingsFile, settingsFile.Load(), install, updateDev, new UpdateState(),
             Serilog.Core.Logger.None, Env, _ => throw new InvalidOperationException("диалогов платформы здесь нет"));
+        if (startUpdater is not null)
+        {
+            services.AddSingleton(provider => Updates(provider, install, updateDev, startUpdater));
+        }
+
         // Процесс тестов — не программа: хосту заданий указан её исполняемый файл.
         services.AddSingleton(provider => new WorkerJobHost(provider.GetRequiredService<ILoggerFactory>(), Program));
         replace?.Invoke(services);
         var app = new BackgroundApp(root, paths, services.BuildServiceProvider());
         await app.Get<AppStartup>().RunAsync();
         return app;
+    }
+
+    // Служба обновления, как её собирает WinAppServices из источника разработки и тестового ключа, но помощник
+    // запускается переданным запуском, а сеанс Windows не завершается (user32 здесь нет).
+    private static UpdateService Updates(IServiceProvider provider, InstallInfo install, UpdateDevOptions dev, HelperStarter start)
+    {
+        var paths = provider.GetRequiredService<AppPaths>();
+        var time = OffsetTimeProvider.For(dev);
+        var loggers = provider.GetRequiredService<ILoggerFactory>();
+        var state = new UpdateStateFile(paths.AppDataDirectory, time, loggers.CreateLogger<UpdateStateFile>());
+        state.Load();
+        return new UpdateService(paths, install, dev, state, new UpdateState(),
+            UpdateClient.FromDirectory(dev.SourceDirectory!, dev.SourceBytesPerSecond, new UpdateClientOptions(), time, loggers),
+            UpdateTrustedKeys.Product.With(dev.TestKey!.Value.Key, dev.TestKey.Value.Value),
+            provider.GetRequiredService<AppActivity>(), provider.GetRequiredService<RecordingController>(),
+            provider.GetRequiredService<SettingsService>(), new UpdaterLauncher(Serilog.Core.Logger.None, start),
+            () => false, time, provider.GetRequiredService<UiPoster>(), loggers.CreateLogger<UpdateService>());
     }
 
     /// <summary>Завершённый звонок в хранилище приложения: реплики (свой микрофон или собеседник), по секунде.</summary>
