@@ -17,6 +17,21 @@ internal static class OggFormat
     public const byte FlagEndOfStream = 0x4;
     public const int TailSize = 65536;
 
+    /// <summary>Весь файл в память; файл может дописываться или удаляться другим процессом.</summary>
+    public static byte[] ReadWholeFile(string path)
+    {
+        using var stream = new FileStream(
+            path,
+            FileMode.Open,
+            FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete,
+            1,
+            FileOptions.SequentialScan);
+        var data = new byte[checked((int)stream.Length)];
+        stream.ReadExactly(data);
+        return data;
+    }
+
     private static readonly uint[] CrcTable = BuildCrcTable();
 
     /// <summary>CRC32 страниц: полином 0x04C11DB7 без отражения и без обращения</summary>
@@ -237,18 +252,7 @@ internal sealed class OggOpusReader : IDisposable
 
     public static OggOpusReader Open(string path)
     {
-        byte[] data;
-        using (var stream = new FileStream(
-            path,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.ReadWrite | FileShare.Delete,
-            1,
-            FileOptions.SequentialScan))
-        {
-            data = new byte[checked((int)stream.Length)];
-            stream.ReadExactly(data);
-        }
+        byte[] data = OggFormat.ReadWholeFile(path);
 
         if (!OggFormat.TryReadOpusHead(data.AsSpan(0, Math.Min(data.Length, 512)), out var preSkip))
         {

@@ -73,18 +73,7 @@ internal sealed class OggOpusSeekableReader : IDisposable
     public static OggOpusSeekableReader Open(string path)
     {
         ArgumentException.ThrowIfNullOrEmpty(path);
-        byte[] data;
-        using (var stream = new FileStream(
-            path,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.ReadWrite | FileShare.Delete,
-            1,
-            FileOptions.SequentialScan))
-        {
-            data = new byte[checked((int)stream.Length)];
-            stream.ReadExactly(data);
-        }
+        byte[] data = OggFormat.ReadWholeFile(path);
 
         if (!OggFormat.TryReadOpusHead(data.AsSpan(0, Math.Min(data.Length, 512)), out int preSkip48))
         {
