@@ -11,9 +11,9 @@ internal static partial class ShutdownState
     private static partial int GetSystemMetrics(int index);
 
     /// <summary>
-    /// Истина, когда система уже завершает сеанс.
+    /// Истина, когда система уже завершает сеанс. Вне Windows сигнала завершения сеанса нет — всегда ложь.
     /// </summary>
-    public static bool IsShuttingDown() => GetSystemMetrics(SmShuttingDown) != 0;
+    public static bool IsShuttingDown() => OperatingSystem.IsWindows() && GetSystemMetrics(SmShuttingDown) != 0;
 
     // SM_SHUTTINGDOWN из winuser.h
     private const int SmShuttingDown = 0x2000;

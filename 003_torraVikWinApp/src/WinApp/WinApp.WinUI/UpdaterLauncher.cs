@@ -82,10 +82,13 @@ internal sealed class UpdaterLauncher : IUpdaterLauncher
         processId = 0;
         process = null!;
         breakawayRefused = false;
-        var arguments = commandLine[(commandLine.IndexOf('"', 1) + 1)..].TrimStart();
+        // Вне Windows exe помощника (.NET Framework) запускается под Mono: та же командная строка, путь помощника первым
+        var (fileName, arguments) = OperatingSystem.IsWindows()
+            ? (applicationPath, commandLine[(commandLine.IndexOf('"', 1) + 1)..].TrimStart())
+            : ("mono", commandLine);
         try
         {
-            var started = Process.Start(new ProcessStartInfo(applicationPath, arguments)
+            var started = Process.Start(new ProcessStartInfo(fileName, arguments)
             {
                 UseShellExecute = false,
                 WorkingDirectory = workingDirectory,

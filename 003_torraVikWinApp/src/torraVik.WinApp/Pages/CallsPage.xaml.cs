@@ -178,7 +178,7 @@ public partial class CallsPage : ContentPage, IRecordingStartUi
 
     async Task DeleteCallAsync(CallCardItem item)
     {
-        var busy = _services.GetRequiredService<AppActivity>().Begin(ActivityKind.Deletion);
+        var busy = _services.GetRequiredService<AppActivity>().Begin(Services.ActivityKind.Deletion);
         try
         {
             var outcome = await CallDeleteFlow.RunAsync(this, _deletion, item.SessionId, item.Title);

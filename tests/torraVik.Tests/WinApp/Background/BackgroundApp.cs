@@ -70,8 +70,8 @@ internal sealed class BackgroundApp : IAsyncDisposable
         return app;
     }
 
-    // Служба обновления, как её собирает WinAppServices из источника разработки и тестового ключа, но помощник
-    // запускается переданным запуском, а сеанс Windows не завершается (user32 здесь нет).
+    // Служба обновления, как её собирает WinAppServices из источника разработки и тестового ключа (с её признаком
+    // завершения сеанса), но помощник запускается переданным запуском.
     private static UpdateService Updates(IServiceProvider provider, InstallInfo install, UpdateDevOptions dev, HelperStarter start)
     {
         var paths = provider.GetRequiredService<AppPaths>();
@@ -84,7 +84,7 @@ internal sealed class BackgroundApp : IAsyncDisposable
             UpdateTrustedKeys.Product.With(dev.TestKey!.Value.Key, dev.TestKey.Value.Value),
             provider.GetRequiredService<AppActivity>(), provider.GetRequiredService<RecordingController>(),
             provider.GetRequiredService<SettingsService>(), new UpdaterLauncher(Serilog.Core.Logger.None, start),
-            () => false, time, provider.GetRequiredService<UiPoster>(), loggers.CreateLogger<UpdateService>());
+            ShutdownState.IsShuttingDown, time, provider.GetRequiredService<UiPoster>(), loggers.CreateLogger<UpdateService>());
     }
 
     /// <summary>Завершённый звонок в хранилище приложения: реплики (свой микрофон или собеседник), по секунде.</summary>

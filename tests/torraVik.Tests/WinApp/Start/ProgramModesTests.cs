@@ -1,14 +1,20 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.IO.Pipelines;
+using System.Security.Cryptography;
 using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
 using torraVik.Core.Diarization;
 using torraVik.Core.Diarization.Worker;
 using torraVik.Core.Overlaps;
 using torraVik.Core.Overlaps.Worker;
 using torraVik.Core.Storage;
+using torraVik.Core.Update;
 using torraVik.Tests.Core.Diarization;
 using torraVik.Tests.Core.Overlaps;
+using torraVik.Tests.Network.Updates;
 using torraVik.WinApp.Logic;
+using torraVik.WinApp.Services;
 using torraVik.WinApp.WinUI;
 
 namespace torraVik.Tests.WinApp.Start;
@@ -130,6 +136,62 @@ public sealed class ProgramModesTests
         Assert.Equal(AppPathsStore(), StartupContext.Paths.StoreRoot.Path);
     }
 
+    // Скачанное обновление ставится при старте собранной программы: помощник из её папки (сборка кладёт его туда) идёт
+    // под Mono на своём экране Xvfb, дожидается выхода программы, ставит (подделка установки клона), пишет итог и
+    // перезапускает программу; перезапуск читает итог.
+    [Fact]
+    public void WindowModeInstallsADownloadedUpdateThroughTheUpdaterBesideTheProgram()
+    {
+        string repository = AppPaths.FindRepositoryRoot(AppContext.BaseDirectory)!;
+        string program = Path.Combine(repository, "003_torraVikWinApp", "bin",
+            Path.GetRelativePath(Path.Combine(repository, "tests", "torraVik.Tests", "bin"), AppContext.BaseDirectory), "torraVik.MauiApp");
+        string root = Path.Combine(repository, "temp", "startup-update-" + Guid.NewGuid().ToString("N"));
+        string appData = Path.Combine(root, "app"), updates = Path.Combine(appData, "updates");
+        byte[] installer = UpdateSourceFolder.Installer(5000);
+        Directory.CreateDirectory(updates);
+        File.WriteAllBytes(Path.Combine(updates, "torraVik-2.0.0-win-x64-ru-RU.msi"), installer);
+        var state = new UpdateStateFile(appData, TimeProvider.System, NullLogger<UpdateStateFile>.Instance);
+        state.Save(new UpdateState
+        {
+            Pending = new PendingUpdate(new ProductVersion(2, 0, 0), UpdateChannel.Stable, "ru-RU", "torraVik-2.0.0-win-x64-ru-RU.msi",
+                installer.Length, Convert.ToHexStringLower(SHA256.HashData(installer)), installer.Length * 2L, DateTimeOffset.UtcNow,
+                null!, null!, null!) { Answered = true, Downloaded = true },
+        });
+        using var display = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true })!;
+        try
+        {
+            var start = new ProcessStartInfo(program);
+            start.Environment["DISPLAY"] = ":" + display.StandardOutput.ReadLine();
+            start.Environment[AppPaths.AppDataVariable] = appData;
+            start.Environment["TORRAVIK_STORE_DIR"] = Path.Combine(root, "store");
+            start.Environment[UpdateDevOptions.SourceDirVariable] = Path.Combine(root, "update-source");
+            start.Environment[UpdateDevOptions.KindVariable] = "msi-ru-RU";
+            start.Environment[UpdateDevOptions.AppVersionVariable] = "1.0.0";
+            start.Environment[UpdateDevOptions.FakeInstallVariable] = "0";
+            using (var first = Process.Start(start)!)
+            {
+                first.WaitForExit();
+                Assert.Equal(0, first.ExitCode); // помощник запущен — окно не открывается
+            }
+
+            // Перезапущенная программа (отсчёт пропуска — 10 с) разобрала итог и дошла до окна
+            var clock = Stopwatch.StartNew();
+            while (!Directory.EnumerateFiles(Path.Combine(appData, "logs"), "app-*.log").Any(log => ReadShared(log).Contains("torraVik завершён")))
+            {
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "программа не перезапущена");
+                Thread.Sleep(100);
+            }
+            Assert.Contains("relaunched", ReadShared(Path.Combine(updates, "updater.log")));
+            var after = state.Load().State;
+            Assert.Equal((null, UpdateNoticeKind.Updated), (after.Pending, after.Notice?.Kind));
+        }
+        finally
+        {
+            display.Kill();
+        }
+        Directory.Delete(root, recursive: true);
+    }
+
     [Fact]
     public void SecondStartSignalsTheFirstAndTakesOverOnlyWhenItCloses()
     {
@@ -151,6 +213,12 @@ public sealed class ProgramModesTests
 
     private static string AppPathsStore() =>
         global::torraVik.WinApp.Services.AppPaths.Resolve(AppContext.BaseDirectory, Environment.GetEnvironmentVariable).StoreRoot.Path;
+
+    private static string ReadShared(string path)
+    {
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd();
+    }
 
     private static string[] Lines(MemoryStream stream) =>
         Encoding.UTF8.GetString(stream.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
