@@ -3,7 +3,9 @@
 // Моделей нет: участки речи ищутся по энергии кадров, каждый участок режется на куски,
 // у кусков считаются голосовые векторы из спектра (SignalFeatures), куски объединяются
 // агломеративной кластеризацией по косинусному расстоянию центров: до NumClusters кластеров,
-// если оно задано, иначе пока ближайшие кластеры ближе Threshold.
+// если оно задано, иначе пока ближайшие кластеры ближе Threshold. Как pyannote, разметка отдаёт
+// перекрытия: кусок, чей вектор лежит у смеси центров двух собеседников, получает участки обоих
+// (если один голос заглушает в спектре другой, кусок остаётся за громким).
 
 using System.Runtime.InteropServices;
 
@@ -104,6 +106,7 @@ public sealed class OfflineSpeakerDiarization : IDisposable
     private const int FrameSamples = Rate / 50;           // 20 мс
     private const double PieceSeconds = 1.0;             // кусок для голосового вектора
     private const int MaxPieces = 2000;                  // на длинном входе куски удлиняются
+    private const double BlendRatio = 0.3;               // смесь двух голосов: к ней ближе, чем к каждому, во столько раз
 
     private HandleRef _handle;
     private OfflineSpeakerDiarizationConfig _config;
@@ -158,17 +161,22 @@ public sealed class OfflineSpeakerDiarization : IDisposable
             callback?.Invoke(i + 1, pieces.Count, arg);
         }
 
-        var labels = Cluster(vectors, _config.Clustering);
+        var (labels, second) = Cluster(vectors, _config.Clustering);
         var segments = new List<OfflineSpeakerDiarizationSegment>();
-        for (var i = 0; i < pieces.Count;)
+        // Второй собеседник кусков, где звучат двое сразу, даёт свои участки поверх участков первого.
+        foreach (var speakers in new[] { labels, second })
         {
-            var j = i + 1;
-            while (j < pieces.Count && pieces[j].Region == pieces[i].Region && labels[j] == labels[i]) j++;
-            segments.Add(new OfflineSpeakerDiarizationSegment(
-                pieces[i].Start / (float)Rate, pieces[j - 1].End / (float)Rate, labels[i]));
-            i = j;
+            for (var i = 0; i < pieces.Count;)
+            {
+                var j = i + 1;
+                while (j < pieces.Count && pieces[j].Region == pieces[i].Region && speakers[j] == speakers[i]) j++;
+                if (speakers[i] >= 0)
+                    segments.Add(new OfflineSpeakerDiarizationSegment(
+                        pieces[i].Start / (float)Rate, pieces[j - 1].End / (float)Rate, speakers[i]));
+                i = j;
+            }
         }
-        return [.. segments];
+        return [.. segments.OrderBy(segment => segment.Start)];
     }
 
     public void Dispose() => _handle = new HandleRef(this, IntPtr.Zero);
@@ -200,13 +208,16 @@ public sealed class OfflineSpeakerDiarization : IDisposable
 
     /// <summary>
     /// Агломеративная кластеризация по центрам (сумма единичных векторов). Номера собеседников
-    /// идут по первому появлению во времени.
+    /// идут по первому появлению во времени. Кластер, который перед слиянием звучит как смесь двух
+    /// других (его центр во много раз ближе к смеси их центров, чем к каждому), не сливается: его куски
+    /// получают обоих — первого в Labels, второго в Second (у остальных кусков там −1).
     /// </summary>
-    private static int[] Cluster(float[][] vectors, FastClusteringConfig config)
+    private static (int[] Labels, int[] Second) Cluster(float[][] vectors, FastClusteringConfig config)
     {
         var n = vectors.Length;
         var sums = vectors.Select(v => v.Select(x => (double)x).ToArray()).ToArray();
         var parent = Enumerable.Range(0, n).ToArray();
+        var secondOf = Enumerable.Repeat(-1, n).ToArray();
         var alive = Enumerable.Repeat(true, n).ToArray();
         var nearest = new int[n];
         var nearestDistance = new double[n];
@@ -224,6 +235,7 @@ public sealed class OfflineSpeakerDiarization : IDisposable
                 break;
 
             var other = nearest[best];
+            if (SetAsideAsBlend(best, other) || SetAsideAsBlend(other, best)) continue;
             for (var d = 0; d < sums[best].Length; d++) sums[best][d] += sums[other][d];
             alive[other] = false;
             parent[other] = best;
@@ -250,16 +262,49 @@ public sealed class OfflineSpeakerDiarization : IDisposable
         }
 
         var labels = new int[n];
+        var second = new int[n];
         var names = new Dictionary<int, int>();
         for (var i = 0; i < n; i++)
         {
-            var root = i;
-            while (parent[root] != root) root = parent[root];
-            if (!names.TryGetValue(root, out var name))
-                names[root] = name = names.Count;
-            labels[i] = name;
+            var (root, with) = (i, secondOf[i]);
+            while (parent[root] != root)
+            {
+                root = parent[root];
+                if (with < 0) with = secondOf[root];
+            }
+            labels[i] = Name(root);
+            second[i] = with >= 0 && Name(Root(with)) != labels[i] ? Name(Root(with)) : -1;
         }
-        return labels;
+        return (labels, second);
+
+        int Root(int i)
+        {
+            while (parent[i] != i) i = parent[i];
+            return i;
+        }
+
+        int Name(int root) => names.TryGetValue(root, out var name) ? name : names[root] = names.Count;
+
+        // Кластер m звучит как a и ещё один собеседник b сразу: он выходит из слияний, его куски — за a и b.
+        bool SetAsideAsBlend(int m, int a)
+        {
+            var toA = Distance(sums[m], sums[a]);
+            for (var b = 0; b < n; b++)
+            {
+                if (!alive[b] || b == m || b == a) continue;
+                // Смесь — сумма единичных центров a и b: её длина √(2 + 2·cos(a, b)), косинус с m — (cos(m, a) + cos(m, b)) / длина.
+                var toB = Distance(sums[m], sums[b]);
+                var length = Math.Sqrt(2 + 2 * (1 - Distance(sums[a], sums[b])));
+                var toBlend = length > 0 ? 1 - (2 - toA - toB) / length : 1;
+                if (toBlend >= BlendRatio * Math.Min(toA, toB)) continue;
+                (alive[m], parent[m], secondOf[m]) = (false, a, b);
+                clusters--;
+                for (var k = 0; k < n; k++)
+                    if (alive[k] && nearest[k] == m) FindNearest(k);
+                return true;
+            }
+            return false;
+        }
 
         void FindNearest(int i)
         {

@@ -15,7 +15,7 @@ namespace torraVik.Tests.Core.Overlaps;
 /// <summary>
 /// Сохранённый созвон, в котором двое говорят одновременно: голос А — низкий (гармоники 150 Гц до 900 Гц),
 /// голос Б — высокий (гармоники 250 Гц от 2250 Гц). Реплики собеседников: №2 — А, №3 — Б, №4 — А, и в её
-/// середине 1,2 с звучит Б. Рядом — файлы моделей обработки: модель разделения — маленький ONNX-граф,
+/// середине 1,2 с звучит Б. Рядом — файлы моделей разметки и обработки: модель разделения — маленький ONNX-граф,
 /// который тест пишет сам (низкие частоты — первый голос, высокие — второй).
 /// </summary>
 internal sealed class OverlapCall : IAsyncDisposable
@@ -41,7 +41,8 @@ internal sealed class OverlapCall : IAsyncDisposable
     public IReadOnlyList<ModelSpec> Models { get; }
     public string ModelsRoot => Path.Combine(Root, "models");
 
-    public static async Task<OverlapCall> CreateAsync()
+    /// <param name="bothAtOnce">Голос Б звучит и посреди реплики №4; иначе голоса звучат только по очереди.</param>
+    public static async Task<OverlapCall> CreateAsync(bool bothAtOnce = true)
     {
         string root = Directory.CreateTempSubdirectory("torraVik-overlaps-").FullName;
         var store = await SessionStore.OpenAsync(new SessionStoreOptions { RootDirectory = root }, TimeProvider.System, NullLoggerFactory.Instance, default);
@@ -50,7 +51,8 @@ internal sealed class OverlapCall : IAsyncDisposable
         var remote = new float[(int)(Length.TotalSeconds * Rate)];
         foreach (var (_, start, end, voice) in RemoteLines)
             Add(remote, voice, start, end);
-        Add(remote, 1, 7, 8.2);
+        if (bothAtOnce)
+            Add(remote, 1, 7, 8.2);
         Write(Path.Combine(recorder.AudioDirectory!, StoredAudioFormat.FileName(AudioChannelKind.Loopback)), remote);
         Write(Path.Combine(recorder.AudioDirectory!, StoredAudioFormat.FileName(AudioChannelKind.Microphone)), new float[remote.Length]);
         var models = WriteModels(Path.Combine(root, "models"));
@@ -77,7 +79,10 @@ internal sealed class OverlapCall : IAsyncDisposable
     /// <summary>Размечает созвон и строит список спорных моментов поиском по сохранённому звуку.</summary>
     public async Task<OverlapScanResult> DiarizeAndScanAsync()
     {
-        var diarizer = new SessionDiarizer(Store, new BandDiarizer(), NullLoggerFactory.Instance);
+        var verified = await new ModelVerifier().VerifyAsync(ModelsRoot,
+            [.. Models.Where(model => ModelCatalog.RequiredForDiarization.Any(spec => spec.Id == model.Id))], default);
+        await using var engine = await SherpaSpeakerDiarizer.LoadAsync(verified.Models, new SpeakerDiarizerOptions(), NullLoggerFactory.Instance, default);
+        var diarizer = new SessionDiarizer(Store, engine, NullLoggerFactory.Instance);
         await diarizer.DiarizeAsync(SessionId, new DiarizationOptions(), null, default);
         // Созвон размечен до появления списка спорных моментов: список строит поиск.
         Sql("DELETE FROM session_overlaps");
@@ -143,7 +148,7 @@ internal sealed class OverlapCall : IAsyncDisposable
 
     /// <summary>Файлы моделей обработки по путям каталога; спецификации — с их настоящими размером и SHA-256.</summary>
     private static IReadOnlyList<ModelSpec> WriteModels(string modelsRoot) =>
-        [.. ModelCatalog.RequiredForOverlapProcessing.Concat(ModelCatalog.RequiredForTranscription).Append(ModelCatalog.CamPlusPlusZhEnAdvanced)
+        [.. ModelCatalog.RequiredForOverlapProcessing.Concat(ModelCatalog.RequiredForTranscription).Concat(ModelCatalog.RequiredForDiarization)
             .Select(spec => spec with
             {
                 Files = [.. spec.Files.Select(file =>
@@ -156,7 +161,7 @@ internal sealed class OverlapCall : IAsyncDisposable
                 })],
             })];
 
-    /// <summary>Фильтр нижних частот (срез 1,5 кГц, 63 отсчёта, окно Хэмминга): им делят голоса модель и разметка теста.</summary>
+    /// <summary>Фильтр нижних частот (срез 1,5 кГц, 63 отсчёта, окно Хэмминга): им делит голоса модель разделения теста.</summary>
     internal static float[] LowPass()
     {
         const int Taps = 63;
@@ -169,52 +174,5 @@ internal sealed class OverlapCall : IAsyncDisposable
         }
         var sum = kernel.Sum();
         return [.. kernel.Select(value => value / sum)];
-    }
-
-    /// <summary>
-    /// Разметка вместо pyannote: кадры по 20 мс, где звучат низкие частоты — собеседник 0, высокие — 1;
-    /// где звучат обе полосы, участки двух собеседников перекрываются.
-    /// </summary>
-    private sealed class BandDiarizer : ISpeakerDiarizer
-    {
-        public string SegmentationModelId => "band-segmentation";
-        public string EmbeddingModelId => "band-embedding";
-
-        public Task<IReadOnlyList<SpeakerSegment>> DiarizeAsync(float[] samples, DiarizationOptions options,
-            IProgress<DiarizationProgress>? progress, CancellationToken cancellationToken)
-        {
-            var kernel = LowPass();
-            var segments = new List<SpeakerSegment>();
-            var open = new long?[2];
-            const int Frame = 320;
-            for (var start = 0; start <= samples.Length; start += Frame)
-            {
-                double low = 0, high = 0;
-                for (var i = start; i < Math.Min(start + Frame, samples.Length); i++)
-                {
-                    double filtered = 0;
-                    for (var k = 0; k < kernel.Length; k++)
-                    {
-                        var j = i + k - kernel.Length / 2;
-                        if (j >= 0 && j < samples.Length) filtered += kernel[k] * samples[j];
-                    }
-                    low += filtered * filtered;
-                    high += (samples[i] - filtered) * (samples[i] - filtered);
-                }
-                bool[] active = [low / Frame > 1e-3, high / Frame > 1e-3];
-                for (var speaker = 0; speaker < 2; speaker++)
-                {
-                    if (active[speaker] && open[speaker] is null) open[speaker] = start;
-                    if (!active[speaker] && open[speaker] is { } from)
-                    {
-                        segments.Add(new SpeakerSegment(from, start, speaker));
-                        open[speaker] = null;
-                    }
-                }
-            }
-            return Task.FromResult<IReadOnlyList<SpeakerSegment>>(segments);
-        }
-
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }

@@ -43,6 +43,14 @@ public sealed class OverlapProcessingTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ScanListsNoMomentWhenTheVoicesOnlyTakeTurns()
+    {
+        await using var call = await OverlapCall.CreateAsync(bothAtOnce: false);
+        await call.DiarizeAndScanAsync();
+        Assert.Empty(await call.MomentsAsync());
+    }
+
+    [Fact]
     public async Task MomentWithOnlyOneVoiceEndsWithoutSecondVoice()
     {
         // Момент на реплике №2, где звучит только голос А.
