@@ -160,7 +160,8 @@ public sealed class ProgramModesTests
         using var display = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true })!;
         try
         {
-            var start = new ProcessStartInfo(program);
+            // Своя рабочая папка: текущую папку процесса тестов меняют тесты помощника (UpdaterRunTests)
+            var start = new ProcessStartInfo(program) { WorkingDirectory = root };
             start.Environment["DISPLAY"] = ":" + display.StandardOutput.ReadLine();
             start.Environment[AppPaths.AppDataVariable] = appData;
             start.Environment["TORRAVIK_STORE_DIR"] = Path.Combine(root, "store");
