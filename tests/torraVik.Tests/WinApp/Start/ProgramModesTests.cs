@@ -224,3 +224,8 @@ public sealed class ProgramModesTests
     private static string[] Lines(MemoryStream stream) =>
         Encoding.UTF8.GetString(stream.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 }
+
+// Режимы запускают программу и помощника под Xvfb: этот набор идёт один, после параллельных, чтобы его нагрузка
+// не сбивала времена соседних тестов.
+[CollectionDefinition(nameof(ProgramModesTests), DisableParallelization = true)]
+public sealed class ProgramModesCollection;
