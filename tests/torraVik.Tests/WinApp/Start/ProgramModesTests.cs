@@ -164,7 +164,7 @@ public sealed class ProgramModesTests
             var start = new ProcessStartInfo(program) { WorkingDirectory = root };
             start.Environment["DISPLAY"] = ":" + display.StandardOutput.ReadLine();
             start.Environment[AppPaths.AppDataVariable] = appData;
-            start.Environment["TORRAVIK_STORE_DIR"] = Path.Combine(root, "store");
+            start.Environment[StoreRootResolver.Variable] = Path.Combine(root, "store");
             start.Environment[UpdateDevOptions.SourceDirVariable] = Path.Combine(root, "update-source");
             start.Environment[UpdateDevOptions.KindVariable] = "msi-ru-RU";
             start.Environment[UpdateDevOptions.AppVersionVariable] = "1.0.0";
