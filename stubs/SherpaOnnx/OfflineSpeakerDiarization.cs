@@ -273,7 +273,8 @@ public sealed class OfflineSpeakerDiarization : IDisposable
                 if (with < 0) with = secondOf[root];
             }
             labels[i] = Name(root);
-            second[i] = with >= 0 && Name(Root(with)) != labels[i] ? Name(Root(with)) : -1;
+            var other = with >= 0 ? Name(Root(with)) : -1;
+            second[i] = other == labels[i] ? -1 : other;
         }
         return (labels, second);
 
