@@ -73,7 +73,8 @@ public sealed class BackgroundJobsTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => retranscription.StartAsync(call,
             new RetranscriptionOptions(RetranscriptionTargetChannel.Loopback, AutoDiarize: true)));
         Assert.IsType<InvalidOperationException>(reported);
-        Assert.False(retranscription.IsRunning(call));
+        // Сессия освобождается в finally фоновой задачи, уже после сбоя ожидаемой задачи.
+        Assert.True(SpinWait.SpinUntil(() => !retranscription.IsRunning(call), TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
