@@ -60,47 +60,23 @@ public sealed class DiarizationWorkerClient
             var interrupted = false;
             using (cancellationToken.Register(stopper.RequestCancel))
             {
-                try
+                await stopper.ReadUntilExitAsync(DiarizationWorkerMessage.Parse, message =>
                 {
-                    string? line;
-                    while ((line = await process.StandardOutput.ReadLineAsync(CancellationToken.None).ConfigureAwait(false)) != null)
+                    switch (message)
                     {
-                        DiarizationWorkerMessage? message;
-                        try
-                        {
-                            message = DiarizationWorkerMessage.Parse(line);
-                        }
-                        catch (NotSupportedException exception)
-                        {
-                            _logger.LogWarning("Строка исполнителя разметки пропущена: {Reason}", exception.Message);
-                            continue;
-                        }
-
-                        switch (message)
-                        {
-                            case null:
-                                _logger.LogWarning("Строка исполнителя разметки не из протокола ({Length} знаков)", line.Length);
-                                continue;
-                            case WorkerFinished done:
-                                finished = done;
-                                break;
-                            case WorkerFailed failure:
-                                failed = failure;
-                                break;
-                            case WorkerInterrupted:
-                                interrupted = true;
-                                break;
-                        }
-
-                        progress?.Report(message);
+                        case WorkerFinished done:
+                            finished = done;
+                            break;
+                        case WorkerFailed failure:
+                            failed = failure;
+                            break;
+                        case WorkerInterrupted:
+                            interrupted = true;
+                            break;
                     }
 
-                    await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
-                }
-                finally
-                {
-                    stopper.Dispose();
-                }
+                    progress?.Report(message);
+                }, "разметки").ConfigureAwait(false);
             }
 
             var exitCode = process.ExitCode;

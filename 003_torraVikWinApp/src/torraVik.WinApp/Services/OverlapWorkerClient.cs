@@ -61,53 +61,29 @@ public sealed class OverlapWorkerClient
             long? current = null;
             using (cancellationToken.Register(stopper.RequestCancel))
             {
-                try
+                await stopper.ReadUntilExitAsync(OverlapWorkerMessage.Parse, message =>
                 {
-                    string? line;
-                    while ((line = await process.StandardOutput.ReadLineAsync(CancellationToken.None).ConfigureAwait(false)) != null)
+                    switch (message)
                     {
-                        OverlapWorkerMessage? message;
-                        try
-                        {
-                            message = OverlapWorkerMessage.Parse(line);
-                        }
-                        catch (NotSupportedException exception)
-                        {
-                            _logger.LogWarning("Строка исполнителя наложений пропущена: {Reason}", exception.Message);
-                            continue;
-                        }
-
-                        switch (message)
-                        {
-                            case null:
-                                _logger.LogWarning("Строка исполнителя наложений не из протокола ({Length} знаков)", line.Length);
-                                continue;
-                            case OverlapWorkerMomentStarted started:
-                                current = started.MomentId;
-                                break;
-                            case OverlapWorkerMomentFinished moment when moment.MomentId == current:
-                                current = null;
-                                break;
-                            case OverlapWorkerFinished done:
-                                finished = done;
-                                break;
-                            case OverlapWorkerFailed failure:
-                                failed = failure;
-                                break;
-                            case OverlapWorkerInterrupted:
-                                interrupted = true;
-                                break;
-                        }
-
-                        progress?.Report(message);
+                        case OverlapWorkerMomentStarted started:
+                            current = started.MomentId;
+                            break;
+                        case OverlapWorkerMomentFinished moment when moment.MomentId == current:
+                            current = null;
+                            break;
+                        case OverlapWorkerFinished done:
+                            finished = done;
+                            break;
+                        case OverlapWorkerFailed failure:
+                            failed = failure;
+                            break;
+                        case OverlapWorkerInterrupted:
+                            interrupted = true;
+                            break;
                     }
 
-                    await process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
-                }
-                finally
-                {
-                    stopper.Dispose();
-                }
+                    progress?.Report(message);
+                }, "наложений").ConfigureAwait(false);
             }
 
             int? exitCode = stopper.Killed ? null : process.ExitCode;

@@ -64,6 +64,46 @@ internal sealed class WorkerStopper : IDisposable
         }
     }
 
+    /// <summary>
+    /// Читает строки протокола из stdout до выхода процесса и отдаёт разобранные сообщения в <paramref name="handle"/>;
+    /// строка не из протокола пропускается с предупреждением. После выхода срок снятия снимается (<see cref="Dispose"/>).
+    /// </summary>
+    public async Task ReadUntilExitAsync<TMessage>(Func<string, TMessage?> parse, Action<TMessage> handle, string workerName)
+        where TMessage : class
+    {
+        try
+        {
+            string? line;
+            while ((line = await _process.StandardOutput.ReadLineAsync(CancellationToken.None).ConfigureAwait(false)) != null)
+            {
+                TMessage? message;
+                try
+                {
+                    message = parse(line);
+                }
+                catch (NotSupportedException exception)
+                {
+                    _logger.LogWarning("Строка исполнителя {Worker} пропущена: {Reason}", workerName, exception.Message);
+                    continue;
+                }
+
+                if (message == null)
+                {
+                    _logger.LogWarning("Строка исполнителя {Worker} не из протокола ({Length} знаков)", workerName, line.Length);
+                    continue;
+                }
+
+                handle(message);
+            }
+
+            await _process.WaitForExitAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        finally
+        {
+            Dispose();
+        }
+    }
+
     private void Kill()
     {
         lock (_gate)
