@@ -1,9 +1,8 @@
 using System.Security.Cryptography;
 using System.Text;
-using ICSharpCode.SharpZipLib.BZip2;
-using ICSharpCode.SharpZipLib.Tar;
 using Microsoft.Extensions.Logging.Abstractions;
 using torraVik.Core.Models;
+using torraVik.Tests.Network.Models;
 
 namespace torraVik.Tests.Core.Models;
 
@@ -96,18 +95,7 @@ public sealed class ModelImporterTests : IDisposable
     private string TarBz2(params (string Name, byte[] Data)[] entries)
     {
         var path = Path.Combine(_root, "model.tar.bz2");
-        using var file = File.Create(path);
-        using var bzip2 = new BZip2OutputStream(file);
-        using var tar = new TarOutputStream(bzip2, Encoding.UTF8);
-        foreach (var (name, data) in entries)
-        {
-            var entry = TarEntry.CreateTarEntry(name);
-            entry.Size = data.Length;
-            tar.PutNextEntry(entry);
-            tar.Write(data);
-            tar.CloseEntry();
-        }
-
+        File.WriteAllBytes(path, ModelDownloadTests.TarBz2(entries));
         return path;
     }
 

@@ -157,7 +157,7 @@ internal sealed class RecordingRun : IAsyncDisposable
         return path;
     }
 
-    private static ModelSpec WriteModel(string modelsRoot, ModelSpec model)
+    internal static ModelSpec WriteModel(string modelsRoot, ModelSpec model)
     {
         string directory = Path.Combine(modelsRoot, model.RelativeDirectory);
         Directory.CreateDirectory(directory);

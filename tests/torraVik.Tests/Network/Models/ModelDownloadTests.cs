@@ -76,7 +76,7 @@ public sealed class ModelDownloadTests : IDisposable
         Assert.Empty(Directory.GetFiles(ModelsRoot, "*.part", SearchOption.AllDirectories));
     }
 
-    private static byte[] TarBz2(params (string Name, byte[] Bytes)[] entries)
+    internal static byte[] TarBz2(params (string Name, byte[] Bytes)[] entries)
     {
         using var buffer = new MemoryStream();
         using (var tar = new TarOutputStream(new BZip2OutputStream(buffer) { IsStreamOwner = false }, Encoding.UTF8))

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -51,7 +50,7 @@ internal sealed class CallsApp : IAsyncDisposable
         string? Env(string name) => environment.GetValueOrDefault(name);
 
         var paths = AppPaths.Resolve(root, Env);
-        ModelSpec[] specs = [.. ModelCatalog.RequiredForTranscription.Select(model => WriteModel(paths.ModelsRoot.Path, model))];
+        ModelSpec[] specs = [.. ModelCatalog.RequiredForTranscription.Select(model => RecordingRun.WriteModel(paths.ModelsRoot.Path, model))];
         var settingsFile = new AppSettingsFile(paths.SettingsDirectory, TimeProvider.System,
             Microsoft.Extensions.Logging.Abstractions.NullLogger<AppSettingsFile>.Instance);
         var services = new ServiceCollection();
@@ -115,21 +114,6 @@ internal sealed class CallsApp : IAsyncDisposable
         await Services.DisposeAsync();
         SqliteConnection.ClearAllPools();
         Directory.Delete(Root, recursive: true);
-    }
-
-    private static ModelSpec WriteModel(string modelsRoot, ModelSpec model)
-    {
-        string directory = Path.Combine(modelsRoot, model.RelativeDirectory);
-        Directory.CreateDirectory(directory);
-        var files = new List<ModelFileSpec>();
-        foreach (ModelFileSpec file in model.Files)
-        {
-            byte[] content = System.Text.Encoding.UTF8.GetBytes("модель для испытаний: " + file.RelativePath);
-            File.WriteAllBytes(Path.Combine(directory, file.RelativePath), content);
-            files.Add(file with { SizeBytes = content.Length, Sha256 = Convert.ToHexStringLower(SHA256.HashData(content)) });
-        }
-
-        return model with { Files = files };
     }
 
     private sealed class NoTheme : IThemeApplier
