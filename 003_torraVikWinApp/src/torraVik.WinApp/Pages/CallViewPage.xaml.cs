@@ -278,7 +278,17 @@ namespace torraVik.WinApp.Pages
                 var player = _player;
                 if (player is not null && player.State == PlaybackState.Playing
                     && !PlayerControls.CanPlay(PlaybackState.Playing, phase))
-                    await RunPlayerAsync(p => p.PauseAsync());
+                {
+                    try
+                    {
+                        await Task.Run(() => player.PauseAsync());
+                    }
+                    catch (Exception exc) when (exc is InvalidOperationException or PlaybackOutputException)
+                    {
+                        _logger.LogWarning("Протокол сессии #{SessionId}: команда плеера не выполнена ({ErrorType})",
+                            _sessionId, exc.GetType().Name);
+                    }
+                }
                 UpdatePlayerUi();
 
                 if (_voicePlayer is not null && !PlayerControls.CanPlay(PlaybackState.Ready, phase))
