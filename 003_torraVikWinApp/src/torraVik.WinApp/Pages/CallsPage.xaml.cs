@@ -162,6 +162,7 @@ public partial class CallsPage : ContentPage, IRecordingStartUi
         {
             _logger.LogWarning("Созвон #{SessionId} не открыт: {Code}", sessionId, ex.Code);
         }
+        catch (Exception ex) { _logger.LogError(ex, "Созвон #{SessionId} не открыт", sessionId); }
     }
 
     async void OnCallDeletedInView(CallDeleteResult outcome)
