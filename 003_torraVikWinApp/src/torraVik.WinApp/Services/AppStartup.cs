@@ -20,6 +20,7 @@ public sealed class AppStartup
     private readonly object _gate = new();
     private Task<bool>? _run;
     private int _offerDevStarted;
+    private int _passStarted;
 
     public AppStartup(
         SettingsService settings,
@@ -144,6 +145,11 @@ public sealed class AppStartup
 
     private void StartPass()
     {
+        // хранилище готово один раз, но об этом говорят и событие, и проверка после открытия
+        if (Interlocked.Exchange(ref _passStarted, 1) != 0)
+        {
+            return;
+        }
         _ = _background.RunPassAsync(CancellationToken.None).ContinueWith(
             task => _logger.LogError(
                 "Фоновая разметка: проход завершился сбоем ({ErrorType})",
