@@ -326,12 +326,11 @@ public static class DiarizationApplier
             clean.Parameters.AddWithValue("$meId", meId);
             clean.ExecuteNonQuery();
         }
-        var unknown = rows.Count(r => r.Cluster is null);
 
         return new DiarizationApplyOutcome(
             1,
-            withSound - unknown,
-            unknown,
+            withSound,
+            0,
             rows.Count - withSound,
             0,
             0,
@@ -465,9 +464,9 @@ public static class DiarizationApplier
 
         return new DiarizationApplyOutcome(
             persisted,
-            withSound - speakers,
-            speakers,
-            rows.Count - withSound,
+            rows.Count(r => !r.IsAnchor && r.Cluster is not null),
+            rows.Count(r => !r.IsAnchor && r.Cluster is null),
+            rows.Count - speakers,
             0,
             0,
             namesKept,

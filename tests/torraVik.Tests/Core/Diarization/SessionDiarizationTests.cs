@@ -60,6 +60,18 @@ public sealed class SessionDiarizationTests : IAsyncLifetime
         Assert.All(await NamesOfVoiceAAsync(), Assert.Null);
     }
 
+    [Fact]
+    public async Task MicrophoneLinesPastTheSavedSoundStayUnassigned()
+    {
+        await _call.Store.SetSessionMicDiarizationAsync(_call.SessionId, true);
+
+        var outcome = await RunAsync(new DiarizationSettings(), AudioChannelKind.Microphone);
+
+        Assert.Null(outcome.Failure);
+        var result = outcome.Result!;
+        Assert.Equal((DiarizationState.Completed, 1, 1, 2), (result.State, result.Speakers, result.Assigned, result.Unassigned));
+    }
+
     private async Task<string?[]> NamesOfVoiceAAsync()
     {
         var session = await _call.Store.GetSessionAsync(_call.SessionId);
@@ -67,11 +79,11 @@ public sealed class SessionDiarizationTests : IAsyncLifetime
         return [.. new[] { speakers[0], speakers[2] }.Select(id => session.Speakers.Single(s => s.Id == id).DisplayName)];
     }
 
-    private async Task<DiarizationStepOutcome> RunAsync(DiarizationSettings settings)
+    private async Task<DiarizationStepOutcome> RunAsync(DiarizationSettings settings, AudioChannelKind channel = AudioChannelKind.Loopback)
     {
         var verified = await new ModelVerifier().VerifyAsync(_call.ModelsRoot, _call.Models, default);
         return await new DiarizationStep(NullLoggerFactory.Instance).RunAsync(
-            new DiarizationJob(_call.Store, _call.SessionId, null!, HasMicSpeech: true),
-            verified.Models, settings.EngineOptions(), settings.RunOptions(null, AudioChannelKind.Loopback), null, default);
+            new DiarizationJob(_call.Store, _call.SessionId, null!, Channel: channel, HasMicSpeech: true),
+            verified.Models, settings.EngineOptions(), settings.RunOptions(null, channel), null, default);
     }
 }

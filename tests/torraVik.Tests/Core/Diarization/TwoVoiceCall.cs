@@ -11,7 +11,8 @@ namespace torraVik.Tests.Core.Diarization;
 
 /// <summary>
 /// Сохранённый созвон во временном хранилище: запись с разметкой и сохранением звука, как её ведёт программа;
-/// звук собеседников — четыре реплики двух разных голосов (А, Б, А, Б), записанные писателем Ogg/Opus записи.
+/// звук собеседников — четыре реплики двух разных голосов (А, Б, А, Б), записанные писателем Ogg/Opus записи;
+/// звук микрофона — 3,5 с третьего голоса, а две короткие реплики микрофона сказаны уже после его конца.
 /// Рядом — маленькие файлы моделей разметки и их спецификации для <see cref="ModelVerifier"/>.
 /// </summary>
 internal sealed class TwoVoiceCall : IAsyncDisposable
@@ -56,14 +57,16 @@ internal sealed class TwoVoiceCall : IAsyncDisposable
         var remote = new float[(int)(Length.TotalSeconds * Rate)];
         foreach (var (_, start, voice) in RemoteLines)
             Voice(voice, LineSeconds).CopyTo(remote, (int)(start * Rate));
-        var mic = Voice(2, 1);
+        var mic = Voice(2, 3.5);
         Write(Path.Combine(directory, StoredAudioFormat.FileName(AudioChannelKind.Loopback)), remote);
         Write(Path.Combine(directory, StoredAudioFormat.FileName(AudioChannelKind.Microphone)), mic);
 
         await recorder.WriteAsync(new SessionStateChanged(TimeSpan.Zero, SessionState.Running), default);
-        await recorder.WriteAsync(Said(1, AudioChannelKind.Microphone, SpeakerRole.Me, 0, 1, "Алло, слышно?"), default);
+        await recorder.WriteAsync(Said(1, AudioChannelKind.Microphone, SpeakerRole.Me, 0, 3.5, "Алло, слышно?"), default);
         foreach (var (sequence, start, voice) in RemoteLines)
             await recorder.WriteAsync(Said(sequence, AudioChannelKind.Loopback, SpeakerRole.Remote, start, LineSeconds, $"Голос {voice}, реплика {sequence}"), default);
+        await recorder.WriteAsync(Said(6, AudioChannelKind.Microphone, SpeakerRole.Me, 8, 0.4, "Угу"), default);
+        await recorder.WriteAsync(Said(7, AudioChannelKind.Microphone, SpeakerRole.Me, 8.5, 0.4, "Ага"), default);
         long sessionId = recorder.SessionId;
         if (complete)
         {
