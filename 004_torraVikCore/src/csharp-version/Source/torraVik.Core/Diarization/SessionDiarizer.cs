@@ -97,9 +97,12 @@ public sealed class SessionDiarizer
                             (ex is DiarizationException de && de.Code == DiarizationErrorCode.AudioUnreadable)
                 ? "audio_corrupt"
                 : "engine_failed";
-            _logger.LogError(ex, "Ошибка диаризации канала {Channel} сессии #{SessionId}: {ErrorCode}", channel, sessionId, errorCode);
+            var reason = ex is DiarizationException dx ? ReasonOf(dx.Code) : DiarizationReason.AudioUnreadable;
+            _logger.LogError(ex, "Ошибка диаризации канала {Channel} сессии #{SessionId}: {ErrorCode} ({Reason})", channel, sessionId, errorCode, reason);
 
             // Записываем ошибку в хранилище вместо проталкивания исключения в верхние слои.
+            // Отсутствие звука уже записано при освобождении захвата.
+            if (reason != DiarizationReason.AudioMissing)
             try
             {
                 await _store.SetDiarizationStateAsync(
@@ -116,7 +119,7 @@ public sealed class SessionDiarizer
             }
 
             return new SessionDiarizerOutcome(
-                sessionId, channel, DiarizationState.Failed, errorCode == "audio_corrupt" ? DiarizationReason.AudioUnreadable : DiarizationReason.EngineError,
+                sessionId, channel, DiarizationState.Failed, reason,
                 0, TimeSpan.Zero, TimeSpan.Zero, false);
         }
     }
