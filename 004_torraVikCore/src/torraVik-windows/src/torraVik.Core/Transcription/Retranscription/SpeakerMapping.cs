@@ -193,7 +193,7 @@ public static class SpeakerMapping
                 prevId = speaker.Id;
                 overlapMs = matrix.GetValueOrDefault((c, speaker.Id), 0L);
             }
-            else if (c == meCluster && meSpeaker != null)
+            else if (c == meCluster && meSpeaker != null && !clusterToSpeaker.Values.Any(s => s.Id == meSpeaker.Id))
             {
                 displayName = meSpeaker.DisplayName;
                 prevId = meSpeaker.Id;
