@@ -134,10 +134,9 @@ public sealed class RecordingStopTriggers : IDisposable
     {
         try
         {
-            if (input.ReadLine() is not null)
-            {
-                Fire(RecordingStopReason.Enter);
-            }
+            // A line or the end of input both stop the recording.
+            input.ReadLine();
+            Fire(RecordingStopReason.Enter);
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException)
         {
