@@ -529,18 +529,17 @@ public sealed partial class SessionStore : IAsyncDisposable
             or DiarizationState.Failed;
         using SqliteCommand mark = connection.CreateCommand();
         mark.Transaction = transaction;
-        mark.CommandText = discarded
-            ? """
-                UPDATE session_diarization SET state = 'skipped', reason = $reason, audio_path = NULL, audio_bytes = NULL,
+        mark.CommandText = """
+                UPDATE session_diarization SET state = $skipped, reason = $reason, audio_path = NULL, audio_bytes = NULL,
                        owner_pid = NULL, owner_started_at_ms = NULL
-                WHERE session_id = $id
-                """
-            : "UPDATE session_diarization SET audio_path = NULL, audio_bytes = NULL WHERE session_id = $id";
+                WHERE session_id = $id AND state IN ($skipped, $completed, $failed);
+                UPDATE session_diarization SET audio_path = NULL, audio_bytes = NULL WHERE session_id = $id;
+                """;
         mark.Parameters.AddWithValue("$id", sessionId);
-        if (discarded)
-        {
-            mark.Parameters.AddWithValue("$reason", DiarizationRows.ReasonToColumn(DiarizationReason.Discarded));
-        }
+        mark.Parameters.AddWithValue("$skipped", DiarizationRows.ToColumn(DiarizationState.Skipped));
+        mark.Parameters.AddWithValue("$completed", DiarizationRows.ToColumn(DiarizationState.Completed));
+        mark.Parameters.AddWithValue("$failed", DiarizationRows.ToColumn(DiarizationState.Failed));
+        mark.Parameters.AddWithValue("$reason", DiarizationRows.ReasonToColumn(DiarizationReason.Discarded));
 
         mark.ExecuteNonQuery();
         return discarded;
