@@ -1,6 +1,6 @@
 namespace torraVik.Network.Updates;
 
-// SPEC-platform.md M7: таймауты клиента обновлений как данные (не литералы в коде).
+// Таймауты клиента обновлений как данные (не литералы в коде).
 public sealed record UpdateClientOptions {
 	public TimeSpan ManifestConnectTimeout { get; init; } = TimeSpan.FromSeconds(7);
 	public TimeSpan DownloadConnectTimeout { get; init; } = TimeSpan.FromSeconds(30);

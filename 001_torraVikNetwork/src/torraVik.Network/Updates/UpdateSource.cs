@@ -2,7 +2,7 @@ using torraVik.Core.Update;
 
 namespace torraVik.Network.Updates;
 
-// SPEC-platform.md M7/M7.6, ADR-013: источник проверки обновлений — адрес манифеста и база файлов.
+// Источник проверки обновлений — адрес манифеста и база файлов.
 // Манифест и MSI идут по одному источнику. У источника с версионированными файлами они живут
 // под v<версия>/, иначе — прямо в базе файлов. FileUri принимает только имена, допустимые манифестом.
 public sealed record UpdateSource(string Name, Uri ManifestUri, Uri FilesBase, bool VersionedFiles) {

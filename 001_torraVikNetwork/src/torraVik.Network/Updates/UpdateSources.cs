@@ -4,12 +4,12 @@ using torraVik.Core.Update;
 
 namespace torraVik.Network.Updates;
 
-// SPEC-platform.md M7, ADR-013, C-25: два независимых источника манифеста. Оба
+// Два независимых источника манифеста. Оба
 // одинаково отдают манифест — обновляет любой из двух; GitHub —
 // «запасной путь», а не основной. Неверный или не заданный GitHub-репозиторий не роняет
 // обновление: источник GitHub просто отсутствует, остаётся сайт.
 public static class UpdateSources {
-	// Собственный сайт — первый приоритет (C-25).
+	// Собственный сайт — первый приоритет.
 	public static readonly Uri SiteUpdatesBase = new("https://updates.torravik.example/");
 	public const string ManifestFileName = "torravik-update.json";
 	public const string SiteHost = "updates.torravik.example";
@@ -18,7 +18,7 @@ public static class UpdateSources {
 	// Хосты источников для показа: хост сайта и, при верном репозитории, GitHub.
 	public static IReadOnlyList<string> DisplayHosts { get; } = HostsOf(GitHubRepository);
 
-	// GitHub — «запасной путь» (C-25): репозиторий в формате «owner/repo»; не задан —
+	// GitHub — «запасной путь»: репозиторий в формате «owner/repo»; не задан —
 	// источник GitHub отсутствует.
 	public static string GitHubRepository => null!;
 
@@ -43,7 +43,7 @@ public static class UpdateSources {
 
 	public static IReadOnlyList<UpdateSource> Product { get; } = Build(GitHubRepository);
 
-	// Проверка источников выпуска (SPEC-platform.md M7.1): набор problems пуст — выпуск собирать можно.
+	// Проверка источников выпуска: набор problems пуст — выпуск собирать можно.
 	public static IReadOnlyList<string> ReleaseProblems(IReadOnlyList<KeyValuePair<string, string>> productKeys) =>
 		ReleaseProblems(productKeys, GitHubRepository);
 
