@@ -111,7 +111,7 @@ public sealed class ModelDownloader : IDisposable
         ArgumentNullException.ThrowIfNull(timeProvider);
 
         var handler = new DirectorySourceHandler(directory, bytesPerSecond, timeProvider, false);
-        return new ModelDownloader(options, timeProvider, loggerFactory, handler, (Func<ModelSpec, ModelSource>)DirectorySource, null);
+        return new ModelDownloader(options, timeProvider, loggerFactory, handler, DirectorySource, null);
     }
 
     /// <summary>
