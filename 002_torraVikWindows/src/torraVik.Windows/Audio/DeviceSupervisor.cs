@@ -13,8 +13,7 @@ namespace torraVik.Windows.Audio;
 internal sealed partial class DeviceSupervisor
 {
 	// Спустя это время после открытия устройство считается стабильным:
-	// следующий разрыв идёт по обычному отсчёту попыток, не по окну устойчивости
-	// (ADR-0006 в части повторной попытки).
+	// следующий разрыв идёт по обычному отсчёту попыток, не по окну устойчивости.
 	internal static readonly TimeSpan StableAfter = TimeSpan.FromSeconds(5);
 
 	// Пока не завершились потоки предыдущих попыток, новая попытка возможна
@@ -102,7 +101,7 @@ internal sealed partial class DeviceSupervisor
 		get
 		{
 			// Сумма закрытых попыток и запущенной: переподключение не сбрасывает
-			// итоговые счётчики клиента (ADR-0007).
+			// итоговые счётчики клиента.
 			using (_countersGate.EnterScope())
 			{
 				var attempt = _attempt;

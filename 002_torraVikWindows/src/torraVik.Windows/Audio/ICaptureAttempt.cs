@@ -2,7 +2,7 @@ using torraVik.Core.Audio.Capture;
 
 namespace torraVik.Windows.Audio;
 
-/// <summary>Одна попытка захвата живой сессии. Создаётся открытой — активируется только после проверки живучести (ADR 0011).</summary>
+/// <summary>Одна попытка захвата живой сессии. Создаётся открытой — активируется только после проверки живучести.</summary>
 internal interface ICaptureAttempt : IAsyncDisposable
 {
     string DeviceId { get; }
@@ -16,15 +16,15 @@ internal interface ICaptureAttempt : IAsyncDisposable
     /// последующих попыток и non-Windows fake опора не строилась.</summary>
     string? EchoCancellationReferenceId => null;
 
-    /// <summary>Непрерывный счётчик пакетов жизни клиента (ADR 0012): детектор «тихого» обрыва — поток кадров мог
-    /// завершиться без исключения, а фоновый watchdog сверяет счётчик на живой сессии (ADR 0014).</summary>
+    /// <summary>Непрерывный счётчик пакетов жизни клиента: детектор «тихого» обрыва — поток кадров мог
+    /// завершиться без исключения, а фоновый watchdog сверяет счётчик на живой сессии.</summary>
     CapturePacketCounters Counters { get; }
 
     /// <summary>Запуск распознавания после признака живучести — свежий интервал до первого VAD-сегмента.</summary>
     void Activate();
 }
 
-/// <summary>Запрос одной попытки открытия канала: выбор эндпоинта и обработчики исходов, вызываемые из рабочего потока (§6).</summary>
+/// <summary>Запрос одной попытки открытия канала: выбор эндпоинта и обработчики исходов, вызываемые из рабочего потока.</summary>
 internal sealed record OpenRequest(
     DeviceSelector Selector,
     Action<Exception> OnUnexpectedStop,
