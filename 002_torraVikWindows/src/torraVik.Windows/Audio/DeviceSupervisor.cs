@@ -416,13 +416,13 @@ internal sealed partial class DeviceSupervisor
 	private async Task ReopenAsync(CancellationToken stop)
 	{
 		var reason = _reason ?? "Повторная попытка открыть устройство.";
-		var detail = _triggerAt is long triggerAt ? triggerAt : _timeProvider.GetTimestamp();
+		var eventTimestamp = _triggerAt is long triggerAt ? triggerAt : _timeProvider.GetTimestamp();
 		_reason = null;
 		_triggerAt = null;
 
 		if (_attempt is not null)
 		{
-			var ticks = AudioTimestamp.From(detail, _timeProvider.TimestampFrequency);
+			var ticks = AudioTimestamp.From(eventTimestamp, _timeProvider.TimestampFrequency);
 			Report(
 				AudioSourceState.Reconnecting,
 				_deviceName,

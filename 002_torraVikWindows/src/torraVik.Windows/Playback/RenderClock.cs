@@ -119,13 +119,13 @@ internal sealed class RenderClock
                 break;
 
             case Phase.Tracking:
-                var freshBell = _evaluations.Count == 0;
+                var noPendingEvaluations = _evaluations.Count == 0;
                 foreach (var delay in EvaluationDelays)
                 {
                     AddEvaluation(now + delay);
                 }
 
-                if (freshBell)
+                if (noPendingEvaluations)
                 {
                     // Проверок не было: минимум окна копится заново.
                     _windowMin = long.MaxValue;
@@ -153,7 +153,7 @@ internal sealed class RenderClock
         var lag = 0L;
 
         // Кадры, прошедшие с прошлого чтения.
-        var tOff = _lastReadAt is { } prev
+        var framesSinceRead = _lastReadAt is { } prev
             ? Math.Max(0, (long)((now - prev).TotalSeconds * 16000))
             : 0;
 
@@ -162,9 +162,9 @@ internal sealed class RenderClock
         if (deviceFrames + StepBackToleranceFrames < _lastDevice)
         {
             var backward = _lastDevice - deviceFrames;
-            if (backward > HoldLimitFrames && deviceFrames <= HoldLimitFrames + tOff)
+            if (backward > HoldLimitFrames && deviceFrames <= HoldLimitFrames + framesSinceRead)
             {
-                _offset += backward + tOff;
+                _offset += backward + framesSinceRead;
                 kind = ClockEventKind.StepBack;
             }
             else
