@@ -2,7 +2,7 @@ using torraVik.Core.Audio;
 
 namespace torraVik.Windows.Audio;
 
-/// <summary>Причина планового рестарта сессии аудиоканала (<see cref="AudioWhisperSession.Restart" />).</summary>
+/// <summary>Причина планового рестарта сессии аудиоканала (<see cref="DeviceSupervisor" />).</summary>
 /// <param name="Reason">Человекочитаемая причина — уходит в DiagnosticsLog.</param>
 internal readonly record struct RestartTrigger(string Reason);
 

@@ -4,7 +4,7 @@ namespace torraVik.Windows.Audio;
 /// Чистый backoff-счётчик горячего цикла аудиоканала: по экспоненте растущие задержки повтора открытия устройства
 /// (<see cref="NextOpenRetry" />) и гашение петли внезапных остановок (<see cref="DelayAfterUnexpectedStop" />).
 /// Решения порога и задержки тестируются без устройств, таймеров и WASAPI.
-/// Владелец — <see cref="AudioWhisperSession" />.
+/// Владелец — <see cref="DeviceSupervisor" />.
 /// </summary>
 internal sealed class RetryPacer
 {
