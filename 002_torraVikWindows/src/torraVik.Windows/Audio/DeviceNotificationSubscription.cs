@@ -91,14 +91,14 @@ internal sealed class DeviceNotificationSubscription : IDisposable
 
     private void OnDeviceStateChanged(object? sender, DeviceStateChangedEventArgs e) =>
         Forward(() => e.DeviceId is null
-            ? (DeviceNotification?)null
+            ? null
             : new DeviceNotification.StateChanged(e.DeviceId, e.NewState == DeviceState.Active));
 
     private void OnDeviceAdded(object? sender, DeviceNotificationEventArgs e) =>
-        Forward(() => e.DeviceId is null ? (DeviceNotification?)null : new DeviceNotification.Added(e.DeviceId));
+        Forward(() => e.DeviceId is null ? null : new DeviceNotification.Added(e.DeviceId));
 
     private void OnDeviceRemoved(object? sender, DeviceNotificationEventArgs e) =>
-        Forward(() => e.DeviceId is null ? (DeviceNotification?)null : new DeviceNotification.Removed(e.DeviceId));
+        Forward(() => e.DeviceId is null ? null : new DeviceNotification.Removed(e.DeviceId));
 
     private void Forward(Func<DeviceNotification?> create)
     {
