@@ -248,7 +248,7 @@ namespace torraVik.Updater
             return true;
         }
 
-        // Контракт v1 — docs/UPDATE_CONTRACT.md: неизвестные поля игнорируются.
+        // Контракт v1: неизвестные поля игнорируются.
         [DataContract]
         private sealed class PlanDto
         {

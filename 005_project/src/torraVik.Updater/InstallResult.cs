@@ -51,7 +51,7 @@ namespace torraVik.Updater
             }
         }
 
-        // Контракт result.json v1 — docs/UPDATE_CONTRACT.md: поля кладём строгим порядком
+        // Контракт result.json v1: поля кладём строгим порядком
         // и инвариантным числовым форматом.
         internal string ToJson()
         {

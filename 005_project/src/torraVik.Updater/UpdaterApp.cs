@@ -116,7 +116,7 @@ namespace torraVik.Updater
             }
         }
 
-        // Контракт B1 — docs/UPDATE_CONTRACT.md: сбой создания окна не обрывает обновление.
+        // Сбой создания окна не обрывает обновление.
         private static IUpdaterView CreateView(UpdaterHost host, InstallPlan plan, UpdaterLog log)
         {
             try
