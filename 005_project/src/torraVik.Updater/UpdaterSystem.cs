@@ -49,24 +49,24 @@ namespace torraVik.Updater
                 SynchronizeRight | ProcessQueryLimitedInformation, false, pid);
             if (handle.IsInvalid)
             {
-                var openOutOfOurHands = Marshal.GetLastWin32Error();
+                var openError = Marshal.GetLastWin32Error();
                 handle.Dispose();
-                if (openOutOfOurHands == InvalidParameter)
+                if (openError == InvalidParameter)
                 {
                     detail = "процесса нет";
                     return AppOpenStatus.Gone;
                 }
 
-                detail = "OpenProcess code=" + openOutOfOurHands.ToString(CultureInfo.InvariantCulture);
+                detail = "OpenProcess code=" + openError.ToString(CultureInfo.InvariantCulture);
                 return AppOpenStatus.Failed;
             }
 
             NativeMethods.FileTime created, exited, kernel, user;
             if (!NativeMethods.GetProcessTimes(handle, out created, out exited, out kernel, out user))
             {
-                var timesOutOfOurHands = Marshal.GetLastWin32Error();
+                var timesError = Marshal.GetLastWin32Error();
                 handle.Dispose();
-                detail = "GetProcessTimes code=" + timesOutOfOurHands.ToString(CultureInfo.InvariantCulture);
+                detail = "GetProcessTimes code=" + timesError.ToString(CultureInfo.InvariantCulture);
                 return AppOpenStatus.Failed;
             }
 
