@@ -78,8 +78,7 @@ public sealed partial class AudioDeviceWatcher : IDisposable
             }
             catch (Exception ex)
             {
-                var error = ex;
-                SafeLog(() => LogUnsubscribeFailed(_logger, error.GetType().Name));
+                SafeLog(() => LogUnsubscribeFailed(_logger, ex.GetType().Name));
             }
         }
 
@@ -89,8 +88,7 @@ public sealed partial class AudioDeviceWatcher : IDisposable
         }
         catch (Exception ex)
         {
-            var error = ex;
-            SafeLog(() => LogUnsubscribeFailed(_logger, error.GetType().Name));
+            SafeLog(() => LogUnsubscribeFailed(_logger, ex.GetType().Name));
         }
 
         _timer.Dispose();
@@ -159,8 +157,7 @@ public sealed partial class AudioDeviceWatcher : IDisposable
         }
         catch (Exception ex)
         {
-            var error = ex;
-            SafeLog(() => LogCallbackFailed(_logger, error.GetType().Name));
+            SafeLog(() => LogCallbackFailed(_logger, ex.GetType().Name));
         }
     }
 

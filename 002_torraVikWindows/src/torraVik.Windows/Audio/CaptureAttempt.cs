@@ -281,11 +281,10 @@ internal sealed partial class CaptureAttempt : ICaptureAttempt
         foreach (CaptureFormatRung rung in CaptureFormatLadder.Rungs)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            CaptureFormatRung current = rung;
             RungOutcome outcome = await EchoCancellationFallback.RunAsync(
                 aec,
-                withAec => TryRungAsync(rc, current, withAec, cancellationToken),
-                error => TryLog(() => LogAecAttemptFailed(context.Logger, current, error)),
+                withAec => TryRungAsync(rc, rung, withAec, cancellationToken),
+                error => TryLog(() => LogAecAttemptFailed(context.Logger, rung, error)),
                 rc.AecReferenceId is not null).ConfigureAwait(false);
             if (outcome.Result is { } result)
             {
