@@ -111,7 +111,7 @@ public partial class CallViewPage : ContentPage
     private int _noticeGeneration;
     private string? _noticeFolderPath;
 
-    // === Элементы страницы: их создаёт InitializeComponent (WinApp/Pages/CallViewPage.2.xaml.cs) ===
+    // === Элементы страницы: их создаёт InitializeComponent (CallViewPage.Layout.xaml.cs) ===
     private Label AudioInfoLabel = null!;
     private Label AudioInfoSeparator = null!;
     private Label AudioNotesLabel = null!;

@@ -225,7 +225,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    // PlayVoiceAsync(long, bool) — повтор: собирается полная версия в File/App/Pages/CallViewPage.Voice.cs.
+    // PlayVoiceAsync(long, bool) — повтор: собирается полная версия в CallViewPage.Voice.cs.
 
     private void UpdateVoiceStatus()
     {
