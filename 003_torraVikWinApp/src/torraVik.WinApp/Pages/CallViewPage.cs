@@ -105,7 +105,7 @@ public partial class CallViewPage : ContentPage
         _rows[index] = ProtocolRow.From(line, CultureInfo.CurrentUICulture, _edit);
     }
 
-    // SaveVoiceEditAsync(long) — повтор: собирается полная версия в CallViewPage.2.cs.
+    // SaveVoiceEditAsync(long) — повтор: собирается полная версия в CallViewPage.SaveEdit.cs.
 
     private async Task RevertVoiceAsync(long momentId)
     {
