@@ -39,8 +39,8 @@ public static class MauiProgram
         builder.Services.AddSingleton<IFontManager>(provider => new AppFontManager(new FontManager(
             provider.GetRequiredService<IFontRegistrar>(), provider)));
 
-        // Composition root. One journal logger for the whole process, decided before we got here
-        // (§15.3). We take ownership of the file sink -- MAUI's logging builder would otherwise
+        // Composition root. One journal logger for the whole process, decided before we got here.
+        // We take ownership of the file sink -- MAUI's logging builder would otherwise
         // add a default one from appsettings.json, and we are not writing two files. The attached
         // transcript is a DIFFERENT logger: no console sink and no namespace trim, opened later
         // per session by TranscriptService.
@@ -70,7 +70,7 @@ public static class MauiProgram
         var app = builder.Build();
         _ = app.Services.GetRequiredService<AfterCallNotices>();
         // Started once the services are resolvable — the controller subscribes to the settings
-        // stream and the recording lifecycle, which exist only now (§15.4 / §47).
+        // stream and the recording lifecycle, which exist only now.
         _ = app.Services.GetRequiredService<OverlapController>();
         return app;
     }

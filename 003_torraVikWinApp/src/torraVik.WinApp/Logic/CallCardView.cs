@@ -43,7 +43,7 @@ public static class CallCardText
     }
 
     /// <summary>Title = the call's own <see cref="SessionListItem.Title"/>;
-    /// untitled calls show their date (AD9) — never "Audio N".</summary>
+    /// untitled calls show their date — never "Audio N".</summary>
     public static string TitleOf(SessionListItem summary, CultureInfo culture)
     {
         ArgumentNullException.ThrowIfNull(summary);

@@ -4,12 +4,12 @@ using System.Globalization;
 namespace torraVik.WinApp.Logic;
 
 /// <summary>One date band of the call list. <see cref="Title"/> names the
-/// period the band covers (AD9).</summary>
+/// period the band covers.</summary>
 public sealed record CallGroup(
     CallGroupKind Kind, int Year, int Month, string Title, IReadOnlyList<SessionCard> Cards);
 
 /// <summary>Builds the call list's date bands. Every decision takes the
-/// calendar date explicitly; the caller passes the clock's local date (AD9).</summary>
+/// calendar date explicitly; the caller passes the clock's local date.</summary>
 public static class CallGroups
 {
     /// <summary>Bands calls into Today · Yesterday · This week (first day of

@@ -5,7 +5,7 @@ namespace torraVik.WinApp.Logic;
 
 /// <summary>The Calls list's data core: folds pages from the store into date
 /// bands, one as-of <c>DateTimeOffset</c> per session so every page filters
-/// and bands on the same instant (AD9). No UI dependency: load and paging are
+/// and bands on the same instant. No UI dependency: load and paging are
 /// plain awaits, directly specifiable on the headless host.</summary>
 public sealed class CallsListState(TimeProvider timeProvider)
 {

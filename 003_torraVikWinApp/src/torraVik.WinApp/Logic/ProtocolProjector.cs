@@ -4,10 +4,10 @@ using torraVik.Core.Transcription;
 namespace torraVik.WinApp.Logic;
 
 /// <summary>
-/// Общая доменная модель строки в Протоколе (5.21): без Avalonia/MAUI.
+/// Общая доменная модель строки в Протоколе: без Avalonia/MAUI.
 /// </summary>
 public sealed record ProtocolLine(
-    long Sequence, // 5.31: TranscriptTurn.Id — якорь Верифицировать (Этап 3)
+    long Sequence, // TranscriptTurn.Id — якорь Верифицировать
     long SpeakerId,
     AudioChannelKind Channel,
     SpeakerRole Role,
@@ -22,7 +22,7 @@ public sealed record ProtocolLine(
     bool CanRevert,
     bool CanMove,
     bool IsCurrent,
-    // 5.39.5/5.39.7 — Верифицировать к-двоичных моментов (ОН §1).
+    // Верифицировать к-двоичных моментов.
     LineKind Kind = LineKind.Utterance,
     long? OverlapMomentId = null,
     OverlapLineMark Mark = OverlapLineMark.None,

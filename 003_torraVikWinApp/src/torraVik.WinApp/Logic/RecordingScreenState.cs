@@ -7,7 +7,7 @@ using torraVik.Core.Transcription;
 namespace torraVik.WinApp.Logic;
 
 /// <summary>
-/// Pure reducer from recorder notices to recording-screen state (Chapter 3.3.8, 4.1.8, 8.1.5).
+/// Pure reducer from recorder notices to recording-screen state.
 /// The page creates cells with the returned adds/rebases and runs the recorder commands, so
 /// this logic is testable without XAML, capture or NAudio.
 /// </summary>
@@ -106,7 +106,7 @@ public sealed class RecordingScreenState
         }
     }
 
-    /// <summary>The visible clock; <see cref="SessionState.Running"/> only (Chapter 4.1.8).</summary>
+    /// <summary>The visible clock; <see cref="SessionState.Running"/> only.</summary>
     public string Timer => TimeText.Clock(Elapsed);
 
     /// <summary>Elapsed recording time, frozen once the session stops running.</summary>
@@ -117,7 +117,7 @@ public sealed class RecordingScreenState
                 ? _timeProvider.GetElapsedTime(_runningTimestamp)
                 : TimeSpan.Zero;
 
-    /// <summary>How many utterances have been displayed so far (Chapter 17.14).</summary>
+    /// <summary>How many utterances have been displayed so far.</summary>
     public int DisplayedUtterances => _displayDelays.Count;
 
     /// <summary>95th percentile display delay from recorder utterance time to feed event handling.</summary>
@@ -201,13 +201,13 @@ public sealed class RecordingScreenState
         }
 
         // The microphone channel follows the speaker rule - one speaker, or several under the
-        // microphone setting - independently of how many channels are capturing (Chapter 7.15).
+        // microphone setting - independently of how many channels are capturing.
         var role = utterance.Channel == AudioChannelKind.Microphone
             ? MultipleMicSpeakers ? SpeakerRole.Microphone : SpeakerRole.Me
             : utterance.Role;
         Shares.Add(role, utterance.End - utterance.Start);
 
-        // Record-to-display delay exists only while running (Chapter 17.14); replayed history
+        // Record-to-display delay exists only while running; replayed history
         // must not be measured against the visible clock.
         if (_running)
         {
@@ -324,10 +324,10 @@ public sealed class RecordingScreenState
     }
 }
 
-/// <summary>Status-view state for the recording screen (Chapter 4.1.8).</summary>
+/// <summary>Status-view state for the recording screen.</summary>
 /// <param name="State">Localised state text; empty hides the row.</param>
-/// <param name="Indicator">Visual state is never the only indicator (Chapter 12.3).</param>
-/// <param name="CanStop">Available only while recording (Chapter 4.1.8).</param>
+/// <param name="Indicator">Visual state is never the only indicator.</param>
+/// <param name="CanStop">Available only while recording.</param>
 /// <param name="Message">Visible message; empty hides it.</param>
 public sealed record RecordingStatusView(
     string State,
@@ -338,7 +338,7 @@ public sealed record RecordingStatusView(
     bool CloseWindow);
 
 /// <summary>
-/// Maps the IR states onto file-specified visible states and messages (Chapters 3.3.8, 4.1.8).
+/// Maps the IR states onto file-specified visible states and messages.
 /// </summary>
 public static class RecordingStatusText
 {

@@ -4,13 +4,13 @@ using torraVik.Core.Transcription.Retranscription;
 namespace torraVik.WinApp.Logic;
 
 /// <summary>
-/// Ableitung für die Re-Transkriptions-Dialog-Sektion (Grill C9 — "Benutzer hat Audiodateien bereitgestellt", nicht
-/// "Feld ausblenden"). Rein. Die Storage-Verfügbarkeit (C9-Vertrag aus B3) wird nie fälschlich als verfügbar
-/// gemeldet; bei Fehlen wird die externe-Audio-Datei-Auswahl angeboten (Anhang A.4).
+/// Ableitung für die Re-Transkriptions-Dialog-Sektion ("Benutzer hat Audiodateien bereitgestellt", nicht
+/// "Feld ausblenden"). Rein. Die Storage-Verfügbarkeit wird nie fälschlich als verfügbar
+/// gemeldet; bei Fehlen wird die externe-Audio-Datei-Auswahl angeboten.
 /// </summary>
 public static class RetranscribeDialogLogic
 {
-    /// <summary>Akzeptierte Dateiendungen fuer extern angehaengte Audio-Quellen (Grill C9-Ziel/Extern).</summary>
+    /// <summary>Akzeptierte Dateiendungen fuer extern angehaengte Audio-Quellen.</summary>
     private static readonly HashSet<string> ValidExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
         ".wav", ".opus", ".ogg", ".mp3", ".flac", ".m4a",

@@ -4,8 +4,8 @@ using torraVik.Core.Transcription.Retranscription;
 namespace torraVik.WinApp.Logic;
 
 /// <summary>
-/// Renderbarer Zustand der Re-Transkriptions-Dialog-Sektion (Anhang A.4). Rein — wird aus der echten
-/// <c>SessionAudioAvailability</c> (Kontrakt C9 aus B3) abgeleitet, nie stummgeschaltet.
+/// Renderbarer Zustand der Re-Transkriptions-Dialog-Sektion. Rein — wird aus der echten
+/// <c>SessionAudioAvailability</c> abgeleitet, nie stummgeschaltet.
 /// </summary>
 public sealed record RetranscribeDialogView(
     bool CanSelectBoth,

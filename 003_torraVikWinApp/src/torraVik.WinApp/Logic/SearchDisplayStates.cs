@@ -2,7 +2,7 @@ using torraVik.Core.Storage;
 
 namespace torraVik.WinApp.Logic;
 
-/// <summary>Rendbares Suchtreffer-Item (Grill C7A / Anhang A.3).</summary>
+/// <summary>Rendbares Suchtreffer-Item.</summary>
 public sealed record SearchHitView(
     long SessionId,
     long Sequence,
@@ -19,7 +19,7 @@ public sealed record SearchSessionView(
     string Meta,
     IReadOnlyList<SearchHitView> Hits);
 
-/// <summary>Vollständiger Renderzustand der Suche (pure, über Logic-Seam abgeleitet — Anhang A.3).</summary>
+/// <summary>Vollständiger Renderzustand der Suche (pure, über Logic-Seam abgeleitet).</summary>
 public sealed record SearchViewState(
     IReadOnlyList<SearchSessionView> Sessions,
     string Summary,

@@ -275,7 +275,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>Убирает ручную правку реплики (DB-01): строка снова показывает голос распознавания.</summary>
+    /// <summary>Убирает ручную правку реплики: строка снова показывает голос распознавания.</summary>
     private async Task RevertLineAsync(long sequence)
     {
         var store = _store.Store;
@@ -344,7 +344,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>Убирает ручное уточнение границ перекрывающихся реплик (DB-01).</summary>
+    /// <summary>Убирает ручное уточнение границ перекрывающихся реплик.</summary>
     private async Task RevertRefinementAsync(long momentId)
     {
         var store = _store.Store;
@@ -425,7 +425,7 @@ public partial class CallViewPage : ContentPage
     }
 
     /// <summary>В узком окне кнопка переключения показана, пока панели есть что показать, а панель
-    /// открывается поверх расшифровки (М4); в широком — колонка рядом с протоколом.</summary>
+    /// открывается поверх расшифровки; в широком — колонка рядом с протоколом.</summary>
     private void ApplyBodyLayout()
     {
         var panelShown = _speakersAvailable && SpeakersPanelLayout.IsPanelShown(_narrow, _overlayOpen);
@@ -586,7 +586,7 @@ public partial class CallViewPage : ContentPage
     }
 
     /// <summary>Мастер ходил за моделью с этого созвона и вернулся сюда: если модель появилась,
-    /// обрабатываем моменты, ради которых мастер и запускали (М3 п.12).</summary>
+    /// обрабатываем моменты, ради которых мастер и запускали.</summary>
     private async Task ResolveModelRequestAsync()
     {
         var wizard = _modelWizard;

@@ -13,12 +13,12 @@ using torraVik.Core.Storage;
 namespace torraVik.WinApp.Pages;
 
 /// <summary>
-/// Страница звонка на вкладке протокола (#142): плеер, прокручиваемый протокол с подсветкой текущей реплики
+/// Страница звонка на вкладке протокола: плеер, прокручиваемый протокол с подсветкой текущей реплики
 /// и действия над говорящими.
 /// </summary>
 public partial class CallViewPage : ContentPage
 {
-    // #288: подтверждение «только я»; окно собирается в коде как Popup<bool>.
+    // Подтверждение «только я»; окно собирается в коде как Popup<bool>.
     private async Task<bool> ConfirmCollapseMicAsync(string title, string body, string confirmText, string cancelText)
     {
         var popup = new CommunityToolkit.Maui.Views.Popup<bool>
@@ -66,7 +66,7 @@ public partial class CallViewPage : ContentPage
         return player is not null && PlayerControls.CanPlay(player.State, _recording.Phase);
     }
 
-    /// <summary>Прослушать отрезок участника (#142); XAML-обработчик кнопки участника.</summary>
+    /// <summary>Прослушать отрезок участника; XAML-обработчик кнопки участника.</summary>
     private async void OnSpeakerListenClicked(object? sender, EventArgs e)
     {
         if (sender is not BindableObject { BindingContext: ParticipantItem row } || _session is null)
@@ -82,7 +82,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>ⓘ участника: меню из трёх действий (#143).</summary>
+    /// <summary>ⓘ участника: меню из трёх действий.</summary>
     private async void OnSpeakerMenuClicked(object? sender, EventArgs e)
     {
         if (sender is not BindableObject { BindingContext: ParticipantItem row } || _session is null)
@@ -124,7 +124,7 @@ public partial class CallViewPage : ContentPage
     }
 
     /// <summary>
-    /// Общий возврат после слияния и переименования (#143): заново читается протокол, и вкладку сообщают
+    /// Общий возврат после слияния и переименования: заново читается протокол, и вкладку сообщают
     /// как изменившуюся.
     /// </summary>
     private async Task AfterSpeakerChangeAsync()
@@ -208,7 +208,7 @@ public partial class CallViewPage : ContentPage
     }
 
     /// <summary>
-    /// «Перенести» из меню реплики (#145): одну реплику или весь её блок — к другому говорящему.
+    /// «Перенести» из меню реплики: одну реплику или весь её блок — к другому говорящему.
     /// </summary>
     private async Task MoveLinesAsync(long sequence)
     {
@@ -266,12 +266,12 @@ public partial class CallViewPage : ContentPage
             : null;
 
     /// <summary>
-    /// Галочка-«Назначить» в строке нового голоса (#144): имя из соседнего поля.
+    /// Галочка-«Назначить» в строке нового голоса: имя из соседнего поля.
     /// </summary>
     private async void OnNewVoiceSaveClicked(object? sender, EventArgs e) =>
         await SaveNewVoiceAsync(sender, NameEntryOf(sender));
 
-    /// <summary>Return в поле имени — тот же «Назначить», что и у галочки (#144).</summary>
+    /// <summary>Return в поле имени — тот же «Назначить», что и у галочки.</summary>
     private async void OnNewVoiceCompleted(object? sender, EventArgs e) =>
         await SaveNewVoiceAsync(sender, sender as Entry);
 
@@ -294,7 +294,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>«Прослушать» в строке нового голоса (#149).</summary>
+    /// <summary>«Прослушать» в строке нового голоса.</summary>
     private async void OnNewVoiceListenClicked(object? sender, EventArgs e)
     {
         if (sender is not BindableObject { BindingContext: NewVoiceItem row })
@@ -310,7 +310,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>«Это тот же…» (#149): слияние нового голоса тем же путём, что в меню говорящего.</summary>
+    /// <summary>«Это тот же…»: слияние нового голоса тем же путём, что в меню говорящего.</summary>
     private async void OnNewVoiceSameAsClicked(object? sender, EventArgs e)
     {
         if (sender is not BindableObject { BindingContext: NewVoiceItem item } || _session is null)
@@ -344,7 +344,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>Прослушать указанный отрезок звонка (#281); без отрезка ничего не делает.</summary>
+    /// <summary>Прослушать указанный отрезок звонка; без отрезка ничего не делает.</summary>
     private async Task ListenAsync((TimeSpan Start, TimeSpan End)? range)
     {
         if (range is not { } selected || _player is not { } player)
@@ -361,7 +361,7 @@ public partial class CallViewPage : ContentPage
         await RunPlayerAsync(p => p.PlayRangeAsync(start.Value, end));
     }
 
-    // === Тики позиции (#137) ===
+    // === Тики позиции ===
 
     private void OnPositionTick(object? sender, EventArgs e)
     {
@@ -399,7 +399,7 @@ public partial class CallViewPage : ContentPage
         UpdateHighlight(showHighlight ? position : null);
     }
 
-    // === Подсветка текущей реплики и прокрутка (#137) ===
+    // === Подсветка текущей реплики и прокрутка ===
 
     private void UpdateHighlight(TimeSpan? position)
     {
@@ -463,7 +463,7 @@ public partial class CallViewPage : ContentPage
         TranscriptList.ScrollTo(target, position: ScrollToPosition.MakeVisible, animate: false);
     }
 
-    /// <summary>«К текущей реплике» (#137).</summary>
+    /// <summary>«К текущей реплике».</summary>
     private void OnScrollToCurrentClicked(object? sender, EventArgs e)
     {
         // Кнопка возвращает слежение за текущей репликой.

@@ -89,7 +89,7 @@ public partial class CallViewPage : ContentPage
 
         if (file is null || !PlayerControls.CanPlay(PlaybackState.Ready, _recording.Phase))
         {
-            // нет отделённого файла или запись сейчас пишется — плеер разделённого голоса недоступен (11.3, 11.19)
+            // нет отделённого файла или запись сейчас пишется — плеер разделённого голоса недоступен
             return;
         }
 
@@ -101,7 +101,7 @@ public partial class CallViewPage : ContentPage
         if (info.Availability != CallAudioAvailability.Available)
         {
             ShowNotice(UiText.Get("CallView_AudioUnreadable"), info: false);
-            return; // недоступные/несколько файлов — корректное отсутствие (11.19)
+            return; // недоступные/несколько файлов — корректное отсутствие
         }
 
         if (_player is { State: PlaybackState.Playing })

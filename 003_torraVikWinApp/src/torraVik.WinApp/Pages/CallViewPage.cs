@@ -206,7 +206,7 @@ public partial class CallViewPage : ContentPage
                 error.Code);
             if (error.Code == StoreErrorCode.SessionNotFound)
             {
-                // Сессия удалена с компьютера — протокол остаётся, без внутренней ошибки (§1.1, §8.5).
+                // Сессия удалена с компьютера — протокол остаётся, без внутренней ошибки.
                 _sessionGone = true;
                 await AfterSpeakerChangeAsync();
                 return;
@@ -313,7 +313,7 @@ public partial class CallViewPage : ContentPage
         }
     }
 
-    /// <summary>Показывает внятное сообщение действия со спикером и не допускает внутреннего текста ошибки (§3.5).</summary>
+    /// <summary>Показывает внятное сообщение действия со спикером и не допускает внутреннего текста ошибки.</summary>
     private void ShowSpeakerError(string text)
     {
         ShowNotice(text, info: false);
@@ -337,7 +337,7 @@ public partial class CallViewPage : ContentPage
             .ToList();
 
         // Список участников перестраивается только при реальном изменении — иначе открытое выпадающее меню закрывалось бы
-        // само при каждом обновлении состояния прослушивания (§3.5).
+        // само при каждом обновлении состояния прослушивания.
         if (!participants.SequenceEqual(_shownParticipants))
         {
             _shownParticipants = participants;
@@ -368,7 +368,7 @@ public partial class CallViewPage : ContentPage
         SetSpeakersCounts(participants.Count + cards.Count, cards.Count);
     }
 
-    /// <summary>Проставляет стабильные идентификаторы кнопкам «Это я» в карточках участников (§8.4).</summary>
+    /// <summary>Проставляет стабильные идентификаторы кнопкам «Это я» в карточках участников.</summary>
     private void SyncParticipantsAutomationIds()
     {
         foreach (var child in ParticipantsLayout.Children)

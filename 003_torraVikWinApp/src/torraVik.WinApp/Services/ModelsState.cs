@@ -4,8 +4,8 @@ using Microsoft.Extensions.Logging;
 namespace torraVik.WinApp.Services;
 
 /// <summary>
-/// Состояние готовности моделей распознавания АКТИВНОГО корня <see cref="Root"/> (спека 061 §4.3,
-/// FR-003a/d/e). Пишет только проверка <see cref="ModelVerifier"/>, читает вкладка «Запись»; единственная точка
+/// Состояние готовности моделей распознавания АКТИВНОГО корня <see cref="Root"/>.
+/// Пишет только проверка <see cref="ModelVerifier"/>, читает вкладка «Запись»; единственная точка
 /// <see cref="StatusChanged"/>.
 /// </summary>
 public sealed class ModelsState
@@ -48,7 +48,7 @@ public sealed class ModelsState
 
     /// <summary>
     /// Проверка «сейчас» без захвата очереди проверок; результат публикуется в состояние.
-    /// Тот же <see cref="_verify"/>, что у состояния (SR-008).
+    /// Тот же <see cref="_verify"/>, что у состояния.
     /// </summary>
     internal async Task<ModelVerificationReport> VerifyNowAsync(CancellationToken cancellationToken)
     {

@@ -9,15 +9,14 @@ using Microsoft.Extensions.Logging;
 namespace torraVik.WinApp.Services;
 
 /// <summary>
-/// Контроллер повторной транскрибации (DEC-215, DEC-219, DEC-220, DEC-224, DEC-241..244;
-/// I2.4-11, BR-015, BR-013; REQ-071, BR-035; F-OVERLAP-001..006).
+/// Контроллер повторной транскрибации.
 /// Владеет жизненным циклом: запуск, отмена, прогресс, результат и ошибка.
-/// Работает через своё хранилище — без блокировки <see cref="AppStoreHost"/> на время выполнения (DEC-244).
-/// Отмена — старый результат не записывается (AC-82, BR-015).
-/// Единая активная задача на сессию (AC-83, BR-015).
+/// Работает через своё хранилище — без блокировки <see cref="AppStoreHost"/> на время выполнения.
+/// Отмена — старый результат не записывается.
+/// Единая активная задача на сессию.
 /// Управляется из окна просмотра (<see cref="SessionDetailPage"/>).
-/// Перед стартом проверяет записанную в сессию рецептуру (DEC-225), серую зону (DEC-257, BR-040) и
-/// наличие моделей нужной рецептуры (BR-015, BR-028).
+/// Перед стартом проверяет записанную в сессию рецептуру, серую зону и
+/// наличие моделей нужной рецептуры.
 /// </summary>
 public sealed class RetranscriptionController : IAsyncDisposable
 {
@@ -32,7 +31,7 @@ public sealed class RetranscriptionController : IAsyncDisposable
     private CancellationTokenSource? _activeCts;
     private long? _activeSessionId;
     private RetranscriptionProgress? _latestProgress;
-    /// <summary>Идёт ли сейчас живая запись созвона (BR-013, REQ-061..063, REQ-071).</summary>
+    /// <summary>Идёт ли сейчас живая запись созвона.</summary>
     private bool _recordingActive;
     /// <summary>Фоновая задача, чтобы DisposeAsync мог дождаться её штатного завершения.</summary>
     private Task? _activeTask;
@@ -121,12 +120,12 @@ public sealed class RetranscriptionController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Извещает контроллер о переходе между простоем и живой записью (REQ-071, BR-013, DEC-241).
-    /// Пока запись активна, повторная транскрибация запретная (AC-80): вызов <see cref="StartAsync"/>
+    /// Извещает контроллер о переходе между простоем и живой записью.
+    /// Пока запись активна, повторная транскрибация запретная: вызов <see cref="StartAsync"/>
     /// бросает <see cref="InvalidOperationException"/>. Вызывайте при старте и остановке записи;
-    /// остановка записи не запускает повторную транскрибацию автоматически (AC-80).
-    /// Если задача уже идёт, начало записи её прерывает (DEC-243): результат не сохраняется и статус
-    /// не меняется (AC-82, BR-015).
+    /// остановка записи не запускает повторную транскрибацию автоматически.
+    /// Если задача уже идёт, начало записи её прерывает: результат не сохраняется и статус
+    /// не меняется.
     /// </summary>
     /// <param name="recordingNow"><c>true</c> — идёт живая запись; <c>false</c> — простой.</param>
     public void SetRecordingActive(bool recordingNow)
@@ -150,7 +149,7 @@ public sealed class RetranscriptionController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Запрашивает отмену активной задачи (одна активная задача на сессию — AC-83, BR-015).
+    /// Запрашивает отмену активной задачи (одна активная задача на сессию).
     /// </summary>
     /// <param name="sessionId">Сессия, для которой нужна отмена.</param>
     public void Cancel(long sessionId)
@@ -172,12 +171,12 @@ public sealed class RetranscriptionController : IAsyncDisposable
 
     /// <summary>
     /// Запускает повторную транскрибацию: при необходимости грузит ASR и диаризацию, выполняет
-    /// оффлайн-пайплайн ядра и отдаёт результат тем же путём, что и запись, — без параллельной ветки (AC-70, BR-014).
-    /// Отмена — старый результат сохраняется неизменным (AC-82, BR-015).
-    /// Во время живой записи метод бросает <see cref="InvalidOperationException"/> (REQ-071, AC-80).
+    /// оффлайн-пайплайн ядра и отдаёт результат тем же путём, что и запись, — без параллельной ветки.
+    /// Отмена — старый результат сохраняется неизменным.
+    /// Во время живой записи метод бросает <see cref="InvalidOperationException"/>.
     /// </summary>
     /// <param name="sessionId">Идентификатор сессии.</param>
-    /// <param name="options">Выбранная рецептура (режим модели, слова-триггеры — DEC-257, BR-040).</param>
+    /// <param name="options">Выбранная рецептура (режим модели, слова-триггеры).</param>
     /// <param name="cancellationToken">Внешняя отмена (из окна просмотра).</param>
     /// <returns>Результат полного прогона.</returns>
     public Task<RetranscriptionResult> StartAsync(
@@ -253,7 +252,7 @@ public sealed class RetranscriptionController : IAsyncDisposable
 
     /// <summary>
     /// Выполняет полный прогон: открывает отдельные хранилища (без общей блокировки с AppStoreHost),
-    /// грузит модели, выполняет RetranscriptionRunner и освобождает ресурсы (DEC-220, DEC-244).
+    /// грузит модели, выполняет RetranscriptionRunner и освобождает ресурсы.
     /// </summary>
     private async Task<RetranscriptionResult> ExecuteCoreAsync(
         long sessionId,
@@ -285,7 +284,7 @@ public sealed class RetranscriptionController : IAsyncDisposable
             return await _runnerOverride(store, _loggerFactory, progressReporter, ct).ConfigureAwait(false);
         }
 
-        // Проверка моделей выбранной рецептуры (BR-015, BR-028, DEC-244): транскрибация + диаризация
+        // Проверка моделей выбранной рецептуры: транскрибация + диаризация
         // при автореплики.
         var required = options.AutoDiarize
             ? ModelCatalog.RequiredForTranscription.Concat(ModelCatalog.RequiredForDiarization).ToArray()
@@ -300,12 +299,12 @@ public sealed class RetranscriptionController : IAsyncDisposable
                                                 report.ToUserMessage());
         }
 
-        // Загружаем ASR (только офлайн-путь — BR-039, DEC-255, OverlapPolicy).
+        // Загружаем ASR (только офлайн-путь — OverlapPolicy).
         var speechEngine = await SherpaSpeechEngine
             .LoadAsync(report.Models, new SpeechEngineOptions(), _loggerFactory, ct)
             .ConfigureAwait(false);
 
-        // Диаризация нужна только при /автореплики (REQ-032).
+        // Диаризация нужна только при /автореплики.
         LoadedDiarizer? diarizer = null;
         try
         {

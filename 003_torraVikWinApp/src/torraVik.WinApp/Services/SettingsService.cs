@@ -5,8 +5,8 @@ namespace torraVik.WinApp.Services;
 
 /// <summary>
 /// Сервис настроек с оверлеев А1: метод <see cref="UpdateAsync"/> без блокировки UI-потока,
-/// лениво — только при первом чтении (AC-04; DEC-128). Файл настроек — в SQLite (DEC-126);
-/// при неудачном сохранении настройки остаются в памяти, пользователь получает сообщение (AC-02.12).
+/// лениво — только при первом чтении. Файл настроек — в SQLite;
+/// при неудачном сохранении настройки остаются в памяти, пользователь получает сообщение.
 /// </summary>
 public sealed class SettingsService
 {
@@ -23,7 +23,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Создаёт сервис. <paramref name="preloaded"/> — уже прочитанный на старте результат
-    /// (i1: авторизация читает лицензию в том же окне запуска — DEC-158): тогда первый же вызов
+    /// (авторизация читает лицензию в том же окне запуска): тогда первый же вызов
     /// <see cref="LoadAsync"/> берёт его, без второго открытия файла.
     /// </summary>
     public SettingsService(
@@ -47,13 +47,13 @@ public sealed class SettingsService
     /// <summary>Текущие настройки (последнее применённое состояние).</summary>
     public AppSettings Current => Volatile.Read(ref _current);
 
-    /// <summary>Состояние последней попытки чтения настроек (AC-02.13).</summary>
+    /// <summary>Состояние последней попытки чтения настроек.</summary>
     public AppSettingsLoadStatus LoadStatus { get; private set; } = AppSettingsLoadStatus.Loaded;
 
     /// <summary>Текст проблемы чтения для журнала; <c>null</c> — проблемы не было.</summary>
     public string? LoadProblem { get; private set; }
 
-    /// <summary>Не удалось ли записать последнее изменение на диск (<c>true</c> — действует до выхода; AC-02.12).</summary>
+    /// <summary>Не удалось ли записать последнее изменение на диск (<c>true</c> — действует до выхода).</summary>
     public bool LastSaveFailed => Volatile.Read(ref _lastSaveFailed);
 
     /// <summary>Событие об изменении настроек (в UI-потоке).</summary>
@@ -61,7 +61,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Чтение настроек: вызывается при первом открытии главного окна и окна настроек, не до
-    /// отображения окна (AC-04.1).
+    /// отображения окна.
     /// </summary>
     /// <param name="cancellationToken">Отмена.</param>
     public async Task LoadAsync(CancellationToken cancellationToken)
@@ -88,13 +88,13 @@ public sealed class SettingsService
     }
 
     /// <summary>
-    /// Если была сброшена несовместимая схема — возвращает <c>true</c> один раз (AC-04.5).
+    /// Если была сброшена несовместимая схема — возвращает <c>true</c> один раз.
     /// </summary>
     public bool TakeResetNotice() => Interlocked.Exchange(ref _resetNoticePending, false);
 
     /// <summary>
-    /// Обновляет настройки: немедленное применение и фоновое сохранение (AC-02.6, AC-04.3).
-    /// Ошибка записи не меняет настройку в памяти и не блокирует UI (AC-02.12, AC-04.4).
+    /// Обновляет настройки: немедленное применение и фоновое сохранение.
+    /// Ошибка записи не меняет настройку в памяти и не блокирует UI.
     /// </summary>
     /// <param name="update">Чистая функция перехода от текущих настроек к новым.</param>
     /// <param name="cancellationToken">Отмена.</param>
@@ -139,7 +139,7 @@ public sealed class SettingsService
     }
 
     /// <summary>
-    /// Дожимает текущие настройки в файл (выход из приложения; AC-02.13): ошибка записи не
+    /// Дожимает текущие настройки в файл (выход из приложения): ошибка записи не
     /// сбрасывает значения в памяти, обычный путь успешного сохранения настроек не меняется.
     /// </summary>
     /// <param name="cancellationToken">Отмена.</param>
@@ -163,7 +163,7 @@ public sealed class SettingsService
     }
 
     /// <summary>
-    /// Пути изменённых полей настроек между двумя состояниями (DEC-085: в журнал только путь поля,
+    /// Пути изменённых полей настроек между двумя состояниями (в журнал только путь поля,
     /// не значение — значения могут содержать пути и домены). Должна обновляться при добавлении
     /// поля в <see cref="AppSettings"/>: набор полей сверяется проверочным средством.
     /// </summary>

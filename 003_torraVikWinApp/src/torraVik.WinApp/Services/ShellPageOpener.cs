@@ -4,8 +4,8 @@ using System.Diagnostics;
 namespace torraVik.WinApp.Services;
 
 /// <summary>
-/// Внешний адрес страницами в обозревателе (лицензия: QR и кнопка «Страница продукта» — DEC-167; i1).
-/// Адрес передаётся процессу как отдельный аргумент (без командной строки cmd — DEC-167);
+/// Внешний адрес страницами в обозревателе (лицензия: QR и кнопка «Страница продукта»).
+/// Адрес передаётся процессу как отдельный аргумент (без командной строки cmd);
 /// сбой запуска обозревателя (нет сопоставления, запрет системной политикой) — понятное сообщение.
 /// </summary>
 internal sealed class ShellPageOpener : IExternalPageOpener
@@ -17,7 +17,7 @@ internal sealed class ShellPageOpener : IExternalPageOpener
         _start = start ?? Process.Start;
     }
 
-    /// <summary>Адрес: системные обозреватели Windows, без встраивания браузера (DEC-167).</summary>
+    /// <summary>Адрес: системные обозреватели Windows, без встраивания браузера.</summary>
     public static ShellPageOpener Instance { get; } = new();
 
     /// <inheritdoc />
@@ -33,7 +33,7 @@ internal sealed class ShellPageOpener : IExternalPageOpener
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {
             // нет сопоставления протокола https, запрет системной политикой, сбой Shell —
-            // понятное сообщение; детали не раскрываются (SEC-042).
+            // понятное сообщение; детали не раскрываются.
             return ExternalPageOpenResult.Failed(ex.GetType().Name);
         }
     }
