@@ -505,7 +505,7 @@ public sealed class DiarizationController : IAsyncDisposable
     {
         if (message is not WorkerProgress progress) return;
         var percent = progress.Phase == DiarizationPhase.Embeddings && progress.Total > 0
-            ? (int)Math.Clamp(progress.Processed * 100 / progress.Total, 0, 100) : (int?)null;
+            ? Math.Clamp(progress.Processed * 100 / progress.Total, 0, 100) : (int?)null;
         using (EnterGate())
         {
             if (_currentId != sessionId) return;

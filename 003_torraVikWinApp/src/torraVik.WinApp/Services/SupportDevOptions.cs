@@ -24,13 +24,12 @@ public sealed record SupportDevOptions(ExternalPageMode Mode)
         // Установленная копия всегда открывает страницу через оболочку, даже при заданном переключателе.
         if (paths.RepositoryRoot is null)
         {
-            SupportDevOptions options = new(ExternalPageMode.Shell)
+            return new(ExternalPageMode.Shell)
             {
                 Notes = rawValue is null
                     ? []
                     : [$"{OpenPageVariable} игнорируется: приложение запущено не из клона репозитория."]
             };
-            return options;
         }
 
         if (rawValue is null)

@@ -138,7 +138,7 @@ public sealed class SystemRecordingBackend : IRecordingBackend
             {
                 foreach (IAudioSource source in _sources)
                 {
-                    await ((IAsyncDisposable)source).DisposeAsync().ConfigureAwait(false);
+                    await source.DisposeAsync().ConfigureAwait(false);
                 }
             }
 

@@ -143,7 +143,7 @@ internal static class WorkerEntry
 
         try
         {
-            await ((IAsyncDisposable)embedder).DisposeAsync().ConfigureAwait(false);
+            await embedder.DisposeAsync().ConfigureAwait(false);
         }
         catch (Exception error)
         {
