@@ -52,7 +52,7 @@ public static class EraseUserDataMode
         ArgumentNullException.ThrowIfNull(ports);
 
         if (!TryParse(args, out bool dryRun))
-            return 2;
+            return EraseExitCodes.BadArguments;
 
         try
         {
@@ -66,15 +66,15 @@ public static class EraseUserDataMode
             if (dryRun)
             {
                 Say(ports, "dry-run exit=0");
-                return 0;
+                return EraseExitCodes.Done;
             }
 
             using IDisposable? gate = ports.TryAcquireGate(paths.StoreRoot.Path);
             if (gate is null)
             {
                 Say(ports, Done(new UserDataEraseReport(0, 0, 0, 0,
-                    Array.Empty<UserDataLocation>(), Array.Empty<string>(), false), 4));
-                return 4;
+                    Array.Empty<UserDataLocation>(), Array.Empty<string>(), false), EraseExitCodes.AppRunning));
+                return EraseExitCodes.AppRunning;
             }
 
             UserDataEraseReport report = ports.Erase(locations, CancellationToken.None);
@@ -86,8 +86,8 @@ public static class EraseUserDataMode
         catch (Exception exception)
         #pragma warning restore CA1031
         {
-            Say(ports, $"failed error={exception.GetType().Name} exit={1}");
-            return 1;
+            Say(ports, $"failed error={exception.GetType().Name} exit={EraseExitCodes.Unexpected}");
+            return EraseExitCodes.Unexpected;
         }
     }
 
@@ -98,8 +98,8 @@ public static class EraseUserDataMode
     public static int ExitCodeFor(UserDataEraseReport report)
     {
         ArgumentNullException.ThrowIfNull(report);
-        if (report.StoreInUse) return 5;
-        return report.IsClean ? 0 : 3;
+        if (report.StoreInUse) return EraseExitCodes.StoreInUse;
+        return report.IsClean ? EraseExitCodes.Done : EraseExitCodes.Leftovers;
     }
 
     private static bool TryParse(IReadOnlyList<string> args, out bool dryRun)

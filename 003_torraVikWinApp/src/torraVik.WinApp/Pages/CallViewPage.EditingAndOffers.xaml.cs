@@ -444,7 +444,7 @@ public partial class CallViewPage : ContentPage
         }
         else
         {
-            BodyGrid.ColumnDefinitions[1].Width = panelShown ? 340 : 0;
+            BodyGrid.ColumnDefinitions[1].Width = panelShown ? SpeakersPanelLayout.PanelWidth : 0;
             Place(MainColumn, row: 1, column: 0, rowSpan: 1, columnSpan: 1);
             Place(SpeakersPanel, row: 1, column: 1, rowSpan: 1, columnSpan: 1);
             SpeakersPanel.HorizontalOptions = LayoutOptions.Fill;

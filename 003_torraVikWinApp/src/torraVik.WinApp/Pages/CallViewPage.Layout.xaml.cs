@@ -190,7 +190,7 @@ namespace torraVik.WinApp.Pages {
             BodyGrid = new Grid {
                 ColumnDefinitions = {
                     new ColumnDefinition(GridLength.Star),
-                    new ColumnDefinition(new GridLength(340, GridUnitType.Absolute)),
+                    new ColumnDefinition(new GridLength(global::torraVik.WinApp.Logic.SpeakersPanelLayout.PanelWidth, GridUnitType.Absolute)),
                 },
                 RowDefinitions = {
                     new RowDefinition(GridLength.Auto),

@@ -72,7 +72,7 @@ public sealed class RecordingWindow : Window
         MinimumWidth = RecordingWindowGeometry.MinimumWidth(View);
         MinimumHeight = RecordingWindowGeometry.MinimumHeight(View);
         Width = RecordingWindowGeometry.Width(View);
-        Height = 720;
+        Height = RecordingWindowGeometry.FeedHeight;
         Page = CreatePage(View);
 
         _recording.MultipleMicSpeakersChanged += OnMultipleMicSpeakersChanged;
@@ -159,14 +159,14 @@ public sealed class RecordingWindow : Window
             if (View == RecordingView.Dock)
             {
                 var (_, workHeight) = WindowChrome.WorkAreaDip(this);
-                WindowChrome.Place(this, 420, RecordingWindowGeometry.DockHeight(workHeight), persisted: true);
+                WindowChrome.Place(this, RecordingWindowGeometry.DockWidth, RecordingWindowGeometry.DockHeight(workHeight), persisted: true);
             }
             else
             {
                 WindowChrome.Place(
                     this,
-                    960,
-                    720,
+                    RecordingWindowGeometry.FeedWidth,
+                    RecordingWindowGeometry.FeedHeight,
                     persisted: false);
             }
         }
