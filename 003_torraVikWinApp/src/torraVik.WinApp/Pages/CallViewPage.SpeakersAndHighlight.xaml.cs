@@ -419,8 +419,8 @@ public partial class CallViewPage : ContentPage
         }
 
         var currentIndex = _transcript.CurrentIndex;
-        if (currentIndex is int index2 && _follower.OnCurrentChanged())
-            ScrollToLine(index2);
+        if (currentIndex is int lineIndex && _follower.OnCurrentChanged())
+            ScrollToLine(lineIndex);
 
         UpdateJumpButton();
     }

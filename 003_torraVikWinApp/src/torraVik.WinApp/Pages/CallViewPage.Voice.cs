@@ -111,18 +111,18 @@ public partial class CallViewPage : ContentPage
 
         ScrollToVoiceLine(momentId, firstVoice);
 
-        var player2 = new CallAudioPlayer(_createOutput, _time, _loggers);
+        var voicePlayer = new CallAudioPlayer(_createOutput, _time, _loggers);
         _voiceHandler = state => MainThread.BeginInvokeOnMainThread(UpdateVoiceStatus);
-        player2.StateChanged += _voiceHandler;
-        _voicePlayer = player2;
+        voicePlayer.StateChanged += _voiceHandler;
+        _voicePlayer = voicePlayer;
 
         try
         {
-            await Task.Run(() => player2.OpenAsync(info, CancellationToken.None));
+            await Task.Run(() => voicePlayer.OpenAsync(info, CancellationToken.None));
             // загрузка не удалась, переключение или закрытие отменили её — запускать нечего
-            if (player2.State != PlaybackState.Failed && _voicePlayer == player2)
+            if (voicePlayer.State != PlaybackState.Failed && _voicePlayer == voicePlayer)
             {
-                await Task.Run(() => player2.PlayAsync());
+                await Task.Run(() => voicePlayer.PlayAsync());
             }
         }
         catch (Exception error) when (error is not OperationCanceledException)
@@ -130,16 +130,16 @@ public partial class CallViewPage : ContentPage
             _logger.LogWarning("Протокол сессии #{SessionId}: отделённый голос не воспроизведён ({ErrorType})", _sessionId, error.GetType().Name);
         }
 
-        if (_voicePlayer != player2)
+        if (_voicePlayer != voicePlayer)
         {
             return;
         }
 
-        PlaybackState stateNow = player2.State;
-        PlaybackProblem problem = player2.Problem;
+        PlaybackState stateNow = voicePlayer.State;
+        PlaybackProblem problem = voicePlayer.Problem;
         string? readyStatus = PlayerControls.StatusText(stateNow, problem, null, _recording.Phase,
             null, CultureInfo.CurrentUICulture);
-        bool failed = player2.State is PlaybackState.NoSession or PlaybackState.Failed;
+        bool failed = voicePlayer.State is PlaybackState.NoSession or PlaybackState.Failed;
         if (failed || readyStatus is not null)
         {
             // неудачная загрузка не должна нести прошлый уровень, таймер и пустую командную панель

@@ -228,7 +228,7 @@ public partial class SettingsPage : ContentPage
 		}
 		catch (Exception ex) when (ex is SessionStoreException or ObjectDisposedException)
 		{
-			var code = ex is SessionStoreException store2 ? store2.Code : StoreErrorCode.Unexpected;
+			var code = ex is SessionStoreException storeError ? storeError.Code : StoreErrorCode.Unexpected;
 			_logger.LogWarning("«Настройки»: «Сохранять запись звука» не записано ({Code})", code);
 			ShowSaveAudioError(code);
 		}

@@ -770,10 +770,10 @@ public sealed class UpdateService : IAsyncDisposable {
             msiCulture, "2026.10-beta1", timeProvider.GetUtcNow());
 
         // Файл решения проверяется до решения, чтобы его отсутствие и переименованный не открывий путь уже не походили на перепрыг на предшествующем.
-        var pending0 = loaded.State.Pending;
-        var fileState = pending0 is null ? InstallerFileState.Missing
-            : InstallerFileMatches(updates, pending0) ? InstallerFileState.Present
-            : File.Exists(Path.Combine(updates, pending0.FileName)) ? InstallerFileState.SizeMismatch : InstallerFileState.Missing;
+        var pending = loaded.State.Pending;
+        var fileState = pending is null ? InstallerFileState.Missing
+            : InstallerFileMatches(updates, pending) ? InstallerFileState.Present
+            : File.Exists(Path.Combine(updates, pending.FileName)) ? InstallerFileState.SizeMismatch : InstallerFileState.Missing;
 
         var decision = UpdateRules.AtStartup(loaded.State, result, fileState, skipRequested, env);
         var state = decision.State;
