@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace torraVik.Core.Diarization;
 
-/// <summary>The recount one run caused; shown to the operator (ADR-0017 §8). All numbers
+/// <summary>The recount one run caused; shown to the operator. All numbers
 /// are the file's own, so they are self-consistent.</summary>
 public sealed record OverlapRecount(int Found, int Added, int Gone, int ResultsReset, int DecisionsKept);
 

@@ -5,15 +5,15 @@ using Microsoft.Extensions.Logging;
 namespace torraVik.Core.Diarization;
 
 /// <summary>
-/// The refinement rules from ADR-0019 §3–§4. Constants, not settings: §1 forbids a
+/// The refinement rules. Constants, not settings: no
 /// threshold slider, and nothing else benefits from being tunable, so they are reviewed
-/// as code like the rest of ADR-0008's vocabulary.
+/// as code like the rest of the vocabulary.
 /// </summary>
 /// <remarks>
 /// <para>
 /// Utterance sizes mean — and are read as — *block durations*, which are contiguous VAD
-/// segments by construction. Their sum is speech time, not audio-window coverage
-/// (Decisions.ProofCoverageReliance): in a VAD block nothing is a silent gap, so nearly
+/// segments by construction. Their sum is speech time, not audio-window coverage:
+/// in a VAD block nothing is a silent gap, so nearly
 /// every window counts — which the files show, from Composite down to the file with only
 /// 23% speech.
 /// </para>
@@ -21,13 +21,13 @@ namespace torraVik.Core.Diarization;
 /// The consequence must be stated rather than left to be rediscovered: an utterance that
 /// spreads across two cluster rows is high-cosine *within* speech — each half matches the
 /// other — yet is not self-coverage, because one of its halves gets ignored and the other
-/// carries the whole thing. *most* is read proportionally (§3), so a 50/50 split torn by
+/// carries the whole thing. *most* is read proportionally, so a 50/50 split torn by
 /// exactly the measured margin would be rewritten one way by calibration and the other by
 /// chance. Mitigated rather than eliminated: a long side is stable across models at the
 /// measured level (consensus 0.88–0.92), and fast-mode 1.5 s–20 s utterances, which seed
 /// refinement, are both more stable still (0.95–0.99) and their split counts feed the
 /// eligibility cap — so a cluster manufactured this way mostly proves a weaker basis
-/// rather than creating a duplicate speaker. Re-measure after the scan (§10: gate 4) if
+/// rather than creating a duplicate speaker. Re-measure after the scan if
 /// the per-file table gives occasion.
 /// </para>
 /// </remarks>
@@ -42,10 +42,10 @@ internal sealed record RefinementRules
 
     /// <summary>The second, independent evidence gate: 10 s of utterance speech. Without
     /// it a model with no self-coverage proof emptied the list on every eligible file
-    /// (ADR-0019 §3, measured).</summary>
+    /// (measured).</summary>
     public long MinClusterSpeechSamples { get; init; } = 160_000;
 
-    /// <summary>ADR-0019 §4: margin = the largest cosine the same model gives between
+    /// <summary>Margin = the largest cosine the same model gives between
     /// speakers on a file that has both.</summary>
     public double Margin { get; init; } = 0.05;
 

@@ -1,6 +1,6 @@
 namespace torraVik.Core.Storage;
 
-/// <summary>Точки обрыва миграции (SPEC-v02 §11/§18/§21/B26, SPEC-v02-TESTS TDD-54).</summary>
+/// <summary>Точки обрыва миграции.</summary>
 public enum MigrationPoint
 {
     AfterCopy,
@@ -8,13 +8,13 @@ public enum MigrationPoint
     BetweenRenames,
 }
 
-/// <summary>Швы для принудительного брошенного исключения и нехватки места (SPEC-v02 §11/§24); рабочая сборка — нулевые.</summary>
+/// <summary>Швы для принудительного брошенного исключения и нехватки места; рабочая сборка — нулевые.</summary>
 internal sealed record MigrationFaults(
     int? ThrowInStep = null,
     MigrationPoint? AbandonAt = null,
     long? FreeBytes = null);
 
-/// <summary>И2R2-18 и B26: брошенное процессом исключение после записи состояния миграции.</summary>
+/// <summary>Брошенное процессом исключение после записи состояния миграции.</summary>
 internal sealed class MigrationAbandonedException : Exception
 {
     public MigrationAbandonedException(MigrationPoint point)

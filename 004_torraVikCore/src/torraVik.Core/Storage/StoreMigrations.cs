@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace torraVik.Core.Storage;
 
-/// <summary>Шаги обновления схемы (SPEC-v02 §17): перекрытия v03→v04, диаризация микрофона v04→v05, транскрибационные/refine-поля v05→v06.</summary>
+/// <summary>Шаги обновления схемы: перекрытия v03→v04, диаризация микрофона v04→v05, транскрибационные/refine-поля v05→v06.</summary>
 internal static class StoreMigrations
 {
     static void ApplyOverlaps(SqliteConnection connection, SqliteTransaction transaction)
@@ -264,7 +264,7 @@ internal static class StoreMigrations
         return command.ExecuteScalar() != null;
     }
 
-    /// <summary>Конвейер: 3→4, 4→5 и 5→6 (SPEC-v02 §17).</summary>
+    /// <summary>Конвейер: 3→4, 4→5 и 5→6.</summary>
     public static IReadOnlyList<StoreMigration> All { get; } =
     [
         new(3, 4, "overlaps", ApplyOverlaps),

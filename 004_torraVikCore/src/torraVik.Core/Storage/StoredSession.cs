@@ -101,13 +101,13 @@ internal static class StoreErrors
             "не удалось открыть файл базы", "Проверьте, что каталог существует и доступен для записи, файл не занят другой программой, а путь короче 260 символов.", error),
         SQLitePCL.raw.SQLITE_NOTADB => Create(StoreErrorCode.NotADatabase, databasePath,
             "файл не является базой SQLite", "Перенесите или удалите файл и запустите снова — будет создана новая база.", error, unchanged: true),
-        // Сессия могла исчезнуть между снимком и записью: очистка хранилища недопустима на активной сессии (SPEC §17).
+        // Сессия могла исчезнуть между снимком и записью: очистка хранилища недопустима на активной сессии.
         SQLitePCL.raw.SQLITE_CONSTRAINT when error.SqliteExtendedErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT_FOREIGNKEY =>
             Create(StoreErrorCode.SessionNotFound, databasePath, "сессия удалена из хранилища", null, error),
         _ => null
     };
 
-    /// <summary>Запрос пользователя (§17.7) — не сбой хранилища: код и сообщение уходят наружу как есть, без добавления пути к базе.</summary>
+    /// <summary>Запрос пользователя — не сбой хранилища: код и сообщение уходят наружу как есть, без добавления пути к базе.</summary>
     public static SessionStoreException CreateRequest(StoreErrorCode code, string databasePath, string message)
         => new(code, databasePath, message, null);
 

@@ -6,11 +6,10 @@ using Microsoft.Extensions.Logging;
 namespace torraVik.Core.Transcription;
 
 /// <summary>
-/// Сессия транскрибации (DESIGN.md §2): аудиоисточники канала → каналные воркеры (VAD, таймлайн,
-/// feature gate, дампы) → очередь сегментов → распознавание (WORKERS.md §6) → события
+/// Сессия транскрибации: аудиоисточники канала → каналные воркеры (VAD, таймлайн,
+/// feature gate, дампы) → очередь сегментов → распознавание → события
 /// <see cref="TranscriptEvent"/>.
-/// Одноразовая (RULES.md §2.4): повторный <see cref="StartAsync"/> запрещён.
-/// Таблица типов и сигнатур: WORKERS.md §1.
+/// Одноразовая: повторный <see cref="StartAsync"/> запрещён.
 /// </summary>
 public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHost
 {
@@ -54,7 +53,7 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
     /// <summary>
     /// Бесконечный грейс дренажа: сессия Virtual, остановившаяся по концу входа всех источников.
     /// Снимается вызовом <see cref="StopAsync"/>, после чего действует обычный
-    /// <c>StopDrainTimeout</c> (WORKERS.md §4.2).
+    /// <c>StopDrainTimeout</c>.
     /// </summary>
     private bool _drainUnbounded;
     private Task? _disposeTask;
@@ -413,7 +412,7 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
                 new UtteranceRecognized(GetElapsed(), utterance));
         }
     }
-    /// <summary>Переводит автомат состояний: только вперёд (DESIGN.md §9). Под <c>_gate</c>.</summary>
+    /// <summary>Переводит автомат состояний: только вперёд. Под <c>_gate</c>.</summary>
     private void SetStateLocked(SessionState state, string? reason)
     {
         Volatile.Write(ref _stateValue, (int)state);
@@ -503,7 +502,7 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
         }
     }
 
-    // Сигнатуры CA1848-обёрток — как у методов класса (RULES.md, п.2.7).
+    // Сигнатуры CA1848-обёрток — как у методов класса.
     [LoggerMessage(Level = LogLevel.Information, Message = "Сессия: состояние {State}")]
     private static partial void LogStateChanged(ILogger logger, SessionState state);
 
@@ -525,7 +524,7 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
     [LoggerMessage(Level = LogLevel.Warning, Message = "Сбой таймера сессии")]
     private static partial void LogTimerFailed(ILogger logger, Exception exception);
 
-    /// <summary>Останавливает источник, дренирует конвейер (WORKERS.md §4.2), освобождает нативное в порядке WORKERS.md §3.6.</summary>
+    /// <summary>Останавливает источник, дренирует конвейер, освобождает нативное.</summary>
     public async Task StopAsync(CancellationToken cancellationToken)
     {
         lock (_gate)
@@ -576,7 +575,7 @@ public sealed partial class TranscriptionSession : IAsyncDisposable, ISessionHos
         catch (ObjectDisposedException) { }
     }
 
-    /// <summary>Аварийное прерывание дренажа: срабатывает источник грейса и распознавателя (WORKERS.md §4.2).</summary>
+    /// <summary>Аварийное прерывание дренажа: срабатывает источник грейса и распознавателя.</summary>
     private void AbortDrain()
     {
         try { _drainCts.Cancel(); }

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace torraVik.Core.Update;
 
 /// <summary>
-/// Запись исполняемого плана <c>install-plan.json</c> (install-plan.md §5).
+/// Запись исполняемого плана <c>install-plan.json</c>.
 /// </summary>
 public static class InstallPlanFile
 {

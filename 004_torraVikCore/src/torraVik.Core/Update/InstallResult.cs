@@ -1,7 +1,7 @@
 namespace torraVik.Core.Update;
 
 /// <summary>
-/// Результат одной попытки установки — файл <c>install-result.json</c> (install-plan.md §8),
+/// Результат одной попытки установки — файл <c>install-result.json</c>,
 /// по которому проверяется, что обновление действительно началось и чем завершилось.
 /// <see cref="MsiExitCode"/> равен <c>null</c>, когда кода выхода нет.
 /// </summary>
@@ -13,6 +13,6 @@ public sealed record InstallResult(
     DateTimeOffset StartedAt,
     DateTimeOffset FinishedAt)
 {
-    /// <summary>Формат файла (install-plan.md §8).</summary>
+    /// <summary>Формат файла.</summary>
     public const int CurrentFormat = 1;
 }

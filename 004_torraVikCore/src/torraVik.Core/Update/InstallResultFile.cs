@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace torraVik.Core.Update;
 
 /// <summary>
-/// Запись и разбор <c>install-result.json</c> (install-plan.md §8): та же дисциплина «записан
+/// Запись и разбор <c>install-result.json</c>: та же дисциплина «записан
 /// целиком либо отсутствует» — временный файл и атомарная замена, формат №1 в обе стороны.
 /// </summary>
 public static class InstallResultFile
@@ -17,7 +17,7 @@ public static class InstallResultFile
 
     /// <summary>
     /// Читает и разбирает результат: <c>null</c>, когда файла нет, он недоступен или нечитаем —
-    /// эти ситуации для продолжения равнозначны («установки не было», install-plan.md §8).
+    /// эти ситуации для продолжения равнозначны («установки не было»).
     /// </summary>
     public static InstallResult? TryRead(string path)
     {
@@ -122,7 +122,7 @@ public static class InstallResultFile
 
     /// <summary>
     /// Код выхода — целое число либо <c>null</c> (или отсутствие поля); <c>null</c> недопустим
-    /// только для успешного исхода (install-plan.md §8).
+    /// только для успешного исхода.
     /// </summary>
     private static bool TryExitCode(JsonElement root, UpdaterOutcome outcome, out int? code)
     {

@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace torraVik.Core.Update;
 
-/// <summary>Смысл кода выхода <c>msiexec</c> (install-plan.md §6).</summary>
+/// <summary>Смысл кода выхода <c>msiexec</c>.</summary>
 [SuppressMessage(
     "Microsoft.Naming",
     "CA1720:Идентификатор содержит имя типа",
@@ -13,20 +13,20 @@ public enum MsiExitClass
     /// <summary>Код 0.</summary>
     Success,
 
-    /// <summary>Коды 1641 и 3010: успех, перезагрузка обязательна (§6).</summary>
+    /// <summary>Коды 1641 и 3010: успех, перезагрузка обязательна.</summary>
     RebootRequired,
 
-    /// <summary>Код 1618: установщик занят, можно повторить позже (§6).</summary>
+    /// <summary>Код 1618: установщик занят, можно повторить позже.</summary>
     Busy,
 
     /// <summary>Любой иной код.</summary>
     Failed,
 }
 
-/// <summary>Классификация кодов выхода <c>msiexec</c> по install-plan.md §6.</summary>
+/// <summary>Классификация кодов выхода <c>msiexec</c>.</summary>
 public static class MsiExitCodes
 {
-    /// <summary>Класс кода по спецификации Block 4.6 §6.</summary>
+    /// <summary>Класс кода.</summary>
     public static MsiExitClass Classify(int exitCode) => exitCode switch
     {
         0 => MsiExitClass.Success,

@@ -16,7 +16,7 @@ namespace torraVik.Core.Update;
 public sealed record ManifestReadResult(UpdateManifest? Manifest, ManifestRejection Rejection, string? KeyId);
 
 /// <summary>
-/// Reads an update manifest and refuses anything it cannot prove (docs/updates.md).
+/// Reads an update manifest and refuses anything it cannot prove.
 /// </summary>
 /// <remarks>
 /// The envelope is read from bytes that are already in memory: the downloader

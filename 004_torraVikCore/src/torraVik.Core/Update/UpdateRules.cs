@@ -1,7 +1,7 @@
 namespace torraVik.Core.Update;
 
 /// <summary>
-/// The update decisions (docs/updates.md).
+/// The update decisions.
 /// </summary>
 /// <remarks>
 /// Every method here is pure: time and current version arrive as arguments and

@@ -7,7 +7,7 @@ namespace torraVik.Core.Update;
 /// Доверенные открытые ключи подписи обновлений: идентификатор → SubjectPublicKeyInfo
 /// P-256 (base64). Идентификатор — короткое имя из подписанного набора ключей
 /// (<c>fix-2026</c>): манифест хранит ровно тот идентификатор, что был при подписи, и
-/// проверка подписи использует его неизменным (спецификация, часть B.5).
+/// проверка подписи использует его неизменным.
 /// </summary>
 public sealed partial class UpdateTrustedKeys
 {
@@ -45,7 +45,7 @@ public sealed partial class UpdateTrustedKeys
         return new UpdateTrustedKeys(keys);
     }
 
-    /// <summary>Идентификатор ключа из подписанного набора ключей (спецификация, часть B.5).</summary>
+    /// <summary>Идентификатор ключа из подписанного набора ключей.</summary>
     internal static bool IsValidKeyId(string keyId) => keyId is not null && KeyIdPattern().IsMatch(keyId);
 
     /// <summary>Проверка подписи ES256 (raw R||S) над данными ключом с данным идентификатором;

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace torraVik.Core.Diarization.Worker;
 
 /// <summary>
-/// Исполнитель разметки в выделенном процессе (ADR-0040): читает строки JSON-протокола из
+/// Исполнитель разметки в выделенном процессе: читает строки JSON-протокола из
 /// <paramref name="input" />, грузит движки, размечает выбранные каналы завершённой сессии
 /// по тем же входам, что <see cref="DiarizationStep" />, и пишет строки стадий и финала в
 /// <paramref name="output" />.
@@ -32,7 +32,7 @@ public sealed class DiarizationWorkerHost
 
     /// <param name="lowerPriority">
     /// Снижение приоритета процесса: исполнитель — собственный процесс, и оно не выборочно, а на
-    /// весь процесс (ADR-0040).
+    /// весь процесс.
     /// </param>
     /// <param name="loadEngine">Подмена загрузки движков; по умолчанию — Sherpa.</param>
     /// <param name="models">Модели разметки, чьи файлы проверяются перед загрузкой; по умолчанию — каталог.</param>
@@ -270,7 +270,7 @@ public sealed class DiarizationWorkerHost
                     }
                     catch
                     {
-                        // Сбой освобождения движка не заменяет причину выхода (ADR-0023).
+                        // Сбой освобождения движка не заменяет причину выхода.
                     }
                 }
             }
@@ -433,7 +433,7 @@ public sealed class DiarizationWorkerHost
         catch (Exception error) when (error is IOException or ObjectDisposedException
                                                or InvalidOperationException)
         {
-            // Сбой чтения stdin равнозначен потере родителя: прогон завершается сам (TC-1101).
+            // Сбой чтения stdin равнозначен потере родителя: прогон завершается сам.
             _logger.LogWarning(
             "Чтение stdin прервано ({ErrorType}): прогон отменяется", error.GetType().Name);
             Cancel(cancellation);

@@ -1,7 +1,7 @@
 namespace torraVik.Core.Diarization.Worker;
 
 /// <summary>
-/// Строка потокового протокола исполнителя (ADR-0040): события самого процесса.
+/// Строка потокового протокола исполнителя: события самого процесса.
 /// </summary>
 public abstract record DiarizationWorkerMessage
 {

@@ -2,14 +2,14 @@ using torraVik.Core.Storage;
 
 namespace torraVik.Core.Overlaps.Worker;
 
-/// <summary>Сообщение протокола «родитель — исполнитель наложений» (спецификация §20.4.3, обмен stdout/stdin).</summary>
+/// <summary>Сообщение протокола «родитель — исполнитель наложений» (обмен stdout/stdin).</summary>
 /// <remarks>
-/// Текстовый обмен (родитель STDIN для запросов, исполнитель STDOUT для событий; §20.4.3). Сериализация вручную по
-/// примеру <c>Diarization/Worker/DiarizationWorkerProtocol.cs</c>: байтовый JSON-писатель
+/// Текстовый обмен (родитель STDIN для запросов, исполнитель STDOUT для событий). Сериализация вручную по
+/// примеру <c>Diarization/Worker/WorkerMessageJson.cs</c>: байтовый JSON-писатель
 /// <c>Utf8JsonWriter(ArrayBufferWriter&lt;byte&gt;)</c> и чтение <c>JsonDocument</c> через <c>TryGetProperty</c> с
 /// типизированным разбором каждого значения. Источник-генератор и прямое приведение начала сообщения вовсе не
-/// применяются (§3.3). Каждое событие — ровно одна строка, завершённая <c>\n</c>; переходы строки внутри текста
-/// кодируются JSON и не рвут протокол (§D.4). Версия поля <c>v</c> — <see cref="OverlapWorkerJson.ProtocolVersion"/>;
+/// применяются. Каждое событие — ровно одна строка, завершённая <c>\n</c>; переходы строки внутри текста
+/// кодируются JSON и не рвут протокол. Версия поля <c>v</c> — <see cref="OverlapWorkerJson.ProtocolVersion"/>;
 /// неизвестная версия отклоняется, а неизвестный вид сообщения игнорируется.
 /// </remarks>
 public abstract record OverlapWorkerMessage
@@ -31,7 +31,7 @@ public abstract record OverlapWorkerMessage
 
 /// <summary>
 /// Запуск исполнителя: идентификатор процесса, идентификатор сессии и число моментов
-/// обработки (спецификация §20.4.3).
+/// обработки.
 /// </summary>
 public sealed record OverlapWorkerStarted(int ProcessId, long SessionId, int Moments) : OverlapWorkerMessage;
 
@@ -47,17 +47,17 @@ public sealed record OverlapWorkerMomentStarted(long MomentId) : OverlapWorkerMe
 
 /// <summary>
 /// Обработка момента завершена: фиксированное состояние, мягкая причина отказа (если была), признак автоперемещения,
-/// признак сохранения ручной правки, длительность окна и длительность вычислений (приложение D.4–D.5).
+/// признак сохранения ручной правки, длительность окна и длительность вычислений.
 /// </summary>
 public sealed record OverlapWorkerMomentFinished(long MomentId, OverlapMomentState State, OverlapFailure? Failure,
     bool AutoMoved, bool KeptUserEdit, TimeSpan Audio, TimeSpan Processing) : OverlapWorkerMessage;
 
-/// <summary>Обработка сессии завершена без отмены: счётчики и длительность вычислений (приложение D.6).</summary>
+/// <summary>Обработка сессии завершена без отмены: счётчики и длительность вычислений.</summary>
 public sealed record OverlapWorkerFinished(int Processed, int Failed, int AutoMoved, TimeSpan Processing)
     : OverlapWorkerMessage;
 
-/// <summary>Обработка прервана по <c>cancel</c> (§20.6, приложение D.5.2).</summary>
+/// <summary>Обработка прервана по <c>cancel</c>.</summary>
 public sealed record OverlapWorkerInterrupted : OverlapWorkerMessage;
 
-/// <summary>Дефект исполнителя вне обработки момента (§D.4, §D.7): отсутствие модели, занятость хранилища, потеря хранилища, неразбираемое задание.</summary>
+/// <summary>Дефект исполнителя вне обработки момента: отсутствие модели, занятость хранилища, потеря хранилища, неразбираемое задание.</summary>
 public sealed record OverlapWorkerFailed(OverlapWorkerError Error, string Message) : OverlapWorkerMessage;
