@@ -372,13 +372,13 @@ public sealed partial class OverlapProcessor {
         values.Remove(current);
       }
     }
-    var values2 = values.TryGetValue(original, out var persistedOld)
+    var originalSum = values.TryGetValue(original, out var persistedOld)
         ? persistedOld.Sum.ToArray()
         : new double[vector.Length];
-    for (var i = 0; i < values2.Length && i < vector.Length; i++) {
-      values2[i] += (double)samples * vector[i];
+    for (var i = 0; i < originalSum.Length && i < vector.Length; i++) {
+      originalSum[i] += (double)samples * vector[i];
     }
-    values[original] = new OverlapCentroid(values2, (persistedOld?.Weight ?? 0) + samples);
+    values[original] = new OverlapCentroid(originalSum, (persistedOld?.Weight ?? 0) + samples);
     return values;
   }
 

@@ -690,7 +690,7 @@ public static class DiarizationApplier
 
         // A name is cleared only when it is still the one claimed for that speaker;
         // every other name stays and blocks its label.
-        var fated = new List<StoredSpeaker>();
+        var toClear = new List<StoredSpeaker>();
         var blockedByOrphan = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var speaker in all)
         {
@@ -703,7 +703,7 @@ public static class DiarizationApplier
                 && claimed.TryGetValue(speaker.Id, out var claimedAs)
                 && string.Equals(claimedAs, speaker.DisplayName, StringComparison.Ordinal))
             {
-                fated.Add(speaker);
+                toClear.Add(speaker);
             }
             else
             {
@@ -716,16 +716,16 @@ public static class DiarizationApplier
         while (changed)
         {
             changed = false;
-            for (var i = fated.Count - 1; i >= 0; i--)
+            for (var i = toClear.Count - 1; i >= 0; i--)
             {
-                var speaker = fated[i];
+                var speaker = toClear[i];
                 if (!blockedByOrphan.Contains(SpeakerLabels.For(speaker.Role, speaker.Cluster)))
                 {
                     continue;
                 }
 
                 blockedByOrphan.Add(speaker.DisplayName!);
-                fated.RemoveAt(i);
+                toClear.RemoveAt(i);
                 changed = true;
             }
         }
@@ -740,15 +740,15 @@ public static class DiarizationApplier
         var nameParameter = update.Parameters.Add("$name", SqliteType.Text);
         update.Parameters.AddWithValue("$session", sessionId);
 
-        var namesKept = 0;
-        foreach (var speaker in fated)
+        var namesCleared = 0;
+        foreach (var speaker in toClear)
         {
             idParameter.Value = speaker.Id;
             nameParameter.Value = speaker.DisplayName!;
-            namesKept += update.ExecuteNonQuery();
+            namesCleared += update.ExecuteNonQuery();
         }
 
-        return namesKept;
+        return namesCleared;
     }
 
     /// <summary>

@@ -450,9 +450,9 @@ public sealed partial class SessionStore : IAsyncDisposable
             // Остаток каталога начатого удаления стирается и без строк:
             // ответ «нечего удалять» оставил бы файлы на диске.
             bool rowsExist = HasAudioRows(connection, transaction, sessionId);
-            bool auditRemnant = Directory.Exists(audio);
+            bool audioRemnant = Directory.Exists(audio);
             bool scratchRemnant = Directory.Exists(deleting);
-            if (!rowsExist && guard.AudioPath is null && !auditRemnant && !scratchRemnant)
+            if (!rowsExist && guard.AudioPath is null && !audioRemnant && !scratchRemnant)
             {
                 transaction.Rollback();
                 transaction.Dispose();
@@ -461,10 +461,10 @@ public sealed partial class SessionStore : IAsyncDisposable
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (auditRemnant || scratchRemnant)
+            if (audioRemnant || scratchRemnant)
             {
-                audioResult = MoveAudioForDeletion(audio, deleting, auditRemnant);
-                moved = auditRemnant;
+                audioResult = MoveAudioForDeletion(audio, deleting, audioRemnant);
+                moved = audioRemnant;
             }
 
             discarded = ApplyAudioDeletion(connection, transaction, sessionId, diarizationState);

@@ -257,12 +257,12 @@ public sealed class RetranscriptionRunner : IRetranscriptionRunner
                     var segments = await diarizer.DiarizeAsync(diarizationInput.Samples, diarizationOptions, null, cancellationToken).ConfigureAwait(false);
 
                     // Назначаем кластеры сегментам Речи (SpeakerAssigner)
-                    var pseudoPipeline = Diarization.SpeakerAssigner.Assign(diarizationInput, segments, null);
-                    if (pseudoPipeline is not null)
+                    var assignment = Diarization.SpeakerAssigner.Assign(diarizationInput, segments, null);
+                    if (assignment is not null)
                     {
                         // Обнаруживаем перекрытия речи (OverlapDetector)
-                        var overlaps = OverlapDetector.DetectOverlaps(diarizationInput, segments, pseudoPipeline, OverlapRules.Default);
-                        if (channel == AudioChannelKind.Microphone && pseudoPipeline.Speakers < 2)
+                        var overlaps = OverlapDetector.DetectOverlaps(diarizationInput, segments, assignment, OverlapRules.Default);
+                        if (channel == AudioChannelKind.Microphone && assignment.Speakers < 2)
                         {
                             overlaps = [];
                         }
@@ -275,8 +275,8 @@ public sealed class RetranscriptionRunner : IRetranscriptionRunner
 
                     for (int i = 0; i < channelUtterances.Count; i++)
                     {
-                        var assignedCluster = (pseudoPipeline is not null && i < pseudoPipeline.Assignments.Count)
-                            ? pseudoPipeline.Assignments[i].Cluster ?? 0
+                        var assignedCluster = (assignment is not null && i < assignment.Assignments.Count)
+                            ? assignment.Assignments[i].Cluster ?? 0
                             : 0;
 
                         channelWithClusters.Add((channelUtterances[i] with { Cluster = assignedCluster }, assignedCluster));
