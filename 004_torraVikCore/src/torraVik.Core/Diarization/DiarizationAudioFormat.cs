@@ -82,7 +82,7 @@ public class DiarizationAudioWriter : IUtteranceAudioSink, IDisposable
     public const string FileName = DiarizationAudioFormat.LoopbackFileName;
     private const int FileBufferBytes = 64 * 1024;
     private const int ConvertChunkSamples = 4096;
-    private readonly byte[] _chunk = new byte[4096 * 2];
+    private readonly byte[] _chunk = new byte[ConvertChunkSamples * 2];
     private readonly byte[] _blockHeader = new byte[DiarizationAudioFormat.BlockHeaderSize];
     private readonly Lock _gate = new();
 

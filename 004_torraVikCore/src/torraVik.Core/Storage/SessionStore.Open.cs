@@ -21,7 +21,7 @@ public sealed partial class SessionStore : IAsyncDisposable
   {
     var (root, databasePath) = ResolveLocation(options.RootDirectory);
     var logger = loggerFactory.CreateLogger<SessionStore>();
-    var targetVersion = overrides.TargetSchemaVersion ?? 6;
+    var targetVersion = overrides.TargetSchemaVersion ?? StoreSchema.CurrentSchemaVersion;
     if (options.AllowMigration)
     {
       // Незавершённый перенос сначала возвращает прошлый файл на место.

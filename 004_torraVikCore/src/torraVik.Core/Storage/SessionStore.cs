@@ -364,7 +364,7 @@ public sealed partial class SessionStore : IAsyncDisposable
                 $"индекс поиска не совпадает с репликами: без записи в индексе {missing}, лишних записей {extra}; выполните перестройку индекса",
                 null, null));
         }
-        if (StoreMeta.Get(connection, "search_text") != "ru-snowball-2.2/1")
+        if (StoreMeta.Get(connection, "search_text") != SearchText.Version)
         {
             problems.Add(new StoreProblem(StoreProblemKind.SearchIndex,
                 "индекс поиска построен по другим правилам нормализации; выполните перестройку индекса", null, null));

@@ -557,7 +557,7 @@ internal static class StoreMigrator
 
     /// <summary>Завершает прерванный перенос или возвращает единственную копию предыдущей схемы, если основной базы нет.</summary>
     /// <exception cref="SessionStoreException">Файл для восстановления есть, но встать на место не смог.</exception>
-    public static void Recover(string databasePath, ILogger logger, int targetVersion = 6)
+    public static void Recover(string databasePath, ILogger logger, int targetVersion = StoreSchema.CurrentSchemaVersion)
     {
         var directory = Path.GetDirectoryName(databasePath);
         if (directory is null || !Directory.Exists(directory))

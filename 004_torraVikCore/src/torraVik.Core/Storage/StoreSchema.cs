@@ -281,7 +281,7 @@ internal static class StoreSchema
     public static void ValidateExisting(FileState state, string databasePath,
         int targetVersion = CurrentSchemaVersion)
     {
-        if (state.ApplicationId != 1767995987 || state.UserVersion < 1)
+        if (state.ApplicationId != SessionStore.ApplicationId || state.UserVersion < 1)
         {
             throw StoreErrors.Create(StoreErrorCode.NotAStore, databasePath,
                 "это база SQLite другого приложения, а не хранилище torraVik",
@@ -325,11 +325,11 @@ internal static class StoreSchema
         }
 
         Execute(connection, Script.Value, transaction);
-        Execute(connection, "PRAGMA application_id = " + 1767995987.ToString(CultureInfo.InvariantCulture), transaction);
+        Execute(connection, "PRAGMA application_id = " + SessionStore.ApplicationId.ToString(CultureInfo.InvariantCulture), transaction);
         StoreMeta.Set(connection, "created_at", timeProvider.GetLocalNow()
             .ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture), transaction);
         StoreMeta.Set(connection, "created_by", ProductVersion, transaction);
-        StoreMeta.Set(connection, "search_text", "ru-snowball-2.2/1", transaction);
+        StoreMeta.Set(connection, "search_text", SearchText.Version, transaction);
         Execute(connection, "PRAGMA user_version = " + CurrentSchemaVersion.ToString(CultureInfo.InvariantCulture), transaction);
         transaction.Commit();
     }

@@ -130,12 +130,12 @@ internal static class StoreIndex
     /// </summary>
     public static bool RebuildIfRulesChanged(SqliteConnection connection, ILogger logger, CancellationToken cancellationToken)
     {
-        if (StoreMeta.Get(connection, "search_text") == "ru-snowball-2.2/1") return false;
+        if (StoreMeta.Get(connection, "search_text") == SearchText.Version) return false;
         // Проверка и перестройка в одной транзакции: отдельно читающий соединение их не видит и между ними
         // может сохранить сессию со словами, выбранными по старым правилам, — пометка стала бы ложной.
         using var transaction = connection.BeginTransaction();
-        if (StoreMeta.Get(connection, "search_text", transaction) == "ru-snowball-2.2/1") { transaction.Rollback(); return false; }
-        logger.LogInformation("Правила поиска изменились ({Version}): индекс перестраивается", "ru-snowball-2.2/1");
+        if (StoreMeta.Get(connection, "search_text", transaction) == SearchText.Version) { transaction.Rollback(); return false; }
+        logger.LogInformation("Правила поиска изменились ({Version}): индекс перестраивается", SearchText.Version);
         var rows = Rebuild(connection, transaction, cancellationToken);
         transaction.Commit();
         logger.LogInformation("Индекс поиска перестроен: реплик {Count}", rows);
@@ -177,7 +177,7 @@ internal static class StoreIndex
         }
         RebuildOverlapSearch(connection, transaction);
         // Отметка — здесь же, чтобы проверка при следующем запуске видела индекс уже актуальным.
-        StoreMeta.Set(connection, "search_text", "ru-snowball-2.2/1", transaction);
+        StoreMeta.Set(connection, "search_text", SearchText.Version, transaction);
         return rows;
     }
 
