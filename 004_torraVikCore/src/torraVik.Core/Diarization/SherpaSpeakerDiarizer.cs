@@ -194,7 +194,7 @@ public sealed partial class SherpaSpeakerDiarizer : ISpeakerDiarizer, IAsyncDisp
     internal static void EnsureInputLength(long sampleCount)
     {
         if (sampleCount > MaxInputSampleCount)
-            throw new ArgumentOutOfRangeException(null, (object)sampleCount,
+            throw new ArgumentOutOfRangeException(null, sampleCount,
                 $"Вход разметки длиннее {DiarizationOptions.MaxInputLimit.TotalHours:F0} ч: длинный созвон нельзя разметить за один проход.");
     }
 

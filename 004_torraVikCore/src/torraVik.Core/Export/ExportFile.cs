@@ -98,7 +98,7 @@ public static class ExportFile
     {
         using var file = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None,
             FileBufferSize);
-        var destination = decorateStream is null ? (Stream)file : decorateStream(file);
+        var destination = decorateStream is null ? file : decorateStream(file);
         TranscriptExport.Write(document, format, destination, cancellationToken);
         destination.Flush();
         file.Flush(flushToDisk: true);

@@ -171,7 +171,7 @@ internal static class DiarizationRows
     {
         try
         {
-            return File.Exists(path) ? new FileInfo(path).Length : (long?)null;
+            return File.Exists(path) ? new FileInfo(path).Length : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

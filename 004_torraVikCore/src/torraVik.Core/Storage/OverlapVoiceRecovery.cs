@@ -74,7 +74,7 @@ internal static class OverlapVoiceRecovery
             read.CommandText = "SELECT session_id, owner_pid, owner_started_at_ms FROM session_overlaps WHERE owner_pid IS NOT NULL";
             using var reader = read.ExecuteReader();
             while (reader.Read())
-                owners.Add((reader.GetInt64(0), reader.GetInt64(1), reader.IsDBNull(2) ? (long?)null : reader.GetInt64(2)));
+                owners.Add((reader.GetInt64(0), reader.GetInt64(1), reader.IsDBNull(2) ? null : reader.GetInt64(2)));
         }
         foreach (var (sessionId, pid, startedAtMs) in owners)
         {

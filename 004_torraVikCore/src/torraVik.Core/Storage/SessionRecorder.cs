@@ -203,7 +203,7 @@ public sealed class SessionRecorder : IAsyncDisposable
 
         // A discarded session's audio goes with it, so there is nothing to scan.
         var audio = discard || AudioDirectory is null
-            ? (IReadOnlyList<ScannedAudioFile>)[]
+            ? []
             : await Task.Run(() => AudioFileScanner.Scan(_rootDirectory, SessionUid), CancellationToken.None)
                 .ConfigureAwait(false);
 

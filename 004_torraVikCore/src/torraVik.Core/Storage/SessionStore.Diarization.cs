@@ -91,8 +91,8 @@ public sealed partial class SessionStore
             transaction.Rollback();
             return new DiarizationClaim(sessionId, guard.Uid, AudioPath: null,
                 Environment.ProcessId, ProcessStartMs.Value, utterances,
-                DiarizationSource.WorkingAudio, (string?)null, null, NothingToRun: true,
-                (IReadOnlyList<ClaimedSpeakerName>?)null, (IReadOnlyDictionary<long, long>?)null, channel);
+                DiarizationSource.WorkingAudio, null, null, NothingToRun: true,
+                null, null, channel);
         }
         // Сохранённый звук записи берётся, когда прогон уже завершён или рабочего файла нет.
         var source = DiarizationSource.WorkingAudio;

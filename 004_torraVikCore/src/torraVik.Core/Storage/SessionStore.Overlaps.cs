@@ -307,7 +307,7 @@ public sealed partial class SessionStore : IAsyncDisposable
             }
             : !orphan && current == OverlapMomentState.New
                 ? OverlapMomentState.Skipped
-                : (OverlapMomentState?)null;
+                : null;
         if (next is not { } target)
         {
             throw StoreErrors.CreateRequest(
