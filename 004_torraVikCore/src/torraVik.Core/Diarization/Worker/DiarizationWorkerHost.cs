@@ -334,7 +334,7 @@ public sealed class DiarizationWorkerHost
         return new DiarizationWorkerExit(0, false);
     }
 
-    /// <summary>Очистка перекрытий (M4.6): вывод одного входа, результата разметки нет.</summary>
+    /// <summary>Очистка перекрытий: вывод одного входа, результата разметки нет.</summary>
     private DiarizationWorkerExit FinishedScan(OverlapScanResult scan)
     {
         Write(
