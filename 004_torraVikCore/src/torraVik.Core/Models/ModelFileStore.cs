@@ -47,8 +47,7 @@ public sealed class ModelFileStore
     public string PartialStatePath(ModelSpec model, ModelFileSpec file)
     {
         var path = PartialFilePath(model, file);
-        var suffixLength = PartSuffix.Length;
-        return path[..^suffixLength] + StateSuffix;
+        return path[..^PartSuffix.Length] + StateSuffix;
     }
 
     /// <summary>

@@ -141,8 +141,7 @@ internal static class OverlapVoiceRecovery
     /// <summary>Ссылкой считается и соседний файл первого голоса каждой записи.</summary>
     private static HashSet<string> ReadReferenced(SqliteConnection connection, string storeRoot)
     {
-        var comparer = PathComparer;
-        var referenced = new HashSet<string>(comparer);
+        var referenced = new HashSet<string>(PathComparer);
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT voice_path FROM overlap_moments WHERE voice_path IS NOT NULL";
         using var reader = command.ExecuteReader();
