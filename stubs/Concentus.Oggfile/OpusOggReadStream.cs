@@ -1,6 +1,6 @@
 // Заглушка вместо пакета Concentus.Oggfile (класс Concentus.Oggfile.OpusOggReadStream), который здесь
 // не раздаётся. Собственный разбор страниц Ogg (RFC 3533) по вызовам torraVik.Core
-// (Desktop/Storage/OggFormat.cs, OggOpusReader): конструктор (декодер, поток), ReadNextRawPacket(), Close().
+// (torraVik.Core/Audio/OggFormat.cs, OggOpusReader): конструктор (декодер, поток), ReadNextRawPacket(), Close().
 // Запись Ogg через этот пакет в коде нет: OggOpusWriter пишет страницы сам.
 
 using System.Buffers.Binary;
