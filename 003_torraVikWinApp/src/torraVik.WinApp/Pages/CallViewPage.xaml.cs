@@ -278,17 +278,7 @@ namespace torraVik.WinApp.Pages
                 var player = _player;
                 if (player is not null && player.State == PlaybackState.Playing
                     && !PlayerControls.CanPlay(PlaybackState.Playing, phase))
-                {
-                    try
-                    {
-                        await Task.Run(() => player.PauseAsync());
-                    }
-                    catch (Exception exc) when (exc is InvalidOperationException or PlaybackOutputException)
-                    {
-                        _logger.LogWarning("Протокол сессии #{SessionId}: команда плеера не выполнена ({ErrorType})",
-                            _sessionId, exc.GetType().Name);
-                    }
-                }
+                    await RunPlayerAsync(p => p.PauseAsync(), whileRecording: true);
                 UpdatePlayerUi();
 
                 if (_voicePlayer is not null && !PlayerControls.CanPlay(PlaybackState.Ready, phase))
@@ -357,10 +347,11 @@ namespace torraVik.WinApp.Pages
 
         /// <summary>Выполняет команду плеера асинхронно и перерисовывает кнопки; запоздалый ответ после закрытия игнорируется.</summary>
         /// <param name="command">Команда плеера: получает тот же объект, который держит вызывающий код.</param>
-        private async Task RunPlayerAsync(Func<CallAudioPlayer, Task> command, bool followLine = false)
+        /// <param name="whileRecording">Команда идёт и при записи, когда плеер недоступен (пауза при её начале).</param>
+        private async Task RunPlayerAsync(Func<CallAudioPlayer, Task> command, bool followLine = false, bool whileRecording = false)
         {
             var player = _player;
-            if (player is null || !PlayerControls.CanPlay(player.State, _recording.Phase))
+            if (player is null || !whileRecording && !PlayerControls.CanPlay(player.State, _recording.Phase))
                 return;
             try
             {
