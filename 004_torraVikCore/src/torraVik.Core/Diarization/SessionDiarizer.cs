@@ -93,11 +93,8 @@ public sealed class SessionDiarizer
         }
         catch (Exception ex) when (ex is DiarizationException or InvalidDataException)
         {
-            var errorCode = ex is InvalidDataException ||
-                            (ex is DiarizationException de && de.Code == DiarizationErrorCode.AudioUnreadable)
-                ? "audio_corrupt"
-                : "engine_failed";
             var reason = ex is DiarizationException dx ? ReasonOf(dx.Code) : DiarizationReason.AudioUnreadable;
+            var errorCode = reason == DiarizationReason.AudioUnreadable ? "audio_corrupt" : "engine_failed";
             _logger.LogError(ex, "Ошибка диаризации канала {Channel} сессии #{SessionId}: {ErrorCode} ({Reason})", channel, sessionId, errorCode, reason);
 
             // Записываем ошибку в хранилище вместо проталкивания исключения в верхние слои.
